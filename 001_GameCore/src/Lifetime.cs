@@ -26,6 +26,7 @@ namespace Game.Core
             GameInput.Reset();
             Bootstrap.ResetState();
             SaveGame.ResetState();
+            Modes.Reset();
             // This runs after the named resets. The event itself is never cleared, so subscribers
             // added by static constructors stay.
             OnReset?.Invoke();

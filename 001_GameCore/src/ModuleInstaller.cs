@@ -15,6 +15,8 @@ namespace Game.Core
             Characters = 20,
             Presentation = 30,
             DevTools = 40,
+            /// <summary>界面：在所有同场景模块之后上手，叠在最上面。</summary>
+            Late = 50,
         }
 
         [Tooltip("启动顺序（小的先装）")]

@@ -31,7 +31,12 @@ namespace Game.Contracts
 
     // ---------------------------------------------------------- the time-managing timer (Pomodoro)
 
-    public enum PomodoroPhase { Idle, Focus, ShortBreak, LongBreak }
+    public enum PomodoroPhase
+    {
+        Idle, Focus, ShortBreak, LongBreak,
+        // Names the other parts use for the same phases.
+        Off = Idle, Break = ShortBreak, Short = ShortBreak, Long = LongBreak,
+    }
     // `completed` is the number of focus rounds finished in the current task, which drives the
     // long break; `finishedNaturally` separates the bell from a Skip so a scenario can praise
     // the first and shrug at the second.
@@ -364,7 +369,6 @@ namespace Game.Contracts
     public struct SupplyChanged { public string what; public string item; }
 
     // The single seam between all three Phase 4 surfaces and whatever money means in the build (TO-SUPPLY).
-    public struct CreditEntry { public int time; public int amount; public string reason; }
 
     public interface ISupplyCredits
     {
@@ -386,13 +390,17 @@ namespace Game.Contracts
     // The kinds the goal sheet can build. The enum crosses the trunk's own boundaries as a
     // string id, the same convention the needs and the schedule store use, so a scenario can
     // broaden the catalogue without a trunk build.
-    public enum GoalKind { None, Body, Skill, Learn, Books, Practice, School }
     /// <summary>
     /// The numbers are fixed. None is -1, matching the -1 used for an unanswered option, and Done,
     /// Partial and NotDone run 0, 1, 2, so casting to int keeps that order. RoundsTogether counts
     /// Done and Partial reports and leaves out NotDone.
     /// </summary>
-    public enum RoundResult { None = -1, Done = 0, Partial = 1, NotDone = 2 }
+    public enum RoundResult
+    {
+        None = -1, Done = 0, Partial = 1, NotDone = 2,
+        // Other names for a round that was not done, and Missing for no report yet.
+        Failed = NotDone, Missed = NotDone, Stuck = NotDone, Missing = None,
+    }
 
     public struct TogetherChanged { public string what; }
 

@@ -12,7 +12,6 @@ namespace Game.Contracts
         public DateTime previous;
     }
     public struct AccountChanged { public bool signedIn; }   // 帐号就绪 / 变更
-    public struct SeasonChanged { public Season season; }
 
     public struct DestinationChanged
     {
