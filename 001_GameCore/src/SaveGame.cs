@@ -232,18 +232,19 @@ namespace Game.Core
             dirty = false;
 
             // Test mode never reads. Otherwise the main file is tried first, then the backup.
-            doc = TestMode ? null : Read(FilePath) ?? Read(BackupPath);
+            doc = TestMode ? null : Read(FilePath);
+            // 改名比删掉更好：角色进度在这个文件里，坏了也留一份。
+            // 测试模式不碰角色存档文件。
+            if (doc == null && !TestMode && File.Exists(FilePath))
+            {
+                // A timestamp in the name keeps earlier corrupt copies from being overwritten.
+                var corrupt = Path.Combine(Folder, "save.corrupt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json");
+                try { File.Move(FilePath, corrupt); Debug.LogWarning($"[Save] 存档读不出来，已改名留着：{corrupt}"); }
+                catch { }
+            }
+            if (doc == null && !TestMode) doc = Read(BackupPath);
             if (doc == null)
             {
-                // 改名比删掉更好：角色进度在这个文件里，坏了也留一份。
-                // 测试模式不碰角色存档文件。
-                if (!TestMode && File.Exists(FilePath))
-                {
-                    // A timestamp in the name keeps earlier corrupt copies from being overwritten.
-                    var corrupt = Path.Combine(Folder, "save.corrupt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json");
-                    try { File.Move(FilePath, corrupt); Debug.LogWarning($"[Save] 存档读不出来，已改名留着：{corrupt}"); }
-                    catch { }
-                }
                 doc = new Doc { created = Iso(DateTime.UtcNow) };
                 // Migration runs whenever neither file nor backup could be read, never in test
                 // mode.

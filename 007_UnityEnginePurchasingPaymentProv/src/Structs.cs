@@ -43,4 +43,46 @@ namespace UnityEngine.Purchasing.PaymentProviderService
         Subscription,
         Unknown
     }
+
+    struct OrderData
+    {
+        public Guid id;
+        public Guid projectId;
+        public Guid environmentId;
+        public string playerId;
+        public string paymentProvider;
+        public string paymentProviderResourceId;
+        public string paymentProviderUrl;
+        public IReadOnlyList<LineItem> lineItems;
+        public OrderStatus status;
+        /// <summary>
+        /// fulfilledAt and revokedAt are nullable, so an order may have neither. createdAt and
+        /// updatedAt are plain DateTime values and always hold some value.
+        /// </summary>
+        public DateTime? fulfilledAt;
+        public DateTime? revokedAt;
+        public string customReferenceId;
+        public Dictionary<string, string> metadata;
+        public string url;
+        public DateTime createdAt;
+        public DateTime updatedAt;
+    }
+
+    struct LineItem
+    {
+        public string unitySku;
+        public string catalogListingId;
+        public string productType;
+    }
+
+    enum OrderStatus
+    {
+        Created,
+        Cancelled,
+        Paid,
+        Fulfilled,
+        Failed,
+        Revoked,
+        Unknown
+    }
 }
