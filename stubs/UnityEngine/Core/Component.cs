@@ -1,0 +1,113 @@
+// Stand-in for UnityEngine (not Unity's code): only what the project calls.
+// Component, Behaviour and MonoBehaviour (coroutines, Invoke); the lifecycle runs in EngineHost.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public partial class Component : Object
+    {
+        internal GameObject go;
+        internal bool awoken, enableCalled, started;
+
+        public GameObject gameObject => go;
+        public Transform transform => go?.tr;
+        public string tag { get => go.tag; set => go.tag = value; }
+        public bool CompareTag(string tag) => go.CompareTag(tag);
+        internal override string GetName() => go != null ? go.name : base.GetName();
+        internal override void SetName(string value) { if (go != null) go.name = value; else base.SetName(value); }
+
+        public Component GetComponent(Type type) => go.GetComponent(type);
+        public T GetComponent<T>() => go.GetComponent<T>();
+        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => go.TryGetComponent(type, out component);
+        public Component[] GetComponents(Type type) => go.GetComponents(type);
+        public T[] GetComponents<T>() => go.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => go.GetComponentInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => go.GetComponentsInChildren(type, includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => go.GetComponentInParent(type, includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
+    }
+
+    public partial class Behaviour : Component
+    {
+        internal bool enabledValue = true;
+
+        public bool enabled
+        {
+            get => enabledValue;
+            set
+            {
+                if (enabledValue == value) return;
+                enabledValue = value;
+                if (value) EngineHost.Enable(this); else EngineHost.Disable(this);
+            }
+        }
+        public bool isActiveAndEnabled => enableCalled && !destroyed;
+    }
+
+    public partial class MonoBehaviour : Behaviour
+    {
+        public bool useGUILayout { get; set; } = true;
+        public bool runInEditMode { get; set; }
+
+        public static void print(object message) => Debug.Log(message);
+
+        // ---- coroutines ----------------------------------------------------------------------
+
+        public Coroutine StartCoroutine(IEnumerator routine) => Start(routine, null);
+        public Coroutine StartCoroutine(string methodName, object value = null)
+        {
+            var m = EngineHost.FindMethod(GetType(), methodName, 1);
+            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
+            var routine = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null);
+            return Start(routine, methodName);
+        }
+
+        Coroutine Start(IEnumerator routine, string methodName)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (go == null || !go.activeInHierarchy || destroyed)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            var co = new Coroutine(this, routine, methodName);
+            EngineHost.coroutines.Add(co);
+            co.Advance();
+            return co;
+        }
+
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (var c in EngineHost.coroutines) if (c.owner == this && c.root == routine) c.Stop();
+        }
+        public void StopCoroutine(string methodName)
+        {
+            foreach (var c in EngineHost.coroutines) if (c.owner == this && c.methodName == methodName) c.Stop();
+        }
+        public void StopAllCoroutines()
+        {
+            foreach (var c in EngineHost.coroutines) if (c.owner == this) c.Stop();
+        }
+
+        // ---- Invoke --------------------------------------------------------------------------
+
+        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate)
+            => EngineHost.invokes.Add(new EngineHost.Invocation { owner = this, method = methodName, at = Time.timeAsDouble + Math.Max(0f, time), repeat = repeatRate });
+        public void CancelInvoke() => EngineHost.invokes.RemoveAll(i => i.owner == this);
+        public void CancelInvoke(string methodName) => EngineHost.invokes.RemoveAll(i => i.owner == this && i.method == methodName);
+        public bool IsInvoking() => EngineHost.invokes.Any(i => i.owner == this);
+        public bool IsInvoking(string methodName) => EngineHost.invokes.Any(i => i.owner == this && i.method == methodName);
+    }
+}
