@@ -1,0 +1,225 @@
+// Stand-in for UnityEngine (not Unity's code): only what the project calls.
+// Textures hold real pixels (RGB24 three bytes a pixel, every other format four, RGBA order); a render
+// texture is never drawn into, so what is read back from one is black. PNG files are written for real.
+using System;
+using System.IO;
+using System.IO.Compression;
+using Unity.Collections;
+using UnityEngine.Experimental.Rendering;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+
+    public partial class Texture : Object
+    {
+        internal int w, h;
+        public virtual int width { get => w; set => w = value; }
+        public virtual int height { get => h; set => h = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
+        public virtual GraphicsFormat graphicsFormat { get; internal set; } = GraphicsFormat.R8G8B8A8_SRGB;
+        public int mipmapCount { get; internal set; } = 1;
+        public bool isReadable { get; internal set; } = true;
+    }
+
+    public partial class Texture2D : Texture
+    {
+        internal byte[] pixels;
+        internal int stride;
+        public TextureFormat format { get; private set; }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            format = textureFormat;
+            graphicsFormat = linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
+            Allocate(width, height);
+        }
+        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
+        {
+            this.format = TextureFormat.RGBA32;
+            graphicsFormat = format;
+            Allocate(width, height);
+        }
+
+        internal void Allocate(int width, int height)
+        {
+            w = Math.Max(1, width); h = Math.Max(1, height);
+            stride = format == TextureFormat.RGB24 ? 3 : 4;
+            pixels = new byte[w * h * stride];
+            if (stride == 4) for (int i = 3; i < pixels.Length; i += 4) pixels[i] = 255;
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1);
+            int i = (y * w + x) * stride;
+            return new Color(pixels[i] / 255f, pixels[i + 1] / 255f, pixels[i + 2] / 255f, stride == 4 ? pixels[i + 3] / 255f : 1f);
+        }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= w || y >= h) return;
+            Color32 c = color;
+            int i = (y * w + x) * stride;
+            pixels[i] = c.r; pixels[i + 1] = c.g; pixels[i + 2] = c.b;
+            if (stride == 4) pixels[i + 3] = c.a;
+        }
+
+        /// <summary>Copies a block of RenderTexture.active (the screen when none): never drawn into, so black.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            int x0 = Math.Max(0, destX), x1 = Math.Min(w, destX + (int)source.width);
+            for (int y = Math.Max(0, destY); y < Math.Min(h, destY + (int)source.height); y++)
+                for (int i = (y * w + x0) * stride; i < (y * w + x1) * stride; i++)
+                    pixels[i] = (byte)(stride == 4 && i % 4 == 3 ? 255 : 0);
+        }
+
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+
+        public NativeArray<T> GetRawTextureData<T>() where T : struct
+        {
+            if (typeof(T) != typeof(byte)) throw new NotSupportedException("stand-in: raw texture data as bytes only");
+            return new NativeArray<T>((T[])(object)pixels);
+        }
+    }
+
+    public partial class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+        bool created;
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+        {
+            w = width; h = height; this.depth = depth; this.format = format;
+            graphicsFormat = readWrite == RenderTextureReadWrite.Linear || format == RenderTextureFormat.ARGBHalf || format == RenderTextureFormat.RFloat
+                ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
+        }
+
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public bool useDynamicScale { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool Create() { created = true; if (useMipMap) mipmapCount = 1 + (int)Math.Floor(Math.Log(Math.Max(w, h), 2)); return true; }
+        public bool IsCreated() => created;
+        public void Release() => created = false;
+    }
+
+    public static partial class ImageConversion
+    {
+        /// <summary>A real PNG: 8-bit RGB or RGBA, one zlib stream.</summary>
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            int w = tex.width, h = tex.height, s = tex.stride;
+            var raw = new MemoryStream();
+            using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
+            {
+                var row = new byte[w * s + 1];
+                // PNG rows run top to bottom; texture rows bottom to top.
+                for (int y = h - 1; y >= 0; y--) { Buffer.BlockCopy(tex.pixels, y * w * s, row, 1, w * s); z.Write(row, 0, row.Length); }
+            }
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var ihdr = new byte[13];
+            BigEndian(ihdr, 0, (uint)w); BigEndian(ihdr, 4, (uint)h);
+            ihdr[8] = 8; ihdr[9] = (byte)(s == 4 ? 6 : 2);
+            Chunk(png, "IHDR", ihdr);
+            Chunk(png, "IDAT", raw.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        /// <summary>Reads a PNG's size (the stand-in keeps loaded art as a blank texture of that size).</summary>
+        internal static Texture2D ReadPng(string file)
+        {
+            var b = File.ReadAllBytes(file);
+            if (b.Length < 24 || b[1] != 'P' || b[2] != 'N' || b[3] != 'G') throw new InvalidDataException("not a PNG");
+            int w = (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], h = (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23];
+            return new Texture2D(w, h, TextureFormat.RGBA32, false);
+        }
+
+        static void BigEndian(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
+
+        static void Chunk(Stream s, string type, byte[] data)
+        {
+            var head = new byte[8];
+            BigEndian(head, 0, (uint)data.Length);
+            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+            s.Write(head, 0, 8);
+            s.Write(data, 0, data.Length);
+            uint crc = 0xFFFFFFFF;
+            for (int i = 4; i < 8; i++) crc = Crc(crc, head[i]);
+            foreach (var x in data) crc = Crc(crc, x);
+            var tail = new byte[4];
+            BigEndian(tail, 0, crc ^ 0xFFFFFFFF);
+            s.Write(tail, 0, 4);
+        }
+
+        static readonly uint[] crcTable = MakeCrcTable();
+        static uint[] MakeCrcTable()
+        {
+            var t = new uint[256];
+            for (uint n = 0; n < 256; n++) { uint c = n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; t[n] = c; }
+            return t;
+        }
+        static uint Crc(uint crc, byte b) => crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
+    }
+
+    public static partial class ScreenCapture
+    {
+        /// <summary>The finished frame of the screen: the stand-in draws nothing, so it is black.</summary>
+        public static Texture2D CaptureScreenshotAsTexture()
+        {
+            var t = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
+            t.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
+            return t;
+        }
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, R16G16B16A16_SFloat = 48, R32_SFloat = 49 }
+    [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1, Crunch = 64 }
+
+    public static partial class GraphicsFormatUtility
+    {
+        public static bool IsSRGBFormat(GraphicsFormat format) => format == GraphicsFormat.R8G8B8A8_SRGB;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+}
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+
+    /// <summary>A managed array behind the native-array surface.</summary>
+    public partial struct NativeArray<T> : IDisposable where T : struct
+    {
+        internal T[] items;
+        public NativeArray(T[] array) { items = array; }
+        public NativeArray(int length, Allocator allocator) { items = new T[length]; }
+        public int Length => items?.Length ?? 0;
+        public bool IsCreated => items != null;
+        public T this[int index] { get => items[index]; set => items[index] = value; }
+        public T[] ToArray() => (T[])items.Clone();
+        public void Dispose() { items = null; }
+    }
+}
