@@ -58,7 +58,13 @@ namespace Game.World
             public State() { current = "earth"; visited = new List<string> { "earth" }; planned = ""; plannedOn = ""; }
         }
 
-        public Dest[] list = new Dest[0];
+        // 航线上的几站；场景里加上这个组件时就是这几站（外景根节点另外拖进来）
+        public Dest[] list =
+        {
+            new Dest { id = "earth", label = "地球" }, new Dest { id = "moon", label = "月球" },
+            new Dest { id = "redplanet", label = "火星" }, new Dest { id = "gasgiant", label = "气态巨行星" },
+            new Dest { id = "nebula", label = "星云" }, new Dest { id = "blackhole", label = "黑洞" },
+        };
         [Tooltip("跃迁：出发几秒、到达后几秒平息、新景色从多远靠过来")]
         public float departSeconds = 2.6f, settleSeconds = 4f, settleOffset = 0.12f;
         public Color RoomLight { get; private set; } = Color.white;

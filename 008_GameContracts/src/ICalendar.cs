@@ -24,7 +24,7 @@ namespace Game.Contracts
         string SeasonName(Season season);
         void OverrideToday(DateTime? date);
 
-        float SunYear { get; }          // 日地距离：冬 +1（北半球近），南半球相反（天文常识）
+        float SunYear { get; }          // 一年里的日照：本地夏至 +1（昼长、日高），冬至 -1；南半球相反
         string Holiday { get; }         // 今日节日 id；"" = 无
         string HolidayName(string id);  // 节日名（UI 用）
         /// <summary>
