@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using Game.Contracts;
 using Game.Core;
 using UnityEngine;
 using static Game.Presentation.WeatherService;

@@ -23,11 +23,11 @@ namespace Game.Presentation
         public const int LiveFrames = 60;
         public const int LiveFade = 8;
 
-        public readonly List<Pack> Official;
-        public readonly List<Pack> Mine;
+        public readonly List<Pack> Official = new List<Pack> { new Pack { id = Live, label = "我的 Rusk", desc = "她现在的样子，跟着游戏里的时间变。", kind = Kind.Live } };
+        public readonly List<Pack> Mine = new List<Pack>();
         /// The four 做好了的 loops, one per slot; null = not recorded yet.
-        readonly Meta[] metas;
-        UserList userList;
+        readonly Meta[] metas = new Meta[LiveW4];
+        UserList userList = new UserList();
 
         /// Both the preview and every recording come from this rig's own camera.
         WallpaperRig rig;
@@ -42,7 +42,7 @@ namespace Game.Presentation
         public const long PackMaxBytes = 419430400L;
 
         /// Decoded lazily, one per pack.
-        readonly Dictionary<string, Texture2D> stills;
+        readonly Dictionary<string, Texture2D> stills = new Dictionary<string, Texture2D>();
         VideoPlayer preview;
         RenderTexture previewRt;
         string previewKey;

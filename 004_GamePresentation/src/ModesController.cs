@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Game.Contracts;
 using Game.Core;
 using UnityEngine;
 using UnityEngine.Rendering;

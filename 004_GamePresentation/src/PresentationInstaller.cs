@@ -39,6 +39,10 @@ namespace Game.Presentation
                     game = go.AddComponent<GameHudView>();
                 game.Configure(startScreen, gameTitle, gameSubtitle);
             }
+            if (!go.GetComponent<Pomodoro>())
+                go.AddComponent<Pomodoro>();
+            if (!go.GetComponent<FocusLog>())
+                go.AddComponent<FocusLog>();
             if (!go.GetComponent<CommTerminal>())
                 go.AddComponent<CommTerminal>();
             if (!go.GetComponent<WallCalendar>())

@@ -20,7 +20,7 @@ namespace Game.Presentation.UI
             Food, Moon, Smile, Sparkle, Book, Chat, Bulb, Camera, Bed, Mountain, Pot, Gamepad, Monitor, Pencil, MiniWindow,
             ChevronLeft, ChevronRight, ChevronDown, Info, Prev, Next, Wave,
             Fan, Rain, Keyboard, Coffee, Image, Globe, Broadcast, Phone, Walk,
-            More, Eye, Mic, Send, Heart
+            More, Eye, Mic, Send, Heart, Female
         }
 
         private Kind kind;
@@ -506,6 +506,13 @@ namespace Game.Presentation.UI
                     Poly(false, false, new[]{9f, 21, 11.5f, 14.5f, 14.5f, 16.5f, 15.5f, 21}, ref a);
                     Poly(false, false, new[]{11.5f, 14.5f, 12.5f, 8.5f, 8.5f, 11, 7.5f, 14}, ref a);
                     Poly(false, false, new[]{12.5f, 8.5f, 15.5f, 11.5f, 18, 12}, ref a);
+                    break;
+                case Kind.Female:
+                    // A girl: head, a skirt that flares from the waist, two legs.
+                    Circle(12, 5, 2.6f, false, ref a);
+                    Poly(false, true, new[]{10, 9.5f, 14, 9.5f, 17, 17, 7, 17}, ref a);
+                    Line(10.5f, 17, 10.5f, 21, ref a);
+                    Line(13.5f, 17, 13.5f, 21, ref a);
                     break;
             }
         }
