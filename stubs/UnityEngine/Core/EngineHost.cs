@@ -440,10 +440,15 @@ namespace UnityEngine
                     var type = FindType(args[2]);
                     if (type == null || !typeof(Component).IsAssignableFrom(type)) throw new ArgumentException("unknown component type " + args[2]);
                     var go = new GameObject(args[1]);
+                    // A scene's "Main Camera" carries the MainCamera tag, which Camera.main looks for.
+                    if (args[1] == "Main Camera") go.tag = "MainCamera";
                     if (args.Length >= 6)
                         go.transform.position = new Vector3(float.Parse(args[3], CultureInfo.InvariantCulture),
                             float.Parse(args[4], CultureInfo.InvariantCulture), float.Parse(args[5], CultureInfo.InvariantCulture));
-                    go.AddComponent(type);
+                    var added = go.AddComponent(type);
+                    // What a scene would hold: a marker with an empty "id" (InteractionPoint, Fixture) takes the object's name.
+                    var idField = type.GetField("id", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (idField?.FieldType == typeof(string) && string.IsNullOrEmpty((string)idField.GetValue(added))) idField.SetValue(added, args[1]);
                     return null;
                 case "quit":
                     QuitRequested = true;
