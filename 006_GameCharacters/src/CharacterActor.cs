@@ -156,7 +156,7 @@ namespace Game.Characters
                 Motion.surfaceHeight = point.seatHeight > 0f ? point.Position.y + point.seatHeight : float.NaN;
                 // target is non-null here, because enter can only come from target's enter clips.
                 yield return Actions.Run(enter.id, target.enterLinks, true, pos, yaw);
-                for (int i = 1; i < enterClips.Length; ++i) yield return Actions.Run(enterClips[i]); // 入场后续
+                for (int i = 1; i < enterClips.Length; ++i) yield return Actions.Run(enterClips[i], null); // 入场后续
                 // Seated is only set on the enter-clip path; a plain walk arrives unseated.
                 Seated = true;
                 // 入场结束：固定道具再挪一个偏移

@@ -234,7 +234,7 @@ namespace Game.Characters
             }
             if (Time.time >= nextAt) Next();
             // 跳舞时每 9 秒里有 2.5 秒换成 happy，其余 smile
-            if (face) face.Show(dancing && Time.time % 9f > 6.5f ? "happy" : "smile");
+            if (face) face.Show(dancing && Time.time % 9f > 6.5f ? "happy" : "smile", 0.1f);
         }
 
         private void Next(bool instant = false)

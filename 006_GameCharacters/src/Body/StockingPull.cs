@@ -338,7 +338,7 @@ namespace Game.Characters.Body
                 {
                     // Split into the height above the surface and the sideways part.
                     float h = Vector3.Dot(offset, n), p = Vector3.Dot(velocity, n);
-                    var tan = offset - n * h, tv = velocity - n * p;
+                    Vector3 tan = offset - n * h, tv = velocity - n * p;
                     p += (-spring * h - damping * p) * hdt;
                     tv += (-2f * spring * tan - 1.5f * snap * tv) * hdt;
                     h += p * hdt; tan += tv * hdt;

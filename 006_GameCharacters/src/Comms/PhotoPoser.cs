@@ -181,7 +181,7 @@ namespace Game.Characters.Comms
             {
                 // The clip starts at fraction at (clamped to 0..1) and is frozen at speed 0 until
                 // the next Play replaces it.
-                MotionPlayer.Track track = player.Play(clip, 0.45f, false, startAt: Mathf.Clamp01(p.at) * clip.length);
+                MotionPlayer.Track track = player.Play(clip, 0.45f, false, startTime: Mathf.Clamp01(p.at) * clip.length);
                 if (track != null && track.playable.IsValid()) track.playable.SetSpeed(0);
             }
             yield return new WaitForSeconds(0.35f);
@@ -1183,7 +1183,7 @@ namespace Game.Characters.Comms
                 MotionEntry clip = player.Find(p.clip);
                 if (clip != null)
                 {
-                    MotionPlayer.Track track = player.Play(clip, 0.45f, false, startAt: Mathf.Clamp01(p.at) * clip.length);
+                    MotionPlayer.Track track = player.Play(clip, 0.45f, false, startTime: Mathf.Clamp01(p.at) * clip.length);
                     if (track != null && track.playable.IsValid()) track.playable.SetSpeed(0);
                 }
             }

@@ -1,0 +1,79 @@
+// Stand-in for UnityEngine rendering (not Unity's code): only what the project calls. Plain: values are
+// stored, nothing is drawn. Camera.main and the screen ray are real maths over the camera's transform.
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+
+    public partial class Camera
+    {
+        /// <summary>The first enabled camera tagged MainCamera.</summary>
+        public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID).FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+
+        /// <summary>Inverse of WorldToScreenPoint: from the camera through that pixel.</summary>
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            float half = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float x = (pos.x / pixelWidth * 2f - 1f) * half * aspect, y = (pos.y / pixelHeight * 2f - 1f) * half;
+            return new Ray(transform.position, transform.TransformDirection(new Vector3(x, y, 1f)));
+        }
+    }
+
+    public partial class Light
+    {
+        [SerializeField] float m_Range = 10f;
+        public float range { get => m_Range; set => m_Range = value; }
+    }
+
+    public partial class Material
+    {
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public int renderQueue { get; set; } = -1;
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public Texture GetTexture(int nameID) => Values.TryGetValue(nameID, out var v) ? v as Texture : null;
+        public void SetTexture(int nameID, Texture value) => Values[nameID] = value;
+    }
+
+    public sealed partial class MaterialPropertyBlock
+    {
+        public void SetColor(int nameID, Color value) => values[nameID] = (Vector4)value;
+        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+    }
+
+    public partial class Renderer
+    {
+        // Per material slot blocks; slot blocks are kept apart from the renderer's own block.
+        readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<int, object>> slotBlocks
+            = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<int, object>>();
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            properties.values.Clear();
+            if (slotBlocks.TryGetValue(materialIndex, out var b)) foreach (var kv in b) properties.values[kv.Key] = kv.Value;
+        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+            => slotBlocks[materialIndex] = properties == null ? new System.Collections.Generic.Dictionary<int, object>() : new System.Collections.Generic.Dictionary<int, object>(properties.values);
+    }
+
+    public partial class ParticleSystemRenderer : Renderer { }
+
+    public partial class Texture2D
+    {
+        public void SetPixels(Color[] colors)
+        {
+            for (int i = 0; i < colors.Length && i < w * h; i++) SetPixel(i % w, i / w, colors[i]);
+        }
+    }
+
+    public static partial class ImageConversion
+    {
+        /// <summary>Stand-in: image files are not decoded, so this reports failure and the texture is left as it was.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data) => false;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+}
