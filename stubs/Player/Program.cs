@@ -29,11 +29,16 @@ static class Program
             }
         }
 
-        EngineHost.Boot(settings);
         using (var input = script != null ? new StreamReader(script) : Console.In)
         {
+            // The leading "add" lines are the scene: their objects are there when it loads.
+            var scene = new System.Collections.Generic.List<string>();
             string line;
-            while (!EngineHost.QuitRequested && (line = input.ReadLine()) != null)
+            while ((line = input.ReadLine()) != null && (line.Trim().Length == 0 || line.TrimStart().StartsWith("#") || line.TrimStart().StartsWith("add ")))
+                scene.Add(line);
+            settings.SceneContent = scene.ToArray();
+            EngineHost.Boot(settings);
+            for (; !EngineHost.QuitRequested && line != null; line = input.ReadLine())
             {
                 try
                 {

@@ -15,10 +15,10 @@ namespace Game.Tests
     {
         public readonly string Data;
 
-        public GameRun(string data = null, string platform = "WindowsPlayer", string scene = "Main", string hosts = null, params string[] args)
+        public GameRun(string data = null, string platform = "WindowsPlayer", string scene = "Main", string hosts = null, string[] content = null, params string[] args)
         {
             Data = data ?? NewFolder();
-            var settings = new HostSettings { DataPath = Data, Platform = platform, Scene = scene, Args = args };
+            var settings = new HostSettings { DataPath = Data, Platform = platform, Scene = scene, Args = args, SceneContent = content };
             if (hosts != null)
                 foreach (var pair in hosts.Split(',', StringSplitOptions.RemoveEmptyEntries))
                 {

@@ -23,6 +23,7 @@ namespace UnityEngine
         public string Scene = "Main";                // active scene name; a value with '/' or ".unity" is the scene path
         public string[] Args = new string[0];        // handed on as Environment.GetCommandLineArgs() equivalents
         public string AppFolder;                     // where Resources/ and StreamingAssets/ are; default AppContext.BaseDirectory
+        public string[] SceneContent = new string[0]; // "add ..." lines: what the loaded scene holds (woken as the scene loads)
     }
 
     public static partial class EngineHost
@@ -60,6 +61,7 @@ namespace UnityEngine
             s.AppFolder = Path.GetFullPath(string.IsNullOrEmpty(s.AppFolder) ? AppContext.BaseDirectory : s.AppFolder);
             s.Hosts = s.Hosts ?? new Dictionary<string, string>();
             s.Args = s.Args ?? new string[0];
+            s.SceneContent = s.SceneContent ?? new string[0];
             s.Scene = string.IsNullOrEmpty(s.Scene) ? "Main" : s.Scene;
             return s;
         }
@@ -77,6 +79,7 @@ namespace UnityEngine
             foreach (var phase in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                                           RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
                 RunInit(methods, phase);
+            foreach (var line in settings.SceneContent) Execute(line);
             Guard(SceneManager.FireLoaded);
             RunInit(methods, RuntimeInitializeLoadType.AfterSceneLoad);
         }
