@@ -283,7 +283,7 @@ namespace Game.Characters.Comms
             if (t == null) return;
             // When the goal question no longer applies, any open one left in the list is closed.
             if (!t.ShouldAskGoal) { CloseAsks("ask.goal"); return; }
-            var key = D(DateTime.Now);
+            var key = D(Today);
             if (s.goalAskDay == key || HasOpenAsk("ask.goal")) return;
             // Waits 20 s after start and skips busy mode, sleep and focus phases, so she does not
             // interrupt.

@@ -35,6 +35,7 @@ namespace Game.Characters.Life
             // Props are built once per Install, before Attach, whether or not any character is
             // found yet.
             new GameObject("[Props]").AddComponent<PropRack>().Build(props); // 道具共享，只做一份
+            new GameObject("[Credits]").AddComponent<SupplyCredits>();        // 补给额度：小站、航线都用
             // With no CharacterActor registered yet, retry once on GameBooted. The handler
             // unsubscribes itself, so it runs only once.
             if (!Attach()) Events.Subscribe<GameBooted>(OnBooted);
