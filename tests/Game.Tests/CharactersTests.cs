@@ -351,8 +351,9 @@ namespace Game.Tests
             Assert.True(starts.Count >= 3, $"{starts.Count} blinks in 30 s");
             Assert.True(starts[0] > Time.time - 30f + 1.9f);                   // none while held open
             var gaps = starts.Zip(starts.Skip(1), (x, y) => y - x).ToList();
-            // 2-6 s apart; a double blink comes 0.3 s after the first and pushes the next one a second gap on
-            Assert.All(gaps, g => Assert.True(g < 0.5f || g >= 1.9f && g <= 12.1f, g.ToString()));
+            // 2-6 s apart; each extra blink of a double (or triple) comes 0.3 s after the one before and
+            // pushes the next one a further gap on
+            Assert.All(gaps, g => Assert.True(g < 0.5f || g >= 1.9f && g <= 18.1f, g.ToString()));
         }
 
         [Fact]
