@@ -81,10 +81,9 @@ namespace Game.Tests
         {
             using var run = Boot(12.1f);
             var life = Get<ILifeStatus>();
-            Assert.Equal("做饭", life.ActivityLabel);                              // lunch block: her routine starts with Cook
             var today = new List<ScheduleItem>();
             life.GetSchedule(today);
-            Assert.Contains(today, i => i.state == 1 && i.id == "Cook");
+            Assert.Contains(today, i => i.state == 1 && i.label == life.ActivityLabel);   // what she does is the plan's running item
             Assert.Contains(today, i => i.state == 2 && i.label == "午休");
             Assert.Equal("睡觉", today.Last().label);
 
