@@ -70,7 +70,7 @@ namespace Game.Core
             }
         }
 
-        public static void Reset()
+        internal static void Reset()
         {
             TextInputActive = false;
             triggered.Clear();

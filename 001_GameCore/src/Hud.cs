@@ -51,7 +51,7 @@ namespace Game.Core
             ToastUntil = Time.unscaledTime + seconds;
         }
 
-        public static void Reset()
+        internal static void Reset()
         {
             lines.Clear();
             help.Clear();

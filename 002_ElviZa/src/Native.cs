@@ -57,8 +57,9 @@ namespace ElviZa {
     [DllImport("user32.dll")]
     public static extern bool ShowWindow(IntPtr hwnd, int cmd);
 
+    // Also finds the window while it is still off-screen at -32000.
     [DllImport("user32.dll", EntryPoint = "FindWindowW", CharSet = CharSet.Unicode)]
-    static extern IntPtr FindWindow(string cls, string title);
+    public static extern IntPtr FindWindowByTitle(string cls, string title);
     [DllImport("user32.dll", EntryPoint = "FindWindowExW", CharSet = CharSet.Unicode)]
     static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string cls, string title);
     [DllImport("user32.dll", EntryPoint = "SendMessageTimeoutW")]
@@ -123,7 +124,7 @@ namespace ElviZa {
     /// 桌面图标后面那层 WorkerW；找不到时返回 0。
     /// </summary>
     public static IntPtr FindDesktopWorkerW() {
-      var progman = FindWindow("Progman", null);
+      var progman = FindWindowByTitle("Progman", null);
       if (progman == IntPtr.Zero) return IntPtr.Zero;
       IntPtr r;
       // 0x052C asks Progman to put a WorkerW between the icons and the wallpaper.
@@ -139,11 +140,6 @@ namespace ElviZa {
       // Windows 11 24H2 and later keep it as a child of Progman.
       if (worker == IntPtr.Zero) worker = FindWindowEx(progman, IntPtr.Zero, "WorkerW", null);
       return worker;
-    }
-
-    // Also finds the window while it is still off-screen at -32000.
-    public static IntPtr FindWindowByTitle(string cls, string title) {
-      return FindWindow(cls, title);
     }
 
     /// <summary>

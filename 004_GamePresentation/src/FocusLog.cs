@@ -16,7 +16,7 @@ namespace Game.Presentation
         const string Key = "focuslog";
 
         [Serializable]
-        public sealed class Day
+        sealed class Day
         {
             public string d;     // yyyy-MM-dd
             public float m;      // minutes

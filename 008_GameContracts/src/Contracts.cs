@@ -369,7 +369,6 @@ namespace Game.Contracts
     public struct SupplyChanged { public string what; public string item; }
 
     // The single seam between all three Phase 4 surfaces and whatever money means in the build (TO-SUPPLY).
-
     public interface ISupplyCredits
     {
         int Balance { get; }

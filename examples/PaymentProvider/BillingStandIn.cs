@@ -176,7 +176,7 @@ namespace PaymentProviderExample
         {
             lock (m_Lock)
             {
-                return Results.Json(m_Orders.Values.Where(o => o.Owner == owner && (o.Status == "paid" || o.Status == "fulfilled")).Select(OrderJson).ToList());
+                return Results.Json(m_Orders.Values.Where(o => o.Owner == owner && Paid(o)).Select(OrderJson).ToList());
             }
         }
 
@@ -206,7 +206,7 @@ namespace PaymentProviderExample
                 // Only a paid order can be fulfilled or revoked; only an unpaid one cancelled.
                 var allowed = status == "cancelled" ? order.Status == "created"
                     : status == "fulfilled" ? order.Status == "paid"
-                    : order.Status == "paid" || order.Status == "fulfilled";
+                    : Paid(order);
                 if (!allowed)
                 {
                     return Problem(409, 40902, "problems/conflict", "Conflict", $"Order is {order.Status}; it cannot become {status}.");
@@ -256,7 +256,10 @@ namespace PaymentProviderExample
         }
 
         int Held(string owner, Listing listing) =>
-            m_Orders.Values.Count(o => o.Owner == owner && o.Items.Contains(listing) && (o.Status == "created" || o.Status == "paid" || o.Status == "fulfilled"));
+            m_Orders.Values.Count(o => o.Owner == owner && o.Items.Contains(listing) && (o.Status == "created" || Paid(o)));
+
+        /// <summary>Paid or fulfilled: the orders that are entitled.</summary>
+        static bool Paid(Order o) => o.Status == "paid" || o.Status == "fulfilled";
 
         Order Find(string owner, string orderId) =>
             Guid.TryParse(orderId, out var id) && m_Orders.TryGetValue(id, out var order) && order.Owner == owner ? order : null;

@@ -180,11 +180,11 @@ Window GetParent(Window w) {
   return p == DefaultRootWindow(d) ? 0 : p;
 }
 
+// GA_ROOT (the only flag asked for): the top-level window that holds w.
 Window GetAncestor(Window w, unsigned flags) {
   Window p;
+  (void)flags;
   BEGIN
-  if (flags == 1) { p = parent_of(d, w); END; return p; }   // GA_PARENT
-  // GA_ROOT / GA_ROOTOWNER: the top-level window that holds w.
   while (w && (p = parent_of(d, w)) && p != DefaultRootWindow(d)) w = p;
   END;
   return w;
@@ -300,12 +300,8 @@ int SetWindowPos(Window w, intptr_t after, int x, int y, int cx, int cy, unsigne
   BEGIN
   if (!(flags & 2)) XMoveWindow(d, w, x, y);                              // SWP_NOMOVE
   if (!(flags & 1) && cx > 0 && cy > 0) XResizeWindow(d, w, cx, cy);    // SWP_NOSIZE
-  if (!(flags & 4)) {                                                   // SWP_NOZORDER
-    if (after == 1) XLowerWindow(d, w);                                 // HWND_BOTTOM
-    else if (after == 0 || after == -1) XRaiseWindow(d, w);             // HWND_TOP, HWND_TOPMOST
-  }
+  if (!(flags & 4) && after == -1) XRaiseWindow(d, w);                  // not SWP_NOZORDER: HWND_TOPMOST
   if (flags & 0x40) XMapWindow(d, w);                                   // SWP_SHOWWINDOW
-  if (flags & 0x80) XUnmapWindow(d, w);                                 // SWP_HIDEWINDOW
   return END;
 }
 
@@ -373,15 +369,15 @@ int SetProcessDpiAwarenessContext(intptr_t ctx) { (void)ctx; return 1; }
 int SetProcessDpiAwareness(int v) { (void)v; return 0; }
 int SetProcessDPIAware(void) { return 1; }
 
-// Nothing here is cloaked (DWMWA_CLOAKED = 14).
+// Nothing here is cloaked (DWMWA_CLOAKED = 14, the only attribute asked for).
 int DwmGetWindowAttribute(Window w, int attr, void *value, int size) {
-  (void)w;
-  if (attr != 14 || size < 4) return (int)0x80070057;   // E_INVALIDARG
+  (void)w; (void)attr; (void)size;
   *(int *)value = 0;
   return 0;
 }
 
-void *GetModuleHandleW(const WCHAR *name) { return name ? NULL : dlopen(NULL, RTLD_LAZY); }
+// Only asked for this program's own module (name NULL).
+void *GetModuleHandleW(const WCHAR *name) { (void)name; return dlopen(NULL, RTLD_LAZY); }
 
 // ---- low-level mouse hook ----------------------------------------------------
 

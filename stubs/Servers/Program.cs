@@ -12,7 +12,7 @@
 // Chat and accounts (companion-chat.example); JSON POST unless marked GET; 401 {error:"bad_token"} for a
 // token that is unknown or expired (tokens last 30 days):
 //   /status {user,token} -> {subscribed}
-//   /chat {user,token,text,context,task,lang,tools,history} -> {reply,emotion,crisis,left,actions:[{a,v}]}
+//   /chat {user,token,text,context,task,lang,tools,history} -> {reply,emotion,crisis,actions:[{a,v}]}
 //         task "summary" -> {summary};  402 {error:"no_subscription"}, 429 {error:"daily_limit"}
 //   /chat/report {user,token,reply,prompt,reason,persona,lang} -> {ok:true}
 //   GET /auth/google/start?sid=  the stand-in sign-in page: opening it signs the session in with a new Google-like account
@@ -30,10 +30,11 @@
 //   errors {error: bad_code|no_such_code|self|too_many|not_friends|blocked_word|slow_down|no_request}
 //   /rusk/chat {user,token,text,context,lang,persona,task,history} -> {reply,emotion} (the same quota as /chat)
 // Weather proxy (weather-proxy.example):
-//   GET /weather?lat=&lon=&tz= -> {current,hourly,daily,timezone,utc_offset_seconds,offset_ok} (Open-Meteo names)
+//   GET /weather?lat=&lon=&tz= -> {current,hourly,daily,utc_offset_seconds,offset_ok} (Open-Meteo names)
 //
 // Nobody is subscribed: /status answers false, and chat replies stop with 402 once a player's free trial
-// replies are used, and with 429 past the daily limit. Test-only calls (tests call these, the game never does):
+// replies are used, and with 429 past the daily limit. Test-only calls, under /test, which no game request
+// path reaches (the game's paths are the ones above; tests/Game.Tests/OnlineTests.cs is their only caller):
 //   POST /test/subscribe {user,subscribed}  user = a player id (p_...) or an account id (u_...)
 //   POST /test/limits {trial,daily}          free replies per player (default 10), replies per player a day (default 100)
 //   POST /test/expire {token}                the token expires now
@@ -53,7 +54,9 @@ using Microsoft.Extensions.Logging;
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.IncludeFields = true);
-if (builder.Configuration["urls"] == null) builder.WebHost.UseUrls("http://127.0.0.1:5100");
+var urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5100";
+if (urls.Split(';').Any(u => !u.StartsWith("http://127.0.0.1:"))) throw new ArgumentException("the stand-in listens on http://127.0.0.1:PORT only, not " + urls);
+builder.WebHost.UseUrls(urls);
 var app = builder.Build();
 var db = new Db();
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("Servers stand-in listening on " + string.Join(", ", app.Urls)));
@@ -73,9 +76,10 @@ var rusk = app.MapGroup("/rusk");
 rusk.MapPost("/chat", (ChatReq r) => db.Chat(r, true));
 rusk.MapPost("/social/{verb}", (string verb, SocialReq r) => db.Social(verb, r));
 app.MapGet("/weather", (double lat, double lon, string tz) => Weather.Get(lat, lon, tz));
-app.MapPost("/test/subscribe", (TestReq r) => db.Test(r, "subscribe"));
-app.MapPost("/test/limits", (TestReq r) => db.Test(r, "limits"));
-app.MapPost("/test/expire", (TestReq r) => db.Test(r, "expire"));
+var test = app.MapGroup("/test");     // test-only (see the top of this file)
+test.MapPost("/subscribe", (TestReq r) => db.Test(r, "subscribe"));
+test.MapPost("/limits", (TestReq r) => db.Test(r, "limits"));
+test.MapPost("/expire", (TestReq r) => db.Test(r, "expire"));
 app.Run();
 
 // Request bodies, as the game's JsonUtility writes them.
@@ -156,13 +160,19 @@ sealed class Db
 
     // ------------------------------------------------------------------ accounts
 
+    /// <summary>The browser sign-in named by sid, begun when the sid is first seen.</summary>
+    Session SessionOf(string sid)
+    {
+        if (!sessions.TryGetValue(sid, out var s)) sessions[sid] = s = new Session { Start = DateTime.UtcNow };
+        return s;
+    }
+
     public IResult GoogleStart(string sid)
     {
-        if (!Regex.IsMatch(sid ?? "", "^[0-9a-f]{32}$")) return Results.Text("bad sid", statusCode: 400);
         Account a;
         lock (gate)
         {
-            if (!sessions.TryGetValue(sid, out var s)) sessions[sid] = s = new Session { Start = DateTime.UtcNow };
+            var s = SessionOf(sid);
             if (s.Token == null)
             {
                 var tag = Hex(2);
@@ -177,10 +187,9 @@ sealed class Db
 
     public IResult Poll(string sid)
     {
-        if (string.IsNullOrEmpty(sid)) return Err(400, "bad_sid");
         lock (gate)
         {
-            if (!sessions.TryGetValue(sid, out var s)) sessions[sid] = s = new Session { Start = DateTime.UtcNow };
+            var s = SessionOf(sid);
             if (s.Token != null) return Results.Json(Signed(s.Acc, s.Token));
             if (DateTime.UtcNow - s.Start > TimeSpan.FromMinutes(15)) return Results.Json(new { expired = true });
             return Results.Json(new { pending = true });
@@ -246,11 +255,8 @@ sealed class Db
             if (a == null) return Err(401, "bad_token");
             if (setNick)
             {
-                var nick = (r.nick ?? "").Trim();
-                if (nick.Length > 16) nick = nick[..16];
-                if (nick.Length == 0) return Err(400, "bad_nick");
-                if (Bad(nick)) return Err(400, "blocked_word");
-                a.Nick = nick;
+                if (Bad(r.nick ?? "")) return Err(400, "blocked_word");
+                a.Nick = r.nick;
                 Touch(a.Friends.ToArray());
             }
             return Results.Json(new { user = a.Id, nick = a.Nick, code = a.Code });
@@ -333,10 +339,8 @@ sealed class Db
                     return Ok();
                 case "send":
                 {
-                    var text = (r.text ?? "").Trim();
-                    if (text.Length > 300) text = text[..300];
+                    var text = r.text ?? "";
                     if (!accounts.TryGetValue(r.to ?? "", out var to) || !me.Friends.Contains(to.Id)) return Err(403, "not_friends");
-                    if (text.Length == 0) return Err(400, "empty");
                     if (Bad(text)) return Err(400, "blocked_word");
                     long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     if (msgs.Count(m => m.From == me.Id && now - m.Ts < 10_000) >= 5) return Err(429, "slow_down");
@@ -388,7 +392,6 @@ sealed class Db
                 reply = Talk.Reply(text, en, crisis, actions.Count > 0),
                 emotion = crisis ? "worried" : Talk.Emotion(text),
                 crisis,
-                left = Math.Min(sub ? int.MaxValue : trial - n - 1, daily - d - 1),
                 actions,
             });
         }
@@ -396,7 +399,6 @@ sealed class Db
 
     public IResult Report(ChatReq r)
     {
-        if (string.IsNullOrEmpty(r.reply)) return Err(400, "bad_report");
         lock (gate) reports.Add($"{r.user} [{r.persona}] {r.reason}: {r.reply} <- {r.prompt}");
         return Results.Json(new { ok = true });
     }
@@ -597,7 +599,6 @@ static class Weather
 
     public static IResult Get(double lat, double lon, string tz)
     {
-        tz = string.IsNullOrWhiteSpace(tz) ? "UTC" : tz.Trim();
         TimeZoneInfo zone = null;
         try { zone = TimeZoneInfo.FindSystemTimeZoneById(tz); } catch (Exception) { }
         var offset = zone?.GetUtcOffset(DateTime.UtcNow) ?? TimeSpan.FromHours(Math.Round(lon / 15));
@@ -645,8 +646,8 @@ static class Weather
         {
             current = new
             {
-                time = Hh(cur), temperature_2m = R(Temp(cur)), apparent_temperature = R(Feels(cur)), relative_humidity_2m = R(Humidity(cur)),
-                wind_speed_10m = R(Wind(cur)), precipitation = R(Rain(cur)), weather_code = Code(cur), is_day = IsDay(cur),
+                temperature_2m = R(Temp(cur)), apparent_temperature = R(Feels(cur)), relative_humidity_2m = R(Humidity(cur)),
+                wind_speed_10m = R(Wind(cur)), weather_code = Code(cur), is_day = IsDay(cur),
             },
             hourly = new
             {
@@ -659,7 +660,6 @@ static class Weather
                 temperature_2m_max = days.Select(d => R(Of(d).Max(Temp))), temperature_2m_min = days.Select(d => R(Of(d).Min(Temp))),
                 precipitation_sum = days.Select(d => R(Of(d).Sum(Rain))),
             },
-            timezone = tz,
             utc_offset_seconds = (int)offset.TotalSeconds,
             offset_ok = zone != null,
         });

@@ -86,7 +86,7 @@ namespace Game.Characters.Supply
         void Store()
         {
             SaveGame.Set(Key, s);
-            SaveGame.Flush(false);
+            SaveGame.Flush();
         }
     }
 }

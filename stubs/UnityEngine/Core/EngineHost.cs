@@ -50,7 +50,6 @@ namespace UnityEngine
         static bool mouseClickQueued, mouseClicked;
         static Vector2? mouseQueued;
         static bool booted;
-        static double fixedAccumulator;
 
         internal sealed class Invocation { public MonoBehaviour owner; public string method; public double at; public float repeat; }
 
@@ -80,7 +79,6 @@ namespace UnityEngine
                                           RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
                 RunInit(methods, phase);
             foreach (var line in settings.SceneContent) Execute(line);
-            Guard(SceneManager.FireLoaded);
             RunInit(methods, RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
@@ -90,7 +88,7 @@ namespace UnityEngine
             destroyQueue.Clear(); coroutines.Clear(); invokes.Clear(); keysDown.Clear(); keysQueued.Clear();
             mouseClickQueued = mouseClicked = false; mouseQueued = null;
             lock (UnityWebRequest.running) UnityWebRequest.running.Clear();
-            nextInstanceId = 0; loadingAssets = 0; inEndOfFrame = false; fixedAccumulator = 0;
+            nextInstanceId = 0; loadingAssets = 0; inEndOfFrame = false;
             QuitRequested = false; ExitCode = 0;
             Time.Reset(); Application.Reset(); Screen.Reset(); PlayerPrefs.Reset(); Resources.cache.Clear();
             Keyboard.current.ResetState(); Mouse.ResetState();
@@ -206,15 +204,6 @@ namespace UnityEngine
             Time.Advance();
             Input();
             RunStarts();
-            fixedAccumulator += Time.deltaTime;
-            while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0)
-            {
-                fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTimeValue += Time.fixedDeltaTime;
-                Time.inFixedTimeStep = true;
-                CallAll("FixedUpdate");
-                Time.inFixedTimeStep = false;
-            }
             CallAll("Update");
             RunInvokes();
             foreach (var co in coroutines.ToArray()) if (co.Ready()) co.Advance();
@@ -224,7 +213,6 @@ namespace UnityEngine
             foreach (var co in coroutines.ToArray()) if (co.ReadyAtEndOfFrame()) co.Advance();
             inEndOfFrame = false;
             coroutines.RemoveAll(c => c.done);
-            if (SceneManager.pendingLoad != null) SceneManager.DoPendingLoad();
             foreach (var d in destroyQueue.ToArray())
                 if (d.at <= Time.timeAsDouble + 1e-9) { destroyQueue.Remove(d); DestroyNow(d.obj); }
         }

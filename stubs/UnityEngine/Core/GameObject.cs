@@ -3,12 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed partial class GameObject : Object
     {
@@ -16,7 +14,6 @@ namespace UnityEngine
         internal readonly Transform tr;
         internal bool activeSelfValue = true;
         internal bool isAsset;        // part of a prefab loaded from Resources: no lifecycle, not in the scene
-        internal bool dontDestroy;    // DontDestroyOnLoad (read on the root)
         string tagValue = "Untagged";
 
         public GameObject() : this("New Game Object") { }
@@ -35,10 +32,8 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public Transform transform => tr;
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public string tag { get => tagValue; set => tagValue = value ?? "Untagged"; }
         public bool CompareTag(string tag) => tagValue == tag;
-        public Scene scene => isAsset ? default : tr.root.gameObject.dontDestroy ? SceneManager.dontDestroyScene : SceneManager.GetActiveScene();
 
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (tr.parent == null || tr.parent.gameObject.activeInHierarchy);
@@ -82,13 +77,9 @@ namespace UnityEngine
         }
 
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type || c.GetType().FullName == type);
         public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
-        public Component[] GetComponents(Type type) => components.Where(type.IsInstanceOfType).ToArray();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(components.OfType<T>()); }
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -104,16 +95,8 @@ namespace UnityEngine
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => SelfAndDescendants(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-            => SelfAndDescendants(includeInactive).SelectMany(g => g.components.Where(type.IsInstanceOfType)).ToArray();
-        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-            => SelfAndAncestors(includeInactive).SelectMany(g => g.components.Where(type.IsInstanceOfType)).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => SelfAndAncestors(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
+        public T GetComponentInParent<T>(bool includeInactive = false) => SelfAndAncestors(includeInactive).SelectMany(g => g.components.OfType<T>()).FirstOrDefault();
 
         // ---- statics -------------------------------------------------------------------------
 
@@ -133,10 +116,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => EngineHost.gameObjects.Where(g => !g.destroyed && g.activeInHierarchy && g.tagValue == tag).ToArray();
 
         /// <summary>
         /// A GameObject with a MeshFilter (a mesh holding only the primitive's bounds), a MeshRenderer and a

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UnityEngine.Serialization;
 
 namespace UnityEngine
 {
@@ -88,7 +87,7 @@ namespace UnityEngine
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
-                        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false) && !f.IsDefined(typeof(SerializeReference), false)) continue;
+                        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
                         if (IsSerializable(f.FieldType, true)) list.Add(f);
                     }
                 return fieldCache[type] = list.ToArray();
@@ -179,12 +178,7 @@ namespace UnityEngine
             }
             foreach (var f in Fields(t))
             {
-                if (!jo.TryGetValue(f.Name, out var tok))
-                {
-                    var old = f.GetCustomAttributes<FormerlySerializedAsAttribute>().FirstOrDefault(a => jo[a.oldName] != null);
-                    if (old == null) continue;
-                    tok = jo[old.oldName];
-                }
+                if (!jo.TryGetValue(f.Name, out var tok)) continue;
                 var value = Read(tok, f.FieldType, f.GetValue(obj), depth + 1, resolve, out bool done);
                 if (done) f.SetValue(obj, value);
             }

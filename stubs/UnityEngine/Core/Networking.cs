@@ -44,9 +44,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(body?.Length ?? 0);
 
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
@@ -63,19 +60,14 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Post(string uri, string postData, string contentType)
             => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(),
                 new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static UnityWebRequest Post(string uri, WWWForm formData)
-            => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(formData.data) { contentType = "application/x-www-form-urlencoded" });
         public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
         public static UnityWebRequest Put(string uri, byte[] bodyData)
             => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
 
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s ?? "");
-        public static string UnEscapeURL(string s) => WebUtility.UrlDecode(s ?? "");
 
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
         public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -202,24 +194,10 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress => 1f;
         public virtual void Dispose() { }
     }
     public partial class UploadHandlerRaw : UploadHandler
     {
         public UploadHandlerRaw(byte[] data) { this.data = data; }
-    }
-}
-
-namespace UnityEngine
-{
-    /// <summary>Form fields, sent URL-encoded.</summary>
-    public partial class WWWForm
-    {
-        readonly List<string> fields = new List<string>();
-        public void AddField(string fieldName, string value) => fields.Add(WebUtility.UrlEncode(fieldName) + "=" + WebUtility.UrlEncode(value ?? ""));
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        public byte[] data => Encoding.UTF8.GetBytes(string.Join("&", fields));
-        public Dictionary<string, string> headers => new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } };
     }
 }

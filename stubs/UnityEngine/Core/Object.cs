@@ -53,11 +53,8 @@ namespace UnityEngine
             EngineHost.destroyQueue.Add((obj, Time.timeAsDouble + Math.Max(0f, t)));
         }
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => EngineHost.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target)
-        {
-            var go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.dontDestroy = true;
-        }
+        /// <summary>The one scene is never unloaded, so everything already stays.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         // ---- Instantiate ---------------------------------------------------------------------
 
@@ -197,14 +194,7 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => (T)FindAll(typeof(T), false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
             => (T)FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
         public static Object FindFirstObjectByType(Type type) => FindAll(type, false).FirstOrDefault();
-        public static Object FindAnyObjectByType(Type type) => FindAll(type, false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object => (T)FindAll(typeof(T), includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object FindObjectOfType(Type type) => FindAll(type, false).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
 
         /// <summary>Live scene objects of a type, in creation order (== instance id order).</summary>
         static IEnumerable<Object> FindAll(Type type, bool includeInactive)

@@ -25,7 +25,6 @@ namespace UnityEngine
             }
         }
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -70,11 +69,6 @@ namespace UnityEngine
                 .Select(f => LoadFile(f, systemTypeInstance)).Where(o => o && systemTypeInstance.IsInstanceOfType(o)).ToArray();
         }
 
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            foreach (var k in cache.Where(p => p.Value == assetToUnload).Select(p => p.Key).ToList()) cache.Remove(k);
-        }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         static Object LoadFile(string file, Type type)
         {

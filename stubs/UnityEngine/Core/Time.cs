@@ -11,29 +11,19 @@ namespace UnityEngine
         public static float time => (float)scaled;
         public static double timeAsDouble => scaled;
         public static float deltaTime => delta;
-        public static float smoothDeltaTime => delta;
         public static float unscaledTime => (float)unscaled;
         public static double unscaledTimeAsDouble => unscaled;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float fixedTime => (float)fixedTimeValue;
-        internal static double fixedTimeValue;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => frames;
         public static float realtimeSinceStartup => (float)unscaled;
         public static double realtimeSinceStartupAsDouble => unscaled;
-        public static float timeSinceLevelLoad => (float)(scaled - levelLoadTime);
-        internal static double levelLoadTime;
         public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get => captureFramerate > 0 ? 1f / captureFramerate : 0f; set => captureFramerate = value > 0 ? (int)System.Math.Round(1 / value) : 0; }
-        public static bool inFixedTimeStep { get; internal set; }
 
         internal static void Reset()
         {
-            scaled = unscaled = fixedTimeValue = levelLoadTime = 0; delta = unscaledDelta = 0; frames = 0;
-            fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; timeScale = 1f; captureFramerate = 0; inFixedTimeStep = false;
+            scaled = unscaled = 0; delta = unscaledDelta = 0; frames = 0;
+            timeScale = 1f; captureFramerate = 0;
         }
 
         /// <summary>Starts a frame: 1/60 s of unscaled time (1/captureFramerate when that is set).</summary>

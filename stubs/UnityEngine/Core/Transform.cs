@@ -15,8 +15,6 @@ namespace UnityEngine
         Transform parentT;
         internal readonly List<Transform> children = new List<Transform>();
 
-        public bool hasChanged { get; set; } = true;
-
         // ---- hierarchy -----------------------------------------------------------------------
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
@@ -37,7 +35,6 @@ namespace UnityEngine
                 rotation = wr; position = wp;
                 localScale = p == null ? wsc : Div(wsc, p.lossyScale);
             }
-            hasChanged = true;
             if (was != go.activeInHierarchy) EngineHost.ActivationChanged(go, !was);
         }
 
@@ -45,7 +42,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         /// <summary>A descendant by name or path ("A/B"), including inactive ones.</summary>
@@ -61,21 +57,11 @@ namespace UnityEngine
             return t;
         }
 
-        List<Transform> Siblings => parentT != null ? parentT.children : null;
-        public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? EngineHost.roots.IndexOf(gameObject);
-        public void SetSiblingIndex(int index)
-        {
-            if (Siblings is List<Transform> s) { s.Remove(this); s.Insert(Mathf.Clamp(index, 0, s.Count), this); }
-            else { var r = EngineHost.roots; r.Remove(gameObject); r.Insert(Mathf.Clamp(index, 0, r.Count), gameObject); }
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         // ---- local values --------------------------------------------------------------------
 
-        public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
-        public Quaternion localRotation { get => lr; set { lr = value; hasChanged = true; } }
-        public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
+        public Vector3 localPosition { get => lp; set => lp = value; }
+        public Quaternion localRotation { get => lr; set => lr = value; }
+        public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- world values --------------------------------------------------------------------
@@ -102,9 +88,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { lp = localPosition; lr = localRotation; hasChanged = true; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = lp; localRotation = lr; }
 
         // ---- conversions ---------------------------------------------------------------------
 
@@ -115,40 +98,30 @@ namespace UnityEngine
             var v = lp + lr * Vector3.Scale(ls, p);
             return parentT == null ? v : parentT.TransformPoint(v);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var v = parentT == null ? p : parentT.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(lr) * (v - lp), ls);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v)
         {
             var r = lr * Vector3.Scale(ls, v);
             return parentT == null ? r : parentT.TransformVector(r);
         }
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
         public Vector3 InverseTransformVector(Vector3 v)
         {
             var r = parentT == null ? v : parentT.InverseTransformVector(v);
             return Div(Quaternion.Inverse(lr) * r, ls);
         }
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
 
         // ---- motion --------------------------------------------------------------------------
 
         public void Translate(Vector3 translation, Space relativeTo = Space.Self)
             => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo)
-            => position += relativeTo ? relativeTo.TransformDirection(translation) : translation;
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Rotate(Quaternion.Euler(eulers), relativeTo);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Rotate(Quaternion.AngleAxis(angle, axis), relativeTo);
         void Rotate(Quaternion q, Space relativeTo)
         {
@@ -163,7 +136,6 @@ namespace UnityEngine
         }
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {

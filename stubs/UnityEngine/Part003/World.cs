@@ -78,12 +78,7 @@ namespace UnityEngine
     {
         public void SetPixels32(Color32[] colors)
         {
-            for (int i = 0; i < colors.Length && i < w * h; i++)
-            {
-                int at = i * stride;
-                pixels[at] = colors[i].r; pixels[at + 1] = colors[i].g; pixels[at + 2] = colors[i].b;
-                if (stride == 4) pixels[at + 3] = colors[i].a;
-            }
+            for (int i = 0; i < colors.Length && i < w * h; i++) SetPixel(i % w, i / w, colors[i]);
         }
     }
 }

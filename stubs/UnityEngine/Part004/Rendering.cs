@@ -19,8 +19,6 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
 
-        public void ResetAspect() => m_Aspect = 0f;
-
         /// <summary>0..1 across the view from the bottom-left; z is the distance in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -91,15 +89,12 @@ namespace UnityEngine
         /// <summary>Whether a sphere overlaps a collider: against the sphere and box colliders' shapes.</summary>
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
             {
-                if (!c.enabled || !c.gameObject.activeInHierarchy || (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
-                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 var t = c.transform;
                 if (c is SphereCollider s)
                 {
-                    float r = s.radius * Mathf.Max(Mathf.Abs(t.lossyScale.x), Mathf.Max(Mathf.Abs(t.lossyScale.y), Mathf.Abs(t.lossyScale.z)));
-                    if ((t.TransformPoint(s.center) - position).magnitude <= r + radius) return true;
+                    if ((t.TransformPoint(s.center) - position).magnitude <= s.WorldRadius + radius) return true;
                 }
                 else if (c is BoxCollider b)
                 {

@@ -196,7 +196,6 @@ namespace UnityEngine
         public Color GetColor(string name) => Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4 c ? (Color)c : Color.clear;
         public void SetColor(string name, Color value) => Values[Shader.PropertyToID(name)] = (Vector4)value;
         public void SetColor(int nameID, Color value) => Values[nameID] = (Vector4)value;
-        public Vector4 GetVector(string name) => Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4 c ? c : Vector4.zero;
         public void SetVector(string name, Vector4 value) => Values[Shader.PropertyToID(name)] = value;
         public Texture GetTexture(string name) => Values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
         public void SetTexture(string name, Texture value) => Values[Shader.PropertyToID(name)] = value;

@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         readonly bool[] parts = { true, true, true, true, true, true, true, true, true, true, true, true, true };
         public void SetHumanoidBodyPartActive(AvatarMaskBodyPart index, bool value) => parts[(int)index] = value;
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart index) => parts[(int)index];
     }
 
     [DefaultExecutionOrder(int.MinValue)]
@@ -48,24 +47,18 @@ namespace UnityEngine
         Transform GoalBone(AvatarIKGoal goal) => GetBoneTransform(goalBones[(int)goal]) ?? transform;
 
         public Vector3 bodyPosition => (GetBoneTransform(HumanBodyBones.Hips) ?? transform).position;
-        public Quaternion bodyRotation => transform.rotation;
 
         public Vector3 GetIKPosition(AvatarIKGoal goal) => ikPosSet[(int)goal] ? ikPos[(int)goal] : GoalBone(goal).position;
         public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { ikPos[(int)goal] = goalPosition; ikPosSet[(int)goal] = true; }
-        public Quaternion GetIKRotation(AvatarIKGoal goal) => ikRotSet[(int)goal] ? ikRot[(int)goal] : GoalBone(goal).rotation;
         public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { ikRot[(int)goal] = goalRotation; ikRotSet[(int)goal] = true; }
         public float GetIKPositionWeight(AvatarIKGoal goal) => ikPosWeight[(int)goal];
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => ikPosWeight[(int)goal] = Mathf.Clamp01(value);
-        public float GetIKRotationWeight(AvatarIKGoal goal) => ikRotWeight[(int)goal];
         public void SetIKRotationWeight(AvatarIKGoal goal, float value) => ikRotWeight[(int)goal] = Mathf.Clamp01(value);
         public void SetLookAtPosition(Vector3 lookAtPosition) => lookPosition = lookAtPosition;
         public void SetLookAtWeight(float weight, float bodyWeight = 0f, float headWeight = 1f, float eyesWeight = 0f, float clampWeight = 0.5f)
         {
             lookWeight = Mathf.Clamp01(weight); lookBody = bodyWeight; lookHead = headWeight; lookEyes = eyesWeight; lookClamp = clampWeight;
         }
-        /// <summary>Stand-in: what the last IK pass asked of the look-at (weight, look point).</summary>
-        public float lookAtWeight => lookWeight;
-        public Vector3 lookAtPosition => lookPosition;
 
         /// <summary>The animation update of this Animator (runs first among the LateUpdates).</summary>
         void LateUpdate()
@@ -92,8 +85,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
-    public enum PlayState { Paused = 0, Playing = 1 }
-
     internal sealed partial class PlayableNode
     {
         public double speed = 1;
@@ -166,10 +157,8 @@ namespace UnityEngine.Playables
                 for (int i = 0; i < p.inputs.Length; i++) if (p.inputs[i] == n) { p.inputs[i] = null; p.weights[i] = 0f; }
         }
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => M(playable).speed = value;
-        public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => M(playable).speed;
         public static void Pause<U>(this U playable) where U : struct, IPlayable => M(playable).paused = true;
         public static void Play<U>(this U playable) where U : struct, IPlayable => M(playable).paused = false;
-        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable => M(playable).paused ? PlayState.Paused : PlayState.Playing;
         public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => M(playable).inputs.Length;
         public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable
         {
@@ -192,7 +181,6 @@ namespace UnityEngine.Animations
     public partial struct AnimationClipPlayable
     {
         public void SetApplyPlayableIK(bool value) => ((INode)this).Node.applyPlayableIK = value;
-        public bool GetApplyPlayableIK() => ((INode)this).Node.applyPlayableIK;
         // Unity keeps this one internal; the project finds it by reflection.
         internal void SetRemoveStartOffset(bool value) => ((INode)this).Node.removeStartOffset = value;
     }
@@ -206,6 +194,5 @@ namespace UnityEngine.Animations
             => new AnimationLayerMixerPlayable(graph.Add(inputCount, null));
         AnimationLayerMixerPlayable(PlayableNode n) { node = n; masks = new Dictionary<uint, AvatarMask>(); }
         public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask) => masks[layerIndex] = mask;
-        public AvatarMask GetLayerMask(uint layerIndex) => masks.TryGetValue(layerIndex, out var m) ? m : null;
     }
 }

@@ -213,13 +213,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-        public void RecalculateBounds()
-        {
-            if (m_Vertices.Length == 0) { m_Bounds = default; return; }
-            var b = new Bounds(m_Vertices[0], Vector3.zero);
-            foreach (var v in m_Vertices) b.Encapsulate(v);
-            m_Bounds = b;
-        }
     }
 
     public partial class Renderer

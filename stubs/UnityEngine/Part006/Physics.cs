@@ -14,10 +14,7 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.GetComponentInParent<Rigidbody>() : null;
     }
-
-    public partial class Rigidbody : Component { }
 
     public partial class Collider
     {
@@ -65,12 +62,17 @@ namespace UnityEngine
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
 
+        /// <summary>The radius scaled by the largest axis of the object's world scale.</summary>
+        internal float WorldRadius
+        {
+            get { var s = transform.lossyScale; return m_Radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); }
+        }
+
         internal override bool Cast(Ray ray, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            var s = transform.lossyScale;
             Vector3 c = transform.TransformPoint(m_Center);
-            float r = m_Radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            float r = WorldRadius;
             Vector3 oc = ray.origin - c;
             float b = Vector3.Dot(oc, ray.direction), k = oc.sqrMagnitude - r * r, disc = b * b - k;
             if (disc < 0f) return false;
@@ -85,16 +87,16 @@ namespace UnityEngine
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
+
+        /// <summary>The enabled colliders of active objects on the mask's layers (triggers unless ignored).</summary>
+        internal static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
+            => Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)
+                .Where(c => c.enabled && !(c.isTrigger && q == QueryTriggerInteraction.Ignore) && (layerMask & (1 << c.gameObject.layer)) != 0);
 
         static IEnumerable<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-            {
-                if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
-                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
+            foreach (var c in Colliders(layerMask, q))
                 if (c.Cast(ray, maxDistance, out var hit)) yield return hit;
-            }
         }
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
