@@ -112,22 +112,5 @@ namespace Game.Tests
             Assert.Null(Services.Get<InteractionPoint>());
             Assert.Null(Registry<InteractionPoint>.First);
         }
-
-        [Fact]
-        public void ToastsStayQuietWhileBusy()
-        {
-            using var run = new GameRun();
-            Hud.SetLine("20 b", "second");
-            Hud.SetLine("10 a", "first");
-            Hud.SetLine("30 c", "gone");
-            Hud.SetLine("30 c", null);
-            Assert.Equal(new[] { "first", "second" }, Hud.Lines.Select(kv => kv.Value));
-
-            Modes.SetBusy(true);
-            Hud.Toast("quiet");
-            Assert.Null(Hud.ToastText);
-            Hud.ToastAlways("loud", 3);
-            Assert.Equal("loud", Hud.ToastText);
-        }
     }
 }

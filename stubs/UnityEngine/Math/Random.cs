@@ -6,9 +6,6 @@ namespace UnityEngine
     {
         static System.Random rng = new System.Random();
 
-        /// <summary>Re-seeds the generator (same seed, same sequence).</summary>
-        public static void InitState(int seed) { rng = new System.Random(seed); }
-
         /// <summary>0..1 inclusive.</summary>
         public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);
 

@@ -155,7 +155,7 @@ namespace UnityEngine.UIElements
             {
                 if (EqualityComparer<TValueType>.Default.Equals(m_Value, value)) return;
                 if (panel == null) { SetValueWithoutNotify(value); return; }
-                using ChangeEvent<TValueType> e = ChangeEvent<TValueType>.GetPooled(m_Value, value);
+                using ChangeEvent<TValueType> e = ChangeEvent<TValueType>.GetPooled(value);
                 e.target = this;
                 SetValueWithoutNotify(value);
                 SendEvent(e);
@@ -172,24 +172,19 @@ namespace UnityEngine.UIElements
         int maxLength { get; set; }
         string placeholder { get; set; }
         bool hidePlaceholderOnFocus { get; set; }
-        bool isDelayed { get; set; }
         bool isPassword { get; set; }
         bool multiline { get; set; }
     }
 
     public abstract partial class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition
     {
-        private readonly TextSelection m_Selection = new TextSelection();
-
         protected TextInputBaseField(string label) : base(label) { AddToClassList("unity-base-text-field"); }
 
         public int maxLength { get; set; } = -1;
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
-        public bool isDelayed { get; set; }
         public string text => value?.ToString() ?? string.Empty;
         public ITextEdition textEdition => this;
-        public ITextSelection textSelection => m_Selection;
 
         internal string m_Placeholder;
         internal bool m_Multiline;
@@ -216,7 +211,6 @@ namespace UnityEngine.UIElements
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
     public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum SliderDirection { Horizontal, Vertical }
 
     public partial class Scroller : VisualElement
     {
@@ -225,10 +219,8 @@ namespace UnityEngine.UIElements
 
         public Scroller() { AddToClassList("unity-scroller"); }
 
-        public float lowValue { get; set; }
         public float highValue { get => m_HighSource?.Invoke() ?? m_High; set => m_High = value; }
         public float value { get; set; }
-        public SliderDirection direction { get; set; }
     }
 
     /// <summary>Children go into contentContainer (inside contentViewport). Offsets are clamped to what overflows.</summary>
@@ -247,8 +239,8 @@ namespace UnityEngine.UIElements
             m_Content.AddToClassList("unity-scroll-view__content-container");
             contentViewport.hierarchy.Add(m_Content);
             hierarchy.Add(contentViewport);
-            horizontalScroller = new Scroller { direction = SliderDirection.Horizontal };
-            verticalScroller = new Scroller { direction = SliderDirection.Vertical };
+            horizontalScroller = new Scroller();
+            verticalScroller = new Scroller();
             horizontalScroller.m_HighSource = () => Mathf.Max(0f, m_Content.layout.width - contentViewport.layout.width);
             verticalScroller.m_HighSource = () => Mathf.Max(0f, m_Content.layout.height - contentViewport.layout.height);
             mode = scrollViewMode;

@@ -23,7 +23,6 @@ namespace UnityEngine.UIElements
         private static long s_NextTypeId;
         internal static long RegisterEventType() => ++s_NextTypeId;
 
-        public virtual long eventTypeId => -1;
         public long timestamp { get; private set; } = Environment.TickCount64;
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
@@ -31,21 +30,15 @@ namespace UnityEngine.UIElements
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         public bool dispatch { get; internal set; }
 
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public virtual void Dispose() { }
     }
 
     public abstract partial class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
         private static readonly long s_TypeId = RegisterEventType();
-        public static long TypeId() => s_TypeId;
-        public override long eventTypeId => s_TypeId;
         public static T GetPooled() => new T();
     }
 
@@ -108,7 +101,6 @@ namespace UnityEngine.UIElements
             Type t = e.GetType();
             foreach (Reg r in m_Callbacks.ToArray())
             {
-                if (e.isImmediatePropagationStopped) return;
                 if (r.type == t && r.phase == phase) r.call(e);
             }
         }
@@ -136,7 +128,7 @@ namespace UnityEngine.UIElements
                     e.currentTarget = target;
                     e.propagationPhase = PropagationPhase.AtTarget;
                     target.Invoke(e, TrickleDown.TrickleDown);
-                    if (!e.isImmediatePropagationStopped) target.Invoke(e, TrickleDown.NoTrickleDown);
+                    target.Invoke(e, TrickleDown.NoTrickleDown);
                 }
                 if (e.bubbles)
                     for (int i = 0; i < path.Count && !e.isPropagationStopped; i++)
@@ -145,12 +137,9 @@ namespace UnityEngine.UIElements
                         e.propagationPhase = PropagationPhase.BubbleUp;
                         path[i].Invoke(e, TrickleDown.NoTrickleDown);
                     }
-                if (!e.isDefaultPrevented)
-                {
-                    e.currentTarget = target;
-                    e.propagationPhase = PropagationPhase.DefaultAction;
-                    target.ExecuteDefaultAction(e);
-                }
+                e.currentTarget = target;
+                e.propagationPhase = PropagationPhase.DefaultAction;
+                target.ExecuteDefaultAction(e);
             }
             finally
             {
@@ -167,11 +156,8 @@ namespace UnityEngine.UIElements
 
     public abstract partial class Focusable : CallbackEventHandler
     {
-        private bool? m_Focusable;
-        public virtual bool focusable { get => m_Focusable ?? DefaultFocusable; set => m_Focusable = value; }
         internal virtual bool DefaultFocusable => false;
-        public int tabIndex { get; set; }
-        public virtual bool canGrabFocus => focusable;
+        public virtual bool canGrabFocus => DefaultFocusable;
         public virtual FocusController focusController => null;
 
         public virtual void Focus()
@@ -198,10 +184,8 @@ namespace UnityEngine.UIElements
             focusedElement = next;
             (old as VisualElement)?.StyleChanged();
             (next as VisualElement)?.StyleChanged();
-            old?.SendEvent(FocusOutEvent.GetPooled(old, next));
-            next?.SendEvent(FocusInEvent.GetPooled(next, old));
-            old?.SendEvent(BlurEvent.GetPooled(old, next));
-            next?.SendEvent(FocusEvent.GetPooled(next, old));
+            old?.SendEvent(FocusOutEvent.GetPooled(old));
+            next?.SendEvent(FocusInEvent.GetPooled(next));
         }
     }
 
@@ -229,30 +213,10 @@ namespace UnityEngine.UIElements
     }
 
     // -------------------------------------------------------------------- event types
-    public partial interface IPointerEvent
-    {
-        int pointerId { get; }
-        string pointerType { get; }
-        bool isPrimary { get; }
-        int button { get; }
-        int pressedButtons { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        Vector3 deltaPosition { get; }
-        int clickCount { get; }
-        EventModifiers modifiers { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool altKey { get; }
-    }
-
-    public abstract partial class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract partial class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
-        public int pressedButtons { get; set; }
         /// <summary>Panel position.</summary>
         public Vector3 position { get; set; }
         /// <summary>Position relative to the current target's world bound.</summary>
@@ -265,16 +229,9 @@ namespace UnityEngine.UIElements
                 return new Vector3(position.x - w.x, position.y - w.y, position.z);
             }
         }
-        public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int clickCount { get; set; }
-        public float pressure { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
 
         protected PointerEventBase() { bubbles = true; tricklesDown = true; }
 
@@ -290,9 +247,6 @@ namespace UnityEngine.UIElements
     public sealed partial class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed partial class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed partial class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-    public sealed partial class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
-    public sealed partial class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
-    public sealed partial class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public PointerEnterEvent() { bubbles = false; tricklesDown = false; } }
     public sealed partial class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = false; tricklesDown = false; } }
     public sealed partial class ClickEvent : PointerEventBase<ClickEvent> { }
 
@@ -302,10 +256,6 @@ namespace UnityEngine.UIElements
         public char character { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
 
         protected KeyboardEventBase() { bubbles = true; tricklesDown = true; }
 
@@ -318,83 +268,40 @@ namespace UnityEngine.UIElements
     }
 
     public sealed partial class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public sealed partial class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
-    public partial interface IFocusEvent
+    public abstract partial class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
     {
-        Focusable relatedTarget { get; }
-    }
-
-    public abstract partial class FocusEventBase<T> : EventBase<T>, IFocusEvent where T : FocusEventBase<T>, new()
-    {
-        public Focusable relatedTarget { get; protected set; }
         protected FocusEventBase() { tricklesDown = true; }
 
-        public static T GetPooled(IEventHandler target, Focusable relatedTarget)
+        public static T GetPooled(IEventHandler target)
         {
             T e = GetPooled();
-            e.target = target; e.relatedTarget = relatedTarget;
+            e.target = target;
             return e;
         }
     }
 
     public sealed partial class FocusOutEvent : FocusEventBase<FocusOutEvent> { public FocusOutEvent() { bubbles = true; } }
     public sealed partial class FocusInEvent : FocusEventBase<FocusInEvent> { public FocusInEvent() { bubbles = true; } }
-    public sealed partial class BlurEvent : FocusEventBase<BlurEvent> { }
-    public sealed partial class FocusEvent : FocusEventBase<FocusEvent> { }
 
     public partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; protected set; }
         public T newValue { get; protected set; }
         public ChangeEvent() { bubbles = true; tricklesDown = true; }
 
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
+        public static ChangeEvent<T> GetPooled(T newValue)
         {
             ChangeEvent<T> e = GetPooled();
-            e.previousValue = previousValue; e.newValue = newValue;
+            e.newValue = newValue;
             return e;
         }
     }
 
-    public sealed partial class GeometryChangedEvent : EventBase<GeometryChangedEvent>
-    {
-        public Rect oldRect { get; private set; }
-        public Rect newRect { get; private set; }
+    public sealed partial class GeometryChangedEvent : EventBase<GeometryChangedEvent> { }
 
-        public static GeometryChangedEvent GetPooled(Rect oldRect, Rect newRect)
-        {
-            GeometryChangedEvent e = GetPooled();
-            e.oldRect = oldRect; e.newRect = newRect;
-            return e;
-        }
-    }
+    public sealed partial class AttachToPanelEvent : EventBase<AttachToPanelEvent> { }
 
-    public sealed partial class AttachToPanelEvent : EventBase<AttachToPanelEvent>
-    {
-        public IPanel originPanel { get; private set; }
-        public IPanel destinationPanel { get; private set; }
-
-        public static AttachToPanelEvent GetPooled(IPanel originPanel, IPanel destinationPanel)
-        {
-            AttachToPanelEvent e = GetPooled();
-            e.originPanel = originPanel; e.destinationPanel = destinationPanel;
-            return e;
-        }
-    }
-
-    public sealed partial class DetachFromPanelEvent : EventBase<DetachFromPanelEvent>
-    {
-        public IPanel originPanel { get; private set; }
-        public IPanel destinationPanel { get; private set; }
-
-        public static DetachFromPanelEvent GetPooled(IPanel originPanel, IPanel destinationPanel)
-        {
-            DetachFromPanelEvent e = GetPooled();
-            e.originPanel = originPanel; e.destinationPanel = destinationPanel;
-            return e;
-        }
-    }
+    public sealed partial class DetachFromPanelEvent : EventBase<DetachFromPanelEvent> { }
 
     public partial interface INotifyValueChanged<T>
     {
@@ -408,13 +315,6 @@ namespace UnityEngine.UIElements
         {
             if (!(control is CallbackEventHandler h)) return false;
             h.RegisterCallback(callback);
-            return true;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (!(control is CallbackEventHandler h)) return false;
-            h.UnregisterCallback(callback);
             return true;
         }
     }

@@ -7,9 +7,7 @@ namespace UnityEngine.UIElements
 {
     public partial interface IStyle
     {
-        StyleEnum<Align> alignContent { get; set; }
         StyleEnum<Align> alignItems { get; set; }
-        StyleEnum<Align> alignSelf { get; set; }
         StyleColor backgroundColor { get; set; }
         StyleBackground backgroundImage { get; set; }
         StyleBackgroundRepeat backgroundRepeat { get; set; }
@@ -29,27 +27,18 @@ namespace UnityEngine.UIElements
         StyleLength bottom { get; set; }
         StyleColor color { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
-        StyleLength flexBasis { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
-        StyleFloat flexGrow { get; set; }
-        StyleFloat flexShrink { get; set; }
         StyleEnum<Wrap> flexWrap { get; set; }
         StyleLength fontSize { get; set; }
         StyleLength height { get; set; }
         StyleEnum<Justify> justifyContent { get; set; }
         StyleLength left { get; set; }
-        StyleLength letterSpacing { get; set; }
-        StyleLength marginBottom { get; set; }
         StyleLength marginLeft { get; set; }
-        StyleLength marginRight { get; set; }
         StyleLength marginTop { get; set; }
         StyleLength maxHeight { get; set; }
         StyleLength maxWidth { get; set; }
-        StyleLength minHeight { get; set; }
-        StyleLength minWidth { get; set; }
         StyleFloat opacity { get; set; }
         StyleEnum<Overflow> overflow { get; set; }
-        StyleLength paddingBottom { get; set; }
         StyleLength paddingLeft { get; set; }
         StyleLength paddingRight { get; set; }
         StyleLength paddingTop { get; set; }
@@ -57,15 +46,12 @@ namespace UnityEngine.UIElements
         StyleLength right { get; set; }
         StyleRotate rotate { get; set; }
         StyleScale scale { get; set; }
-        StyleEnum<TextOverflow> textOverflow { get; set; }
         StyleLength top { get; set; }
         StyleTransformOrigin transformOrigin { get; set; }
         StyleTranslate translate { get; set; }
         StyleColor unityBackgroundImageTintColor { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
-        StyleEnum<WhiteSpace> whiteSpace { get; set; }
         StyleLength width { get; set; }
-        StyleLength wordSpacing { get; set; }
     }
 
     internal sealed partial class InlineStyle : IStyle
@@ -86,9 +72,7 @@ namespace UnityEngine.UIElements
             else values[key] = v;
         }
 
-        public StyleEnum<Align> alignContent { get => Get<StyleEnum<Align>>("align-content"); set => Set("align-content", value); }
         public StyleEnum<Align> alignItems { get => Get<StyleEnum<Align>>("align-items"); set => Set("align-items", value); }
-        public StyleEnum<Align> alignSelf { get => Get<StyleEnum<Align>>("align-self"); set => Set("align-self", value); }
         public StyleColor backgroundColor { get => Get<StyleColor>("background-color"); set => Set("background-color", value); }
         public StyleBackground backgroundImage { get => Get<StyleBackground>("background-image"); set => Set("background-image", value); }
         public StyleBackgroundRepeat backgroundRepeat { get => Get<StyleBackgroundRepeat>("background-repeat"); set => Set("background-repeat", value); }
@@ -108,27 +92,18 @@ namespace UnityEngine.UIElements
         public StyleLength bottom { get => Get<StyleLength>("bottom"); set => Set("bottom", value); }
         public StyleColor color { get => Get<StyleColor>("color"); set => Set("color", value); }
         public StyleEnum<DisplayStyle> display { get => Get<StyleEnum<DisplayStyle>>("display"); set => Set("display", value); }
-        public StyleLength flexBasis { get => Get<StyleLength>("flex-basis"); set => Set("flex-basis", value); }
         public StyleEnum<FlexDirection> flexDirection { get => Get<StyleEnum<FlexDirection>>("flex-direction"); set => Set("flex-direction", value); }
-        public StyleFloat flexGrow { get => Get<StyleFloat>("flex-grow"); set => Set("flex-grow", value); }
-        public StyleFloat flexShrink { get => Get<StyleFloat>("flex-shrink"); set => Set("flex-shrink", value); }
         public StyleEnum<Wrap> flexWrap { get => Get<StyleEnum<Wrap>>("flex-wrap"); set => Set("flex-wrap", value); }
         public StyleLength fontSize { get => Get<StyleLength>("font-size"); set => Set("font-size", value); }
         public StyleLength height { get => Get<StyleLength>("height"); set => Set("height", value); }
         public StyleEnum<Justify> justifyContent { get => Get<StyleEnum<Justify>>("justify-content"); set => Set("justify-content", value); }
         public StyleLength left { get => Get<StyleLength>("left"); set => Set("left", value); }
-        public StyleLength letterSpacing { get => Get<StyleLength>("letter-spacing"); set => Set("letter-spacing", value); }
-        public StyleLength marginBottom { get => Get<StyleLength>("margin-bottom"); set => Set("margin-bottom", value); }
         public StyleLength marginLeft { get => Get<StyleLength>("margin-left"); set => Set("margin-left", value); }
-        public StyleLength marginRight { get => Get<StyleLength>("margin-right"); set => Set("margin-right", value); }
         public StyleLength marginTop { get => Get<StyleLength>("margin-top"); set => Set("margin-top", value); }
         public StyleLength maxHeight { get => Get<StyleLength>("max-height"); set => Set("max-height", value); }
         public StyleLength maxWidth { get => Get<StyleLength>("max-width"); set => Set("max-width", value); }
-        public StyleLength minHeight { get => Get<StyleLength>("min-height"); set => Set("min-height", value); }
-        public StyleLength minWidth { get => Get<StyleLength>("min-width"); set => Set("min-width", value); }
         public StyleFloat opacity { get => Get<StyleFloat>("opacity"); set => Set("opacity", value); }
         public StyleEnum<Overflow> overflow { get => Get<StyleEnum<Overflow>>("overflow"); set => Set("overflow", value); }
-        public StyleLength paddingBottom { get => Get<StyleLength>("padding-bottom"); set => Set("padding-bottom", value); }
         public StyleLength paddingLeft { get => Get<StyleLength>("padding-left"); set => Set("padding-left", value); }
         public StyleLength paddingRight { get => Get<StyleLength>("padding-right"); set => Set("padding-right", value); }
         public StyleLength paddingTop { get => Get<StyleLength>("padding-top"); set => Set("padding-top", value); }
@@ -136,14 +111,11 @@ namespace UnityEngine.UIElements
         public StyleLength right { get => Get<StyleLength>("right"); set => Set("right", value); }
         public StyleRotate rotate { get => Get<StyleRotate>("rotate"); set => Set("rotate", value); }
         public StyleScale scale { get => Get<StyleScale>("scale"); set => Set("scale", value); }
-        public StyleEnum<TextOverflow> textOverflow { get => Get<StyleEnum<TextOverflow>>("text-overflow"); set => Set("text-overflow", value); }
         public StyleLength top { get => Get<StyleLength>("top"); set => Set("top", value); }
         public StyleTransformOrigin transformOrigin { get => Get<StyleTransformOrigin>("transform-origin"); set => Set("transform-origin", value); }
         public StyleTranslate translate { get => Get<StyleTranslate>("translate"); set => Set("translate", value); }
         public StyleColor unityBackgroundImageTintColor { get => Get<StyleColor>("-unity-background-image-tint-color"); set => Set("-unity-background-image-tint-color", value); }
         public StyleEnum<Visibility> visibility { get => Get<StyleEnum<Visibility>>("visibility"); set => Set("visibility", value); }
-        public StyleEnum<WhiteSpace> whiteSpace { get => Get<StyleEnum<WhiteSpace>>("white-space"); set => Set("white-space", value); }
         public StyleLength width { get => Get<StyleLength>("width"); set => Set("width", value); }
-        public StyleLength wordSpacing { get => Get<StyleLength>("word-spacing"); set => Set("word-spacing", value); }
     }
 }

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum ContextType { Player = 0, Editor = 1 }
     public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
     public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
 
@@ -15,7 +14,6 @@ namespace UnityEngine.UIElements
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
-        ContextType contextType { get; }
         VisualElement Pick(Vector2 point);
     }
 
@@ -25,7 +23,6 @@ namespace UnityEngine.UIElements
         internal readonly PanelSettings settings;
         public VisualElement visualTree { get; }
         public FocusController focusController { get; } = new FocusController();
-        public ContextType contextType => ContextType.Player;
 
         internal RuntimePanel(PanelSettings settings)
         {
@@ -92,12 +89,6 @@ namespace UnityEngine.UIElements
         internal RuntimePanel Panel => m_Panel ??= new RuntimePanel(this);
     }
 
-    /// <summary>Plain: no UXML is read, so cloning adds nothing.</summary>
-    public partial class VisualTreeAsset : ScriptableObject
-    {
-        public void CloneTree(VisualElement target) { }
-    }
-
     /// <summary>Holds a tree shown in its PanelSettings' panel while enabled. The root is built on first use.</summary>
     public partial class UIDocument : MonoBehaviour
     {
@@ -107,8 +98,6 @@ namespace UnityEngine.UIElements
         private TemplateContainer m_Root;
         private RuntimePanel m_AttachedTo;
         private float m_SortingOrder;
-
-        public VisualTreeAsset visualTreeAsset { get; set; }
 
         public PanelSettings panelSettings
         {
@@ -126,12 +115,7 @@ namespace UnityEngine.UIElements
         {
             get
             {
-                if (m_Root == null)
-                {
-                    m_Root = new TemplateContainer { name = gameObject.name + "-container", pickingMode = PickingMode.Ignore };
-                    visualTreeAsset?.CloneTree(m_Root);
-                }
-                return m_Root;
+                return m_Root ??= new TemplateContainer { name = gameObject.name + "-container", pickingMode = PickingMode.Ignore };
             }
         }
 
@@ -333,15 +317,14 @@ namespace UnityEngine.UIElements
                 Rect r = e.layout;
                 if (!e.m_LastLayout.HasValue || e.m_LastLayout.Value != r)
                 {
-                    Rect old = e.m_LastLayout ?? Rect.zero;
                     e.m_LastLayout = r;
-                    using (GeometryChangedEvent g = GeometryChangedEvent.GetPooled(old, r)) { g.target = e; e.SendEvent(g); }
+                    using (GeometryChangedEvent g = GeometryChangedEvent.GetPooled()) { g.target = e; e.SendEvent(g); }
                 }
             }
             if (e.m_RepaintDirty && e.generateVisualContent != null)
             {
                 e.m_RepaintDirty = false;
-                try { e.generateVisualContent(new MeshGenerationContext(e)); }
+                try { e.generateVisualContent(new MeshGenerationContext()); }
                 catch (Exception ex) { Debug.LogException(ex); }
             }
             foreach (VisualElement c in e.hierarchy.Children()) Update(c);

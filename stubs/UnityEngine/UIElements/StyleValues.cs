@@ -16,8 +16,6 @@ namespace UnityEngine.UIElements
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
     public enum Overflow { Visible, Hidden }
-    public enum WhiteSpace { Normal, NoWrap }
-    public enum TextOverflow { Clip, Ellipsis }
     public enum Repeat { NoRepeat, Space, Round, Repeat }
     public enum BackgroundSizeType { Length, Cover, Contain }
     public enum PickingMode { Position, Ignore }

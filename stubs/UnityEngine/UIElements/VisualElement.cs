@@ -113,22 +113,6 @@ namespace UnityEngine.UIElements
             p.m_Children.Add(this);
         }
 
-        public void SendToBack()
-        {
-            VisualElement p = m_HierarchyParent;
-            if (p == null) return;
-            p.m_Children.Remove(this);
-            p.m_Children.Insert(0, this);
-        }
-
-        public void PlaceBehind(VisualElement sibling)
-        {
-            VisualElement p = sibling?.m_HierarchyParent;
-            if (p == null || p != m_HierarchyParent) throw new ArgumentException("Cannot place behind an element that is not a sibling");
-            p.m_Children.Remove(this);
-            p.m_Children.Insert(p.m_Children.IndexOf(sibling), this);
-        }
-
         /// <summary>Sets the panel on this subtree, sending DetachFromPanel / AttachToPanel events.</summary>
         internal void SetPanel(IPanel p)
         {
@@ -139,7 +123,7 @@ namespace UnityEngine.UIElements
                 FocusController fc = old.focusController;
                 if (fc != null && fc.focusedElement == this) fc.SwitchFocus(null);
                 PointerCaptureHelper.ReleaseAll(this);
-                using (DetachFromPanelEvent e = DetachFromPanelEvent.GetPooled(old, p)) { e.target = this; SendEvent(e); }
+                using (DetachFromPanelEvent e = DetachFromPanelEvent.GetPooled()) { e.target = this; SendEvent(e); }
             }
             m_Panel = p;
             m_LastLayout = null;
@@ -150,7 +134,7 @@ namespace UnityEngine.UIElements
             if (p != null)
             {
                 if (m_GenerateVisualContent != null) m_RepaintDirty = true;
-                using (AttachToPanelEvent e = AttachToPanelEvent.GetPooled(old, p)) { e.target = this; SendEvent(e); }
+                using (AttachToPanelEvent e = AttachToPanelEvent.GetPooled()) { e.target = this; SendEvent(e); }
             }
             foreach (VisualElement c in m_Children.ToArray()) c.SetPanel(p);
         }
@@ -230,15 +214,7 @@ namespace UnityEngine.UIElements
         public bool ClassListContains(string cls) => m_Classes.Contains(cls);
         public IEnumerable<string> GetClasses() => m_Classes.ToArray();
 
-        public void ClearClassList()
-        {
-            if (m_Classes.Count == 0) return;
-            m_Classes.Clear();
-            StyleChanged();
-        }
-
         // ---------------------------------------------------------------- state
-        public bool enabledSelf => m_EnabledSelf;
         public bool enabledInHierarchy => m_EnabledSelf && (m_HierarchyParent == null || m_HierarchyParent.enabledInHierarchy);
 
         public void SetEnabled(bool value)
@@ -332,16 +308,10 @@ namespace UnityEngine.UIElements
         public bool Contains(StyleSheet styleSheet) => owner.m_StyleSheets != null && owner.m_StyleSheets.Contains(styleSheet);
     }
 
-    public partial class BindableElement : VisualElement
-    {
-        public string bindingPath { get; set; }
-    }
+    public partial class BindableElement : VisualElement { }
 
     /// <summary>The root of a cloned tree; a UIDocument's rootVisualElement is one.</summary>
     public partial class TemplateContainer : BindableElement
     {
-        public TemplateContainer() { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public string templateId { get; private set; }
     }
 }
