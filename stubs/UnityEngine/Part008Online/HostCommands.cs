@@ -34,32 +34,6 @@ namespace UnityEngine.UIElements
                 ?? throw new InvalidOperationException(args[0] + ": fewer than " + n + " visible elements with class ." + cls);
         }
 
-        /// <summary>Pointer down at the element a pointer there would hit, focus, SECONDS of game time, pointer up and click.</summary>
-        private static string Press(VisualElement found, float seconds)
-        {
-            VisualElement target = found;
-            while (target.pickingMode == PickingMode.Ignore && target.hierarchy.parent != null) target = target.hierarchy.parent;
-            Rect r = target.worldBound;
-            Vector3 pos = new Vector3(r.x + r.width / 2f, r.y + r.height / 2f, 0f);
-            using (PointerDownEvent e = PointerDownEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
-            VisualElement f = target;
-            while (f != null && !f.canGrabFocus) f = f.hierarchy.parent;
-            f?.Focus();
-            if (seconds > 0f) EngineHost.Run(seconds);
-            using (PointerUpEvent e = PointerUpEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
-            using (ClickEvent e = ClickEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
-            return (seconds > 0f ? "held " : "clicked ") + Describe(found);
-        }
-
-        private static string TypeNth(string[] args)
-        {
-            TextField field = Nth<TextField>(args, "typen .class N TEXT");
-            string text = Rest(args, 3);
-            field.Focus();
-            if (field.maxLength >= 0 && text.Length > field.maxLength) text = text.Substring(0, field.maxLength);
-            field.value = text;
-            using (KeyDownEvent k = KeyDownEvent.GetPooled('\n', KeyCode.Return, EventModifiers.None)) { k.target = field; field.SendEvent(k); }
-            return "typed into " + Describe(field);
-        }
+        private static string TypeNth(string[] args) => Type(Nth<TextField>(args, "typen .class N TEXT"), Rest(args, 3));
     }
 }

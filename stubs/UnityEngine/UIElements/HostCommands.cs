@@ -67,8 +67,15 @@ namespace UnityEngine.UIElements
         {
             string what = Rest(args, 1);
             if (what.Length == 0) throw new ArgumentException("usage: click TEXT|.class");
-            VisualElement found = Find(what) ?? throw new InvalidOperationException("click: no visible element matches \"" + what + "\"");
-            // The element a pointer there would hit: the element itself or its nearest pickable ancestor.
+            return Press(Find(what) ?? throw new InvalidOperationException("click: no visible element matches \"" + what + "\""), 0f);
+        }
+
+        /// <summary>
+        /// Pointer down at the element a pointer there would hit (the element itself or its nearest pickable
+        /// ancestor), focus (or blur when nothing there takes focus), SECONDS of game time, pointer up and click.
+        /// </summary>
+        private static string Press(VisualElement found, float seconds)
+        {
             VisualElement target = found;
             while (target.pickingMode == PickingMode.Ignore && target.hierarchy.parent != null) target = target.hierarchy.parent;
             Rect r = target.worldBound;
@@ -82,19 +89,26 @@ namespace UnityEngine.UIElements
                 while (f != null && !f.canGrabFocus) f = f.hierarchy.parent;
                 if (f != null) f.Focus(); else (fc.focusedElement as VisualElement)?.Blur();
             }
+            if (seconds > 0f) EngineHost.Run(seconds);
             using (PointerUpEvent e = PointerUpEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
             using (ClickEvent e = ClickEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
-            return "clicked " + Describe(found);
+            return (seconds > 0f ? "held " : "clicked ") + Describe(found);
         }
 
         private static string TypeInto(string[] args)
         {
             if (args.Length < 2 || !args[1].StartsWith(".")) throw new ArgumentException("usage: type .class TEXT");
-            string cls = args[1].Substring(1), text = Rest(args, 2);
+            string cls = args[1].Substring(1);
             TextField field = null;
             foreach (VisualElement e in Shown())
                 if (e is TextField tf && tf.ClassListContains(cls) && tf.enabledInHierarchy) { field = tf; break; }
             if (field == null) throw new InvalidOperationException("type: no visible text field with class ." + cls);
+            return Type(field, Rest(args, 2));
+        }
+
+        /// <summary>Focus, set the value (a ChangeEvent), then Enter.</summary>
+        private static string Type(TextField field, string text)
+        {
             field.Focus();
             if (field.maxLength >= 0 && text.Length > field.maxLength) text = text.Substring(0, field.maxLength);
             field.value = text;
