@@ -85,8 +85,8 @@ namespace PaymentProviderExample
             {
                 var body = e.ErrorBody switch
                 {
-                    BasicErrorResponse b => $"BasicErrorResponse {b.Code} {b.Type}: {b.Detail}",
                     InitiatePaymentProviderOrder400Response b => $"InitiatePaymentProviderOrder400Response {b.Code} {b.Type}: {b.Detail}",
+                    BasicErrorResponse b => $"BasicErrorResponse {b.Code} {b.Type}: {b.Detail}",
                     InitiatePaymentProviderOrder409Response b => $"InitiatePaymentProviderOrder409Response {b.AsPurchaseLimitReachedErrorResponse().Code} {b.AsPurchaseLimitReachedErrorResponse().Type}: {b.AsPurchaseLimitReachedErrorResponse().Detail}",
                     _ => "no error body",
                 };

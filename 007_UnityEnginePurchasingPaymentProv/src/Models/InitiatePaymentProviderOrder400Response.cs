@@ -4,48 +4,20 @@ using System.Runtime.Serialization;
 namespace UnityEngine.Purchasing.PaymentProviderService.Models
 {
     /// <summary>
-    /// Problem body of a 400 (the request failed validation); detail names what is wrong.
+    /// Problem body of a 400 (the request failed validation); detail names what is wrong. Same fields as
+    /// <see cref="BasicErrorResponse" />.
     /// </summary>
     [Preserve]
     [DataContract(Name = "initiate-payment-provider-order-400-response")]
-    internal class InitiatePaymentProviderOrder400Response
+    internal class InitiatePaymentProviderOrder400Response : BasicErrorResponse
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="InitiatePaymentProviderOrder400Response" /> class.
         /// </summary>
-        /// <param name="type">An identifier of the problem type, such as "problems/unauthorized" (required).</param>
-        /// <param name="status">The HTTP status code (required).</param>
-        /// <param name="code">The service's error code, such as 40101 (required).</param>
-        /// <param name="title">A short, human-readable summary of the problem type.</param>
-        /// <param name="detail">A human-readable explanation specific to this occurrence of the problem.</param>
         [Preserve]
         public InitiatePaymentProviderOrder400Response(string type, int status, int code, string title = default(string), string detail = default(string))
+            : base(type, status, code, title, detail)
         {
-            this.Type = type;
-            this.Status = status;
-            this.Code = code;
-            this.Title = title;
-            this.Detail = detail;
         }
-
-        [Preserve]
-        [DataMember(Name = "type", IsRequired = true, EmitDefaultValue = true)]
-        public string Type { get; }
-
-        [Preserve]
-        [DataMember(Name = "title", EmitDefaultValue = false)]
-        public string Title { get; }
-
-        [Preserve]
-        [DataMember(Name = "status", IsRequired = true, EmitDefaultValue = true)]
-        public int Status { get; }
-
-        [Preserve]
-        [DataMember(Name = "code", IsRequired = true, EmitDefaultValue = true)]
-        public int Code { get; }
-
-        [Preserve]
-        [DataMember(Name = "detail", EmitDefaultValue = false)]
-        public string Detail { get; }
     }
 }
