@@ -32,11 +32,11 @@
 // Weather proxy (weather-proxy.example):
 //   GET /weather?lat=&lon=&tz= -> {current,hourly,daily,utc_offset_seconds,offset_ok} (Open-Meteo names)
 //
-// Nobody is subscribed: /status answers false, and chat replies stop with 402 once a player's free trial
-// replies are used, and with 429 past the daily limit. Test-only calls, under /test, which no game request
-// path reaches (the game's paths are the ones above; tests/Game.Tests/OnlineTests.cs is their only caller):
+// Nobody is subscribed: /status answers false, and /chat and /rusk/chat answer 402 (no free replies); a
+// subscribed player gets 429 past the daily limit. Test-only calls, under /test, exist only when the server
+// is started with --test-calls on, which only tests/Game.Tests/OnlineTests.cs passes (stubs/run-game.sh does not):
 //   POST /test/subscribe {user,subscribed}  user = a player id (p_...) or an account id (u_...)
-//   POST /test/limits {trial,daily}          free replies per player (default 10), replies per player a day (default 100)
+//   POST /test/limits {daily}                replies per player a day (default 100)
 //   POST /test/expire {token}                the token expires now
 using System;
 using System.Collections.Generic;
@@ -76,17 +76,20 @@ var rusk = app.MapGroup("/rusk");
 rusk.MapPost("/chat", (ChatReq r) => db.Chat(r, true));
 rusk.MapPost("/social/{verb}", (string verb, SocialReq r) => db.Social(verb, r));
 app.MapGet("/weather", (double lat, double lon, string tz) => Weather.Get(lat, lon, tz));
-var test = app.MapGroup("/test");     // test-only (see the top of this file)
-test.MapPost("/subscribe", (TestReq r) => db.Test(r, "subscribe"));
-test.MapPost("/limits", (TestReq r) => db.Test(r, "limits"));
-test.MapPost("/expire", (TestReq r) => db.Test(r, "expire"));
+if (builder.Configuration["test-calls"] == "on")   // test-only (see the top of this file)
+{
+    var test = app.MapGroup("/test");
+    test.MapPost("/subscribe", (TestReq r) => db.Test(r, "subscribe"));
+    test.MapPost("/limits", (TestReq r) => db.Test(r, "limits"));
+    test.MapPost("/expire", (TestReq r) => db.Test(r, "expire"));
+}
 app.Run();
 
 // Request bodies, as the game's JsonUtility writes them.
 sealed class ChatReq { public string user, token, text, context, task, lang, tools, persona, reply, prompt, reason; }
 sealed class AuthReq { public string token, nick, email, password; }
 sealed class SocialReq { public string token, id, to, with, code, text, reason; public bool accept; public long after; }
-sealed class TestReq { public string user, token; public bool subscribed; public int? trial, daily; }
+sealed class TestReq { public string user, token; public bool subscribed; public int? daily; }
 
 record Last(string text, long ts, bool mine);
 record Card(string id, string nick, string code, int avatar, int unread, Last last);
@@ -115,7 +118,7 @@ sealed class Db
     readonly List<string> reports = new();
     readonly HashSet<string> subscribed = new();
     readonly Dictionary<string, int> used = new();
-    int trial = 10, daily = 100;
+    int daily = 100;
     long seq, msgSeq;
 
     static readonly string[] BadWords = { "fuck", "shit", "傻逼", "操你" };
@@ -374,15 +377,13 @@ sealed class Db
         {
             var a = Who(r.token);
             if (a == null && !string.IsNullOrEmpty(r.token)) return Err(401, "bad_token");
+            string user = r.user ?? "", day = user + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd");
+            if (!Subscribed(user, a)) return Err(402, "no_subscription");
             bool en = (r.lang ?? "").StartsWith("en");
             if (r.task == "summary") return Results.Json(new { summary = Talk.Summary(r.text, r.context, en) });
-            string user = r.user ?? "", day = user + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd");
-            bool sub = Subscribed(user, a);
-            used.TryGetValue(user, out int n);
             used.TryGetValue(day, out int d);
-            if (!sub && n >= trial) return Err(402, "no_subscription");
             if (d >= daily) return Err(429, "daily_limit");
-            used[user] = n + 1; used[day] = d + 1;
+            used[day] = d + 1;
             string text = (r.text ?? "").Trim();
             if (friend) return Results.Json(new { reply = Talk.Friend(r.persona, text, en), emotion = Talk.Emotion(text) });
             bool crisis = Talk.Crisis(text);
@@ -413,8 +414,8 @@ sealed class Db
                     if (r.subscribed) subscribed.Add(r.user ?? ""); else subscribed.Remove(r.user ?? "");
                     return Results.Json(new { r.user, r.subscribed });
                 case "limits":
-                    trial = r.trial ?? trial; daily = r.daily ?? daily;
-                    return Results.Json(new { trial, daily });
+                    daily = r.daily ?? daily;
+                    return Results.Json(new { daily });
                 default:
                     if (!tokens.TryGetValue(r.token ?? "", out var t)) return Err(404, "no_token");
                     tokens[r.token] = (t.user, DateTime.UtcNow);

@@ -30,7 +30,8 @@ namespace Game.Tests
             Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false };
-            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Servers.dll"), "--urls", Url }) start.ArgumentList.Add(a);
+            // --test-calls on: the server's test setting, which gives the tests their /test calls.
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Servers.dll"), "--urls", Url, "--test-calls", "on" }) start.ArgumentList.Add(a);
             process = Process.Start(start);
             for (var until = DateTime.Now.AddSeconds(30); ; System.Threading.Thread.Sleep(100))
                 try { using var c = new TcpClient("127.0.0.1", new Uri(Url).Port); break; }
@@ -55,7 +56,7 @@ namespace Game.Tests
     public sealed class OnlineTests : IClassFixture<OnlineServer>, IDisposable
     {
         readonly OnlineServer server;
-        public OnlineTests(OnlineServer server) { this.server = server; server.Post("/test/limits", "{\"trial\":10,\"daily\":100}"); }
+        public OnlineTests(OnlineServer server) { this.server = server; server.Post("/test/limits", "{\"daily\":100}"); }
 
         static T Get<T>() where T : class => Services.Get<T>();
 
@@ -84,6 +85,13 @@ namespace Game.Tests
             if (!run.Do("dump").Contains(".msg-input")) run.Do("key P", "click 消息");
             run.Wait(0.5f);
             foreach (var line in lines) { run.Do("type .msg-input " + line); run.Wait(3f); }
+        }
+
+        /// <summary>The test's own call subscribes this player, or ends it; on, the game asks the server again.</summary>
+        void Subscribe(GameRun run, bool on)
+        {
+            server.Post("/test/subscribe", $"{{\"user\":\"{Get<IAiChat>().PlayerId}\",\"subscribed\":{(on ? "true" : "false")}}}");
+            if (on) { Get<IAiChat>().RefreshSubscription(); run.Wait(0.1f); }
         }
 
         static void Register(GameRun run, string email)
@@ -155,22 +163,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SheRepliesAReplyIsReportedAndThePaywallShowsWhenTheTrialEnds()
+        public void AStartedGameShowsThePaywallAndBuyingAnswersUnpaid()
         {
-            server.Post("/test/limits", "{\"trial\":2}");
             using var run = Boot();
-            run.Do("click 开始");
-            Say(run, "今天考试考完了，感觉还不错");
-            Assert.EndsWith("chat: 今天考试考完了，感觉还不错……嗯，我听着呢，然后呢？", Log());
-            Assert.False(Member.Active);                        // a trial reply is no membership
-
-            run.Do("hold 然后呢 1", "click 说错了、胡说");
+            run.Do("click 开始", "key P", "click 消息");
             run.Wait(0.5f);
-            Assert.Contains(".rp-note \"已经举报，谢谢你。我们会检查这条回复，用来改进过滤。\"", run.Do("dump"));
-            run.Wait(2f);
-
-            Say(run, "明天我们一起去看星星吧", "你在做什么呢，我有点想你");
-            Assert.EndsWith("system: （没发出去：订阅以后才能和她自由聊天。）", Log());
             var tree = run.Do("dump");
             Assert.Contains(".msg-paywall", tree);
             Assert.DoesNotContain(".msg-input", tree);
@@ -182,17 +179,44 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void SheRepliesToAMemberAReplyIsReportedAndThePaywallShowsWhenTheMembershipEnds()
+        {
+            using var run = Boot();
+            Subscribe(run, true);
+            run.Do("click 开始");
+            Say(run, "今天考试考完了，感觉还不错");
+            Assert.EndsWith("chat: 今天考试考完了，感觉还不错……嗯，我听着呢，然后呢？", Log());
+            Assert.True(Member.Active);
+
+            run.Do("hold 然后呢 1", "click 说错了、胡说");
+            run.Wait(0.5f);
+            Assert.Contains(".rp-note \"已经举报，谢谢你。我们会检查这条回复，用来改进过滤。\"", run.Do("dump"));
+            run.Wait(2f);
+            Say(run, "房间太暗了，帮我开灯");
+            Assert.EndsWith("system: 她开了灯", Log());
+
+            Subscribe(run, false);
+            Say(run, "明天我们一起去看星星吧");
+            Assert.EndsWith("system: （没发出去：订阅以后才能和她自由聊天。）", Log());
+            var tree = run.Do("dump");
+            Assert.Contains(".msg-paywall", tree);
+            Assert.DoesNotContain(".msg-input", tree);
+            Assert.False(Member.Active);
+        }
+
+        [Fact]
         public void HerActionsInAReplyRunThroughThePersonalAgent()
         {
             using var run = Boot();
+            Subscribe(run, true);
             run.Do("add Window Game.World.Destinations", "click 开始");
             Get<ISupplyCredits>().Earn(1000, "test");
             Assert.True(Get<IDestinations>().Plan(1));           // a trip to the moon, so the earth is a visited place to go back to
             run.Wait(10f);
-            Say(run, "来点音乐吧，放一首歌", "房间太暗了，帮我开灯", "我们回地球看看吧", "你换上纯白卫衣好不好",
+            Say(run, "来点音乐吧，放一首歌", "我们回地球看看吧", "你换上纯白卫衣好不好",
                 "帮我开始专注：读第三章", "记一下：周五交实验报告", "提醒我明天早上9点去图书馆还书");
             var said = Log();
-            foreach (var line in new[] { "system: 她放了《", "system: 她开了灯", "system: 小站跃迁去地球", "system: 她换上了「纯白卫衣」",
+            foreach (var line in new[] { "system: 她放了《", "system: 小站跃迁去地球", "system: 她换上了「纯白卫衣」",
                          "system: 她帮你开始了专注：读第三章（25 分钟）", "system: 她帮你记了一条备忘：周五交实验报告", "system: 她帮你设了提醒：" })
                 Assert.Contains(line, said);
             Assert.True(UnityEngine.Object.FindFirstObjectByType<MusicPlayer>().Playing);
@@ -269,9 +293,7 @@ namespace Game.Tests
             using var run = Boot();
             run.Do("click 开始", "key P", "click 好友", "click 澪", "type .pf-field 今天的月面咖啡馆有什么好喝的");
             Assert.Contains(".mb-sub \"「AI 好友」是会员内容\"", run.Do("dump"));
-            server.Post("/test/subscribe", $"{{\"user\":\"{Get<IAiChat>().PlayerId}\",\"subscribed\":true}}");
-            Get<IAiChat>().RefreshSubscription();
-            run.Wait(0.5f);
+            Subscribe(run, true);
             run.Do("type .pf-field 今天的月面咖啡馆有什么好喝的");
             run.Wait(1f);
             Assert.Equal("「今天的月面咖啡馆有什么好喝的」呀……来月面咖啡馆坐坐吧，边喝边说。", Get<ISocial>().Lines("ai_mio").Last().text);
@@ -310,6 +332,7 @@ namespace Game.Tests
         {
             using var run = Boot();
             Register(run, NewEmail());
+            Subscribe(run, true);
             run.Do("click 开始");
             server.Post("/test/expire", $"{{\"token\":\"{Get<IAccount>().Token}\"}}");
             Say(run, "刚刚把房间收拾好了");
@@ -361,20 +384,15 @@ namespace Game.Tests
             }
         }
 
-        /// <summary>
-        /// A member chats past the free trial until the daily limit (429), and is not shown the paywall;
-        /// once the membership ends, the status check locks the chat again.
-        /// </summary>
+        /// <summary>A member chats until the daily limit (429), and is not shown the paywall.</summary>
         [Fact]
-        public void AMemberChatsPastTheTrialUntilTheDailyLimitAndIsLockedWhenItEnds()
+        public void AMemberChatsUntilTheDailyLimit()
         {
-            server.Post("/test/limits", "{\"trial\":1,\"daily\":2}");
+            server.Post("/test/limits", "{\"daily\":1}");
             using var run = Boot();
-            string me = $"{{\"user\":\"{Get<IAiChat>().PlayerId}\",\"subscribed\":";
-            server.Post("/test/subscribe", me + "true}");
-            Get<IAiChat>().RefreshSubscription();
+            Subscribe(run, true);
             run.Do("click 开始");
-            Say(run, "今天考试考完了，感觉还不错", "明天我们一起去看星星吧", "你在做什么呢，我有点想你");
+            Say(run, "明天我们一起去看星星吧", "你在做什么呢，我有点想你");
             var said = Log();
             Assert.Contains("chat: 明天你们一起去看星星吧……嗯，我听着呢，然后呢？", said);
             Assert.EndsWith("system: （今天聊得太多啦，明天再来找她聊吧。）", said);
@@ -382,12 +400,6 @@ namespace Game.Tests
             Assert.True(Get<IAiChat>().Subscribed);
             Assert.False(Get<IAiChat>().Paywall);
             Assert.Contains(".foot-note \"会员\"", run.Do("dump"));
-
-            server.Post("/test/subscribe", me + "false}");
-            Get<IAiChat>().RefreshSubscription();
-            run.Wait(0.5f);
-            Assert.False(Get<IAiChat>().Subscribed);
-            Assert.True(Get<IAiChat>().Paywall);
         }
     }
 }

@@ -211,10 +211,9 @@ namespace Game.Characters.Comms
                     StartCoroutine(CheckStatus(true));
                     yield break;
                 }
-                // Failed or errored checks keep the last known state. "Not subscribed" locks only a
-                // subscription that was unlocked; the free trial runs until /chat answers 402.
+                // Failed or errored checks keep the last known state.
                 if (w.result == UnityEngine.Networking.UnityWebRequest.Result.Success
-                    && resp != null && string.IsNullOrEmpty(resp.error) && (resp.subscribed || st.unlocked))
+                    && resp != null && string.IsNullOrEmpty(resp.error))
                     SetUnlocked(resp.subscribed);
             }
         }
@@ -380,6 +379,8 @@ namespace Game.Characters.Comms
             {
                 // Any real reply resets the token retry so the next failure can retry once again.
                 retried = false;
+                // Getting a reply means the server accepted the subscription.
+                SetUnlocked(true);
                 dir.AddHers("chat", resp.reply);
                 Face(EmotionFace(resp.emotion));
                 // No actions run on a crisis reply. The help-line message is shown instead.
