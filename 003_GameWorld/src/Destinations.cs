@@ -157,8 +157,8 @@ namespace Game.World
             Store();
             Go(i);
             // This is published at departure, but the scene swaps only after departSeconds. A
-            // second event with arrived false follows when the warp settles.
-            Events.Publish(new DestinationChanged { id = list[i].id, arrived = true });
+            // second event with arrived true follows when the warp settles.
+            Events.Publish(new DestinationChanged { id = list[i].id, arrived = false });
             return true;
         }
 
@@ -262,9 +262,9 @@ namespace Game.World
                 recede = settleOffset * (1f - s2) * (1f - s2) * (1f - s2);   // 先快后慢
                 // 接通那一下的闪光，~50ms 衰减
                 Hud.Flash = Mathf.Max(Hud.Flash, 0.35f * Mathf.Exp(-u / 0.05f));
-                // By now Apply has run at the swap, so current is the new stop and the event
-                // carries its id.
-                if (u >= st) { warpT = -1f; shake = 0f; recede = 0f; Events.Publish(new DestinationChanged { id = list[current].id, arrived = false }); }
+                // By now Apply has run at the swap, so current is the new stop and this arrival
+                // event carries its id.
+                if (u >= st) { warpT = -1f; shake = 0f; recede = 0f; Events.Publish(new DestinationChanged { id = list[current].id, arrived = true }); }
             }
             warpPhase += speed * dt;
             Shader.SetGlobalFloat(RecedeId, recede);

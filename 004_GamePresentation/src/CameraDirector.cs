@@ -147,8 +147,9 @@ namespace Game.Presentation
             Auto = false;
             Persistence.SetInt("cam.auto", 0);
             // Adding shots.Count keeps the modulo non-negative when d is -1.
-            Cut((Index + d + shots.Count) % shots.Count, false);
-            Hud.Toast("镜头：" + Current.label, 2.5f);
+            int i = (Index + d + shots.Count) % shots.Count;
+            Cut(i, false);
+            Hud.Toast("镜头：" + shots[i].label, 2.5f);   // a far cut is still queued behind the fade
         }
 
         public void Select(int i)

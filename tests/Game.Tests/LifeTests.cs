@@ -187,6 +187,10 @@ namespace Game.Tests
             Assert.Equal(1, credits.Balance);
             Assert.Equal("航线：" + dest.Label(1), credits.Recent.Last().reason);
             Assert.Equal(-300, credits.Recent.Last().amount);
+            var m = Get<IMessages>();
+            Assert.True(Until(run, () => CountOf(m, "arrived") > 0, 30f));           // she writes once she is there
+            run.Wait(15f);
+            Assert.Equal(1, CountOf(m, "arrived"));                               // departure and arrival: one message
         }
 
         [Fact]

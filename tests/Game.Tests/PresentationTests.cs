@@ -233,7 +233,7 @@ namespace Game.Tests
             run.Do("key C");
             run.Wait(1f);
             Assert.NotEqual(shot, director.Current.id);
-            Assert.Contains(".toast-text \"镜头：", run.Do("dump"));
+            Assert.Contains(".toast-text \"镜头：" + director.Current.label + "\"", run.Do("dump"));   // the shot cut to, even behind a fade
             run.Do("click .cam-arrow");                    // back
             run.Wait(1f);
             Assert.Equal(shot, director.Current.id);

@@ -906,8 +906,8 @@ namespace Game.Characters.Comms
 
         private void OnDestination(DestinationChanged e)
         {
-            // Destination changes in the first 15 s after start are ignored.
-            if (Time.unscaledTime - startedAt < 15f) return;
+            // Departures, and arrivals in the first 15 s after start, are ignored.
+            if (!e.arrived || Time.unscaledTime - startedAt < 15f) return;
             Later(12f, () => Send("arrived", MessageBook.Pick(rng, MessageBook.Arrived).Replace("{dest}", DestLabel()), MessageBook.ArrivedReplies, true));
         }
 

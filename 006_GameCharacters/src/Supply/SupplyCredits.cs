@@ -47,7 +47,8 @@ namespace Game.Characters.Supply
             Events.Unsubscribe<PomodoroChanged>(OnPomodoro);
         }
 
-        // Every focus that ends (bell, skip or stop) pays its whole minutes; the part minute carries over.
+        // A focus that ends on the bell or a skip pays its whole minutes (only that Focus-to-break edge carries
+        // focusedSeconds; Stop pays nothing); the part minute carries over.
         void OnPomodoro(PomodoroChanged e)
         {
             if (e.previous != PomodoroPhase.Focus || e.focusedSeconds <= 0f) return;
