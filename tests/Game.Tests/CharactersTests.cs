@@ -20,15 +20,14 @@ namespace Game.Tests
     {
         static CharacterActor Actor() => Registry<ICharacter>.All.OfType<CharacterActor>().First();
 
-        /// <summary>Boots, places the points ("Id x z yaw[ seat]") with the Player's add, and stops her
-        /// day plan so only the test moves her.</summary>
+        /// <summary>Boots with the points ("Id x z yaw[ seat]") as the scene's add lines, turns them, and
+        /// stops her day plan so only the test moves her.</summary>
         static GameRun Boot(string data, params string[] points)
         {
-            var run = new GameRun(data);
-            foreach (var p in points.Prepend("Center_Idle 0 0 0"))
+            var fields = points.Prepend("Center_Idle 0 0 0").Select(p => p.Split(' ')).ToArray();
+            var run = new GameRun(data, content: fields.Select(f => $"add {f[0]} Game.Contracts.InteractionPoint {f[1]} 0 {f[2]}").ToArray());
+            foreach (var f in fields)
             {
-                var f = p.Split(' ');
-                run.Do($"add {f[0]} Game.Contracts.InteractionPoint {f[1]} 0 {f[2]}");
                 var point = InteractionPoint.Find(f[0]);
                 point.transform.rotation = Quaternion.Euler(0, float.Parse(f[3], CultureInfo.InvariantCulture), 0);
                 if (f.Length > 4) point.seatHeight = float.Parse(f[4], CultureInfo.InvariantCulture);
@@ -65,6 +64,15 @@ namespace Game.Tests
             Assert.Equal(Vector3.zero, a.transform.position);
             Assert.Equal("KA_Idle01_breathing", a.Motion.Current.entry.id);
             Assert.StartsWith("Rusk：KA_Idle01_breathing", Hud.Lines.First(l => l.Key == "20 Rusk").Value);
+        }
+
+        [Fact]
+        public void StandsAtTheScenesSpawnPointOnTheFirstFrame()
+        {
+            using var run = new GameRun(content: new[] { "add Center_Idle Game.Contracts.InteractionPoint 0.5 0 0.3" });
+            run.Do("key F1");
+            Assert.Equal(new Vector3(0.5f, 0, 0.3f), Actor().transform.position);
+            Assert.EndsWith("@Center_Idle", Hud.Lines.First(l => l.Key == "20 Rusk").Value);
         }
 
         [Fact]

@@ -25,8 +25,7 @@ namespace Game.Tests
         /// <summary>Boots with her spawn point and the door, the day clock at that hour and one game hour a real minute.</summary>
         static GameRun Boot(float hour = 15f, string data = null)
         {
-            var run = new GameRun(data);
-            run.Do("add Center_Idle Game.Contracts.InteractionPoint 0 0 0", "add Door Game.Contracts.InteractionPoint 0 0 -1.5");
+            var run = new GameRun(data, content: new[] { "add Center_Idle Game.Contracts.InteractionPoint 0 0 0", "add Door Game.Contracts.InteractionPoint 0 0 -1.5" });
             Get<IDayClock>().JumpTo(hour);
             Get<IDayClock>().SetScale(60f);
             run.Wait(0.3f);
