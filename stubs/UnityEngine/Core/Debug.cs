@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         static readonly object gate = new object();
 
-        public static bool isDebugBuild => true;
+        public static bool isDebugBuild => Application.isEditor;   // the Editor only: the players are release builds
 
         public static void Log(object message) => Write(LogType.Log, message, null);
         public static void Log(object message, Object context) => Write(LogType.Log, message, null);
