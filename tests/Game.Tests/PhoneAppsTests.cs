@@ -245,6 +245,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void APhotoSheSendsShowsAndOpensInTheViewer()
+        {
+            using var run = Phone("消息", platform: "WindowsEditor");
+            run.Wait(1.1f);
+            run.Do("click 照片");                                                   // the Editor's test row: a message with her photo
+            run.Wait(3f);
+            run.Do("click .msg-photo");
+            run.Wait(0.3f);
+            var tree = run.Do("dump");
+            Assert.DoesNotContain(".msg-photo-wait", tree);
+            Assert.Contains(".msg-viewer-image", tree);
+        }
+
+        [Fact]
         public void AssistantActionsReachTheServicesTheGameRegisters()
         {
             using var run = Boot();

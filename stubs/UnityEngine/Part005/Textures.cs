@@ -142,13 +142,12 @@ namespace UnityEngine
             return png.ToArray();
         }
 
-        /// <summary>Reads a PNG's size (the stand-in keeps loaded art as a blank texture of that size).</summary>
+        /// <summary>Reads a PNG of Resources into a texture of its size and pixels (LoadImage's decoder).</summary>
         internal static Texture2D ReadPng(string file)
         {
-            var b = File.ReadAllBytes(file);
-            if (b.Length < 24 || b[1] != 'P' || b[2] != 'N' || b[3] != 'G') throw new InvalidDataException("not a PNG");
-            int w = (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], h = (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23];
-            return new Texture2D(w, h, TextureFormat.RGBA32, false);
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            if (!tex.LoadImage(File.ReadAllBytes(file))) throw new InvalidDataException("not a PNG");
+            return tex;
         }
 
         static void BigEndian(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }

@@ -68,8 +68,24 @@ namespace UnityEngine
 
     public static partial class ImageConversion
     {
-        /// <summary>Stand-in: image files are not decoded, so this reports failure and the texture is left as it was.</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data) => false;
+        /// <summary>Decodes a PNG or JPEG (StbImageSharp): the texture takes the image's size and pixels.
+        /// False, and the texture left as it was, for data that is no image.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data)
+        {
+            StbImageSharp.ImageResult img;
+            try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (System.Exception) { return false; }   // stb throws on data it can't read
+            tex.Allocate(img.Width, img.Height);
+            int s = tex.stride;
+            // Image rows run top to bottom; texture rows bottom to top.
+            for (int y = 0; y < img.Height; y++)
+                for (int x = 0; x < img.Width; x++)
+                {
+                    int from = ((img.Height - 1 - y) * img.Width + x) * 4, to = (y * img.Width + x) * s;
+                    for (int c = 0; c < s; c++) tex.pixels[to + c] = img.Data[from + c];
+                }
+            return true;
+        }
     }
 }
 
