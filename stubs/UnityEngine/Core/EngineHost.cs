@@ -47,7 +47,7 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Invocation> invokes = new List<Invocation>();
         static readonly List<Key> keysDown = new List<Key>(), keysQueued = new List<Key>();
-        static bool mouseClickQueued, mouseClicked;
+        static bool mouseClickQueued, mouseClicked, touchQueued, touched;
         static Vector2? mouseQueued;
         static bool booted;
 
@@ -86,12 +86,12 @@ namespace UnityEngine
         {
             gameObjects.Clear(); roots.Clear(); components.Clear(); scriptableObjects.Clear(); pendingStart.Clear();
             destroyQueue.Clear(); coroutines.Clear(); invokes.Clear(); keysDown.Clear(); keysQueued.Clear();
-            mouseClickQueued = mouseClicked = false; mouseQueued = null;
+            mouseClickQueued = mouseClicked = touchQueued = touched = false; mouseQueued = null;
             lock (UnityWebRequest.running) UnityWebRequest.running.Clear();
             nextInstanceId = 0; loadingAssets = 0; inEndOfFrame = false;
             QuitRequested = false; ExitCode = 0;
             Time.Reset(); Application.Reset(); Screen.Reset(); PlayerPrefs.Reset(); Resources.cache.Clear();
-            Keyboard.current.ResetState(); Mouse.ResetState();
+            Keyboard.current.ResetState(); Mouse.ResetState(); Touchscreen.ResetState();
             SceneManager.Reset(settings.Scene);
         }
 
@@ -237,7 +237,16 @@ namespace UnityEngine
             m.delta.value = mouseQueued.HasValue ? mouseQueued.Value - m.position.value : Vector2.zero;
             if (mouseQueued.HasValue) m.position.value = mouseQueued.Value;
             mouseQueued = null;
+            // On a phone the pointer's press is a touch, where the pointer is.
+            var touch = Touchscreen.current?.primaryTouch;
+            if (touch == null) return;
+            if (touched) { touch.press.Set(false); touched = false; }
+            if (touchQueued) { touch.press.Set(true); touched = true; touchQueued = false; }
+            touch.position.value = m.position.value;
         }
+
+        /// <summary>The next frame presses the touch screen (the Player's click on a phone).</summary>
+        internal static void QueueTouch() => touchQueued = true;
 
         static void RunStarts()
         {
@@ -424,6 +433,7 @@ namespace UnityEngine
                     if (args.Length < 3) throw new ArgumentException("usage: mouse X Y [click]");
                     mouseQueued = new Vector2(float.Parse(args[1], CultureInfo.InvariantCulture), float.Parse(args[2], CultureInfo.InvariantCulture));
                     mouseClickQueued = args.Length > 3 && args[3] == "click";
+                    touchQueued |= mouseClickQueued;
                     Step();
                     return null;
                 case "add":

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.InputSystem (not Unity's code): only what the project calls.
-// Key and mouse state are fed by the host's "key" and "mouse" commands (EngineHost.Execute).
+// Key, mouse and touch state are fed by the host's "key", "mouse" and "click" commands (EngineHost.Execute).
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
@@ -62,11 +62,13 @@ namespace UnityEngine.InputSystem
         internal static void ResetState() => instance = new Mouse();
     }
 
-    /// <summary>No touch screen in the stand-in: current is null.</summary>
+    /// <summary>The touch screen of Android and iPhone (null elsewhere): the host's pointer presses it.</summary>
     public partial class Touchscreen
     {
-        public static Touchscreen current => null;
+        static Touchscreen instance = new Touchscreen();
+        public static Touchscreen current => Application.isMobilePlatform ? instance : null;
         public TouchControl primaryTouch { get; } = new TouchControl();
+        internal static void ResetState() => instance = new Touchscreen();
     }
 }
 

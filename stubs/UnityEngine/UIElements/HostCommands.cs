@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.UIElements (not Unity's code): the host's UI commands (not a Unity API).
 //   click TEXT|.class   first visible, enabled element (panels topmost first, tree order) whose text equals
 //                       TEXT (else contains it) or that has the class: pointer down/up (focus, Button.clicked)
-//                       and a click, bubbling, at the element a pointer there would hit.
+//                       and a click, bubbling, at the element a pointer there would hit; on a phone the next
+//                       frame also sees a touch.
 //   type .class TEXT    focuses the first visible TextField with the class, sets its value (ChangeEvent), presses Return.
 //   dump                the visible UI tree: type, #name, .classes (not the built-in unity-*), "text".
 // Registered with the .uss reader before each boot.
@@ -92,6 +93,7 @@ namespace UnityEngine.UIElements
             if (seconds > 0f) EngineHost.Run(seconds);
             using (PointerUpEvent e = PointerUpEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
             using (ClickEvent e = ClickEvent.GetPooled(pos)) { e.target = target; target.SendEvent(e); }
+            EngineHost.QueueTouch();
             return (seconds > 0f ? "held " : "clicked ") + Describe(found);
         }
 
