@@ -1,5 +1,5 @@
 // Stand-in for the Unity player's runtime (not Unity's code and not a Unity API): boots the game
-// assemblies, steps frames of game time and runs the host's commands (see /tmp/team/RUNTIME.md).
+// assemblies, steps frames of game time and runs the host's commands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
