@@ -16,9 +16,9 @@ namespace Game.Tests
         static T Get<T>() where T : class => Services.Get<T>();
 
         /// <summary>Boots the game with the UI in its source language, so the tree reads as the code writes it.</summary>
-        static GameRun Boot(string data = null)
+        static GameRun Boot(string data = null, string[] content = null)
         {
-            var run = new GameRun(data);
+            var run = new GameRun(data, content: content);
             Loc.SetLanguage("zh-CN");
             run.Wait(0.1f);
             return run;
@@ -152,6 +152,28 @@ namespace Game.Tests
             Assert.Contains("." + panel, tree);
             Assert.Contains(shows, tree);
             Assert.DoesNotContain(".phone-holder", tree);
+        }
+
+        [Fact]
+        public void PosePanelWalksHerRoundTheBoxOnTheScenesFloor()
+        {
+            using var run = Boot(content: new[] { "add Floor Plane 0 0 0 0.6 1 0.6", "add Bed Cube 1 0.25 -1.5 1.4 0.5 2",
+                "add Center_Idle Game.Contracts.InteractionPoint 0.5 0 0.3", "add Window_Look Game.Contracts.InteractionPoint 1 0 -2.8" });
+            var her = Registry<ICharacter>.First.Body;
+            var studio = Get<IPoseStudio>();
+            run.Do("click 开始", "key P");
+            run.Wait(0.3f);
+            run.Do("click 姿势");
+            run.Wait(1.1f);
+            run.Do("click 窗边");
+            bool overBed = false;                      // the bed covers x 0.3..1.7, z -2.5..-0.5; the straight line crosses it
+            for (float t = 0; t < 30f && studio.CurrentPlace != "Window_Look"; t += 0.1f)
+            {
+                run.Wait(0.1f);
+                overBed |= her.position.x > 0.3f && her.position.x < 1.7f && her.position.z > -2.5f && her.position.z < -0.5f;
+            }
+            Assert.Equal("Window_Look", studio.CurrentPlace);
+            Assert.False(overBed);
         }
 
         [Fact]

@@ -437,15 +437,22 @@ namespace UnityEngine
                     Step();
                     return null;
                 case "add":
-                    if (args.Length < 3) throw new ArgumentException("usage: add NAME TYPE [x y z]");
-                    var type = FindType(args[2]);
-                    if (type == null || !typeof(Component).IsAssignableFrom(type)) throw new ArgumentException("unknown component type " + args[2]);
-                    var go = new GameObject(args[1]);
+                    if (args.Length < 3) throw new ArgumentException("usage: add NAME TYPE|PRIMITIVE [x y z [sx sy sz]]");
+                    // A primitive (Plane, Cube, ...) is a floor or a piece of furniture; any other TYPE a component.
+                    bool primitive = Enum.TryParse(args[2], out PrimitiveType shape);
+                    var type = primitive ? null : FindType(args[2]);
+                    if (!primitive && (type == null || !typeof(Component).IsAssignableFrom(type))) throw new ArgumentException("unknown component type " + args[2]);
+                    var go = primitive ? GameObject.CreatePrimitive(shape) : new GameObject(args[1]);
+                    go.name = args[1];
                     // A scene's "Main Camera" carries the MainCamera tag, which Camera.main looks for.
                     if (args[1] == "Main Camera") go.tag = "MainCamera";
                     if (args.Length >= 6)
                         go.transform.position = new Vector3(float.Parse(args[3], CultureInfo.InvariantCulture),
                             float.Parse(args[4], CultureInfo.InvariantCulture), float.Parse(args[5], CultureInfo.InvariantCulture));
+                    if (args.Length >= 9)
+                        go.transform.localScale = new Vector3(float.Parse(args[6], CultureInfo.InvariantCulture),
+                            float.Parse(args[7], CultureInfo.InvariantCulture), float.Parse(args[8], CultureInfo.InvariantCulture));
+                    if (primitive) return null;
                     var added = go.AddComponent(type);
                     // What a scene would hold: a marker with an empty "id" (InteractionPoint, Fixture) takes the object's name.
                     var idField = type.GetField("id", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
