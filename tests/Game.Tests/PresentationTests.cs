@@ -237,6 +237,19 @@ namespace Game.Tests
                 run.Do("click 開始", "key P");
                 run.Wait(0.3f);
                 Assert.Contains(".phone-app-label \"房間燈\"", run.Do("dump"));
+
+                // In English a panel and an app show no Simplified Chinese; only her own words stay hers.
+                Loc.SetLanguage("en");
+                run.Wait(0.1f);
+                run.Do("click Station");
+                run.Wait(0.3f);
+                string shown = run.Do("dump");
+                run.Do("key P", "click Music");
+                run.Wait(0.3f);
+                shown += run.Do("dump");
+                Assert.Contains(".panel-title .medium \"Station\"", shown);
+                Assert.Contains(".pm-root", shown);
+                Assert.DoesNotMatch(@"(?m)^(?!.*\.(bubble-text|phone-notif-text|msg-text) ).*""[^""]*\p{IsCJKUnifiedIdeographs}", shown);
             }
         }
 
