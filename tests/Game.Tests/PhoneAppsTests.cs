@@ -196,7 +196,7 @@ namespace Game.Tests
         public void MemoAppAddsEditsDeletesAndATimedNoteRemindsInGame()
         {
             using var run = Phone("备忘录");
-            run.Do("type .mm-text 买牛奶", "click 记下");
+            run.Do("type .mm-text 买牛奶", "click .pf-chip-main");
             Assert.Contains(".mm-item-text .no-loc \"买牛奶\"", run.Do("dump"));
             run.Do("click .mm-item", "type .mm-text 买豆浆", "click 保存");
             Assert.Equal("买豆浆", Assert.Single(Notes.Notes).text);
@@ -204,7 +204,7 @@ namespace Game.Tests
             Assert.Empty(Notes.Notes);
 
             // today, reminder on, an hour back from the next full hour: due already
-            run.Do("type .mm-text 交作业", "click .gtoggle", "click -", "click 记下");
+            run.Do("type .mm-text 交作业", "click .gtoggle", "click -", "click .pf-chip-main");
             run.Wait(2.1f);
             Assert.Equal(new[] { "提醒你：交作业" }, Said("remind"));
             Assert.Equal("提醒你：交作业", Hud.ToastText);
