@@ -32,8 +32,6 @@ namespace UnityEngine
         public static string persistentDataPath { get { Directory.CreateDirectory(S.DataPath); return S.DataPath; } }
         public static string dataPath => Path.Combine(S.AppFolder, isEditor ? "Assets" : "Data");
         public static string streamingAssetsPath => Path.Combine(S.AppFolder, "StreamingAssets");
-        public static string version => "1.0";
-        public static string identifier => "com.DefaultCompany.Game";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
 
@@ -94,7 +92,6 @@ namespace UnityEngine
         public static Rect safeArea => new Rect(0, 0, width, height);
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { Screen.width = width; Screen.height = height; fullScreenMode = fullscreenMode; }
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 
         internal static void Reset() { width = 1920; height = 1080; fullScreenMode = FullScreenMode.FullScreenWindow; }
     }

@@ -14,12 +14,10 @@ namespace UnityEngine
 
         public GameObject gameObject => go;
         public Transform transform => go?.tr;
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string tag) => go.CompareTag(tag);
         internal override string GetName() => go != null ? go.name : base.GetName();
         internal override void SetName(string value) { if (go != null) go.name = value; else base.SetName(value); }
 
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponent<T>() => go.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
@@ -47,18 +45,9 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public static void print(object message) => Debug.Log(message);
-
         // ---- coroutines ----------------------------------------------------------------------
 
         public Coroutine StartCoroutine(IEnumerator routine) => Start(routine, null);
-        public Coroutine StartCoroutine(string methodName, object value = null)
-        {
-            var m = EngineHost.FindMethod(GetType(), methodName, 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var routine = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null);
-            return Start(routine, methodName);
-        }
 
         Coroutine Start(IEnumerator routine, string methodName)
         {
@@ -75,14 +64,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in EngineHost.coroutines) if (c.owner == this && c.root == routine) c.Stop();
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in EngineHost.coroutines) if (c.owner == this && c.methodName == methodName) c.Stop();
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in EngineHost.coroutines) if (c.owner == this) c.Stop();
@@ -93,7 +74,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
         public void InvokeRepeating(string methodName, float time, float repeatRate)
             => EngineHost.invokes.Add(new EngineHost.Invocation { owner = this, method = methodName, at = Time.timeAsDouble + Math.Max(0f, time), repeat = repeatRate });
-        public void CancelInvoke() => EngineHost.invokes.RemoveAll(i => i.owner == this);
         public void CancelInvoke(string methodName) => EngineHost.invokes.RemoveAll(i => i.owner == this && i.method == methodName);
     }
 }

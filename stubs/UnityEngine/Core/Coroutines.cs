@@ -44,13 +44,6 @@ namespace UnityEngine
     {
         Action<AsyncOperation> completedHandlers;
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else completedHandlers += value; }
-            remove { completedHandlers -= value; }
-        }
         /// <summary>Marks the operation done and raises completed (on the main thread).</summary>
         internal void Complete()
         {

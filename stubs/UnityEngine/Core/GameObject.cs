@@ -29,7 +29,6 @@ namespace UnityEngine
             if (components != null) foreach (var t in components) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => tr;
         public int layer { get; set; }
         public string tag { get => tagValue; set => tagValue = value ?? "Untagged"; }

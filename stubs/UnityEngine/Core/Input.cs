@@ -9,14 +9,10 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket,
-        Minus, Equals, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Space, Enter, Tab, LeftBracket, RightBracket,
+        A, B, C, E, F, G, H, I, K, L, M, N, O, P, R, T, V, X, Y,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
-        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete,
-        CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus,
-        NumpadMinus, NumpadPeriod, NumpadEquals, Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6,
-        Numpad7, Numpad8, Numpad9, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+        LeftShift, RightShift, LeftAlt, LeftCtrl, Escape, LeftArrow, RightArrow, F1
     }
 
     public partial class Keyboard
@@ -80,7 +76,6 @@ namespace UnityEngine.InputSystem.Controls
         internal int downFrame = -1;
         public virtual bool isPressed => down;
         public virtual bool wasPressedThisFrame => downFrame == Time.frameCount;
-        public float ReadValue() => isPressed ? 1f : 0f;
         internal void Set(bool pressed)
         {
             if (pressed == down) return;
@@ -93,8 +88,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal Vector2 value;
         public Vector2 ReadValue() => value;
-        public float x => value.x;
-        public float y => value.y;
     }
     public partial class TouchControl
     {

@@ -16,10 +16,9 @@ namespace UnityEngine.Networking
 {
     public partial class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
-        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT",
-            kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD";
 
         static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         internal static readonly List<UnityWebRequest> running = new List<UnityWebRequest>();
@@ -33,7 +32,6 @@ namespace UnityEngine.Networking
         long code; string failure; Result outcome; byte[] body;
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
@@ -46,7 +44,6 @@ namespace UnityEngine.Networking
         public bool isDone { get; private set; }
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
@@ -54,15 +51,6 @@ namespace UnityEngine.Networking
         }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Post(string uri, string postData) => Post(uri, postData, "application/x-www-form-urlencoded");
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-            => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(),
-                new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
 
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s ?? "");
 
@@ -178,10 +166,7 @@ namespace UnityEngine.Networking
     {
         internal byte[] received;
         public bool isDone { get; private set; }
-        public string error { get; protected set; }
-        public byte[] data => GetData();
         public string text => GetText();
-        protected virtual byte[] GetData() => received;
         protected virtual string GetText() => received == null ? "" : Encoding.UTF8.GetString(received);
         /// <summary>Called on the main thread when the body has arrived (data is set).</summary>
         protected virtual void CompleteContent() { }

@@ -13,8 +13,6 @@ namespace UnityEngine
             so.Created();
             return so;
         }
-        public static ScriptableObject CreateInstance(string className)
-            => CreateInstance(EngineHost.FindType(className));
 
         /// <summary>Registers the object and sends Awake and OnEnable (after its fields are set, for loaded assets).</summary>
         internal void Created()
