@@ -64,7 +64,6 @@ namespace UnityEngine
 
     public partial class Shader
     {
-        public static void SetGlobalColor(string name, Color value) => globals[PropertyToID(name)] = (Vector4)value;
         public static void SetGlobalColor(int nameID, Color value) => globals[nameID] = (Vector4)value;
     }
 

@@ -7,8 +7,8 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum FFTWindow { BlackmanHarris = 5 }
+    public enum AudioType { MPEG = 13 }
 
     public partial class AudioClip : Object
     {
@@ -90,7 +90,6 @@ namespace UnityEngine
             startedAt = Time.unscaledTimeAsDouble;
         }
         public void Pause() { if (startedAt < 0) return; offset = time; startedAt = -1; }
-        public void UnPause() { if (startedAt < 0) startedAt = Time.unscaledTimeAsDouble; }
         public void Stop() { offset = 0f; startedAt = -1; }
 
         /// <summary>The samples being played: silence.</summary>

@@ -15,9 +15,9 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum DepthOfFieldMode { Off = 0, Gaussian = 1, Bokeh = 2 }
-    public enum MotionBlurQuality { Low = 0, Medium = 1, High = 2 }
-    public enum FilmGrainLookup { Thin1 = 0, Thin2 = 1, Medium1 = 2, Medium2 = 3, Medium3 = 4, Medium4 = 5, Medium5 = 6, Medium6 = 7, Large01 = 8, Large02 = 9, Custom = 10 }
+    public enum DepthOfFieldMode { Off = 0, Bokeh = 2 }
+    public enum MotionBlurQuality { Low = 0, Medium = 1 }
+    public enum FilmGrainLookup { Thin1 = 0 }
 
     [Serializable] public sealed partial class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode> { public DepthOfFieldModeParameter(DepthOfFieldMode value, bool overrideState = false) : base(value, overrideState) { } }
     [Serializable] public sealed partial class MotionBlurQualityParameter : VolumeParameter<MotionBlurQuality> { public MotionBlurQualityParameter(MotionBlurQuality value, bool overrideState = false) : base(value, overrideState) { } }

@@ -8,7 +8,7 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public partial class Camera
     {
@@ -111,7 +111,6 @@ namespace UnityEngine
     public partial struct LayerMask
     {
         public int value { get; set; }
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
     }
 
@@ -164,8 +163,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingQuality { Low = 0, Medium = 1, High = 2 }
-    public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
+    public enum AntialiasingQuality { High = 2 }
+    public enum CameraOverrideOption { UsePipelineSettings = 2 }
 
     public partial class UniversalAdditionalCameraData
     {

@@ -5,12 +5,11 @@ using System;
 
 namespace UnityEngine.Windows.Speech
 {
-    public enum SpeechSystemStatus { Stopped = 0, Running = 1, Failed = 2 }
-    public enum ConfidenceLevel { High = 0, Medium = 1, Low = 2, Rejected = 3 }
+    public enum SpeechSystemStatus { Stopped = 0, Running = 1 }
+    public enum ConfidenceLevel { }
     public enum DictationCompletionCause
     {
-        Complete = 0, AudioQualityFailure = 1, Canceled = 2, TimeoutExceeded = 3, PauseLimitExceeded = 4,
-        NetworkFailure = 5, MicrophoneUnavailable = 6, UnknownError = 7,
+        Complete = 0, TimeoutExceeded = 3
     }
 
     public sealed partial class DictationRecognizer : IDisposable

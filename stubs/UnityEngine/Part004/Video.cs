@@ -2,9 +2,9 @@
 // Plain: a player keeps its settings and a playing flag; no frame is decoded.
 namespace UnityEngine.Video
 {
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
-    public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
+    public enum VideoRenderMode { RenderTexture = 2 }
+    public enum VideoAudioOutputMode { None = 0 }
+    public enum VideoAspectRatio { FitOutside = 4 }
 
     public partial class VideoPlayer : Behaviour
     {
@@ -17,7 +17,6 @@ namespace UnityEngine.Video
         public string url { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Pause() => isPlaying = false;
         public void Stop() => isPlaying = false;
     }
 }

@@ -10,19 +10,19 @@ namespace UnityEngine
     public enum HumanBodyBones
     {
         Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4, LeftFoot = 5, RightFoot = 6,
-        Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftShoulder = 11, RightShoulder = 12, LeftUpperArm = 13, RightUpperArm = 14,
-        LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, LeftToes = 19, RightToes = 20, LeftEye = 21, RightEye = 22,
-        Jaw = 23, LeftThumbProximal = 24, LeftThumbIntermediate = 25, LeftThumbDistal = 26, LeftIndexProximal = 27,
+        Spine = 7, Chest = 8, Head = 10, LeftUpperArm = 13, RightUpperArm = 14,
+        LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, LeftToes = 19, RightToes = 20,
+        LeftThumbIntermediate = 25, LeftThumbDistal = 26, LeftIndexProximal = 27,
         LeftIndexIntermediate = 28, LeftIndexDistal = 29, LeftMiddleProximal = 30, LeftMiddleIntermediate = 31, LeftMiddleDistal = 32,
         LeftRingProximal = 33, LeftRingIntermediate = 34, LeftRingDistal = 35, LeftLittleProximal = 36, LeftLittleIntermediate = 37,
         LeftLittleDistal = 38, RightThumbProximal = 39, RightThumbIntermediate = 40, RightThumbDistal = 41, RightIndexProximal = 42,
         RightIndexIntermediate = 43, RightIndexDistal = 44, RightMiddleProximal = 45, RightMiddleIntermediate = 46, RightMiddleDistal = 47,
         RightRingProximal = 48, RightRingIntermediate = 49, RightRingDistal = 50, RightLittleProximal = 51, RightLittleIntermediate = 52,
-        RightLittleDistal = 53, UpperChest = 54, LastBone = 55
+        RightLittleDistal = 53, UpperChest = 54
     }
 
     [Serializable] public partial struct HumanBone { public string boneName; public string humanName; }
-    [Serializable] public partial struct SkeletonBone { public string name; public Vector3 position; public Quaternion rotation; public Vector3 scale; }
+    [Serializable] public partial struct SkeletonBone { public string name; public Quaternion rotation; }
     [Serializable] public partial struct HumanDescription { public HumanBone[] human; public SkeletonBone[] skeleton; }
 
     /// <summary>An avatar asset (.json): which transform name plays which human bone ("Hips", "LeftFoot"...).</summary>
@@ -65,7 +65,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock = 0, GameTime = 1, UnscaledGameTime = 2, Manual = 3 }
+    public enum DirectorUpdateMode { GameTime = 1, UnscaledGameTime = 2, Manual = 3 }
 
     /// <summary>A node of a graph: its time, its input weights and what feeds it.</summary>
     internal sealed partial class PlayableNode

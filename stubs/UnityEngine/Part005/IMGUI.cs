@@ -7,8 +7,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum FontStyle { Bold = 1 }
 
     public partial class GUIStyleState
     {
@@ -35,7 +35,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle box { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
-        public GUIStyle toggle { get; set; } = new GUIStyle();
     }
 
     public static partial class GUI
@@ -52,22 +51,18 @@ namespace UnityEngine
         public static void Box(Rect position, string text, GUIStyle style) => Imgui.Text(text);
         public static bool Button(Rect position, string text) => Imgui.Control(text);
         public static bool Button(Rect position, string text, GUIStyle style) => Imgui.Control(text);
-        public static bool Toggle(Rect position, bool value, string text) => Imgui.Control(text) ? !value : value;
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
     }
 
     public static partial class GUILayout
     {
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
         public static void BeginHorizontal() { }
         public static void EndHorizontal() { }
         public static void Space(float pixels) { }
-        public static void Label(string text) => Imgui.Text(text);
         public static void Label(string text, GUIStyle style) => Imgui.Text(text);
         public static bool Button(string text) => Imgui.Control(text);
-        public static bool Button(string text, GUIStyle style) => Imgui.Control(text);
         public static bool Toggle(bool value, string text) => Imgui.Control(text) ? !value : value;
         public static float HorizontalSlider(float value, float leftValue, float rightValue) => value;
     }

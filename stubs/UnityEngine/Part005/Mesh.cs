@@ -55,5 +55,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum VertexAttribute { Position = 0, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum VertexAttribute { Position = 0, TexCoord0, TexCoord1 }
 }

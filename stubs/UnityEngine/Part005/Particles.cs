@@ -2,7 +2,7 @@
 // A particle system only knows whether it is playing and emitting; nothing is simulated or drawn.
 namespace UnityEngine
 {
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum ParticleSystemStopBehavior { StopEmitting = 1 }
 
     public partial class ParticleSystem : Component
     {

@@ -7,8 +7,8 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, ExplicitIndex = 3, CustomProvided = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { BlendProbes = 1, UseProxyVolume = 2 }
 
     public partial struct ScriptableRenderContext
     {
@@ -139,7 +139,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
+    public enum AntialiasingMode { None = 0, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
 
     public static partial class TemporalAA
     {

@@ -8,10 +8,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum MeshTopology { Triangles = 0 }
+    public enum CubemapFace { }
 
     public partial class Camera : Behaviour
     {
@@ -74,7 +74,6 @@ namespace UnityEngine
             get { if (!instanced) { m_Materials = m_Materials.Select(m => m ? new Material(m) { name = m.name + " (Instance)" } : m).ToArray(); instanced = true; } return (Material[])m_Materials.Clone(); }
             set { m_Materials = (Material[])value.Clone(); instanced = true; }
         }
-        public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
         public bool receiveShadows { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1;
@@ -90,7 +89,6 @@ namespace UnityEngine
     {
         [SerializeField] Mesh m_Mesh;
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public partial class SkinnedMeshRenderer : Renderer
@@ -129,7 +127,6 @@ namespace UnityEngine
                 return id;
             }
         }
-        internal static string IdName(int id) { lock (ids) return id > 0 && id <= idNames.Count ? idNames[id - 1] : null; }
 
         /// <summary>Any named shader is found (the stand-in holds no shader code).</summary>
         public static Shader Find(string name)

@@ -10,12 +10,12 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, RFloat = 14 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    [Flags] public enum DepthTextureMode { Depth = 1, MotionVectors = 4 }
 
     public partial class Texture : Object
     {
@@ -114,7 +114,6 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public bool Create() { created = true; if (useMipMap) mipmapCount = 1 + (int)Math.Floor(Math.Log(Math.Max(w, h), 2)); return true; }
-        public bool IsCreated() => created;
         public void Release() => created = false;
     }
 
@@ -191,8 +190,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, R16G16B16A16_SFloat = 48, R32_SFloat = 49 }
-    [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1, Crunch = 64 }
+    public enum GraphicsFormat { R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4 }
+    [Flags] public enum TextureCreationFlags { None = 0 }
 
     public static partial class GraphicsFormatUtility
     {
@@ -202,19 +201,18 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum TextureDimension { Tex2D = 2, Cube = 4 }
 }
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp = 2, Persistent = 4 }
 
     /// <summary>A managed array behind the native-array surface.</summary>
     public partial struct NativeArray<T> : IDisposable where T : struct
     {
         internal T[] items;
         public NativeArray(T[] array) { items = array; }
-        public NativeArray(int length, Allocator allocator) { items = new T[length]; }
         public int Length => items?.Length ?? 0;
         public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
