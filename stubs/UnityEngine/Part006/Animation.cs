@@ -9,11 +9,10 @@ using UnityEngine.Playables;
 namespace UnityEngine
 {
     public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
     public enum AvatarMaskBodyPart
     {
-        Root = 0, Body = 1, Head = 2, LeftLeg = 3, RightLeg = 4, LeftArm = 5, RightArm = 6, LeftFingers = 7, RightFingers = 8,
-        LeftFootIK = 9, RightFootIK = 10, LeftHandIK = 11, RightHandIK = 12, LastBodyPart = 13
+        Body = 1, Head = 2, LeftArm = 5, RightArm = 6, LeftFingers = 7, RightFingers = 8
     }
 
     public partial class RuntimeAnimatorController : Object { }
@@ -138,14 +137,12 @@ namespace UnityEngine.Playables
     {
         internal PlayableNode node;
         PlayableNode INode.Node => node;
-        public static Playable Null => default;
         public bool IsNull() => node == null || !node.Valid;
     }
 
     public static partial class PlayableExtensions
     {
         static PlayableNode M<U>(U p) where U : struct, IPlayable => ((INode)p).Node;
-        public static bool IsNull<U>(this U playable) where U : struct, IPlayable => !(M(playable)?.Valid ?? false);
         public static void Destroy<U>(this U playable) where U : struct, IPlayable
         {
             var n = M(playable);
@@ -158,7 +155,6 @@ namespace UnityEngine.Playables
         }
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => M(playable).speed = value;
         public static void Pause<U>(this U playable) where U : struct, IPlayable => M(playable).paused = true;
-        public static void Play<U>(this U playable) where U : struct, IPlayable => M(playable).paused = false;
         public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => M(playable).inputs.Length;
         public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable
         {

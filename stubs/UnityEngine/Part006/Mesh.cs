@@ -68,8 +68,6 @@ namespace UnityEngine
             if (channel == 0) { m_UV = uvs.ToArray(); Dim(0, 2); return; }
             Channel(channel) = uvs.ConvertAll(v => (Vector4)v).ToArray(); Dim(channel, 2);
         }
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, new List<Vector2>(uvs));
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs.ToArray());
         public void SetUVs(int channel, Vector4[] uvs)
         {
             if (channel == 0) { m_UV = Array.ConvertAll(uvs, v => (Vector2)v); Dim(0, 2); return; }
@@ -80,12 +78,6 @@ namespace UnityEngine
             uvs.Clear();
             if (channel == 0) { foreach (var v in m_UV) uvs.Add(v); return; }
             uvs.AddRange(Channel(channel));
-        }
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (channel == 0) { uvs.AddRange(m_UV); return; }
-            foreach (var v in Channel(channel)) uvs.Add(v);
         }
 
         // ---- triangles ----
@@ -104,7 +96,6 @@ namespace UnityEngine
             Array.Copy(m_Triangles, a, r, 0, r.Length);
             return r;
         }
-        public void SetTriangles(int[] tris, int submesh) => SetTriangles(new List<int>(tris), submesh);
         public void SetTriangles(List<int> tris, int submesh)
         {
             int count = Math.Max(m_SubMeshCount, submesh + 1);
@@ -242,7 +233,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum IndexFormat { UInt32 = 1 }
 }
 
 namespace Unity.Collections
