@@ -110,12 +110,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public event Action clicked
-        {
-            add { if (m_Clickable == null) clickable = new Clickable(value); else m_Clickable.clicked += value; }
-            remove { if (m_Clickable != null) m_Clickable.clicked -= value; }
-        }
-
         internal override bool DefaultFocusable => true;
     }
 
@@ -169,11 +163,7 @@ namespace UnityEngine.UIElements
 
     public partial interface ITextEdition
     {
-        int maxLength { get; set; }
         string placeholder { get; set; }
-        bool hidePlaceholderOnFocus { get; set; }
-        bool isPassword { get; set; }
-        bool multiline { get; set; }
     }
 
     public abstract partial class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition
@@ -183,34 +173,24 @@ namespace UnityEngine.UIElements
         public int maxLength { get; set; } = -1;
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
-        public string text => value?.ToString() ?? string.Empty;
         public ITextEdition textEdition => this;
 
         internal string m_Placeholder;
         internal bool m_Multiline;
         string ITextEdition.placeholder { get => m_Placeholder; set => m_Placeholder = value; }
-        bool ITextEdition.hidePlaceholderOnFocus { get; set; } = true;
-        bool ITextEdition.isPassword { get => isPasswordField; set => isPasswordField = value; }
-        bool ITextEdition.multiline { get => m_Multiline; set => m_Multiline = value; }
     }
 
     public partial class TextField : TextInputBaseField<string>
     {
         public TextField() : this(null) { }
         public TextField(string label) : base(label) { AddToClassList("unity-text-field"); m_Value = string.Empty; }
-        public TextField(int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(null, maxLength, multiline, isPasswordField, maskChar) { }
-
-        public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(label)
-        {
-            this.maxLength = maxLength; this.multiline = multiline; this.isPasswordField = isPasswordField; this.maskChar = maskChar;
-        }
 
         public bool multiline { get => m_Multiline; set => m_Multiline = value; }
         public override string value { get => base.value; set => base.value = value ?? string.Empty; }
     }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
+    public enum ScrollViewMode { Vertical, Horizontal }
+    public enum ScrollerVisibility { Hidden = 2 }
 
     public partial class Scroller : VisualElement
     {

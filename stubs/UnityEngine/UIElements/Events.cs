@@ -6,11 +6,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, DefaultActionAtTarget = 5, BubbleUp = 3, DefaultAction = 4 }
+    public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, BubbleUp = 3, DefaultAction = 4 }
     public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
     public partial interface IEventHandler
     {
@@ -23,7 +22,6 @@ namespace UnityEngine.UIElements
         private static long s_NextTypeId;
         internal static long RegisterEventType() => ++s_NextTypeId;
 
-        public long timestamp { get; private set; } = Environment.TickCount64;
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
         public PropagationPhase propagationPhase { get; internal set; }
@@ -63,21 +61,8 @@ namespace UnityEngine.UIElements
             Add(new Reg { type = typeof(TEventType), key = callback, phase = useTrickleDown, call = e => callback((TEventType)e) });
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) throw new ArgumentException("callback parameter is null");
-            Reg r = Find(typeof(TEventType), callback, useTrickleDown);
-            if (r != null) { r.call = e => callback((TEventType)e, userArgs); return; }
-            Add(new Reg { type = typeof(TEventType), key = callback, phase = useTrickleDown, call = e => callback((TEventType)e, userArgs) });
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new()
-            => m_Callbacks?.Remove(Find(typeof(TEventType), callback, useTrickleDown));
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
             => m_Callbacks?.Remove(Find(typeof(TEventType), callback, useTrickleDown));
 
         private Reg Find(Type t, Delegate key, TrickleDown phase)
@@ -255,7 +240,6 @@ namespace UnityEngine.UIElements
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
 
         protected KeyboardEventBase() { bubbles = true; tricklesDown = true; }
 
@@ -303,11 +287,7 @@ namespace UnityEngine.UIElements
 
     public sealed partial class DetachFromPanelEvent : EventBase<DetachFromPanelEvent> { }
 
-    public partial interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public partial interface INotifyValueChanged<T> { }
 
     public static partial class INotifyValueChangedExtensions
     {

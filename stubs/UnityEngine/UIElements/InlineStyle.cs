@@ -35,10 +35,7 @@ namespace UnityEngine.UIElements
         StyleLength left { get; set; }
         StyleLength marginLeft { get; set; }
         StyleLength marginTop { get; set; }
-        StyleLength maxHeight { get; set; }
-        StyleLength maxWidth { get; set; }
         StyleFloat opacity { get; set; }
-        StyleEnum<Overflow> overflow { get; set; }
         StyleLength paddingLeft { get; set; }
         StyleLength paddingRight { get; set; }
         StyleLength paddingTop { get; set; }
@@ -50,7 +47,6 @@ namespace UnityEngine.UIElements
         StyleTransformOrigin transformOrigin { get; set; }
         StyleTranslate translate { get; set; }
         StyleColor unityBackgroundImageTintColor { get; set; }
-        StyleEnum<Visibility> visibility { get; set; }
         StyleLength width { get; set; }
     }
 
@@ -100,10 +96,7 @@ namespace UnityEngine.UIElements
         public StyleLength left { get => Get<StyleLength>("left"); set => Set("left", value); }
         public StyleLength marginLeft { get => Get<StyleLength>("margin-left"); set => Set("margin-left", value); }
         public StyleLength marginTop { get => Get<StyleLength>("margin-top"); set => Set("margin-top", value); }
-        public StyleLength maxHeight { get => Get<StyleLength>("max-height"); set => Set("max-height", value); }
-        public StyleLength maxWidth { get => Get<StyleLength>("max-width"); set => Set("max-width", value); }
         public StyleFloat opacity { get => Get<StyleFloat>("opacity"); set => Set("opacity", value); }
-        public StyleEnum<Overflow> overflow { get => Get<StyleEnum<Overflow>>("overflow"); set => Set("overflow", value); }
         public StyleLength paddingLeft { get => Get<StyleLength>("padding-left"); set => Set("padding-left", value); }
         public StyleLength paddingRight { get => Get<StyleLength>("padding-right"); set => Set("padding-right", value); }
         public StyleLength paddingTop { get => Get<StyleLength>("padding-top"); set => Set("padding-top", value); }
@@ -115,7 +108,6 @@ namespace UnityEngine.UIElements
         public StyleTransformOrigin transformOrigin { get => Get<StyleTransformOrigin>("transform-origin"); set => Set("transform-origin", value); }
         public StyleTranslate translate { get => Get<StyleTranslate>("translate"); set => Set("translate", value); }
         public StyleColor unityBackgroundImageTintColor { get => Get<StyleColor>("-unity-background-image-tint-color"); set => Set("-unity-background-image-tint-color", value); }
-        public StyleEnum<Visibility> visibility { get => Get<StyleEnum<Visibility>>("visibility"); set => Set("visibility", value); }
         public StyleLength width { get => Get<StyleLength>("width"); set => Set("width", value); }
     }
 }

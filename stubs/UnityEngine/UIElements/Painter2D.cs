@@ -2,8 +2,8 @@
 // Vector drawing is plain: Painter2D keeps its settings; nothing is drawn.
 namespace UnityEngine.UIElements
 {
-    public enum LineJoin { Miter, Bevel, Round }
-    public enum LineCap { Butt, Round }
+    public enum LineJoin { Round = 2 }
+    public enum LineCap { Round = 1 }
     public enum ArcDirection { Clockwise, CounterClockwise }
 
     public partial class MeshGenerationContext
@@ -19,7 +19,6 @@ namespace UnityEngine.UIElements
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
 
-        public void Clear() { }
         public void BeginPath() { }
         public void ClosePath() { }
         public void MoveTo(Vector2 pos) { }

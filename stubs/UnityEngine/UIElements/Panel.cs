@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
 
     public partial interface IPanel
     {
-        VisualElement visualTree { get; }
         FocusController focusController { get; }
         VisualElement Pick(Vector2 point);
     }
@@ -105,12 +104,6 @@ namespace UnityEngine.UIElements
             set { Detach(); m_PanelSettings = value; if (isActiveAndEnabled) Attach(); }
         }
 
-        public float sortingOrder
-        {
-            get => m_SortingOrder;
-            set { m_SortingOrder = value; if (m_AttachedTo != null) { Detach(); Attach(); } }
-        }
-
         public VisualElement rootVisualElement
         {
             get
@@ -156,15 +149,9 @@ namespace UnityEngine.UIElements
         internal TemplateContainer RootIfBuilt => m_Root;
     }
 
-    public partial interface IRuntimePanel : IPanel
-    {
-        PanelSettings panelSettings { get; }
-    }
+    public partial interface IRuntimePanel : IPanel { }
 
-    internal sealed partial class RuntimePanel : IRuntimePanel
-    {
-        public PanelSettings panelSettings => settings;
-    }
+    internal sealed partial class RuntimePanel : IRuntimePanel { }
 
     public static partial class RuntimePanelUtils
     {
@@ -182,20 +169,15 @@ namespace UnityEngine.UIElements
     {
         public long start { get; set; }
         public long now { get; set; }
-        public long deltaTime => now - start;
     }
 
     public partial interface IVisualElementScheduler
     {
-        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
         IVisualElementScheduledItem Execute(Action updateEvent);
     }
 
     public partial interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
         void Pause();
         void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);

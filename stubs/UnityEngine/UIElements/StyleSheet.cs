@@ -203,20 +203,12 @@ namespace UnityEngine.UIElements
     public partial interface IResolvedStyle
     {
         DisplayStyle display { get; }
-        Visibility visibility { get; }
         float opacity { get; }
         Color color { get; }
         Color backgroundColor { get; }
         Background backgroundImage { get; }
-        Color unityBackgroundImageTintColor { get; }
         float width { get; }
         float height { get; }
-        float left { get; }
-        float top { get; }
-        float right { get; }
-        float bottom { get; }
-        float fontSize { get; }
-        Position position { get; }
     }
 
     /// <summary>Inline style first, then the matched USS value, then (for inherited properties) the parent's.</summary>
@@ -226,20 +218,12 @@ namespace UnityEngine.UIElements
         public ResolvedStyle(VisualElement e) { this.e = e; }
 
         public DisplayStyle display => Uss.Display(e);
-        public Visibility visibility => Uss.Visibility(e);
         public float opacity => Uss.Float(e, "opacity", 1f);
         public Color color => Uss.Color(e, "color", Color.black, true);
         public Color backgroundColor => Uss.Color(e, "background-color", Color.clear, false);
         public Background backgroundImage => Uss.BackgroundImage(e);
-        public Color unityBackgroundImageTintColor => Uss.Color(e, "-unity-background-image-tint-color", Color.white, false);
         public float width => e.layout.width;
         public float height => e.layout.height;
-        public float left => e.layout.x;
-        public float top => e.layout.y;
-        public float right => Uss.Length(e, "right", 0f, out _);
-        public float bottom => Uss.Length(e, "bottom", 0f, out _);
-        public float fontSize => Uss.InheritedLength(e, "font-size", 12f);
-        public Position position => Uss.Raw(e, "position", out object o) ? (o is StyleEnum<Position> p ? p.value : (string)o == "absolute" ? Position.Absolute : Position.Relative) : Position.Relative;
     }
 
     /// <summary>Value lookup and USS value parsing for the resolved style and the plain layout.</summary>
@@ -333,16 +317,6 @@ namespace UnityEngine.UIElements
             if (l.IsAuto()) return 0f;
             set = true;
             return l.unit == LengthUnit.Percent ? l.value * percentBase / 100f : l.value;
-        }
-
-        internal static float InheritedLength(VisualElement e, string prop, float def)
-        {
-            for (VisualElement a = e; a != null; a = a.hierarchy.parent)
-            {
-                float v = Length(a, prop, 0f, out bool set);
-                if (set) return v;
-            }
-            return def;
         }
 
         internal static bool ParseLength(string s, out Length l)

@@ -5,19 +5,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null, None = 3 }
     public enum LengthUnit { Pixel, Percent }
-    public enum AngleUnit { Degree, Gradian, Radian, Turn }
+    public enum AngleUnit { Degree }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
     public enum Position { Relative, Absolute }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Wrap { NoWrap, Wrap, WrapReverse }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum Overflow { Visible, Hidden }
-    public enum Repeat { NoRepeat, Space, Round, Repeat }
-    public enum BackgroundSizeType { Length, Cover, Contain }
+    public enum FlexDirection { Row = 2 }
+    public enum Wrap { Wrap = 1 }
+    public enum Align { Center = 2 }
+    public enum Justify { Center = 1 }
+    public enum Repeat { Repeat = 3 }
+    public enum BackgroundSizeType { Length }
     public enum PickingMode { Position, Ignore }
 
     public partial struct Length : IEquatable<Length>
@@ -34,8 +33,6 @@ namespace UnityEngine.UIElements
         public bool Equals(Length o) => value == o.value && unit == o.unit && auto == o.auto;
         public override bool Equals(object o) => o is Length l && Equals(l);
         public override int GetHashCode() => value.GetHashCode() ^ (int)unit;
-        public static bool operator ==(Length a, Length b) => a.Equals(b);
-        public static bool operator !=(Length a, Length b) => !a.Equals(b);
         public override string ToString() => auto ? "auto" : unit == LengthUnit.Percent ? value + "%" : value + "px";
     }
 
@@ -50,8 +47,6 @@ namespace UnityEngine.UIElements
         public bool Equals(Angle o) => value == o.value && unit == o.unit;
         public override bool Equals(object o) => o is Angle a && Equals(a);
         public override int GetHashCode() => value.GetHashCode() ^ (int)unit;
-        public static bool operator ==(Angle a, Angle b) => a.Equals(b);
-        public static bool operator !=(Angle a, Angle b) => !a.Equals(b);
     }
 
     public partial struct Translate
@@ -72,7 +67,6 @@ namespace UnityEngine.UIElements
     public partial struct Scale
     {
         public Vector3 value;
-        public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1); }
         public Scale(Vector3 scale) { value = scale; }
     }
 
@@ -108,15 +102,10 @@ namespace UnityEngine.UIElements
         public bool Equals(Background o) => ReferenceEquals(texture, o.texture) && ReferenceEquals(sprite, o.sprite) && ReferenceEquals(renderTexture, o.renderTexture);
         public override bool Equals(object o) => o is Background b && Equals(b);
         public override int GetHashCode() => (texture?.GetHashCode() ?? 0) ^ (sprite?.GetHashCode() ?? 0) ^ (renderTexture?.GetHashCode() ?? 0);
-        public static bool operator ==(Background a, Background b) => a.Equals(b);
-        public static bool operator !=(Background a, Background b) => !a.Equals(b);
     }
 
     /// <summary>Common shape of the Style* values: a value or a keyword.</summary>
-    public partial interface IStyleValue<T> : IStyleKeywordValue
-    {
-        T value { get; set; }
-    }
+    public partial interface IStyleValue<T> : IStyleKeywordValue { }
 
     /// <summary>Stand-in helper: the keyword part of any Style* value.</summary>
     public partial interface IStyleKeywordValue
@@ -130,14 +119,11 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleLength(float v) : this(new Length(v)) { }
         public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleLength(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public override string ToString() => keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString();
         public static bool operator ==(StyleLength a, StyleLength b) => a.keyword == b.keyword && EqualityComparer<Length>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleLength a, StyleLength b) => !(a == b);
-        public bool Equals(StyleLength other) => this == other;
         public override bool Equals(object obj) => obj is StyleLength o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -147,12 +133,9 @@ namespace UnityEngine.UIElements
         public float value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFloat(StyleKeyword k) { value = 0; keyword = k; }
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
         public static bool operator ==(StyleFloat a, StyleFloat b) => a.keyword == b.keyword && EqualityComparer<float>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleFloat a, StyleFloat b) => !(a == b);
-        public bool Equals(StyleFloat other) => this == other;
         public override bool Equals(object obj) => obj is StyleFloat o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -167,7 +150,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
         public static bool operator ==(StyleColor a, StyleColor b) => a.keyword == b.keyword && EqualityComparer<Color>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleColor a, StyleColor b) => !(a == b);
-        public bool Equals(StyleColor other) => this == other;
         public override bool Equals(object obj) => obj is StyleColor o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -177,12 +159,9 @@ namespace UnityEngine.UIElements
         public T value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.keyword == b.keyword && EqualityComparer<T>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !(a == b);
-        public bool Equals(StyleEnum<T> other) => this == other;
         public override bool Equals(object obj) => obj is StyleEnum<T> o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -199,7 +178,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         public static bool operator ==(StyleBackground a, StyleBackground b) => a.keyword == b.keyword && EqualityComparer<Background>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleBackground a, StyleBackground b) => !(a == b);
-        public bool Equals(StyleBackground other) => this == other;
         public override bool Equals(object obj) => obj is StyleBackground o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -209,12 +187,9 @@ namespace UnityEngine.UIElements
         public Translate value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleTranslate(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
         public static bool operator ==(StyleTranslate a, StyleTranslate b) => a.keyword == b.keyword && EqualityComparer<Translate>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleTranslate a, StyleTranslate b) => !(a == b);
-        public bool Equals(StyleTranslate other) => this == other;
         public override bool Equals(object obj) => obj is StyleTranslate o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -224,12 +199,9 @@ namespace UnityEngine.UIElements
         public Rotate value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleRotate(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
         public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
         public static bool operator ==(StyleRotate a, StyleRotate b) => a.keyword == b.keyword && EqualityComparer<Rotate>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleRotate a, StyleRotate b) => !(a == b);
-        public bool Equals(StyleRotate other) => this == other;
         public override bool Equals(object obj) => obj is StyleRotate o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -239,12 +211,8 @@ namespace UnityEngine.UIElements
         public Scale value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleScale(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleScale(StyleKeyword k) => new StyleScale(k);
-        public static implicit operator StyleScale(Scale v) => new StyleScale(v);
         public static bool operator ==(StyleScale a, StyleScale b) => a.keyword == b.keyword && EqualityComparer<Scale>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleScale a, StyleScale b) => !(a == b);
-        public bool Equals(StyleScale other) => this == other;
         public override bool Equals(object obj) => obj is StyleScale o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -254,12 +222,9 @@ namespace UnityEngine.UIElements
         public TransformOrigin value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleTransformOrigin(TransformOrigin v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleTransformOrigin(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleTransformOrigin(StyleKeyword k) => new StyleTransformOrigin(k);
         public static implicit operator StyleTransformOrigin(TransformOrigin v) => new StyleTransformOrigin(v);
         public static bool operator ==(StyleTransformOrigin a, StyleTransformOrigin b) => a.keyword == b.keyword && EqualityComparer<TransformOrigin>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleTransformOrigin a, StyleTransformOrigin b) => !(a == b);
-        public bool Equals(StyleTransformOrigin other) => this == other;
         public override bool Equals(object obj) => obj is StyleTransformOrigin o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -269,12 +234,9 @@ namespace UnityEngine.UIElements
         public BackgroundRepeat value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleBackgroundRepeat(BackgroundRepeat v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackgroundRepeat(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackgroundRepeat(StyleKeyword k) => new StyleBackgroundRepeat(k);
         public static implicit operator StyleBackgroundRepeat(BackgroundRepeat v) => new StyleBackgroundRepeat(v);
         public static bool operator ==(StyleBackgroundRepeat a, StyleBackgroundRepeat b) => a.keyword == b.keyword && EqualityComparer<BackgroundRepeat>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleBackgroundRepeat a, StyleBackgroundRepeat b) => !(a == b);
-        public bool Equals(StyleBackgroundRepeat other) => this == other;
         public override bool Equals(object obj) => obj is StyleBackgroundRepeat o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }
@@ -284,12 +246,9 @@ namespace UnityEngine.UIElements
         public BackgroundSize value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleBackgroundSize(BackgroundSize v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackgroundSize(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackgroundSize(StyleKeyword k) => new StyleBackgroundSize(k);
         public static implicit operator StyleBackgroundSize(BackgroundSize v) => new StyleBackgroundSize(v);
         public static bool operator ==(StyleBackgroundSize a, StyleBackgroundSize b) => a.keyword == b.keyword && EqualityComparer<BackgroundSize>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleBackgroundSize a, StyleBackgroundSize b) => !(a == b);
-        public bool Equals(StyleBackgroundSize other) => this == other;
         public override bool Equals(object obj) => obj is StyleBackgroundSize o && this == o;
         public override int GetHashCode() => keyword.GetHashCode() ^ value.GetHashCode();
     }

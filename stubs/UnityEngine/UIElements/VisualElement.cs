@@ -73,19 +73,12 @@ namespace UnityEngine.UIElements
             if (cc == this) hierarchy.Remove(element); else cc?.Remove(element);
         }
 
-        public void RemoveAt(int index)
-        {
-            VisualElement cc = contentContainer;
-            if (cc == this) hierarchy.RemoveAt(index); else cc?.RemoveAt(index);
-        }
-
         public void Clear()
         {
             VisualElement cc = contentContainer;
             if (cc == this) hierarchy.Clear(); else cc?.Clear();
         }
 
-        public int childCount => contentContainer == this ? m_Children.Count : contentContainer?.childCount ?? 0;
         public VisualElement this[int index] => contentContainer == this ? m_Children[index] : contentContainer[index];
         public int IndexOf(VisualElement element) => contentContainer == this ? m_Children.IndexOf(element) : contentContainer?.IndexOf(element) ?? -1;
 
@@ -147,7 +140,6 @@ namespace UnityEngine.UIElements
             public VisualElement parent => owner.m_HierarchyParent;
             public int childCount => owner.m_Children.Count;
             public VisualElement this[int index] => owner.m_Children[index];
-            public int IndexOf(VisualElement element) => owner.m_Children.IndexOf(element);
             public IEnumerable<VisualElement> Children() => owner.m_Children.ToArray();
             public void Add(VisualElement child) => Insert(owner.m_Children.Count - (child?.m_HierarchyParent == owner ? 1 : 0), child);
 
@@ -224,13 +216,6 @@ namespace UnityEngine.UIElements
             StyleChanged();
         }
 
-        /// <summary>Maps to style.visibility, as in Unity.</summary>
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
-
         public override bool canGrabFocus => base.canGrabFocus && m_Panel != null && enabledInHierarchy && Uss.IsShown(this);
         public override FocusController focusController => m_Panel?.focusController;
 
@@ -281,27 +266,11 @@ namespace UnityEngine.UIElements
         internal VisualElementStyleSheetSet(VisualElement owner) { this.owner = owner; }
         private List<StyleSheet> List => owner.m_StyleSheets ??= new List<StyleSheet>();
 
-        public int count => owner.m_StyleSheets?.Count ?? 0;
-        public StyleSheet this[int index] => List[index];
-
         public void Add(StyleSheet styleSheet)
         {
             if (styleSheet == null) throw new ArgumentNullException(nameof(styleSheet));
             if (List.Contains(styleSheet)) return;
             List.Add(styleSheet);
-            owner.StyleChanged();
-        }
-
-        public bool Remove(StyleSheet styleSheet)
-        {
-            bool r = owner.m_StyleSheets != null && owner.m_StyleSheets.Remove(styleSheet);
-            if (r) owner.StyleChanged();
-            return r;
-        }
-
-        public void Clear()
-        {
-            owner.m_StyleSheets?.Clear();
             owner.StyleChanged();
         }
 
