@@ -14,13 +14,9 @@ namespace UnityEngine
         public static bool isDebugBuild => Application.isEditor;   // the Editor only: the players are release builds
 
         public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.ToString());
-        public static void LogException(Exception exception, Object context) => LogException(exception);
 
         static void Write(LogType type, object message, string detail)
         {

@@ -93,7 +93,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public ButtonControl press { get; } = new ButtonControl();
         public Vector2Control position { get; } = new Vector2Control();
-        public Vector2Control delta { get; } = new Vector2Control();
     }
 }
 

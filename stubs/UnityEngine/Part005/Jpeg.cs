@@ -65,7 +65,6 @@ namespace UnityEngine
 
         static int Category(int v) { v = Math.Abs(v); int n = 0; while (v > 0) { n++; v >>= 1; } return n; }
 
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality)
         {
             quality = Mathf.Clamp(quality, 1, 100);

@@ -5,7 +5,7 @@ using System;
 namespace UnityEngine
 {
     [Flags]
-    public enum EventModifiers { None = 0, Shift = 1 }
+    public enum EventModifiers { None = 0 }
 
     /// <summary>Plain: only what a UI background reads (is there a sprite).</summary>
     public partial class Sprite : Object { }

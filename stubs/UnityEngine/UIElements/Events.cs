@@ -216,7 +216,6 @@ namespace UnityEngine.UIElements
         }
         public int clickCount { get; set; }
         public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
 
         protected PointerEventBase() { bubbles = true; tricklesDown = true; }
 

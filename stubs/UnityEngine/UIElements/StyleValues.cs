@@ -175,7 +175,6 @@ namespace UnityEngine.UIElements
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
         public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         public static bool operator ==(StyleBackground a, StyleBackground b) => a.keyword == b.keyword && EqualityComparer<Background>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleBackground a, StyleBackground b) => !(a == b);
         public override bool Equals(object obj) => obj is StyleBackground o && this == o;
