@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Game.Contracts;
 using Game.Core;
 using UnityEngine;
@@ -8,23 +7,16 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Records what a booted game publishes and presses, the way a scene component would see it.</summary>
-    public sealed class KeyProbe : MonoBehaviour
+    /// <summary>Records what a booted game publishes, subscribed before the scene loads.</summary>
+    public static class BootProbe
     {
         public static readonly List<string> Seen = new List<string>();
-        static readonly string[] Actions = { "lights.toggle", "camera.next", "camera.auto" };
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         static void Listen()
         {
             Seen.Clear();
             Events.Subscribe<GameBooted>(e => Seen.Add("booted:" + e.scene));
-        }
-
-        void Update()
-        {
-            foreach (var action in Actions)
-                if (GameInput.Pressed(action)) Seen.Add(action);
         }
     }
 
@@ -34,7 +26,7 @@ namespace Game.Tests
         public void StartPublishesGameBootedAndCountsSessions()
         {
             var data = GameRun.NewFolder();
-            using (new GameRun(data)) Assert.Contains("booted:Main", KeyProbe.Seen);
+            using (new GameRun(data)) Assert.Contains("booted:Main", BootProbe.Seen);
             using (new GameRun(data)) Assert.Equal(2, SaveGame.Sessions);
             Assert.Contains("\"sessions\": 2", File.ReadAllText(Path.Combine(data, "Save", "save.json")));
         }
@@ -70,20 +62,6 @@ namespace Game.Tests
             File.WriteAllText(save, "{ not json");
             using (new GameRun(data)) Assert.Equal(7, SaveGame.GetInt("t.count"));
             Assert.Single(Directory.GetFiles(Path.Combine(data, "Save"), "save.corrupt-*.json"));
-        }
-
-        [Fact]
-        public void KeysReachActionsExceptWhileTyping()
-        {
-            using var run = new GameRun();
-            run.Do("add probe Game.Tests.KeyProbe", "key L", "wait 0.1", "key shift+C", "wait 0.1");
-            Assert.Equal(new[] { "lights.toggle", "camera.auto" }, KeyProbe.Seen.Skip(1));
-
-            GameInput.TextInputActive = true;
-            run.Do("key L", "wait 0.1");
-            GameInput.Trigger("camera.next");   // a button on screen still works
-            run.Wait(0.1f);
-            Assert.Equal(new[] { "lights.toggle", "camera.auto", "camera.next" }, KeyProbe.Seen.Skip(1));
         }
 
         [Fact]

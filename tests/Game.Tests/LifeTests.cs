@@ -244,7 +244,12 @@ namespace Game.Tests
         [InlineData(23.7f, "睡觉")]         // night
         public void SheChoosesByTheBlockAndNeedsFallByTheHour(float hour, string first)
         {
-            using var run = Boot(hour);
+            // Today's two selfies are saved, so PhotoPoser's chance of one (10:00-19:00) never becomes her first pick.
+            string data = GameRun.NewFolder();
+            Directory.CreateDirectory(Path.Combine(data, "Save"));
+            File.WriteAllText(Path.Combine(data, "Save", "save.json"), JsonUtility.ToJson(new SaveDoc { data = new List<SaveEntry>
+                { new SaveEntry { k = "photoposer", v = "{\"selfies\":2,\"day\":\"" + D(DateTime.Today) + "\"}" } } }));
+            using var run = Boot(hour, data);
             var life = Get<ILifeStatus>();
             var dir = Her.GetComponent<LifeDirector>();
             Assert.StartsWith(first + "（", dir.History[0].Split("  ")[1]);      // her first pick of the game day

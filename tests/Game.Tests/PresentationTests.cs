@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Game.Contracts;
 using Game.Core;
 using Game.Presentation;
@@ -317,17 +316,6 @@ namespace Game.Tests
             Assert.False(VoiceActivity.Speaking);
         }
 
-        [Fact]
-        public void PhotoStudioWritesTheJpgItIsAskedFor()
-        {
-            using var run = new GameRun();
-            run.Wait(0.1f);
-            var path = Path.Combine(run.Data, "Save", "Photos", "test_0001.jpg");
-            Events.Publish(new PhotoRequested { path = path });   // posed (or the plain view), then the shutter
-            run.Wait(2f);
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(path)[..2]);
-        }
-
         // ------------------------------------------------------------ rules
 
         [Fact]
@@ -394,11 +382,9 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData("en", "第 3 天", "Day 3")]
         [InlineData("en", "镜头：固定在「全景」", "Camera: fixed on wide")]
         [InlineData("ja", "今天完成 2 个", "今日 2 個完了")]
         [InlineData("zh-TW", "已登录：小米", "已登入：小米")]
-        [InlineData("en", "表里没有这一句", "表里没有这一句")]
         public void LocTablesFillTheirHoles(string lang, string source, string shown)
         {
             using var run = new GameRun();

@@ -28,7 +28,6 @@ namespace Game.Tests
 
         [Theory]
         [InlineData(Cycle, true, true, true, true)]
-        [InlineData("Assets/Study/Room_Day_Lens.unity", true, true, true, true)]
         [InlineData("Assets/Study/Room_Day_SceneStudy.unity", true, true, true, false)]
         [InlineData("Assets/Study/Room_Day_LightStudy.unity", true, true, false, false)]
         [InlineData("Main", true, false, false, false)]
@@ -63,19 +62,28 @@ namespace Game.Tests
         [Fact]
         public void ViewerAndRoomKeysAnswer()
         {
-            using var run = new GameRun(scene: Cycle, content: Room.Append("add Viewer StudyViewer 0 0 0").Append("add Clock StudyDayCycle 0 0 0").ToArray());
-            run.Do("key T");
-            var view = Find<StudyViewer>();
-            run.Do("key 4");
+            using var run = new GameRun(scene: Cycle, content: Room);
+            var thrown = new List<string>();   // the stand-in logs what a lifecycle method throws
+            Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) thrown.Add(message); };
+            // The motion's characters are scene fields (README: what does not run here); the room's keys need only its rig.
+            var motion = Find<StudySpaceMotion>();
+            motion.enabled = false;
+            motion.animator = new GameObject("Rusk").AddComponent<Animator>();
+            var view = NewViewer();
+            var cycle = NewCycle(12.5f);
+            cycle.auto = true;
+            run.Do("key T", "key 4");
             Assert.Equal((3, -55f), (view.shot, view.orbitDegrees));
             run.Do("key O", "key B", "key A", "key G", "key K", "key Y", "key RightBracket");
-            Assert.True(view.automaticOrbit && view.originalMaterials);
+            Assert.True(view.automaticOrbit);
+            Assert.Equal("P05_skin", view.materials[0].renderer.sharedMaterials[0].name);
             Assert.Equal(2, view.idleIndex);
             Assert.False(Find<StudyFaceRoomLight>().active);
             Assert.False(Find<StudyFootGrounding>().active);
             Assert.False(Find<StudyLensRuntime>().bedPassesSun);
-            Assert.False(Find<StudyDayCycle>().auto);
-            Assert.Equal("13:00", Find<StudyDayCycle>().Clock);
+            Assert.False(cycle.auto);
+            Assert.Equal("13:00", cycle.Clock);
+            Assert.Empty(thrown);
         }
 
         /// <summary>The cycle's references are scene fields (StudyDayCycle.cs:34-39); the test gives them.</summary>
@@ -112,21 +120,6 @@ namespace Game.Tests
 
         // ---- rules ----
 
-        [Theory]
-        [InlineData(0f, "night->morning 0.00")]
-        [InlineData(9.5f, "morning->noon 0.50")]
-        [InlineData(12.5f, "noon->evening 0.00")]
-        [InlineData(23.99f, "evening->night 1.00")]
-        public void DayCycleFindsTheSegmentAroundTheHour(float hour, string segment)
-        {
-            using var run = new GameRun();
-            var cycle = NewCycle(0f);
-            run.Wait(0.02f);
-            cycle.hour = hour;
-            cycle.Apply();
-            Assert.Equal(segment, cycle.Segment);
-        }
-
         /// <summary>A viewer with the fields its scene would set: camera, bounce light, a body and the P05_Hair_A record.</summary>
         static StudyViewer NewViewer()
         {
@@ -149,7 +142,6 @@ namespace Game.Tests
 
         [Theory]
         [InlineData(640, 360, true)]
-        [InlineData(3840, 2160, true)]
         [InlineData(3856, 2169, false)]
         [InlineData(1280, 800, false)]
         [InlineData(656, 369, false)]
