@@ -1,9 +1,8 @@
 // Stand-in for UnityEngine (not Unity's code): only what the project calls.
 // Textures hold real pixels (RGB24 three bytes a pixel, every other format four, RGBA order); a render
-// texture is never drawn into, so what is read back from one is black. PNG files are written for real.
+// texture is never drawn into, so what is read back from one is black. PNG and JPEG files are written for real.
 using System;
 using System.IO;
-using System.IO.Compression;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
@@ -118,26 +117,23 @@ namespace UnityEngine
 
     public static partial class ImageConversion
     {
-        /// <summary>A real PNG: 8-bit RGB or RGBA, one zlib stream.</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex)
+        /// <summary>A real PNG (StbImageWriteSharp), 8-bit RGB or RGBA.</summary>
+        public static byte[] EncodeToPNG(this Texture2D tex) => Encode(tex, -1);
+
+        /// <summary>A real baseline JPEG (StbImageWriteSharp) at that quality.</summary>
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Encode(tex, Mathf.Clamp(quality, 1, 100));
+
+        static byte[] Encode(Texture2D tex, int jpgQuality)
         {
             int w = tex.width, h = tex.height, s = tex.stride;
-            var raw = new MemoryStream();
-            using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
-            {
-                var row = new byte[w * s + 1];
-                // PNG rows run top to bottom; texture rows bottom to top.
-                for (int y = h - 1; y >= 0; y--) { Buffer.BlockCopy(tex.pixels, y * w * s, row, 1, w * s); z.Write(row, 0, row.Length); }
-            }
-            var png = new MemoryStream();
-            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-            var ihdr = new byte[13];
-            BigEndian(ihdr, 0, (uint)w); BigEndian(ihdr, 4, (uint)h);
-            ihdr[8] = 8; ihdr[9] = (byte)(s == 4 ? 6 : 2);
-            Chunk(png, "IHDR", ihdr);
-            Chunk(png, "IDAT", raw.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
+            var top = new byte[w * h * s];
+            // Image rows run top to bottom; texture rows bottom to top.
+            for (int y = 0; y < h; y++) Buffer.BlockCopy(tex.pixels, (h - 1 - y) * w * s, top, y * w * s, w * s);
+            var comp = s == 4 ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue;
+            var o = new MemoryStream();
+            if (jpgQuality < 0) new StbImageWriteSharp.ImageWriter().WritePng(top, w, h, comp, o);
+            else new StbImageWriteSharp.ImageWriter().WriteJpg(top, w, h, comp, o, jpgQuality);
+            return o.ToArray();
         }
 
         /// <summary>Reads a PNG of Resources into a texture of its size and pixels (LoadImage's decoder).</summary>
@@ -147,32 +143,6 @@ namespace UnityEngine
             if (!tex.LoadImage(File.ReadAllBytes(file))) throw new InvalidDataException("not a PNG");
             return tex;
         }
-
-        static void BigEndian(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
-
-        static void Chunk(Stream s, string type, byte[] data)
-        {
-            var head = new byte[8];
-            BigEndian(head, 0, (uint)data.Length);
-            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
-            s.Write(head, 0, 8);
-            s.Write(data, 0, data.Length);
-            uint crc = 0xFFFFFFFF;
-            for (int i = 4; i < 8; i++) crc = Crc(crc, head[i]);
-            foreach (var x in data) crc = Crc(crc, x);
-            var tail = new byte[4];
-            BigEndian(tail, 0, crc ^ 0xFFFFFFFF);
-            s.Write(tail, 0, 4);
-        }
-
-        static readonly uint[] crcTable = MakeCrcTable();
-        static uint[] MakeCrcTable()
-        {
-            var t = new uint[256];
-            for (uint n = 0; n < 256; n++) { uint c = n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; t[n] = c; }
-            return t;
-        }
-        static uint Crc(uint crc, byte b) => crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
     }
 
     public static partial class ScreenCapture
