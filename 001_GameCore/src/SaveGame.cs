@@ -335,6 +335,12 @@ namespace Game.Core
             Flush(force: false);
         }
 
+        static void ResumeSession()
+        {
+            // Time spent paused or unfocused is not play time, so the count restarts from now.
+            if (sessionStarted) sessionStartUtc = DateTime.UtcNow;
+        }
+
         static double SessionSeconds => sessionStarted ? Math.Max(0, (DateTime.UtcNow - sessionStartUtc).TotalSeconds) : 0;
 
         static string Iso(DateTime utc) => utc.ToString("o", Inv);
@@ -365,8 +371,8 @@ namespace Game.Core
             /// <summary>
             /// Several of these callbacks can fire on one exit. EndSession tolerates the repeats.
             /// </summary>
-            void OnApplicationPause(bool paused) { if (paused) EndSession(); }
-            void OnApplicationFocus(bool focus)  { if (!focus) EndSession(); }
+            void OnApplicationPause(bool paused) { if (paused) EndSession(); else ResumeSession(); }
+            void OnApplicationFocus(bool focus)  { if (!focus) EndSession(); else ResumeSession(); }
             void OnApplicationQuit() => EndSession();
             void OnDestroy()         => EndSession();
         }
