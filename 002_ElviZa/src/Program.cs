@@ -125,7 +125,8 @@ namespace ElviZa {
       hook = Native.SetWindowsHookEx(Native.WH_MOUSE_LL, hookProc,
         Native.GetModuleHandle(null), 0);
 
-      Reload();
+      // The first load runs on the first tick, once Application.Run is listening for ExitThread.
+      reloadAt = DateTime.MinValue;
     }
 
     // ---- configuration ----------------------------------------------------

@@ -146,6 +146,7 @@ namespace Game.Tests
             Assert.Equal("{\"enabled\":false}", File.ReadAllText(pc));
             Assert.True(helper.WaitForExit(20000));
             Assert.NotNull(Cdp("Browser.close"));
+            Assert.True(Helper($"\"{pc}\"").WaitForExit(20000));   // started again, as at sign-in, on the stopped config: it quits
         }
 
         [Fact]
