@@ -191,8 +191,8 @@ namespace Game.Presentation
             Persistence.SetInt("cam.shot", i);
             cutShot = null; pendingShot = null;     // 点名切机位会取消转场空镜
             CameraView.Hiding = CameraView.Hidden = false;
-            // A track shot keeps its anchor here, so a re-anchor set just before a fade survives
-            // the instant cut at full black.
+            // A track shot keeps its anchor here, so a re-anchor moved in at full black survives
+            // the instant cut that follows.
             if (!shots[i].track) trackPosValid = false;   // 跟拍以外重新量一次
             fromPos = cam.transform.position; fromRot = cam.transform.rotation;
             fromFov = CurrentDesignFov();
@@ -220,8 +220,13 @@ namespace Game.Presentation
                     fadeDir = -1f;
                     // A queued cutaway wins over a queued shot cut. Both are swapped only at full
                     // black.
-                    if (pendingShot != null) { var ps = pendingShot; pendingShot = null; pendingCut = false; ApplyCutaway(ps); }
-                    else if (pendingCut) { pendingCut = false; Cut(pendingIndex, true); }
+                    if (pendingShot != null) { var ps = pendingShot; pendingShot = null; pendingCut = false; pendingTrack = false; ApplyCutaway(ps); }
+                    else if (pendingCut)
+                    {
+                        pendingCut = false;
+                        if (pendingTrack) { trackPos = pendingTrackPos; pendingTrack = false; }
+                        Cut(pendingIndex, true);
+                    }
                 }
                 else if (fadeDir < 0 && fade <= 0f) fadeDir = 0f;
             }
@@ -258,7 +263,7 @@ namespace Game.Presentation
                     if (trackPosValid && Vector3.Distance(np, trackPos) > 1.6f)
                     {
                         // 锚点跳得远时滑过去很难看：淡黑一下直接搬过去
-                        trackPos = np; pendingCut = true; pendingIndex = Index; fadeDir = 1f;
+                        pendingTrackPos = np; pendingTrack = true; pendingCut = true; pendingIndex = Index; fadeDir = 1f;
                     }
                     else
                     {
@@ -415,6 +420,8 @@ namespace Game.Presentation
 
         Quaternion trackRot;
         Vector3 trackPos;               // 跟拍定住的机位；不每帧跟着走
+        Vector3 pendingTrackPos;        // 淡黑那一刻再搬过去的锚点
+        bool pendingTrack;
         bool trackPosValid;
         Shot cutShot;                   // 正在放的转场空镜（null = 放机位）
         Shot pendingShot;               // 淡黑那一刻先换上它
