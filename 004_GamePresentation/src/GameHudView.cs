@@ -331,8 +331,8 @@ namespace Game.Presentation {
 
             startScreen = Box(root, "start-screen");
             var startCol = Box(startScreen, "start-col");
-            Text(startCol, "start-title", "medium").text = "YouPA Space";
-            Text(startCol, "start-sub").text = "一起专注，一起过日子";
+            Text(startCol, "start-title", "medium").text = gameTitle;
+            Text(startCol, "start-sub").text = gameSubtitle;
             var menu = Box(startCol, "start-menu");
             StartButton(menu, "开始", UiIcon.Kind.Play, true, HideStart);
             googleBtn = StartButton(menu, "使用 Google 登录", UiIcon.Kind.None, false,

@@ -227,7 +227,7 @@ namespace Game.Tests
                 run.Wait(0.05f);
                 var tree = run.Do("dump");
                 Assert.Contains(".start-btn-label \"開始\"", tree);
-                Assert.Contains(".start-sub \"一起專注，一起過日子\"", tree);
+                Assert.Contains(".start-sub \"太空站裡的小日子\"", tree);
             }
             using (var run = new GameRun(data))
             {
