@@ -962,7 +962,7 @@ namespace Game.Presentation
                     sb.Append("\"type\":\"web\",\"src\":\"").Append(FileUrl(web)).Append('"');
                 else if (p.kind == Kind.Image)
                     sb.Append("\"type\":\"image\",\"motion\":").Append(ImageMotion ? "true" : "false")
-                      .Append(",\"src\":\"").Append(FileUrl(Path.Combine(dir, p.file))).Append('"');
+                      .Append(",\"src\":\"").Append(FileUrl(Path.Combine(p.user ? dir : streaming, p.file))).Append('"');
                 else
                     sb.Append("\"type\":\"video\",\"src\":\"")
                       .Append(FileUrl(p.user ? Path.Combine(dir, p.file) : Path.Combine(streaming, p.file))).Append('"');
