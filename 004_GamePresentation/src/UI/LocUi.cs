@@ -111,8 +111,9 @@ namespace Game.Presentation.UI
             if (cur != r.tipShown) r.tipSrc = cur;
             string dst = Loc.T(r.tipSrc);
             r.tipShown = dst;
-            // TextElement 的版本号由 Text() 记录
-            if (ve is not TextElement) r.ver = ver;
+            // TextElement 的版本号由 Text() 记录，带占位符的 TextField 由 Placeholder() 记录
+            if (ve is not TextElement &&
+                !(ve is TextField f && !string.IsNullOrEmpty(f.textEdition.placeholder))) r.ver = ver;
             if (dst != cur) ve.tooltip = dst;
         }
         
