@@ -13,8 +13,7 @@ namespace Game.Presentation.UI
         static SpeechInput inst;
         DictationRecognizer dict;
 
-        public static bool Supported => Application.platform == RuntimePlatform.Android
-                                     || Application.platform == RuntimePlatform.WindowsEditor
+        public static bool Supported => Application.platform == RuntimePlatform.WindowsEditor
                                      || Application.platform == RuntimePlatform.WindowsPlayer;
 
         /// <summary>
