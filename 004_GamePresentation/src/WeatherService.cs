@@ -79,6 +79,7 @@ namespace Game.Presentation
             ? DateTime.UtcNow.AddSeconds(data.utc_offset_seconds) : DateTime.Now;
 
         private float nextFetch;
+        private int placeGen;
 
         private void Awake()
         {
@@ -121,6 +122,7 @@ namespace Game.Presentation
             SaveGame.Remove("wx.cache");
             SaveGame.Flush();
             data = null; Version++;
+            placeGen++; Loading = false;
             Refresh();
         }
 
@@ -134,6 +136,7 @@ namespace Game.Presentation
         private IEnumerator Fetch()
         {
             Loading = true; Version++;
+            int g = placeGen;
             float lat = SaveGame.GetFloat("wx.lat", 0), lon = SaveGame.GetFloat("wx.lon", 0);
             string tz = SaveGame.GetString("wx.tz", "");
             // An unknown time zone is sent as "UTC".
@@ -142,6 +145,7 @@ namespace Game.Presentation
             {
                 req.timeout = 15;
                 yield return req.SendWebRequest();
+                if (g != placeGen) yield break;
                 // This is cleared before the result is checked, so a failed request doesn't block
                 // later refreshes. The 60-second gate then spaces out retries.
                 Loading = false;

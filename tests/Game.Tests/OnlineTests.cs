@@ -305,8 +305,11 @@ namespace Game.Tests
             string data = GameRun.NewFolder(), now;
             using (var run = Boot(data))
             {
-                run.Do("click 开始", "key P", "click 天气", "type .wx-search-field 上海", "click .wx-result");
+                run.Do("click 开始", "key P", "click 天气", "type .wx-search-field 伦敦", "click .wx-result");
+                // 上海 is picked while London's weather is still on its way: the weather shown is 上海's own.
+                run.Do("clickn .wx-iconbtn 2", "type .wx-search-field 上海", "click .wx-result");
                 run.Wait(1f);
+                Assert.Equal(8, Math.Round((WeatherService.Instance.LocalNow - DateTime.UtcNow).TotalHours));
                 var tree = run.Do("dump");
                 Assert.Contains(".wx-place .no-loc \"上海\"", tree);
                 Assert.Matches("\\.wx-temp \\.no-loc \"-?\\d+°\"", tree);
