@@ -52,7 +52,7 @@ public sealed class StudyFaceRoomLight : MonoBehaviour
     }
 
     // The scale is relative to the light the room is actually given.
-    float Norm => sun && sun.intensity > 0f ? referenceSun / sun.intensity : 1f;
+    float Norm => !sun ? 1f : sun.intensity > 0f ? referenceSun / sun.intensity : float.MaxValue;
 
     void Update()
     {
