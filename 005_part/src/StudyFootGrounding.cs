@@ -107,8 +107,9 @@ public sealed class StudyFootGrounding : MonoBehaviour {
   /// foot (computed once), not in a second place.
   bool Bind() {
     // Rebinding happens only when the animator changes or the last bind failed.
-    if (rig == motion.animator && feet[0].valid) return true;
+    if (rig == motion.animator && feet[0].valid && feet[1].valid) return true;
     rig = motion.animator;
+    feet[0].valid = feet[1].valid = false;
     if (!rig || !rig.isHuman || !rig.name.Contains("Rusk")) return false;
     foreach (var j in feet) {
       j.U = rig.GetBoneTransform(j.upper);
