@@ -99,11 +99,11 @@ public sealed class StudyInteriorExposure : MonoBehaviour
     {
         Init();
         EnsureSky();
-        color.postExposure.Override(p.exposure);
-        color.contrast.Override(p.contrast);
-        bloom.intensity.Override(p.bloomIntensity);
-        bloom.threshold.Override(p.bloomThreshold);
-        bloom.scatter.Override(p.bloomScatter);
+        if (color) color.postExposure.Override(p.exposure);
+        if (color) color.contrast.Override(p.contrast);
+        if (bloom) bloom.intensity.Override(p.bloomIntensity);
+        if (bloom) bloom.threshold.Override(p.bloomThreshold);
+        if (bloom) bloom.scatter.Override(p.bloomScatter);
         balance.temperature.Override(p.temperature);
         balance.tint.Override(p.tint);
         if (skyInstance && skyInstance.HasProperty("_Exposure")) skyInstance.SetFloat("_Exposure", skyBase * p.skyScale);
