@@ -74,7 +74,7 @@ public sealed class StudyRoomEnvironment : MonoBehaviour
             // Rendering layer 1 in integrated mode and 2 in separate mode, so each light's layer
             // mask decides which mode it reaches.
             actor.renderer.renderingLayerMask = integrated ? 1u : 2u;
-            actor.renderer.lightProbeUsage = integrated ? LightProbeUsage.UseProxyVolume : LightProbeUsage.BlendProbes;
+            actor.renderer.lightProbeUsage = integrated ? LightProbeUsage.CustomProvided : LightProbeUsage.BlendProbes;
             actor.renderer.shadowCastingMode = ShadowCastingMode.On;
             actor.renderer.receiveShadows = true;
         }

@@ -8,7 +8,7 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1 }
-    public enum LightProbeUsage { BlendProbes = 1, UseProxyVolume = 2 }
+    public enum LightProbeUsage { BlendProbes = 1, CustomProvided = 4 }
 
     public partial struct ScriptableRenderContext
     {
