@@ -111,6 +111,14 @@ namespace Game.Characters.Body
         {
             Services.Register<IWardrobe>(this);
             Events.Subscribe<SeasonChanged>(OnSeason);
+            // 再次启用时（Start 已经跑过）：重新做材质副本、重新订阅，再穿上该穿的那套
+            if (parkerOrig)
+            {
+                if (runner != null) runner.Ended += OnActivityEnded;
+                MakeCopies();
+                parkerShort = null;
+                Apply(Desired());
+            }
         }
 
         void OnDisable()
@@ -154,6 +162,17 @@ namespace Game.Characters.Body
             costumeTex0 = parkerOrig.GetTexture(MainTex);
             bodyTex0 = bodyOrig.GetTexture(MainTex);
 
+            MakeCopies();
+
+            // This is the long-sleeve mesh. It is captured before any swap, because Apply and
+            // Restore put it back.
+            parkerMesh = parker.sharedMesh;
+            // At start the outfit is put on directly, without the ChangeClothes activity.
+            Apply(Desired());
+        }
+
+        void MakeCopies()
+        {
             // Copies are edited, so the shared material assets stay unchanged.
             parkerMat = new Material(parkerOrig) { name = parkerOrig.name + " (wardrobe)" };
             socksMat = new Material(socksOrig) { name = socksOrig.name + " (wardrobe socks)" };
@@ -164,12 +183,6 @@ namespace Game.Characters.Body
             parker.sharedMaterial = parkerMat;
             socks.sharedMaterial = socksMat;
             body.sharedMaterial = bodyMat;
-
-            // This is the long-sleeve mesh. It is captured before any swap, because Apply and
-            // Restore put it back.
-            parkerMesh = parker.sharedMesh;
-            // At start the outfit is put on directly, without the ChangeClothes activity.
-            Apply(Desired());
         }
 
         void Restore()
