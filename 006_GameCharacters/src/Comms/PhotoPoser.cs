@@ -176,6 +176,7 @@ namespace Game.Characters.Comms
             // The chair turns first because ChooseCam inside Begin reads her facing, so the camera
             // follows the new direction.
             if (p.swivel && actor.Place == "Desk_Sit" && !swiveled) yield return Swivel(true);   // 先转过来、机位才按新方向定
+            holding = true;
             MotionEntry clip = player.Find(p.clip);
             if (clip != null)
             {
@@ -1176,8 +1177,9 @@ namespace Game.Characters.Comms
             StudioDrop(!full);
             // Poses that don't swivel need the chair turned back first; swivel poses at the desk
             // turn it out.
-            if (swiveled && !p.swivel) yield return Swivel(false);
-            if (p.swivel && actor.Place == "Desk_Sit" && !swiveled) yield return Swivel(true);
+            if (swiveled && !p.swivel) yield return StartCoroutine(Swivel(false));
+            if (p.swivel && actor.Place == "Desk_Sit" && !swiveled) yield return StartCoroutine(Swivel(true));
+            holding = true;
             if (full)
             {
                 MotionEntry clip = player.Find(p.clip);
@@ -1211,7 +1213,7 @@ namespace Game.Characters.Comms
         {
             yield return StudioEnter();
             StudioDrop(true);
-            if (swiveled) yield return Swivel(false);
+            if (swiveled) yield return StartCoroutine(Swivel(false));
             if (actor.Place != placeId)
             {
                 studioMoving = true;
