@@ -516,11 +516,16 @@ namespace Game.Characters.Comms
             Bump();
 
             var items = new List<Item>();
-            // Skips the thread's last line, since the request carries the new text separately.
-            // With 30 lines, upto = 29 and k runs 13..28, giving 16 lines.
-            int upto = t.lines.Count - 1;
-            for (int k = Mathf.Max(0, upto - 16); k < upto; k++)
-                items.Add(new Item { role = t.lines[k].mine ? "user" : "assistant", content = t.lines[k].text });
+            // Skips the newest player lines that make up the text, since the request carries it
+            // separately, then takes the 16 newest remaining lines.
+            var skip = new HashSet<int>();
+            string acc = null;
+            for (int k = t.lines.Count - 1; k >= 0 && acc != text; k--)
+                if (t.lines[k].mine) { acc = acc == null ? t.lines[k].text : t.lines[k].text + "\n" + acc; skip.Add(k); }
+            if (acc != text) skip.Clear();
+            for (int k = t.lines.Count - 1; k >= 0 && items.Count < 16; k--)
+                if (!skip.Contains(k))
+                    items.Insert(0, new Item { role = t.lines[k].mine ? "user" : "assistant", content = t.lines[k].text });
 
             var req = new ChatReq
             {
