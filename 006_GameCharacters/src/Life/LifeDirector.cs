@@ -561,7 +561,7 @@ namespace Game.Characters.Life {
                 if (id.Length == 0) { continue; }
                 var q0 = id.IndexOf('?');
                 if (q0 > 0) {
-                    float chance = float.Parse(id.Substring(q0 + 1), CultureInfo.InvariantCulture);
+                    if (!float.TryParse(id.Substring(q0 + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var chance)) { chance = 1f; }
                     id = id.Substring(0, q0).Trim();
                     if (rand.NextDouble() > chance) { continue; }   // 这轮不挂
                 }
