@@ -152,7 +152,11 @@ namespace Game.Characters.Supply
             s.picks ??= new List<Pick>();
         }
 
-        void OnEnable() => Services.Register<ISupply>(this);
+        void OnEnable()
+        {
+            Services.Register<ISupply>(this);
+            if (runner != null) runner.Ended += OnActivityEnded;
+        }
         void OnDisable()
         {
             Services.Unregister<ISupply>(this);
