@@ -128,6 +128,13 @@ namespace Game.Characters.Walk
                 // 0.89.
                 best = cost; gait = g; st = e0; lp = el; sp = es; tau = t; li = k; distance = total2;
             }
+            if (st == null)
+            {
+                Status = "原地调整";
+                if (alignFinalYaw) yield return Turn(finalYaw, target);
+                Busy = false;
+                yield break;
+            }
             // 步幅按路线米数和动作里走出的米数之比算（docs/07 §16.5），再做夹持。
             stride = Mathf.Clamp(total / s / Mathf.Max(.05f, distance), minStride, maxStride);
             // 短距离用小步子（缩步）：步幅小于 1 时动作片段跟着放慢——
