@@ -65,6 +65,8 @@ namespace Game.Tests
             var run = new GameRun(data, "Android", hosts: hosts ?? server.Hosts);
             Loc.SetLanguage("zh-CN");
             run.Wait(0.1f);
+            // The 10th of this month, in 2025, has no holiday or meteor shower, so none of her greetings comes among the chat.
+            Get<ICalendar>().OverrideToday(new DateTime(2025, DateTime.Today.Month, 10));
             return run;
         }
 
