@@ -142,10 +142,9 @@ namespace UnityEngine.Playables
 
     public static partial class PlayableExtensions
     {
-        static PlayableNode M<U>(U p) where U : struct, IPlayable => ((INode)p).Node;
         public static void Destroy<U>(this U playable) where U : struct, IPlayable
         {
-            var n = M(playable);
+            var n = NodeOf(playable);
             if (n == null || n.destroyed) return;
             n.destroyed = true;
             if (n.graph == null) return;
@@ -153,18 +152,18 @@ namespace UnityEngine.Playables
             foreach (var p in n.graph.nodes)
                 for (int i = 0; i < p.inputs.Length; i++) if (p.inputs[i] == n) { p.inputs[i] = null; p.weights[i] = 0f; }
         }
-        public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => M(playable).speed = value;
-        public static void Pause<U>(this U playable) where U : struct, IPlayable => M(playable).paused = true;
-        public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => M(playable).inputs.Length;
+        public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => NodeOf(playable).speed = value;
+        public static void Pause<U>(this U playable) where U : struct, IPlayable => NodeOf(playable).paused = true;
+        public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => NodeOf(playable).inputs.Length;
         public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable
         {
-            var n = M(playable);
+            var n = NodeOf(playable);
             System.Array.Resize(ref n.inputs, value);
             System.Array.Resize(ref n.weights, value);
         }
         public static Playable GetInput<U>(this U playable, int inputPort) where U : struct, IPlayable
         {
-            var n = M(playable);
+            var n = NodeOf(playable);
             return new Playable { node = inputPort >= 0 && inputPort < n.inputs.Length ? n.inputs[inputPort] : null };
         }
     }

@@ -112,11 +112,11 @@ namespace UnityEngine.Playables
 
     public static partial class PlayableExtensions
     {
-        static PlayableNode N<U>(U p) where U : struct, IPlayable => ((INode)p).Node;
-        public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable).time;
-        public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable => N(playable).time = value;
-        public static bool IsValid<U>(this U playable) where U : struct, IPlayable => N(playable)?.Valid ?? false;
-        public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable => N(playable).weights[inputIndex] = weight;
+        static PlayableNode NodeOf<U>(U playable) where U : struct, IPlayable => ((INode)playable).Node;
+        public static double GetTime<U>(this U playable) where U : struct, IPlayable => NodeOf(playable).time;
+        public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable => NodeOf(playable).time = value;
+        public static bool IsValid<U>(this U playable) where U : struct, IPlayable => NodeOf(playable)?.Valid ?? false;
+        public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable => NodeOf(playable).weights[inputIndex] = weight;
     }
 }
 
@@ -142,7 +142,7 @@ namespace UnityEngine.Animations
     public partial struct AnimationPlayableOutput
     {
         public Animator target { get; private set; }
-        // The graph keeps this record, so the Animator it targets can evaluate it (Part006/Animation.cs).
+        // The graph keeps this record, so the Animator it targets can evaluate it (Animator.LateUpdate).
         internal PlayableGraph.Output output;
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { target = target, output = graph.AddOutput(target) };
         public void SetSourcePlayable<V>(V value) where V : struct, IPlayable => output.source = ((INode)value).Node;

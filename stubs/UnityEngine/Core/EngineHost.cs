@@ -192,7 +192,7 @@ namespace UnityEngine
         }
 
         internal static Object FindByInstanceId(int id)
-            => (Object)gameObjects.FirstOrDefault(g => g.GetInstanceID() == id) ?? (Object)components.FirstOrDefault(c => c.GetInstanceID() == id)
+            => gameObjects.FirstOrDefault(g => g.GetInstanceID() == id) ?? (Object)components.FirstOrDefault(c => c.GetInstanceID() == id)
                ?? scriptableObjects.FirstOrDefault(s => s.GetInstanceID() == id);
 
         // ---- frames ---------------------------------------------------------------------------

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's immediate-mode GUI (not Unity's code): only what the project calls.
-// Plain: nothing is laid out or drawn. OnGUI runs once a frame (StudyHost); each button or toggle drawn is
+// Plain: nothing is laid out or drawn. OnGUI runs once a frame (StudyPlayerLoop); each button or toggle drawn is
 // remembered, and the host's "click TEXT" presses the one with that text on the next OnGUI; "dump" lists
 // what the last pass drew.
 using System;

@@ -179,8 +179,8 @@ namespace UnityEngine
             foreach (var f in Fields(t))
             {
                 if (!jo.TryGetValue(f.Name, out var tok)) continue;
-                var value = Read(tok, f.FieldType, f.GetValue(obj), depth + 1, resolve, out bool done);
-                if (done) f.SetValue(obj, value);
+                var value = Read(tok, f.FieldType, f.GetValue(obj), depth + 1, resolve, out bool ok);
+                if (ok) f.SetValue(obj, value);
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity's code): only what the project calls (part 003, the room).
+// Stand-in for UnityEngine (not Unity's code): only what the project calls.
 // Plain: line renderers, probes, GI and probe volumes store their values. Real: a mesh renderer's
 // world bounds (the room's walkable area is built from them) and Texture2D pixels.
 using System;
@@ -98,7 +98,7 @@ namespace UnityEngine.Rendering
                 if (endContextRendering == null) return;
                 var cams = new List<Camera>();
                 foreach (var c in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None)) if (c.isActiveAndEnabled) cams.Add(c);
-                endContextRendering?.Invoke(new ScriptableRenderContext(), cams);
+                endContextRendering.Invoke(new ScriptableRenderContext(), cams);
             };
         }
     }

@@ -95,7 +95,7 @@ namespace UnityEngine.Rendering
         }
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
-            if (TryGet<T>(out var existing)) throw new InvalidOperationException("Component already exists in the volume");
+            if (TryGet<T>(out _)) throw new InvalidOperationException("Component already exists in the volume");
             var c = CreateInstance<T>();
             components.Add(c);
             return c;

@@ -11,7 +11,7 @@ namespace UnityEngine.UIElements
     internal static partial class UIHostCommands
     {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        private static void RegisterOnline()
+        private static void RegisterHoldAndNthCommands()
         {
             EngineHost.Commands["hold"] = Hold;
             EngineHost.Commands["clickn"] = args => Press(Nth<VisualElement>(args, "clickn .class N"), 0f);
