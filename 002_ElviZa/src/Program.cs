@@ -176,11 +176,11 @@ namespace ElviZa {
         mons.Add(new Dictionary<string, object> { { "x", s.Bounds.Left - area.Left },
           { "y", s.Bounds.Top - area.Top }, { "w", s.Bounds.Width }, { "h", s.Bounds.Height } });
       }
-      var cfg2 = new Dictionary<string, object>();
+      var pageCfg = new Dictionary<string, object>();
       // Every key except "enabled" reaches the page.
-      foreach (var kv in cfg) if (kv.Key != "enabled") cfg2[kv.Key] = kv.Value;
-      cfg2["mons"] = mons;
-      return new Uri(hostPath).AbsoluteUri + "?c=" + Uri.EscapeDataString(json.Serialize(cfg2));
+      foreach (var kv in cfg) if (kv.Key != "enabled") pageCfg[kv.Key] = kv.Value;
+      pageCfg["mons"] = mons;
+      return new Uri(hostPath).AbsoluteUri + "?c=" + Uri.EscapeDataString(json.Serialize(pageCfg));
     }
 
     // ---- Edge -------------------------------------------------------------
@@ -277,7 +277,7 @@ namespace ElviZa {
         workerw = IntPtr.Zero;            // the Edge window was recreated: re-parent it
       }
       if (workerw == IntPtr.Zero || !Native.IsWindow(workerw) ||
-          (IntPtr)Native.GetParent(hwnd) != workerw) {
+          Native.GetParent(hwnd) != workerw) {
         Attach();
         if (workerw == IntPtr.Zero) return;
         int s = Native.GetWindowLong(hwnd, Native.GWL_STYLE);
