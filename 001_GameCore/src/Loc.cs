@@ -112,17 +112,17 @@ namespace Game.Core
             // 段落：逐行翻译（Rule 行会含 \n）。
             if (s.IndexOf('\n') >= 0)
             {
-                var ln = s.Split('\n');
-                bool ch = false;
-                for (int i = 0; i < ln.Length; i++)
+                var lines = s.Split('\n');
+                bool changed = false;
+                for (int i = 0; i < lines.Length; i++)
                 {
-                    var x = Translate(ln[i], depth + 1);
+                    var x = Translate(lines[i], depth + 1);
                     // This tracks whether any line changed. If none did, the original instance is
                     // returned.
-                    if (!ReferenceEquals(x, ln[i]) && x != ln[i]) ch = true;
-                    ln[i] = x;
+                    if (!ReferenceEquals(x, lines[i]) && x != lines[i]) changed = true;
+                    lines[i] = x;
                 }
-                return ch ? string.Join("\n", ln) : s;
+                return changed ? string.Join("\n", lines) : s;
             }
 
             return Segment(s, depth);

@@ -74,8 +74,7 @@ namespace Game.Core
             get
             {
                 Ensure();
-                var parsed = ParseUtc(doc.created);
-                return parsed ?? DateTime.UtcNow;
+                return ParseUtc(doc.created) ?? DateTime.UtcNow;
             }
         }
 

@@ -3,8 +3,6 @@ using Game.Contracts;
 using Game.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
-using ILight = Game.Contracts.IRoomLights;
-using IClock = Game.Contracts.IDayClock;
 
 namespace Game.World
 {
@@ -16,7 +14,7 @@ namespace Game.World
     /// 也实现 Game.Contracts.IRoomLights —— 「房间灯」开关（L）。
     /// 还有夜里调色、房间反射探针跟着光走、烘焙的间接光在几套光照场景之间过渡。
     /// </summary>
-    public sealed class DayLighting : MonoBehaviour, ILight
+    public sealed class DayLighting : MonoBehaviour, IRoomLights
     {
         // RenderSettings.sun（场景里那盏「Sun」）；下面造的月光是第二盏方向光。
         Light sun;
@@ -79,7 +77,7 @@ namespace Game.World
         public Color sunLow = new Color(1f, 0.72f, 0.64f);
 
         [Header("月亮")]
-        [Tooltip("月光（其实是窗外地球 / 星空的冷光）：夜里的主光，体积光和浮尘也跟着它（参考用户给的太空房间夜景：冷蓝的窗光 + 暖色小灯）")]
+        [Tooltip("月光（其实是窗外地球 / 星空的冷光）：夜里的主光，体积光和浮尘也跟着它（冷蓝的窗光 + 暖色小灯）")]
         public float moonIntensity = 0.5f;
         public Color moonColor = new Color(0.42f, 0.62f, 1f);
         public Vector3 moonEuler = new Vector3(32f, 200f, 0f);
@@ -94,7 +92,7 @@ namespace Game.World
 
         [Header("顶灯")]
         public Vector3 lampPosition = new Vector3(0f, 2.3f, 0.1f);
-        [Tooltip("顶灯亮度：夜里主要靠暖色灯带营造气氛，顶灯只补一点（1.6 太亮，用户反馈）")]
+        [Tooltip("顶灯亮度：夜里主要靠暖色灯带营造气氛，顶灯只补一点（1.6 太亮）")]
         public float lampIntensity = 0.4f;
         public float lampRange = 5.5f;
         public Color lampColor = new Color(1f, 0.82f, 0.68f);
@@ -388,11 +386,11 @@ namespace Game.World
             // 有目的地时：白天的几套换成目的地那一套（如果烘过）。
             if (dest && dest.Current > 0)
             {
-                var dw = "Dest_" + dest.Id(dest.Current);
-                if (System.Linq.Enumerable.Contains(set.lightingScenarios, dw))
+                var destScenario = "Dest_" + dest.Id(dest.Current);
+                if (System.Linq.Enumerable.Contains(set.lightingScenarios, destScenario))
                 {
-                    if (from == "Morning" || from == "Noon" || from == "Evening") from = dw;
-                    if (to == "Morning" || to == "Noon" || to == "Evening") to = dw;
+                    if (from == "Morning" || from == "Noon" || from == "Evening") from = destScenario;
+                    if (to == "Morning" || to == "Noon" || to == "Evening") to = destScenario;
                     // Two day scenarios can both map to the same Dest_ set. The factor is zeroed
                     // so no blend happens from a set into itself.
                     if (from == to) f = 0;
@@ -417,7 +415,7 @@ namespace Game.World
 
         void OnEnable()
         {
-            Services.Register<ILight>(this);
+            Services.Register<IRoomLights>(this);
             Hud.SetHelp("12 灯", "L：房间灯 开 / 关");
         }
 
@@ -452,14 +450,14 @@ namespace Game.World
             lamp.range = lampRange;
             lamp.intensity = 0;
             lamp.shadows = LightShadows.Soft;
-            var go2 = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            var shadeGo = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             // The collider is removed so the shade has no physics presence.
-            Destroy(go2.GetComponent<Collider>());
-            go2.name = "CeilingLamp_Shade";
-            go2.transform.SetParent(transform, false);
-            go2.transform.position = lampPosition + Vector3.up * 0.15f;
-            go2.transform.localScale = new Vector3(0.42f, 0.025f, 0.42f);
-            shade = go2.GetComponent<Renderer>();
+            Destroy(shadeGo.GetComponent<Collider>());
+            shadeGo.name = "CeilingLamp_Shade";
+            shadeGo.transform.SetParent(transform, false);
+            shadeGo.transform.position = lampPosition + Vector3.up * 0.15f;
+            shadeGo.transform.localScale = new Vector3(0.42f, 0.025f, 0.42f);
+            shade = shadeGo.GetComponent<Renderer>();
             shade.shadowCastingMode = ShadowCastingMode.Off;
             var sh = Shader.Find("Universal Render Pipeline/Unlit");
             // Falls back to Unlit/Color when the URP unlit shader cannot be found. Apply then
@@ -541,7 +539,7 @@ namespace Game.World
         {
             // Seasonal values go back to their base before anything else is restored.
             RestoreSeasonalSun();
-            Services.Unregister<ILight>(this);
+            Services.Unregister<IRoomLights>(this);
             if (sun) { sun.transform.rotation = sunRot0; sun.intensity = sunInt0; sun.color = sunCol0; sun.shadows = sunShadows0; }
             if (skyOriginal) RenderSettings.skybox = skyOriginal;
             RenderSettings.reflectionIntensity = reflection0;
@@ -615,7 +613,7 @@ namespace Game.World
         void Apply(bool force)
         {
             SeasonalSun();
-            var clock = Services.Get<IClock>();
+            var clock = Services.Get<IDayClock>();
             // With no clock, the room is lit as at hour 12.
             float hour = clock != null ? clock.Hour : 12f;
             var s = Evaluate(hour);

@@ -22,7 +22,7 @@ namespace Game.World
         static readonly byte[] Segs = { 0x3F, 0x06, 0x5B, 0x4F, 0x66, 0x6D, 0x7D, 0x07, 0x7F, 0x6F };
 
         Texture2D tex;
-        Color32[] px;
+        Color32[] pixels;
         MaterialPropertyBlock mpb;
         int shownMinute = -1;
         bool shownColon;
@@ -36,7 +36,7 @@ namespace Game.World
                 filterMode = FilterMode.Bilinear,
                 name = "DeskClock",
             };
-            px = new Color32[W * H];
+            pixels = new Color32[W * H];
             mpb = new MaterialPropertyBlock();
         }
 
@@ -82,18 +82,18 @@ namespace Game.World
         void Draw(int h, int m, bool colon)
         {
             Color32 bg = new Color32(0, 0, 0, 255);
-            for (int i = 0; i < px.Length; i++) px[i] = bg;
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = bg;
 
             int[] digits = { h / 10, h % 10, m / 10, m % 10 };
             // Each digit is 32 px wide. The gap from 86 to 110 holds the colon at x 96 to 104.
             int[] xs = { 14, 54, 110, 150 };
             for (int i = 0; i < 4; i++) Digit(xs[i], 12, digits[i]);
 
-            Color32 dot = colon ? (Color32)on : (Color32)ghost;
+            Color32 dot = colon ? on : ghost;
             Rect(96, 28, 8, 8, dot);
             Rect(96, 48, 8, 8, dot);
 
-            tex.SetPixels32(px);
+            tex.SetPixels32(pixels);
             tex.Apply(false);
         }
 
@@ -114,7 +114,7 @@ namespace Game.World
 
         void Seg(byte s, int bit, int x, int y, int w, int h, bool horizontal)
         {
-            Color32 c = (s & (1 << bit)) != 0 ? (Color32)on : (Color32)ghost;
+            Color32 c = (s & (1 << bit)) != 0 ? on : ghost;
             for (int j = 0; j < h; j++)
                 for (int i = 0; i < w; i++)
                 {
@@ -126,7 +126,7 @@ namespace Game.World
                     if (len > d + 1) continue;
                     int px = x + i, py = y + j;
                     if (px < 0 || px >= W || py < 0 || py >= H) continue;
-                    this.px[py * W + px] = c;
+                    pixels[py * W + px] = c;
                 }
         }
 
@@ -138,7 +138,7 @@ namespace Game.World
                     int px = x + i, py = y + j;
                     // Only the right and top edges are clipped, so x and y must not be negative.
                     if (px >= W || py >= H) continue;
-                    this.px[py * W + px] = c;
+                    pixels[py * W + px] = c;
                 }
         }
     }

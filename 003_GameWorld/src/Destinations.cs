@@ -225,12 +225,11 @@ namespace Game.World
             // This uses scaled time, so the warp pauses when Time.timeScale is 0.
             float dt = Time.deltaTime;
             warpT += dt;
-            float tt = warpT, jt = departSeconds, st = settleSeconds;
             float alpha, speed, recede;
-            if (tt < jt)
+            if (warpT < departSeconds)
             {
                 // 出发阶段：淡入，卷绕越来越快，景色往远处退
-                float x = tt / jt;
+                float x = warpT / departSeconds;
                 // Smoothstep times a ramp from 0.35 to 1. At x = 0.5 this is 0.5 × 0.675 ≈ 0.34,
                 // and at x = 1 it reaches 1.
                 recede = x * x * (3f - 2f * x) * (0.35f + 0.65f * x);
@@ -245,7 +244,7 @@ namespace Game.World
                 // This runs once per warp, on the first frame past departSeconds. On that frame
                 // recede drops from about 1 to settleOffset, under the flash.
                 if (!swapped) { swapped = true; Apply(warpTo); }   // 新地方在闪光的遮罩下就位
-                float u = tt - jt;
+                float u = warpT - departSeconds;
                 alpha = Mathf.Clamp01(1f - u / 0.3f);          // 整体出场 0.3 秒
                 // Speed starts at 3.6, where departure ended, so warpPhase keeps advancing without
                 // a jump.
@@ -256,7 +255,7 @@ namespace Game.World
                 // 0.27.
                 shake = Mathf.Clamp01(pulse + slow);
                 // 新站从远处靠近：recede 从 settleOffset 平滑归零
-                float s2 = Mathf.Clamp01(u / st);
+                float s2 = Mathf.Clamp01(u / settleSeconds);
                 // Cubic ease-out: halfway through settleSeconds the offset is 0.12 × 0.125 =
                 // 0.015.
                 recede = settleOffset * (1f - s2) * (1f - s2) * (1f - s2);   // 先快后慢
@@ -264,7 +263,7 @@ namespace Game.World
                 Hud.Flash = Mathf.Max(Hud.Flash, 0.35f * Mathf.Exp(-u / 0.05f));
                 // By now Apply has run at the swap, so current is the new stop and this arrival
                 // event carries its id.
-                if (u >= st) { warpT = -1f; shake = 0f; recede = 0f; Events.Publish(new DestinationChanged { id = list[current].id, arrived = true }); }
+                if (u >= settleSeconds) { warpT = -1f; shake = 0f; recede = 0f; Events.Publish(new DestinationChanged { id = list[current].id, arrived = true }); }
             }
             warpPhase += speed * dt;
             Shader.SetGlobalFloat(RecedeId, recede);
@@ -320,7 +319,7 @@ namespace Game.World
             IDayClock dc = Services.Get<IDayClock>();
             float hour;
             // Without a day clock, the local system hour is used.
-            if (dc != null) hour = dc.Hour; else { var now = System.DateTime.Now; hour = (float)now.TimeOfDay.TotalHours; }
+            if (dc != null) hour = dc.Hour; else hour = (float)System.DateTime.Now.TimeOfDay.TotalHours;
             // Being asleep before 6 o'clock triggers departure on any date.
             bool sleptInto = life != null && life.Asleep && hour < 6f;
             // yyyyMMdd strings sort in date order, so an ordinal compare tells whether today is

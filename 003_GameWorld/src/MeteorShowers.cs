@@ -126,8 +126,7 @@ namespace Game.World
             life[slot] = Random.Range(0.4f, 1f);
             var lr = lines[slot];
             // The width spans about 0.0045 rad: 0.9 m at 200 m before the random factor.
-            float width = d * 0.0045f * Random.Range(0.7f, 1.3f);       // 视角大致固定
-            lr.widthMultiplier = width;
+            lr.widthMultiplier = d * 0.0045f * Random.Range(0.7f, 1.3f);       // 视角大致固定
             Color warm = Random.value < 0.25f ? new Color(0.75f, 1f, 0.8f) : new Color(1f, 0.97f, 0.9f);   // 少数绿
             lr.startColor = new Color(warm.r, warm.g, warm.b, 0f);
             lr.endColor = new Color(warm.r, warm.g, warm.b, 1f);

@@ -78,8 +78,8 @@ namespace Game.World
             // (0.75 + 0.3) ≈ 1.21.
             Strength = strength * season * (0.75f + 0.6f * Gust);
             // The wind wanders within ±40° around -z. At 0° the direction is (0, 0, -1).
-            float dirDeg = Mathf.Lerp(-40f, 40f, Mathf.PerlinNoise(t * 0.02f, 3.1f)) * Mathf.Deg2Rad;
-            Direction = new Vector3(Mathf.Sin(dirDeg), 0f, -Mathf.Cos(dirDeg));
+            float dirRad = Mathf.Lerp(-40f, 40f, Mathf.PerlinNoise(t * 0.02f, 3.1f)) * Mathf.Deg2Rad;
+            Direction = new Vector3(Mathf.Sin(dirRad), 0f, -Mathf.Cos(dirRad));
             // Packing: x is strength, y is gust, z is time, w is flutter frequency.
             Shader.SetGlobalVector(WindId, new Vector4(Strength, Gust, t, flutterFreq));
             Shader.SetGlobalVector(DirId, new Vector4(Direction.x, 0f, Direction.z, 0f));

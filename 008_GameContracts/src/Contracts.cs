@@ -241,7 +241,7 @@ namespace Game.Contracts
         void Manage();
     }
 
-    // ---------------------------------------------------------- navigation (TO-GOTO)
+    // ---------------------------------------------------------- navigation
 
     // `path` is filled with points in order and ends at `to`; the list is cleared first. False when
     // no route exists: either endpoint is off the navmesh, or the two sit in separate pieces of it.
@@ -280,8 +280,8 @@ namespace Game.Contracts
     }
 
     // ---------------------------------------------------------- the Poses group's own panel
-    // The place to put her that lives on the point: the rest of her travel is voice's to give
-    // (TO-LIVEVOICE), this is what the player reaches for without speaking.
+    // The place to put her that lives on the point: the rest of her travel is voice's to give,
+    // this is what the player reaches for without speaking.
     public interface IPoseStudio
     {
         int PlaceCount { get; }
@@ -322,7 +322,7 @@ namespace Game.Contracts
     public enum Season { Spring, Summer, Autumn, Winter }
     public struct SeasonChanged { public Season season; public Season previous; }
 
-    // --------------------------------------------------------------- supply chain (TO-SUPPLY)
+    // --------------------------------------------------------------- supply chain
     // The client resolves one collection at a time: the active season, else the perpetual fallback.
 
     public interface ISupply
@@ -368,7 +368,7 @@ namespace Game.Contracts
 
     public struct SupplyChanged { public string what; public string item; }
 
-    // The single seam between all three Phase 4 surfaces and whatever money means in the build (TO-SUPPLY).
+    // The single seam between all three surfaces and whatever money means in the build.
     public interface ISupplyCredits
     {
         int Balance { get; }
@@ -384,7 +384,7 @@ namespace Game.Contracts
         System.Collections.Generic.IReadOnlyList<CreditEntry> Recent { get; }
     }
 
-    // --------------------------------------------------------------- the together app (TO-TOGETHER)
+    // --------------------------------------------------------------- the together app
 
     // The kinds the goal sheet can build. The enum crosses the trunk's own boundaries as a
     // string id, the same convention the needs and the schedule store use, so a scenario can
@@ -483,7 +483,7 @@ namespace Game.Contracts
         bool Auto { get; }
         void Choose(int i);            // marks the choice made, so it holds across the clock
 
-        // The legwear cycle, a slot of its own (TO-WARDROBE). Count is 0 when the face carries no
+        // The legwear cycle, a slot of its own. Count is 0 when the face carries no
         // such shader; otherwise label 0 is "None" and choice -1 means the face's own legwear.
         int LegwearCount { get; }   // 3, soles and civvies to match ("I'll be barefoot")
         string LegwearLabel(int i);
@@ -494,7 +494,7 @@ namespace Game.Contracts
         /// </summary>
         void ChooseLegwear(int i);
 
-        // Footwear, poured over by legwear in the plan since TO-CANDIDS: barefoot and shoes are
+        // Footwear, poured over by legwear: barefoot and shoes are
         // two values of one thing, the foot. Barefoot clears soles and ghosts of any legwear
         // choice until off the phone, when the choice comes back.
         bool Shoes { get; }

@@ -28,6 +28,6 @@ namespace Game.Contracts
         void SetNick(string nick);          // 登录后设昵称；写入失败不影响本机名字
         void Cancel();                      // 取消进行中的登录
         void SignOut();
-        void DeleteAccount();               // 两步变更；确认后本地账号/令牌/订阅记录立清，服务端清理时限见 docs/auth-backend.md「删除账号」
+        void DeleteAccount();               // 两步变更；确认后本地账号/令牌/订阅记录立清，服务端清理另有时限
     }
 }

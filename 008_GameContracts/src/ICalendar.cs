@@ -5,7 +5,7 @@ namespace Game.Contracts
     public enum Hemisphere { North, South }
 
     // 日期与季节（Calendar system 实现；默认模拟游戏内日期 = 本地日期）。
-    // 季节只决定「当下身处哪一处目的地」——节奏 C 下世界不明显换装。
+    // 季节只决定「当下身处哪一处目的地」——世界不明显换装。
     public interface ICalendar
     {
         DateTime Today { get; }

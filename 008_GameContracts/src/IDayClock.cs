@@ -1,6 +1,6 @@
 namespace Game.Contracts
 {
-    // 1 real minute = 1 in-game day（reference/game-design.md §13.4；DayClock system 实现）。
+    // 1 real minute = 1 in-game day（DayClock system 实现）。
     // Hour: 0–24·本地自然时间；Day 只作相位积分（昼夜连续），不再是日界来源。
     public interface IDayClock
     {

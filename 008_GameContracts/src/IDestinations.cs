@@ -1,6 +1,6 @@
 namespace Game.Contracts
 {
-    // 世界互联（reference/world-travel.md）。这是「方案 3（离线钱包转账）」的客户端形态：
+    // 世界互联。这是「离线钱包转账」的客户端形态：
     // Entity 旅行正式花掉 OdinCoin；AI 只规划下一站。现实账变目前只经 Debug/编辑器接口注入。
     public interface IDestinations
     {
