@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Game.Presentation
 {
-    /// <summary>G32 环境声混音：六条循环轨，各自音量 + 一个总音量 + 几个预设。
+    /// <summary>环境声混音：六条循环轨，各自音量 + 一个总音量 + 几个预设。
     /// 有 Resources/Ambience/{id} 音效就用真实音效，没有就用代码合成的底噪兜底（AmbienceSynth）。
     /// 六条轨就是混音台的六根推子。</summary>
     public sealed class AmbienceMixer : MonoBehaviour

@@ -90,7 +90,7 @@ namespace Game.Presentation {
             if (!mixer) mixer = gameObject.AddComponent<AmbienceMixer>();
             settings = GetComponent<GameSettings>();
             if (!settings) settings = gameObject.AddComponent<GameSettings>();
-            settings.UiScaleChanged = (Action<float>)((s) => {
+            settings.UiScaleChanged = (s) => {
                 // 手机的字要大：界面比设置里的尺寸再放大 1.5 倍。
                 float k = MobileUi ? s * MobileUiScale : s;
                 bool port = MobileUi && Screen.height > Screen.width;
@@ -98,13 +98,13 @@ namespace Game.Presentation {
                     ? new Vector2Int(Mathf.RoundToInt(1080f / k), Mathf.RoundToInt(1920f / k))
                     : new Vector2Int(Mathf.RoundToInt(1920f / k), Mathf.RoundToInt(1080f / k));
                 if (MobileUi) panel.match = port ? 0f : 1f;
-            });
+            };
             settings.UiScaleChanged(settings.uiScale);
             // 换界面皮肤：切一次标签。改设置或进度里的「界面皮肤」就会用上。
-            settings.ThemeChanged = ((System.Action<int>)ApplyTheme);
+            settings.ThemeChanged = ApplyTheme;
             director = GetComponent<CameraDirector>();
             if (!director) director = gameObject.AddComponent<CameraDirector>();
-            director.StartScreen = (() => StartScreenVisible);
+            director.StartScreen = () => StartScreenVisible;
             leakTex = LeakTexture();
         }
 
@@ -507,9 +507,9 @@ namespace Game.Presentation {
             phoneAct.text = actTitle.text;
             // 锁屏上的天气：图标＋城市＋文字。
             var weather = WeatherService.Instance;
-            bool wof = weather != null && weather.HasData;
-            lockWeatherRow.EnableInClassList("hidden", !wof);
-            if (wof) {
+            bool hasWeather = weather != null && weather.HasData;
+            lockWeatherRow.EnableInClassList("hidden", !hasWeather);
+            if (hasWeather) {
                 lockGlyph.Set(WeatherService.Glyph(weather.Code), weather.IsDay);
                 lockWeather.text = weather.PlaceName + " " + weather.Short;
             }
@@ -557,7 +557,7 @@ namespace Game.Presentation {
 
         private void BuildPhone() {
             phoneScrim = Box(root, "phone-scrim", "hidden");
-            phoneScrim.RegisterCallback<PointerDownEvent>(_ => { ShowPhone(false); _.StopPropagation(); });
+            phoneScrim.RegisterCallback<PointerDownEvent>(e => { ShowPhone(false); e.StopPropagation(); });
 
             var wrap = Box(root, "phone-wrap");
             wrap.pickingMode = PickingMode.Ignore;
@@ -614,7 +614,7 @@ namespace Game.Presentation {
             lockWeather.AddToClassList("no-loc"); // 城市名是专名
 
             notif = Box(screen, "phone-notif", "hidden");
-            notif.RegisterCallback<ClickEvent>(_ => { OpenApp(6); _.StopPropagation(); });
+            notif.RegisterCallback<ClickEvent>(e => { OpenApp(6); e.StopPropagation(); });
             var notifHead = Box(notif, "phone-notif-head");
             notifHead.pickingMode = PickingMode.Ignore;
             var nicon = Box(notifHead, "phone-notif-icon");
@@ -626,7 +626,7 @@ namespace Game.Presentation {
             notifText = Text(notif, "phone-notif-text");
 
             var widget = Box(screen, "phone-widget");
-            widget.RegisterCallback<ClickEvent>(_ => { focusApp?.Show(true); _.StopPropagation(); });
+            widget.RegisterCallback<ClickEvent>(e => { focusApp?.Show(true); e.StopPropagation(); });
             pwRing = new RingProgress { Thickness = 4f };
             pwRing.AddToClassList("phone-widget-ring");
             widget.Add(pwRing);
@@ -639,7 +639,7 @@ namespace Game.Presentation {
             pwBtn = Box(widget, "phone-widget-btn");
             pwBtnIcon = new UiIcon(UiIcon.Kind.Play, 2.2f);
             pwBtn.Add(pwBtnIcon);
-            pwBtn.RegisterCallback<ClickEvent>(_ => { PomoMain(); _.StopPropagation(); });
+            pwBtn.RegisterCallback<ClickEvent>(e => { PomoMain(); e.StopPropagation(); });
 
             var grid = Box(screen, "phone-grid");
             App(grid, UiIcon.Kind.Globe, "小站", C(86, 148, 230), () => OpenApp(5));
@@ -698,10 +698,9 @@ namespace Game.Presentation {
             var tile = Box(app, "phone-app-tile");
             tile.pickingMode = PickingMode.Ignore;
             tile.style.backgroundColor = col;
-            var ic = new UiIcon(icon, 2.1f) { Tint = Color.white };
-            tile.Add(ic);
+            tile.Add(new UiIcon(icon, 2.1f) { Tint = Color.white });
             Text(app, "phone-app-label").text = label;
-            app.RegisterCallback<ClickEvent>(_ => { onClick(); _.StopPropagation(); });
+            app.RegisterCallback<ClickEvent>(e => { onClick(); e.StopPropagation(); });
             return app;
         }
 
@@ -834,7 +833,7 @@ namespace Game.Presentation {
             var btn = Box(parent, "start-btn", primary ? "primary-btn" : "glass");
             if (icon != UiIcon.Kind.None) btn.Add(new UiIcon(icon, 1.9f));
             Text(btn, "start-btn-label").text = label;
-            btn.RegisterCallback<ClickEvent>(_ => { onClick(); _.StopPropagation(); });
+            btn.RegisterCallback<ClickEvent>(e => { onClick(); e.StopPropagation(); });
             return btn;
         }
 
@@ -1040,9 +1039,9 @@ namespace Game.Presentation {
             lensLayer.style.display = on ? DisplayStyle.Flex : DisplayStyle.None;
             if (!on) return;
 
-            var life = Services.Get<IRoomLights>();
+            var lights = Services.Get<IRoomLights>();
             // 太阳越高越偏暖，夜里偏冷蓝。
-            float v = life != null ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-4f, 10f, life.SunElevation)) : 1f;
+            float v = lights != null ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-4f, 10f, lights.SunElevation)) : 1f;
             float t = Time.unscaledTime;
             Color light = new Color(1f, 0.72f, 0.45f), shadow = new Color(0.35f, 0.6f, 1f), cool = new Color(0.7f, 0.4f, 1f);
             Color[] tints = {

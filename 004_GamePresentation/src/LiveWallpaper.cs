@@ -26,7 +26,7 @@ namespace Game.Presentation
         public readonly List<Pack> Official = new List<Pack> { new Pack { id = Live, label = "我的 Rusk", desc = "她现在的样子，跟着游戏里的时间变。", kind = Kind.Live } };
         public readonly List<Pack> Mine = new List<Pack>();
         /// The four 做好了的 loops, one per slot; null = not recorded yet.
-        readonly Meta[] metas = new Meta[LiveW4];
+        readonly Meta[] metas = new Meta[SlotCount];
         UserList userList = new UserList();
 
         /// Both the preview and every recording come from this rig's own camera.
@@ -165,7 +165,7 @@ namespace Game.Presentation
             }
             catch (Exception e) { Debug.LogWarning("[Wallpaper] " + e.Message); }
             // dir must be set before the recordings and the user list are read.
-            for (int s = 0; s < LiveW4; s++) metas[s] = LoadMeta(s);
+            for (int s = 0; s < SlotCount; s++) metas[s] = LoadMeta(s);
             LoadCatalog();
             LoadUser();
 
@@ -185,7 +185,7 @@ namespace Game.Presentation
             RefreshApplied();
         }
 
-        const int LiveW4 = 4;
+        const int SlotCount = 4;
         void OnDestroy()
         {
             if (Instance == this) Instance = null;
@@ -240,10 +240,10 @@ namespace Game.Presentation
             // Searches outward by distance, forward before backward. For slot 1 with only slot 3
             // recorded, d=1 tries 2 and then 0, and d=2 finds 3. Returns -1 only when no slot has
             // a recording.
-            for (int d = 1; d < LiveW4; d++)
+            for (int d = 1; d < SlotCount; d++)
             {
-                if (metas[(slot + d) % LiveW4] != null) return (slot + d) % LiveW4;
-                if (metas[(slot + LiveW4 - d) % LiveW4] != null) return (slot + LiveW4 - d) % LiveW4;
+                if (metas[(slot + d) % SlotCount] != null) return (slot + d) % SlotCount;
+                if (metas[(slot + SlotCount - d) % SlotCount] != null) return (slot + SlotCount - d) % SlotCount;
             }
             return -1;
         }
@@ -423,9 +423,9 @@ namespace Game.Presentation
                         Directory.CreateDirectory(Path.GetDirectoryName(p));
                         using (Stream s = en.Open())
                         using (FileStream o = File.Create(p)) s.CopyTo(o);
-                        string e = Path.GetExtension(rel).ToLowerInvariant();
-                        if (Array.IndexOf(VideoExt, e) >= 0) videos.Add(rel);
-                        else if (Array.IndexOf(ImageExt, e) >= 0) images.Add(rel);
+                        string ext = Path.GetExtension(rel).ToLowerInvariant();
+                        if (Array.IndexOf(VideoExt, ext) >= 0) videos.Add(rel);
+                        else if (Array.IndexOf(ImageExt, ext) >= 0) images.Add(rel);
                         else if (en.Name.Equals("index.html", StringComparison.OrdinalIgnoreCase))
                         {
                             // The shallowest index.html wins. "site/index.html" (2 parts) replaces
@@ -940,7 +940,7 @@ namespace Game.Presentation
                   .Append(",\"slot\":\"").Append(Slots[FixedSlot]).Append("\",\"slots\":{");
                 // NearestLive(0) >= 0 above means at least one slot is recorded, so every s here
                 // is a valid index.
-                for (int i = 0; i < LiveW4; i++)
+                for (int i = 0; i < SlotCount; i++)
                 {
                     int s = NearestLive(i);
                     Meta m = metas[s];
@@ -1025,7 +1025,7 @@ namespace Game.Presentation
             Pack still = Official.Find(p => !p.live && p.ready);
             // There are always four entries, keyed by Slots. A slot with nothing usable is written
             // as null.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SlotCount; i++)
             {
                 if (i > 0) sb.Append(',');
                 sb.Append('"').Append(Slots[i]).Append("\":");

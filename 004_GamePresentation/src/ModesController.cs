@@ -7,7 +7,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace Game.Presentation
 {
-    /// <summary>G14 场景模式。
+    /// <summary>场景模式。
     ///
     /// 【我在忙】B：开了以后她不发消息、不弹提示，消息先攒着；结束时弹一条提示。
     ///

@@ -43,7 +43,7 @@ namespace Game.Presentation
         private MusicCoverCam cam;
         private Texture shownImage;
         private string listSig = "";
-        // ----- 主题色 / 律动风格（④）-----
+        // ----- 主题色 / 律动风格 -----
         private sealed class Theme
         {
             public string name;
@@ -108,11 +108,11 @@ namespace Game.Presentation
             sub = Ui.Text(root, "", "pm-sub");
 
             progBar = Ui.Box(root, "pm-prog");
-            var dashes = Ui.Box(progBar, "pm-dashes");
-            dashes.pickingMode = PickingMode.Ignore;
+            var dashRow = Ui.Box(progBar, "pm-dashes");
+            dashRow.pickingMode = PickingMode.Ignore;
             for (int i = 0; i < this.dashes.Length; i++)
             {
-                var dash = Ui.Box(dashes, "pm-dash");
+                var dash = Ui.Box(dashRow, "pm-dash");
                 dash.pickingMode = PickingMode.Ignore;
                 // Alternating ±12° tilt gives the dashed look.
                 dash.style.rotate = new StyleRotate(new Rotate(new Angle(i % 2 == 0 ? -12f : 12f)));
@@ -539,13 +539,13 @@ namespace Game.Presentation
                     // Gives the centre of the nearest dot in this row. Odd rows shift by 6px, so
                     // their centres sit at x=0, 12, 24… and even rows at 6, 18, 30… For example,
                     // on an odd row x=5 gives floor(11/12)=0, so the centre is at 0.
-                    float cx_ = Mathf.Floor((x + off) / SP) * SP + SP * 0.5f - off;
+                    float cx = Mathf.Floor((x + off) / SP) * SP + SP * 0.5f - off;
                     float cy = row * SP + SP * 0.5f;
                     // The radius depends only on height. At v=0.5 it is 0.6. At v=0.25,
                     // |v-0.5|*2=0.5, smoothstep gives 0.5, so r≈2.46. At either edge it reaches
                     // 4.32.
                     float r = Mathf.Lerp(0.6f, 4.32f, Mathf.SmoothStep(0f, 1f, Mathf.Abs(v - 0.5f) * 2f));
-                    float d = Mathf.Sqrt((x - cx_) * (x - cx_) + (y - cy) * (y - cy));
+                    float d = Mathf.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
                     // A pixel exactly on the dot edge (d=r) gets half the dot colour. Coverage
                     // falls to zero half a pixel outside the edge.
                     float cov = Mathf.Clamp01(r - d + 0.5f);   // 抗锯齿

@@ -182,8 +182,8 @@ namespace Game.Presentation
         {
             pos = default; rot = Quaternion.identity; fov = 50;
             var her = Registry<ICharacter>.First;
-            var dir = Object.FindFirstObjectByType<CameraDirector>();
-            if (her == null || !her.Body || !her.Head || dir == null) return false;
+            var director = Object.FindFirstObjectByType<CameraDirector>();
+            if (her == null || !her.Body || !her.Head || director == null) return false;
 
             // ── 参考点：人形骨骼的关节点
             var an = her.Animator;
@@ -215,15 +215,14 @@ namespace Game.Presentation
             float bodyH = max.y - min.y;
 
             // 她面朝的水平方向
-            var win = her.Body.forward; win.y = 0; win.Normalize();
+            var facing = her.Body.forward; facing.y = 0; facing.Normalize();
             bool cutaway = prefer == "back";    // "back"：从背后绕圈找机位
             // "back" clears prefer, so all fixed shots and the rear rings are both tried.
             if (cutaway) prefer = null;
 
             // ── 候选位置：场景里的固定机位（跳过 cutaway 机位）
             var cands = new System.Collections.Generic.List<(Vector3 p, string label)>();
-            var shots = dir.shots;
-            foreach (var s in shots)
+            foreach (var s in director.shots)
             {
                 if (s.cutaway) continue;
                 // With a non-back prefer, ring positions are skipped. If no shot has that id,
@@ -242,7 +241,7 @@ namespace Game.Presentation
                     foreach (float d in dist)
                     {
                         // 把她面朝的方向绕竖轴转 ring，相机放在这个方向上 d 米处
-                        var dir2 = Quaternion.Euler(0, ring, 0) * win;
+                        var dir2 = Quaternion.Euler(0, ring, 0) * facing;
                         var cp = new Vector3(center.x, 0, center.z) + dir2 * d;
                         // The camera sits 5 cm below the head, clamped to 0.5–1.9 m.
                         cp.y = Mathf.Clamp(head.y - 0.05f, 0.5f, 1.9f);
@@ -252,14 +251,14 @@ namespace Game.Presentation
             }
 
             // ── 遮挡检查点：头、身体上方，以及胸、腰、小腿和双手
-            var cams = new System.Collections.Generic.List<Vector3> { head, her.Body.position + Vector3.up * 0.25f };
+            var checkPoints = new System.Collections.Generic.List<Vector3> { head, her.Body.position + Vector3.up * 0.25f };
             if (an && an.isHuman)
                 foreach (var b in new[] { HumanBodyBones.Chest, HumanBodyBones.Hips,
                                           HumanBodyBones.LeftLowerLeg, HumanBodyBones.RightLowerLeg,
                                           HumanBodyBones.LeftHand, HumanBodyBones.RightHand })
                 {
                     var t = an.GetBoneTransform(b);
-                    if (t) cams.Add(t.position);
+                    if (t) checkPoints.Add(t.position);
                 }
 
             var root = her.Body.root;
@@ -277,7 +276,7 @@ namespace Game.Presentation
 
                 // 「正面」判据：从她指向镜头的方向越接近她面朝的方向越好
                 var toGlass = new Vector3(-toHer.x, 0, -toHer.z).normalized;
-                float face = Vector3.Dot(win, toGlass);
+                float face = Vector3.Dot(facing, toGlass);
                 // cutaway：反面判据
                 if (cutaway) face = -face;
                 // 距离越接近 2 米越好
@@ -285,7 +284,7 @@ namespace Game.Presentation
 
                 // 挡视线：从镜头到每个检查点射一条线，擦过她以外的碰撞体就算挡到
                 int blocked = 0;
-                foreach (var tp in cams)
+                foreach (var tp in checkPoints)
                 {
                     var d2 = tp - cp; float d2m = d2.magnitude;
                     // RaycastAll is needed because the first hit may be her own collider. The ray
@@ -312,7 +311,7 @@ namespace Game.Presentation
             var aimPt = center + Vector3.up * (bodyH * 0.10f);
             rot = Quaternion.LookRotation(aimPt - pos);
             var inv = Quaternion.Inverse(rot);
-            float t4 = 0.10f;
+            float tanHalf = 0.10f;
             foreach (var tp in keys)
             {
                 var c = inv * (tp - pos);
@@ -321,19 +320,19 @@ namespace Game.Presentation
                 if (c.z < 0.2f) continue;
                 // Each ratio is a vertical half-angle tangent; dividing the horizontal one by
                 // aspect converts it to vertical. For c = (0.3, 0.5, 2.0) at aspect 0.4615:
-                // vertical 0.25, horizontal 0.325, so t4 = 0.325.
-                t4 = Mathf.Max(t4, Mathf.Abs(c.y) / c.z, Mathf.Abs(c.x) / c.z / aspect);
+                // vertical 0.25, horizontal 0.325, so tanHalf = 0.325.
+                tanHalf = Mathf.Max(tanHalf, Mathf.Abs(c.y) / c.z, Mathf.Abs(c.x) / c.z / aspect);
             }
             // 包围盒底部也要在画面内
             {
                 var f = inv * (new Vector3(center.x, min.y, center.z) - pos);
-                if (f.z > 0.2f) t4 = Mathf.Max(t4, Mathf.Abs(f.y) / f.z);
+                if (f.z > 0.2f) tanHalf = Mathf.Max(tanHalf, Mathf.Abs(f.y) / f.z);
             }
             // This adds a 22% margin on the tangent.
-            t4 *= 1.22f;
-            // t4 = 0.325 × 1.22 = 0.3965 gives 2·atan ≈ 43.3°. The result is always clamped to
+            tanHalf *= 1.22f;
+            // tanHalf = 0.325 × 1.22 = 0.3965 gives 2·atan ≈ 43.3°. The result is always clamped to
             // 24–82°.
-            fov = Mathf.Clamp(2 * Mathf.Atan(t4) * Mathf.Rad2Deg, 24f, 82f);
+            fov = Mathf.Clamp(2 * Mathf.Atan(tanHalf) * Mathf.Rad2Deg, 24f, 82f);
             return true;
         }
     }

@@ -272,8 +272,7 @@ namespace Game.Presentation
                 if (!HasPlace || !HasData) return "";
                 // Always in Celsius with the untranslated label, whatever the display setting.
                 var r = $"对方在{PlaceName}，现在 {Mathf.RoundToInt(Temp)}°C {Label(Code)}，体感 {Mathf.RoundToInt(Feels)}°C";
-                var all = Days();
-                foreach (var d in all)
+                foreach (var d in Days())
                 {
                     if (d.date == LocalNow.Date) r += $"；今天接下来 {Mathf.RoundToInt(d.lo)}～{Mathf.RoundToInt(d.hi)}°C，{Label(d.code)}，{RainWords(d.rain)}";
                     else if (d.date == LocalNow.Date.AddDays(1)) r += $"；明天 {Mathf.RoundToInt(d.lo)}～{Mathf.RoundToInt(d.hi)}°C，{Label(d.code)}，{RainWords(d.rain)}";
