@@ -26,12 +26,12 @@ namespace Game.Presentation.UI
         public AccountSheet(VisualElement parent)
         {
             Root = Ui.Box(parent, "acc-root", "hidden");
-            Root.RegisterCallback<ClickEvent>(_ => { Show(false); _.StopPropagation(); });
+            Root.RegisterCallback<ClickEvent>(e => { Show(false); e.StopPropagation(); });
 
             card = Ui.Box(Root, "acc-card");
             // Without this, every click inside the card would bubble up to Root and close the
             // sheet.
-            card.RegisterCallback<ClickEvent>(_ => _.StopPropagation());
+            card.RegisterCallback<ClickEvent>(e => e.StopPropagation());
             var head = Ui.Box(card, "acc-head");
             title = Ui.Text(head, "", "acc-title");
             Ui.Button(head, () => Show(false), "acc-close")
@@ -72,10 +72,10 @@ namespace Game.Presentation.UI
             password = Field(outView, "密码（至少 8 位）", true);
             // This runs in the trickle-down phase, so the key is seen before the field handles it.
             // Return, keypad Enter or a newline character all submit.
-            password.RegisterCallback<KeyDownEvent>(_ =>
+            password.RegisterCallback<KeyDownEvent>(e =>
             {
-                if (_.keyCode == KeyCode.Return || _.keyCode == KeyCode.KeypadEnter || _.character == '\n')
-                { Submit(); _.StopPropagation(); }
+                if (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter || e.character == '\n')
+                { Submit(); e.StopPropagation(); }
             }, TrickleDown.TrickleDown);
             submit = Ui.Button(outView, Submit, "acc-primary");
             submitLabel = Ui.Text(submit, "登录", "acc-btn-label");
@@ -180,27 +180,27 @@ namespace Game.Presentation.UI
         {
             if (!Open) return;
             var acc = Acc;
-            bool sgn = acc is { SignedIn: true };
+            bool signedIn = acc is { SignedIn: true };
             bool busy = acc is { Busy: true };
             bool delArm = Time.unscaledTime < delUntil;
             // Refresh repaints only when this signature changes. For example,
             // "True|False|False|True|…" means signed in, idle, with delete armed. Setting sig to
             // "" forces the next call to repaint.
-            string so = $"{sgn}|{busy}|{register}|{delArm}|{(acc != null ? acc.Status + acc.Nick + acc.FriendCode + acc.Email : "")}";
-            if (so == sig) return;
+            string next = $"{signedIn}|{busy}|{register}|{delArm}|{(acc != null ? acc.Status + acc.Nick + acc.FriendCode + acc.Email : "")}";
+            if (next == sig) return;
             // True here means the previous paint was already signed in. The nickname and password
             // fields are therefore overwritten only on the switch into the signed-in view, not
             // while the player is typing.
-            bool firstPaint = sig.StartsWith("True");   // 前回の 描画も ログイン中 だったか
-            sig = so;
+            bool wasSignedIn = sig.StartsWith("True");   // 前回の 描画も ログイン中 だったか
+            sig = next;
 
-            title.text = sgn ? "我的账号" : "登录 / 注册";
-            outView.EnableInClassList("hidden", sgn);
-            inView.EnableInClassList("hidden", !sgn);
+            title.text = signedIn ? "我的账号" : "登录 / 注册";
+            outView.EnableInClassList("hidden", signedIn);
+            inView.EnableInClassList("hidden", !signedIn);
             status.text = acc?.Status ?? "";
             status.EnableInClassList("hidden", status.text.Length == 0);
 
-            if (!sgn)
+            if (!signedIn)
             {
                 // The Google wait is detected only from the status wording. If that text stops
                 // containing this word, the cancel button never shows.
@@ -217,7 +217,7 @@ namespace Game.Presentation.UI
             else
             {
                 // 入力中の 昵称を 書き直して 邪魔しない(ログイン表示に 切り替わった ときだけ 入れる)。
-                if (!firstPaint) { nick.value = acc.Nick; password.value = ""; }
+                if (!wasSignedIn) { nick.value = acc.Nick; password.value = ""; }
                 // An empty nickname shows "?".
                 avatarText.text = acc.Nick.Length > 0 ? acc.Nick.Substring(0, 1) : "?";
                 avatar.style.backgroundColor = PhoneFriendsApp.AvatarColor(acc.UserId, 0);

@@ -28,8 +28,8 @@ namespace Game.Presentation.UI
             root = Ui.Box(parent, "rp-root", "hidden");
             // Only a click on the backdrop itself closes the sheet. Clicks and presses are stopped
             // here so they don't reach the parent.
-            root.RegisterCallback<ClickEvent>(_ => { if (_.target == root) Show(false); _.StopPropagation(); });
-            root.RegisterCallback<PointerDownEvent>(_ => _.StopPropagation());
+            root.RegisterCallback<ClickEvent>(e => { if (e.target == root) Show(false); e.StopPropagation(); });
+            root.RegisterCallback<PointerDownEvent>(e => e.StopPropagation());
 
             card = Ui.Box(root, "rp-card");
             Ui.Text(card, "举报这条 AI 回复", "rp-title");
@@ -107,18 +107,18 @@ namespace Game.Presentation.UI
             Vector2 start = default;
             IVisualElementScheduledItem job = null;
             bool down = false;
-            el.RegisterCallback<PointerDownEvent>(_ =>
+            el.RegisterCallback<PointerDownEvent>(e =>
             {
-                if (_.button == 1) { action(); _.StopPropagation(); return; }   // Windows は 右クリック
-                if (_.button != 0) return;
+                if (e.button == 1) { action(); e.StopPropagation(); return; }   // Windows は 右クリック
+                if (e.button != 0) return;
                 down = true;
-                start = _.position;
+                start = e.position;
                 // Any earlier pending timer is paused first, so one press fires at most once.
                 job?.Pause();
                 job = el.schedule.Execute(() => { if (down) { down = false; action(); } });
                 job.ExecuteLater((long)Delay);
             });
-            el.RegisterCallback<PointerMoveEvent>(_ => { if (down && ((Vector2)_.position - start).sqrMagnitude > Slop * Slop) { down = false; job?.Pause(); } });
+            el.RegisterCallback<PointerMoveEvent>(e => { if (down && ((Vector2)e.position - start).sqrMagnitude > Slop * Slop) { down = false; job?.Pause(); } });
             el.RegisterCallback<PointerUpEvent>(_ => { down = false; job?.Pause(); });
             el.RegisterCallback<PointerLeaveEvent>(_ => { down = false; job?.Pause(); });
             el.RegisterCallback<PointerCancelEvent>(_ => { down = false; job?.Pause(); });

@@ -126,12 +126,11 @@ namespace Game.Presentation.UI
             buyBtn.SetEnabled(store != null && store.Ready && !store.Busy);
 
             // A non-empty store status replaces the platform renewal note.
-            string s = store == null ? Loc.T("这个版本还不能开通会员。")
-                     : !string.IsNullOrEmpty(store.Status) ? store.Status
-                     : Loc.T(GameHudView.IsWeb ? "按月自动续订，随时可以取消。"
-                           : GameHudView.IsIOS ? "按月自动续订，随时可以在 App Store 取消。"
-                           :                     "按月自动续订，随时可以在 Google Play 取消。");
-            note.text = s;
+            note.text = store == null ? Loc.T("这个版本还不能开通会员。")
+                      : !string.IsNullOrEmpty(store.Status) ? store.Status
+                      : Loc.T(GameHudView.IsWeb ? "按月自动续订，随时可以取消。"
+                            : GameHudView.IsIOS ? "按月自动续订，随时可以在 App Store 取消。"
+                            :                     "按月自动续订，随时可以在 Google Play 取消。");
 
             // The ✓ marks the subtitle as already replaced, so repeated refreshes leave it as is.
             // An empty subtitle is never filled here.

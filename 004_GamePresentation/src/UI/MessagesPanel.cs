@@ -113,9 +113,9 @@ namespace Game.Presentation.UI
             subRow.style.opacity = 0.8f;
             Ui.Text(subRow, "会员", "foot-note");
             Ui.Text(subRow, "·", "foot-note").style.marginLeft = 6f;
-            var fx = Ui.Button(subRow, () => Store?.Manage(), "link-btn");
-            fx.style.marginLeft = 6f;
-            Ui.Text(fx, "管理订阅", "link-label");
+            var manage = Ui.Button(subRow, () => Store?.Manage(), "link-btn");
+            manage.style.marginLeft = 6f;
+            Ui.Text(manage, "管理订阅", "link-label");
 
             if (Debug.isDebugBuild)
             {
@@ -268,15 +268,14 @@ namespace Game.Presentation.UI
                     if (tray != null)
                         foreach (string id in Stickers.Ids)
                         {
-                            string pick = id;
-                            var tex = Sticker(pick);
+                            var tex = Sticker(id);
                             if (!tex) continue;   // 贴纸图丢了就不摆
                             var pk = Ui.Box(tray, "msg-sticker-pick");
                             pk.style.backgroundImage = new StyleBackground(tex);
-                            pk.tooltip = Stickers.Label(pick);
+                            pk.tooltip = Stickers.Label(id);
                             pk.RegisterCallback<ClickEvent>(e =>
                             {
-                                if (M != null && M.ReplySticker(idx, pick)) { sig = ""; Refresh(); }
+                                if (M != null && M.ReplySticker(idx, id)) { sig = ""; Refresh(); }
                                 e.StopPropagation();
                             });
                         }

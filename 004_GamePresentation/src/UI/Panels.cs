@@ -79,9 +79,9 @@ namespace Game.Presentation.UI
             task.RegisterCallback<FocusInEvent>(_ => GameInput.TextInputActive = true);
             task.RegisterCallback<FocusOutEvent>(_ => GameInput.TextInputActive = false);
 
-            var info2 = Ui.Box(Root, "pomo-info");
-            Ui.Icon(info2, UiIcon.Kind.Clock, "pomo-info-icon", 1.9f);
-            info = Ui.Text(info2, "", "pomo-info-text");
+            var infoRow = Ui.Box(Root, "pomo-info");
+            Ui.Icon(infoRow, UiIcon.Kind.Clock, "pomo-info-icon", 1.9f);
+            info = Ui.Text(infoRow, "", "pomo-info-text");
 
             // rounds-per-long-break signal dots (sized from config in Refresh)
             dots = Ui.Box(Root, "pomo-dots");
@@ -96,9 +96,9 @@ namespace Game.Presentation.UI
             if (!GameHudView.MobileUi && !GameHudView.IsWeb)
                 Ui.TextButton(buttons, "小窗模式", () => mini?.Invoke(), UiIcon.Kind.MiniWindow, "secondary-btn");
 
-            var foot2 = Ui.Box(Root, "pomo-foot");
-            foot = Ui.Text(foot2, "专注计时使用真实时间", "foot-note");
-            endLink = Ui.Button(foot2, () => Pomo?.Stop(), "link-btn");
+            var footRow = Ui.Box(Root, "pomo-foot");
+            foot = Ui.Text(footRow, "专注计时使用真实时间", "foot-note");
+            endLink = Ui.Button(footRow, () => Pomo?.Stop(), "link-btn");
             Ui.Text(endLink, "结束本轮", "link-label");
         }
 
@@ -157,11 +157,11 @@ namespace Game.Presentation.UI
             }
             // With 4 rounds and Completed = 6, two dots are lit. With Completed = 4 in a long
             // break, all four are lit instead of none.
-            int sig = p.Completed % rounds;
+            int lit = p.Completed % rounds;
             // right after the final round's focus (Completed already counted)
-            if (sig == 0 && p.Completed > 0 && p.Phase == PomodoroPhase.LongBreak) sig = rounds;
+            if (lit == 0 && p.Completed > 0 && p.Phase == PomodoroPhase.LongBreak) lit = rounds;
             for (int i = 0; i < dotList.Count; i++)
-                dotList[i].EnableInClassList("on", i < sig);
+                dotList[i].EnableInClassList("on", i < lit);
             done.text = $"今日完成 {p.Completed} 个番茄";
 
             if (!active)

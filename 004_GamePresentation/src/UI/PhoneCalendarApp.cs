@@ -109,8 +109,8 @@ namespace Game.Presentation.UI
             grid.Clear();
             var first = new DateTime(shown.Year, shown.Month, 1);
             // 周一起排
-            var monday = (7 + (int)first.DayOfWeek - 1) % 7;
-            var start = first.AddDays(-monday);
+            var sinceMonday = (7 + (int)first.DayOfWeek - 1) % 7;
+            var start = first.AddDays(-sinceMonday);
             // 42 cells are six weeks, enough for any month.
             for (int i = 0; i < 42; i++)
             {

@@ -94,7 +94,7 @@ namespace Game.Presentation.UI
             {
                 // ========================== 壁纸 ==========================
                 case 0:
-                    Grid(PhoneLook.Walls, "phone.wall", "pd-card-wall", (card, it) =>
+                    Grid(PhoneLook.Walls, PhoneLook.KWall, "pd-card-wall", (card, it) =>
                     {
                         var tex = look.WallTexture(it);
                         var thumb = Ui.Box(card, "pd-wall-img");
@@ -108,7 +108,7 @@ namespace Game.Presentation.UI
                 // ========================== 手机壳 ==========================
                 case 1:
                     Ui.Text(content, "手机壳", "pd-section");
-                    Grid(PhoneLook.Cases, "phone.case", "pd-card-case", (card, it) =>
+                    Grid(PhoneLook.Cases, PhoneLook.KCase, "pd-card-case", (card, it) =>
                     {
                         var body = Ui.Box(card, "pd-case-sw");
                         body.pickingMode = PickingMode.Ignore;
@@ -129,7 +129,7 @@ namespace Game.Presentation.UI
                         shot.pickingMode = PickingMode.Ignore;
                     });
                     Ui.Text(content, "边框", "pd-section");
-                    Grid(PhoneLook.Frames, "phone.frame", "pd-card-case", (card, it) =>
+                    Grid(PhoneLook.Frames, PhoneLook.KFrame, "pd-card-case", (card, it) =>
                     {
                         var f = Ui.Box(card, "pd-frame-sw");
                         f.pickingMode = PickingMode.Ignore;
@@ -148,17 +148,17 @@ namespace Game.Presentation.UI
                 // ========================== 界面 ==========================
                 case 2:
                     Ui.Text(content, "整体风格", "pd-section");
-                    Grid(PhoneLook.Themes, "phone.theme", "pd-card-ui", (card, it) => MiniLock(card, it.id));
+                    Grid(PhoneLook.Themes, PhoneLook.KTheme, "pd-card-ui", (card, it) => MiniLock(card, it.id));
                     Ui.Text(content, "图标风格", "pd-section");
-                    Grid(PhoneLook.UiStyles, "phone.ui", "pd-card-ui", (card, it) => MiniTiles(card, it.id, "round"));
+                    Grid(PhoneLook.UiStyles, PhoneLook.KUi, "pd-card-ui", (card, it) => MiniTiles(card, it.id, "round"));
                     Ui.Text(content, "图标形状", "pd-section");
-                    Grid(PhoneLook.Shapes, "phone.shape", "pd-card-ui", (card, it) =>
-                        MiniTiles(card, PhoneLook.UiStyles[PhoneLook.Get("phone.ui", PhoneLook.UiStyles)].id, it.id));
+                    Grid(PhoneLook.Shapes, PhoneLook.KShape, "pd-card-ui", (card, it) =>
+                        MiniTiles(card, PhoneLook.UiStyles[PhoneLook.Get(PhoneLook.KUi, PhoneLook.UiStyles)].id, it.id));
                     break;
 
                 // ========================== 挂件 ==========================
                 case 3:
-                    Grid(PhoneLook.Charms, "phone.charm", "pd-card-charm", (card, it) =>
+                    Grid(PhoneLook.Charms, PhoneLook.KCharm, "pd-card-charm", (card, it) =>
                     {
                         if (it.id == "none")
                         {

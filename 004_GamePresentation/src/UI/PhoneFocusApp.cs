@@ -421,14 +421,14 @@ namespace Game.Presentation.UI
                 dots.Clear(); dotList.Clear();
                 for (int i = 0; i < rounds; i++) dotList.Add(Ui.Box(dots, "fc-dot"));
             }
-            int done = p.Completed % rounds;
+            int lit = p.Completed % rounds;
             // Without this, the modulo would show no pips during the long break itself. With 4
             // rounds and Completed 8 in LongBreak, 8 % 4 = 0 becomes 4, so every pip is lit.
-            if (done == 0 && p.Completed > 0 && p.Phase == PomodoroPhase.LongBreak) done = rounds;
+            if (lit == 0 && p.Completed > 0 && p.Phase == PomodoroPhase.LongBreak) lit = rounds;
             for (int i = 0; i < dotList.Count; i++)
             {
-                dotList[i].EnableInClassList("on", i < done);
-                dotList[i].style.backgroundColor = i < done ? dotOn : dotOff;
+                dotList[i].EnableInClassList("on", i < lit);
+                dotList[i].style.backgroundColor = i < lit ? dotOn : dotOff;
             }
             this.done.text = Game.Core.Loc.F("今天完成 {0} 个番茄", p.Completed);
 

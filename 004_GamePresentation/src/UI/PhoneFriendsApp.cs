@@ -71,9 +71,9 @@ namespace Game.Presentation.UI
             listScroll = new ScrollView(ScrollViewMode.Vertical);
             listScroll.AddToClassList("pf-scroll");
             listView.Add(listScroll);
-            VisualElement cnt = listScroll.contentContainer;
+            VisualElement content = listScroll.contentContainer;
 
-            onlineCard = Ui.Box(cnt, new[] { "pf-card" });
+            onlineCard = Ui.Box(content, new[] { "pf-card" });
             VisualElement codeRow = Ui.Box(onlineCard, new[] { "pf-row" });
             Ui.Text(codeRow, "我的好友码", new[] { "pf-card-label" });
             myCode = Ui.Text(codeRow, "", new[] { "pf-code", "no-loc" });
@@ -94,11 +94,11 @@ namespace Game.Presentation.UI
             }, TrickleDown.TrickleDown);
             Ui.Text(Ui.Button(addRow, AddCode, new[] { "pf-chip", "pf-chip-main" }), "添加", new[] { "pf-chip-text" });
 
-            offlineCard = Ui.Box(cnt, new[] { "pf-card", "hidden" });
+            offlineCard = Ui.Box(content, new[] { "pf-card", "hidden" });
             Ui.Text(offlineCard, "登录以后可以用好友码加其他玩家，互相发消息。AI 好友不用登录也能聊。", new[] { "pf-card-text" });
             Ui.Text(Ui.Button(offlineCard, () => openAccount?.Invoke(), new[] { "pf-chip", "pf-chip-main", "pf-chip-wide" }), "登录 / 注册", new[] { "pf-chip-text" });
 
-            sections = Ui.Box(cnt, new[] { "pf-sections" });
+            sections = Ui.Box(content, new[] { "pf-sections" });
 
             // 聊天页
             chatView = Ui.Box(root, new[] { "pf-view", "hidden" });
@@ -294,7 +294,7 @@ namespace Game.Presentation.UI
             if (online && acc != null)
             {
                 // 按账号定一个头像颜色
-                accountLabel.parent.style.backgroundColor = (StyleColor)AvatarColor(acc.UserId, 0);
+                accountLabel.parent.style.backgroundColor = AvatarColor(acc.UserId, 0);
             }
             else
             {

@@ -9,14 +9,14 @@ namespace Game.Presentation.UI
     /// <summary>抽屉外观：手机的壁纸、壳、边框、主题、图标风格、图标形状和挂件。</summary>
     public sealed class PhoneLook
     {
-        /// <summary>纯数据表：id 用来存档，色值自己定（WW9）。</summary>
+        /// <summary>纯数据表：id 用来存档，色值自己定。</summary>
         public sealed class Item
         {
             /// <summary>
             /// pat is null for plain cases, and PatternTexture returns null for them.
             /// </summary>
             public string id, name, pat;
-            public bool member; // 会员项（WZ1）
+            public bool member; // 会员项
             public Color a, b;  // 两端色/图标色
         }
 
@@ -25,7 +25,7 @@ namespace Game.Presentation.UI
         /// day and night wallpaper.
         /// </summary>
         public static readonly Item[] Walls = {
-            new Item { id = "earth", name = "地球" },                                              // 保留默认（WW9）
+            new Item { id = "earth", name = "地球" },                                              // 保留默认
             new Item { id = "dots", name = "樱粉网点", a = new Color(.98f, .8f, .86f), b = new Color(.93f, .62f, .74f) },
             new Item { id = "dusk", name = "晚霞", a = new Color(.99f, .72f, .55f), b = new Color(.46f, .36f, .72f) },
             new Item { id = "stars", name = "星空", a = new Color(.1f, .12f, .3f), b = new Color(.02f, .02f, .08f) },
@@ -122,7 +122,7 @@ namespace Game.Presentation.UI
         private readonly VisualElement[] keys;
         public readonly PhoneCharm Charm;
         private readonly StyleBackground dayDefault;
-        // 平铺过的 app 槽：跟主屏的圆角一起变（WX9）
+        // 平铺过的 app 槽：跟主屏的圆角一起变
         private readonly List<(VisualElement el, UiIcon icon, Color c)> tiles = new List<(VisualElement, UiIcon, Color)>();
         private readonly Dictionary<string, Texture2D> wallCache = new Dictionary<string, Texture2D>();
         /// <summary>
@@ -147,9 +147,9 @@ namespace Game.Presentation.UI
                 tiles.Add((t, t.Q<UiIcon>(), t.style.backgroundColor.value)));
             Charm = new PhoneCharm();
             Charm.AddToClassList("phone-charm");
-            Charm.pickingMode = PickingMode.Ignore; // 不挡抽屉按钮（WX0）
-            holder.Add(Charm);                      // holder 是身子和按键共同的父级，相对屏幕不动（WQ3）
-            // 形状跟着尺寸走（同 UiUtil.SetRadius）（WX7）
+            Charm.pickingMode = PickingMode.Ignore; // 不挡抽屉按钮
+            holder.Add(Charm);                      // holder 是身子和按键共同的父级，相对屏幕不动
+            // 形状跟着尺寸走（同 UiUtil.SetRadius）
             holder.RegisterCallback<GeometryChangedEvent>(_ => ApplyShape());
             ApplyAll();
         }
@@ -160,7 +160,7 @@ namespace Game.Presentation.UI
             // An unknown saved id and a member item the player can no longer use both resolve to
             // index 0. So the first entry of every table must be a non-member default. An empty
             // table throws at list[0].
-            for (int i = 0; i < list.Length; i++) if (list[i].id == id) return Member.Locked(list[i].member) ? 0 : i; // 失效回默认（WZ3）
+            for (int i = 0; i < list.Length; i++) if (list[i].id == id) return Member.Locked(list[i].member) ? 0 : i; // 失效回默认
             return 0;
         }
 
@@ -171,7 +171,7 @@ namespace Game.Presentation.UI
             Persistence.SetString(key, list[Mathf.Clamp(i, 0, list.Length - 1)].id);
             ApplyAll();
             // Runs after ApplyAll, so the charm has already been swapped when it swings.
-            if (key == KCharm) Charm.Kick(90f); // 挂上就晃一下给反馈（WX1）
+            if (key == KCharm) Charm.Kick(90f); // 挂上就晃一下给反馈
         }
 
         public void ApplyAll()
@@ -180,8 +180,8 @@ namespace Game.Presentation.UI
         }
 
         /// <summary>
-        /// 主屏壁纸纹理；"earth" 返回 null，表示保留场景默认（WX4，WW9）。
-        /// 网点/晚霞/星空按尺寸程序生成（WX10），其余按 id 从 Resources 读取，读过的都缓存。
+        /// 主屏壁纸纹理；"earth" 返回 null，表示保留场景默认。
+        /// 网点/晚霞/星空按尺寸程序生成，其余按 id 从 Resources 读取，读过的都缓存。
         /// </summary>
         public Texture2D WallTexture(Item w)
         {
@@ -205,14 +205,14 @@ namespace Game.Presentation.UI
             // default branch.
             if (tex)
             {
-                // 静态壁纸只占白天状态（WX4）
+                // 静态壁纸只占白天状态
                 wallDay.style.backgroundImage = new StyleBackground(tex);
                 // The night layer is hidden so the chosen image shows at all times.
                 wallNight.style.display = DisplayStyle.None;
             }
             else
             {
-                // 回原样：白天是场景默认贴图，夜晚是自带的星空（WW9）
+                // 回原样：白天是场景默认贴图，夜晚是自带的星空
                 wallDay.style.backgroundImage = dayDefault;
                 wallNight.style.display = DisplayStyle.Flex;
             }
@@ -222,7 +222,7 @@ namespace Game.Presentation.UI
         {
             var c = Cases[Get(KCase, Cases)];
             phone.style.backgroundColor = c.a;
-            phone.EnableInClassList("has-case", c.id != "midnight"); // 无壳就不留色边（WF6）
+            phone.EnableInClassList("has-case", c.id != "midnight"); // 无壳就不留色边
             var pt = PatternTexture(c);
             if (pt)
             {
@@ -233,7 +233,7 @@ namespace Game.Presentation.UI
                 phone.style.backgroundSize = new BackgroundSize(new Length(44, LengthUnit.Pixel), new Length(44, LengthUnit.Pixel));
             }
             else phone.style.backgroundImage = new StyleBackground(StyleKeyword.None);
-            phoneSide.style.backgroundColor = c.b; // 切换时连面阴影一起换（WF3）
+            phoneSide.style.backgroundColor = c.b; // 切换时连面阴影一起换
         }
 
         private void ApplyFrame()
@@ -258,7 +258,7 @@ namespace Game.Presentation.UI
             phone.style.borderTopWidth = phone.style.borderBottomWidth = phone.style.borderLeftWidth = phone.style.borderRightWidth = w;
             // Example for silver: the midpoint of (.96, .97, 1) and (.62, .64, .7) is (.79, .805,
             // .85).
-            var key = def ? new Color(.23f, .22f, .26f) : Color.Lerp(f.a, f.b, .5f); // 默认四个键一个色（YY0）
+            var key = def ? new Color(.23f, .22f, .26f) : Color.Lerp(f.a, f.b, .5f); // 默认四个键一个色
             foreach (var k in keys) k.style.backgroundColor = key;
         }
 
@@ -296,7 +296,7 @@ namespace Game.Presentation.UI
                 el.style.borderTopWidth = el.style.borderBottomWidth = el.style.borderLeftWidth = el.style.borderRightWidth = bw;
                 if (icon != null) icon.Tint = tint;
             }
-            // 底栏跟着图标风格换底色（WY8）
+            // 底栏跟着图标风格换底色
             if (id == "dark") dock.style.backgroundColor = new Color(.05f, .05f, .1f, .55f);
             else if (id == "candy") dock.style.backgroundColor = new Color(1, 1, 1, .45f);
             else dock.style.backgroundColor = StyleKeyword.Null;
@@ -318,10 +318,10 @@ namespace Game.Presentation.UI
         }
 
         public void Tick() { Charm.Tick(); }
-        public void Kick() { Charm.Kick(140f); } // 抽屉每次合上都给公仔一道存在感（WQ5）
+        public void Kick() { Charm.Kick(140f); } // 抽屉每次合上都给公仔一道存在感
 
         // ---------------- 图样图贴图 ----------------
-        // 覆盖在单色壳上（WF4），按图样名程序生成并缓存
+        // 覆盖在单色壳上，按图样名程序生成并缓存
 
         public Texture2D PatternTexture(Item c)
         {
@@ -429,7 +429,7 @@ namespace Game.Presentation.UI
             return v <= 0 ? 1f : 0;
         }
 
-        /// <summary>网点墙纸（WG0）：点由下往上从大变小，底色做上下渐变</summary>
+        /// <summary>网点墙纸：点由下往上从大变小，底色做上下渐变</summary>
         private static Texture2D Halftone(Color top, Color bottom)
         {
             const int W = 270, H = 585, step = 13;
@@ -446,7 +446,7 @@ namespace Game.Presentation.UI
                     // Every other row of cells is shifted half a step (6.5 px). Example: row y =
                     // 20 has ty = 1, so a dot is centred on x = 0 at cy = 19.5.
                     int ty = y / step; float ox = ty % 2 * step * .5f;
-                    float cx = Mathf.Floor((x + ox) / (float)step) * step + step * .5f - ox;
+                    float cx = Mathf.Floor((x + ox) / step) * step + step * .5f - ox;
                     float cy = ty * step + step * .5f;
                     // Dot radius shrinks from 4.94 px in row 0 to about 1 px in the last row.
                     float radius = Mathf.Lerp(4.94f, 1f, f);
@@ -459,7 +459,7 @@ namespace Game.Presentation.UI
             return t;
         }
 
-        /// <summary>晚霞/星空壁纸（WH8）：按固定尺寸生成渐变，星空再撒星点，晚霞再加一团暖光</summary>
+        /// <summary>晚霞/星空壁纸：按固定尺寸生成渐变，星空再撒星点，晚霞再加一团暖光</summary>
         private static Texture2D Gradient(Color top, Color bottom, bool stars)
         {
             const int W = 270, H = 585;
@@ -488,8 +488,7 @@ namespace Game.Presentation.UI
                 {
                     int x = rnd.Next(W), y = rnd.Next(H);
                     float b = .45f + (float)rnd.NextDouble() * .55f;
-                    var c = new Color(b, b, Mathf.Min(1f, b + .1f));
-                    px[y * W + x] = c;
+                    px[y * W + x] = new Color(b, b, Mathf.Min(1f, b + .1f));
                     // About 12% of stars get a dimmer cross of four neighbours.
                     if (rnd.NextDouble() < .12)
                         foreach (var o in new[] { 1, -1, W, -W })
@@ -504,7 +503,7 @@ namespace Game.Presentation.UI
             }
             else
             {
-                // 暖光晕，中心偏右（WH8）
+                // 暖光晕，中心偏右
                 var cx = W * .62f; var cy = H * .28f;
                 for (int y = 0; y < H; y++)
                     for (int x = 0; x < W; x++)

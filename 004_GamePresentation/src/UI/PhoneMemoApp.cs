@@ -18,7 +18,7 @@ namespace Game.Presentation.UI
         private readonly VisualElement statusBar;     // 时钟/电池那一行，打开时叠到最上面
         private int statusIndex = -1;
         private readonly VisualElement list;
-        private readonly VisualElement dayRow, timeRow, editBox;
+        private readonly VisualElement dayRow, remindRow, editBox;
         private readonly TextField text;
         private readonly Label dayLabel, timeLabel, saveLabel, hint, cancelEdit;
         private readonly GToggle remind;
@@ -69,21 +69,21 @@ namespace Game.Presentation.UI
             DayChip(chips, "明天", 1);
             DayChip(chips, "后天", 2);
 
-            timeRow = Box(editBox, "pw-opt", "mm-remind-row");
-            Text(timeRow, "到点提醒", "pw-opt-label");
+            remindRow = Box(editBox, "pw-opt", "mm-remind-row");
+            Text(remindRow, "到点提醒", "pw-opt-label");
             remind = new GToggle(false);
             remind.Changed += v => Mark();
-            timeRow.Add(remind);
+            remindRow.Add(remind);
 
-            var timeRow2 = Box(editBox, "mm-time");
+            var timeSteps = Box(editBox, "mm-time");
             // Adding 23 and taking mod 24 steps back one hour with wrap-around, so 0 becomes 23.
             // The -5 step below does the same on the minute: 0 becomes 55.
-            Step(timeRow2, "-", () => { hour = (hour + 23) % 24; Mark(); });
-            timeLabel = Text(timeRow2, "09:00", "mm-time-text", "no-loc");
-            Step(timeRow2, "+", () => { hour = (hour + 1) % 24; Mark(); });
-            Box(timeRow2, "mm-time-gap");
-            Step(timeRow2, "-5", () => { minute = (minute + 55) % 60; Mark(); });
-            Step(timeRow2, "+5", () => { minute = (minute + 5) % 60; Mark(); });
+            Step(timeSteps, "-", () => { hour = (hour + 23) % 24; Mark(); });
+            timeLabel = Text(timeSteps, "09:00", "mm-time-text", "no-loc");
+            Step(timeSteps, "+", () => { hour = (hour + 1) % 24; Mark(); });
+            Box(timeSteps, "mm-time-gap");
+            Step(timeSteps, "-5", () => { minute = (minute + 55) % 60; Mark(); });
+            Step(timeSteps, "+5", () => { minute = (minute + 5) % 60; Mark(); });
 
             hint = Text(editBox, "", "mm-hint");
 
@@ -262,12 +262,11 @@ namespace Game.Presentation.UI
 
         private void Row(Planner.Note n)
         {
-            var nn = n;
-            var row = Button(list, () => StartEdit(nn), "mm-item");
+            var row = Button(list, () => StartEdit(n), "mm-item");
             row.EnableInClassList("done", n.done);
 
             // Clearing ver makes the next Refresh redraw the row with its new state.
-            var check = Button(row, () => { P?.SetDone(nn, !nn.done); ver = -1; }, "mm-check");
+            var check = Button(row, () => { P?.SetDone(n, !n.done); ver = -1; }, "mm-check");
             if (n.done) check.Add(new UiIcon(UiIcon.Kind.Sparkle, 2.0f) { Tint = Color.white });
 
             var col = Box(row, "mm-item-col");
@@ -290,8 +289,8 @@ namespace Game.Presentation.UI
                 // The second tap must land within 3 seconds of unscaled time, so the window still
                 // runs while game time is paused. Deleting the note that is being edited resets
                 // the form to a new note.
-                if (delId == nn.id && Time.unscaledTime < delUntil) { P?.Remove(nn); delId = -1; if (editing == nn.id) StartEdit(null); }
-                else { delId = nn.id; delUntil = Time.unscaledTime + 3f; }
+                if (delId == n.id && Time.unscaledTime < delUntil) { P?.Remove(n); delId = -1; if (editing == n.id) StartEdit(null); }
+                else { delId = n.id; delUntil = Time.unscaledTime + 3f; }
                 ver = -1;
             }, "mm-del");
             if (arming) { del.AddToClassList("confirm"); Text(del, "删除？", "mm-del-text"); }

@@ -39,7 +39,7 @@ namespace Game.Presentation.UI
             root = Ui.Box(screen, "pf-root", "pw-root", "hidden");
             root.EnableInClassList("pw-pc", LiveWallpaper.Pc);
             // Clicks inside the app don't reach elements behind it.
-            root.RegisterCallback<ClickEvent>(_ => _.StopPropagation());
+            root.RegisterCallback<ClickEvent>(e => e.StopPropagation());
 
             var head = Ui.Box(root, "pf-head");
             Ui.Button(head, () => Show(false), "pf-iconbtn")
@@ -287,9 +287,9 @@ namespace Game.Presentation.UI
         {
             // Thumbnails show the still for the current slot. So the grid key holds which of the
             // four slots are recorded, plus the count of own packs for import and delete.
-            string cache = w.Selected + "|" + w.Applied + "|" + w.LiveHas(0) + w.LiveHas(1) + w.LiveHas(2) + w.LiveHas(3) + "|" + slot + "|" + w.Mine.Count;
-            if (cache == gridSig) return;
-            gridSig = cache;
+            string key = w.Selected + "|" + w.Applied + "|" + w.LiveHas(0) + w.LiveHas(1) + w.LiveHas(2) + w.LiveHas(3) + "|" + slot + "|" + w.Mine.Count;
+            if (key == gridSig) return;
+            gridSig = key;
 
             // Both grids are rebuilt from scratch. Each card's click captures the current w and
             // pack.
@@ -309,9 +309,8 @@ namespace Game.Presentation.UI
 
         void Card(VisualElement grid, LiveWallpaper w, LiveWallpaper.Pack p)
         {
-            var pack = p;
             // Choosing a card clears both caches and cancels any pending delete.
-            var el = Ui.Button(grid, () => { w.Selected = pack.id; sig = ""; gridSig = ""; delUntil = 0; }, "pw-card");
+            var el = Ui.Button(grid, () => { w.Selected = p.id; sig = ""; gridSig = ""; delUntil = 0; }, "pw-card");
             el.EnableInClassList("on", p.id == w.Selected);
 
             var thumb = Ui.Box(el, "pw-thumb");

@@ -238,13 +238,13 @@ namespace Game.Presentation.UI
                 // Daily rain under 0.5 mm is left blank.
                 Ui.Text(row, d.rain >= 0.5f ? WeatherService.Mm(d.rain) : "", "wx-day-rain", "no-loc");
                 Ui.Text(row, w.Deg(d.lo), "wx-day-lo", "no-loc");
-                var barWrap = Ui.Box(Ui.Box(row, "wx-day-bar"), "wx-day-fill");
+                var fill = Ui.Box(Ui.Box(row, "wx-day-bar"), "wx-day-fill");
                 // The span is at least 1 degree, which avoids dividing by zero when every day has
                 // the same range. For example, week 10..20 and day 12..18 give left 20% and right
                 // 20%.
                 float span = Mathf.Max(1, hi - lo);
-                barWrap.style.left = UnityEngine.UIElements.Length.Percent((d.lo - lo) / span * 100f);
-                barWrap.style.right = UnityEngine.UIElements.Length.Percent((hi - d.hi) / span * 100f);
+                fill.style.left = UnityEngine.UIElements.Length.Percent((d.lo - lo) / span * 100f);
+                fill.style.right = UnityEngine.UIElements.Length.Percent((hi - d.hi) / span * 100f);
                 Ui.Text(row, w.Deg(d.hi), "wx-day-hi", "no-loc");
             }
         }

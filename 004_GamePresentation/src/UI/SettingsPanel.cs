@@ -233,10 +233,10 @@ namespace Game.Presentation.UI
             // 季节 ------------------------------------------------------------
             var season = pages[3];
 
-            var clockSvc = Services.Get<ICalendar>();
+            var cal = Services.Get<ICalendar>();
             hemi = Drop(season, "所在半球", new[] { "自动（按时区）", "北半球", "南半球" },
-                        clockSvc == null || clockSvc.HemisphereAuto ? 0 :
-                        clockSvc.Hemisphere == Hemisphere.North ? 1 : 2,
+                        cal == null || cal.HemisphereAuto ? 0 :
+                        cal.Hemisphere == Hemisphere.North ? 1 : 2,
                         i =>
                         {
                             var c = Services.Get<ICalendar>();
@@ -247,8 +247,8 @@ namespace Game.Presentation.UI
 
             seasonLock = Drop(season, "季节",
                               new[] { "跟着日历", "一直是春天", "一直是夏天", "一直是秋天", "一直是冬天" },
-                              clockSvc != null && clockSvc.LockedSeason.HasValue
-                                  ? (int)clockSvc.LockedSeason.Value + 1 : 0,
+                              cal != null && cal.LockedSeason.HasValue
+                                  ? (int)cal.LockedSeason.Value + 1 : 0,
                               i =>
                               {
                                   var c = Services.Get<ICalendar>();
@@ -259,14 +259,14 @@ namespace Game.Presentation.UI
             // 生日：月份选「不告诉她」就不记。
             var mo = new string[13]; mo[0] = "不告诉她";
             for (int i = 1; i <= 12; i++) mo[i] = $"{i} 月";
-            var dyn = new string[31];
-            for (int i = 1; i <= 31; i++) dyn[i - 1] = $"{i} 日";
+            var days = new string[31];
+            for (int i = 1; i <= 31; i++) days[i - 1] = $"{i} 日";
 
-            var bday = clockSvc?.Birthday;
+            var bday = cal?.Birthday;
             bMonth = Drop(season, "你的生日", mo, bday.HasValue ? bday.Value.Month : 0,
                           _ => SaveBirthday());
             // Day options are 1..31 at index day - 1. With no stored birthday this shows 1 日.
-            bDay = Drop(season, "", dyn, bday.HasValue ? bday.Value.Day - 1 : 0,
+            bDay = Drop(season, "", days, bday.HasValue ? bday.Value.Day - 1 : 0,
                         _ => SaveBirthday());
 
             Ui.Text(season, "她会记得你的生日，节日（春节、中秋、圣诞……）和流星雨也会提醒你。",

@@ -176,8 +176,8 @@ namespace Game.Presentation.UI
             // Slashes, dots and 年/月 all become '-' and 日 is dropped, so one set of formats covers
             // every accepted spelling.
             s = s.Trim().Replace('/', '-').Replace('.', '-').Replace("年", "-").Replace("月", "-").Replace("日", "");
-            string[] four = { "yyyy-M-d", "yyyy-MM-dd", "M-d", "MM-dd" };
-            if (!DateTime.TryParseExact(s, four, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+            string[] formats = { "yyyy-M-d", "yyyy-MM-dd", "M-d", "MM-dd" };
+            if (!DateTime.TryParseExact(s, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
                 return null;
             // A month-day string splits into two parts, while a full date splits into three. For
             // month-day only, the year is taken from the clock and rolled forward if that day is

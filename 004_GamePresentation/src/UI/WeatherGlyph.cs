@@ -50,7 +50,7 @@ namespace Game.Presentation.UI
 
             // 雲は 白なので 明るい 背景の ときだけ 濃い色にして 見えるように
             var cloud = OnLight ? new Color(0.66f, 0.72f, 0.82f) : Cloud;
-            var cloudE = OnLight ? new Color(0.52f, 0.57f, 0.67f) : CloudDark;
+            var cloudDark = OnLight ? new Color(0.52f, 0.57f, 0.67f) : CloudDark;
 
             switch (kind)
             {
@@ -66,14 +66,14 @@ namespace Game.Presentation.UI
                     CloudAt(p, P(0.56f, 0.62f), s * 0.80f, cloud);
                     break;
                 case 2:     // くもり
-                    CloudAt(p, P(0.40f, 0.50f), s * 0.62f, cloudE);
+                    CloudAt(p, P(0.40f, 0.50f), s * 0.62f, cloudDark);
                     CloudAt(p, P(0.56f, 0.60f), s * 0.82f, cloud);
                     break;
                 case 3:     // 霧
                 {
                     p.lineCap = LineCap.Round;
                     p.lineWidth = s * 0.07f;
-                    p.strokeColor = cloudE;
+                    p.strokeColor = cloudDark;
                     for (int i = 0; i < 3; i++)
                     {
                         float y = 0.36f + i * 0.15f;
@@ -88,7 +88,7 @@ namespace Game.Presentation.UI
                 }
                 case 4:     // 雨
                 {
-                    CloudAt(p, P(0.5f, 0.42f), s * 0.86f, cloudE);
+                    CloudAt(p, P(0.5f, 0.42f), s * 0.86f, cloudDark);
                     p.lineCap = LineCap.Round;
                     p.lineWidth = s * 0.06f;
                     p.strokeColor = Rain;
@@ -119,7 +119,7 @@ namespace Game.Presentation.UI
                 }
                 case 6:     // 雷
                 {
-                    CloudAt(p, P(0.5f, 0.40f), s * 0.86f, cloudE);
+                    CloudAt(p, P(0.5f, 0.40f), s * 0.86f, cloudDark);
                     p.fillColor = Bolt;
                     p.BeginPath();
                     p.MoveTo(P(0.52f, 0.50f));
