@@ -151,9 +151,9 @@ public sealed class StudyDayCycle : MonoBehaviour
     static RenderTexture MakeRT(Texture2D src, RenderTextureFormat f)
     {
         // An sRGB source gets an sRGB target and a linear source a linear one.
-        var linear = GraphicsFormatUtility.IsSRGBFormat(src.graphicsFormat);
+        var srgb = GraphicsFormatUtility.IsSRGBFormat(src.graphicsFormat);
         var rt = new RenderTexture(src.width, src.height, 0, f,
-            linear ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear);
+            srgb ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear);
         rt.name = "Cycle " + src.name; rt.hideFlags = HideFlags.DontSave; rt.Create();
         return rt;
     }
@@ -346,10 +346,10 @@ public sealed class StudyDayCycle : MonoBehaviour
             if (hazeBase == 0f) { hazeBase = haze.intensity; hazeAlpha = haze.alpha; }
             float hz = Mathf.Lerp(A.haze, B.haze, t);
             // Alpha reaches its full value at density 0.67 and above; at 0.4 it is 60%.
-            float i = hazeBase * hz, ha = hazeAlpha * Mathf.Clamp01(hz * 1.5f);
+            float intensity = hazeBase * hz, ha = hazeAlpha * Mathf.Clamp01(hz * 1.5f);
             // The haze is only re-applied when a value moved by more than 0.001.
-            if (Mathf.Abs(haze.intensity - i) > 0.001f || Mathf.Abs(haze.alpha - ha) > 0.001f)
-            { haze.intensity = i; haze.alpha = ha; haze.Apply(); }
+            if (Mathf.Abs(haze.intensity - intensity) > 0.001f || Mathf.Abs(haze.alpha - ha) > 0.001f)
+            { haze.intensity = intensity; haze.alpha = ha; haze.Apply(); }
         }
 
         float neon = Mathf.Lerp(A.neon, B.neon, t);
@@ -459,11 +459,11 @@ public sealed class StudyDayCycle : MonoBehaviour
         for (int i = 0; i < 20; i++) yield return null;
         // After 20 frames at hour 12.5, keyA is the start of that hour's segment, and its resolved
         // bake is shown unblended.
-        var refl = Baked(keyA);
+        var key = Baked(keyA);
         // Disabling stops Update, so Apply does not rebind the blended probes before the first
         // capture.
         enabled = false;         // stop the cycle from rebinding the probes
-        for (int i = 0; i < probes.Length; i++) probes[i].bakedTexture = refl.reflections[i];
+        for (int i = 0; i < probes.Length; i++) probes[i].bakedTexture = key.reflections[i];
         for (int i = 0; i < 6; i++) yield return null;
         yield return new WaitForEndOfFrame();
         var a = ScreenCapture.CaptureScreenshotAsTexture();
@@ -476,7 +476,7 @@ public sealed class StudyDayCycle : MonoBehaviour
         var b = ScreenCapture.CaptureScreenshotAsTexture();
         File.WriteAllBytes(folder + "/B_blended.png", b.EncodeToPNG()); Destroy(b);
         hour = wasHour; auto = wasAuto;
-        File.WriteAllText(folder + "/refl.done", DateTime.Now.ToString("o") + " key=" + refl.name + " segment=" + Segment);
+        File.WriteAllText(folder + "/refl.done", DateTime.Now.ToString("o") + " key=" + key.name + " segment=" + Segment);
     }
 
     /// <summary>Frame times of the running scene, alternating between the cycle

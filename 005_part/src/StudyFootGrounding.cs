@@ -167,23 +167,23 @@ public sealed class StudyFootGrounding : MonoBehaviour {
     if (weight <= 0) { Reset(); state = "OFF"; return; }
 
     // -- This frame's animation --------------------------------------------
-    var aim = new Vector3[2]; var arot = new Quaternion[2]; var ayaw = new float[2];
-    for (var i = 0; i < 2; i++) { aim[i] = feet[i].F.position; arot[i] = feet[i].F.rotation; ayaw[i] = Yaw(feet[i]); }
+    var anim = new Vector3[2]; var arot = new Quaternion[2]; var ayaw = new float[2];
+    for (var i = 0; i < 2; i++) { anim[i] = feet[i].F.position; arot[i] = feet[i].F.rotation; ayaw[i] = Yaw(feet[i]); }
 
     for (var i = 0; i < 2; i++) {
       var self = feet[i]; var other = feet[1 - i];
       // Which foot is about to be overtaken?  Decided in the floor plane, so the
       // weight shift's up-down bob can't make either foot look ahead.
-      var rel = aim[i] - aim[1 - i];
+      var rel = anim[i] - anim[1 - i];
       var closing = dt > 0 ? Flat(rel - self.prevAnimRel).magnitude / dt : 0f;
       self.prevAnimRel = rel;
 
-      var overtaken = Flat(aim[i] - self.lockPos).magnitude;   // model metres
+      var overtaken = Flat(anim[i] - self.lockPos).magnitude;   // model metres
       var heading = Mathf.Abs(Mathf.DeltaAngle(ayaw[i], self.lockYaw));
 
       if (self.phase == Phase.Planted) {
         self.planted += dt;
-        var gliding = dt > 0 ? Flat(aim[i] - self.prevAnim).magnitude / dt : 0f;
+        var gliding = dt > 0 ? Flat(anim[i] - self.prevAnim).magnitude / dt : 0f;
         // Rest time builds only while the animated foot glides slower than 2 cm/s. It drives the
         // settle step after 0.8 s at more than 4.5 cm.
         self.rest = gliding < 0.02f ? self.rest + dt : 0;
@@ -196,7 +196,7 @@ public sealed class StudyFootGrounding : MonoBehaviour {
         if (step && otherFixed) {
           // Hold off while the other foot has drifted even further past its
           // lock and beyond a step.
-          var predicted = Flat(aim[1 - i] - other.lockPos).magnitude;
+          var predicted = Flat(anim[1 - i] - other.lockPos).magnitude;
           // If the other foot has drifted further and past a step, this foot waits, so the other
           // foot steps first.
           if (!(predicted > overtaken && predicted > stepDistance)) {
@@ -210,7 +210,7 @@ public sealed class StudyFootGrounding : MonoBehaviour {
         self.stepTime += dt;
         // The lock chases the floor point under the foot; its height follows
         // the animation.
-        var cur = new Vector3(aim[i].x, 0, aim[i].z);
+        var cur = new Vector3(anim[i].x, 0, anim[i].z);
         var want = new Vector3(self.lockPos.x, 0, self.lockPos.z);
         // The lock closes a fixed fraction of its gap to the animated floor point each frame,
         // independent of frame rate. At dt = 1/30 and catchUp = 0.07, exp(-0.476) ≈ 0.62, so it
@@ -219,9 +219,9 @@ public sealed class StudyFootGrounding : MonoBehaviour {
         // This caps how far the lock moves from its previous spot in one frame. At 1.1 m/s and dt
         // = 1/30 it moves at most about 3.7 cm.
         chased = Vector3.MoveTowards(want, chased, maxStepSpeed * dt);
-        self.lockPos = new Vector3(chased.x, aim[i].y, chased.z);
+        self.lockPos = new Vector3(chased.x, anim[i].y, chased.z);
         self.lockYaw = Mathf.LerpAngle(self.lockYaw, ayaw[i], 1 - Mathf.Exp(-dt / catchUp));
-        var settled = Flat(aim[i] - self.lockPos).magnitude < 0.003f && closing < 0.05f;
+        var settled = Flat(anim[i] - self.lockPos).magnitude < 0.003f && closing < 0.05f;
         // A step ends once the foot has caught up and stopped closing, after at least 0.15 s.
         // After 1.5 s it is forced to plant.
         if ((settled && self.stepTime > 0.15f) || self.stepTime > 1.5f) { self.phase = Phase.Planted; self.planted = 0; self.rest = 0; }
@@ -230,7 +230,7 @@ public sealed class StudyFootGrounding : MonoBehaviour {
 
     // This is recorded after both feet are processed. Next frame's glide speed is measured against
     // it.
-    for (var i = 0; i < 2; i++) feet[i].prevAnim = aim[i];
+    for (var i = 0; i < 2; i++) feet[i].prevAnim = anim[i];
 
     // -- Feet to reach -------------------------------------------------------
     // A stepping foot lifts along a half-sine over its travel.
@@ -238,7 +238,7 @@ public sealed class StudyFootGrounding : MonoBehaviour {
     for (var i = 0; i < 2; i++) {
       var f = feet[i]; var k = 0f;
       if (f.phase == Phase.Stepping) {
-        var travel = Flat(aim[i] - f.stepFrom).magnitude;
+        var travel = Flat(anim[i] - f.stepFrom).magnitude;
         var elapsed = Flat(f.lockPos - f.stepFrom).magnitude;
         var u = travel > 0.0001f ? Mathf.Clamp01(elapsed / travel) : 1f;
         // Peak lift is 30% of the travel, held between 1.2 and 4.5 cm. A 10 cm step lifts 3 cm at
@@ -248,8 +248,8 @@ public sealed class StudyFootGrounding : MonoBehaviour {
         k *= Mathf.Clamp01(f.stepTime / 0.06f);
       }
       // Target: the locked floor point, raised while stepping.
-      var t = new Vector3(f.lockPos.x, aim[i].y + k, f.lockPos.z);
-      target[i] = Vector3.Lerp(aim[i], t, weight);
+      var t = new Vector3(f.lockPos.x, anim[i].y + k, f.lockPos.z);
+      target[i] = Vector3.Lerp(anim[i], t, weight);
       // The foot turns about world up by the yaw difference only, so its animated pitch and roll
       // are kept.
       frot[i]   = Quaternion.Slerp(arot[i], Quaternion.AngleAxis(Mathf.DeltaAngle(ayaw[i], f.lockYaw), Vector3.up) * arot[i], weight);

@@ -201,9 +201,9 @@ public sealed class StudyInteriorExposure : MonoBehaviour
                 // These produce room_baseline.png and room_sky4_bloom35.png with the default
                 // names.
                 var pair = new[] { baseline, interior };
-                for (int view = 0; view < pair.Length; view++)
+                for (int index = 0; index < pair.Length; index++)
                 {
-                    var p = pair[view];
+                    var p = pair[index];
                     Apply(p);
                     for (int i = 0; i < 24; i++) yield return null;
                     yield return new WaitForEndOfFrame();

@@ -137,8 +137,7 @@ public sealed class StudyLensRuntime : MonoBehaviour
         try
         {
             motion.SetReview(true);
-            var pose = 2;
-            motion.ReviewPose(pose, 1.8f);
+            motion.ReviewPose(2, 1.8f);
             motion.ReviewView(0);
             motion.ReviewOrbit(0f);
             sun.transform.rotation = Quaternion.Euler(c.x, c.y, 0f);

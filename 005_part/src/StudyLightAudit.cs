@@ -44,15 +44,15 @@ public sealed class StudyLightAudit : MonoBehaviour
         {
             SyncShaders(true,ref previousSwitch);
             motion.SetReview(true);eyes.preview=6;window.air=false;window.Apply();
-            int material=0;foreach(var r in parts)foreach(var m in r.sharedMaterials)if(m&&m.HasProperty("_StudyShadowLightScale"))material++;
-            sb.AppendLine("groups="+(groups!=null?string.Join(",",groups.Select(kv=>kv.Key+":"+kv.Value)):"none")+" renderers="+parts.Length+" shared material slots with _StudyShadowLightScale: "+material);
+            int slots=0;foreach(var r in parts)foreach(var m in r.sharedMaterials)if(m&&m.HasProperty("_StudyShadowLightScale"))slots++;
+            sb.AppendLine("groups="+(groups!=null?string.Join(",",groups.Select(kv=>kv.Key+":"+kv.Value)):"none")+" renderers="+parts.Length+" shared material slots with _StudyShadowLightScale: "+slots);
             for(int v=0;v<=2;v++)
             {
                 motion.ReviewPose(2,1.8f);motion.ReviewView(v);motion.ReviewOrbit(0);if(framing)framing.Frame();for(int f=0;f<20;f++)yield return null;
                 // The 12 frames let the new scale reach the screen before capture. The files are
                 // named like view1_s1.00.png, or view1_grouped.png for negative scales. Each
                 // texture is destroyed so repeated grabs do not pile up.
-                foreach(var s in scales){float s2=s;Set(s2);for(int f=0;f<12;f++)yield return null;yield return new WaitForEndOfFrame();var grab=ScreenCapture.CaptureScreenshotAsTexture();string id=s2>=0?$"s{s2:0.00}":"grouped";File.WriteAllBytes(folder+$"/view{v}_{id}.png",grab.EncodeToPNG());UnityEngine.Object.Destroy(grab);}
+                foreach(var s in scales){Set(s);for(int f=0;f<12;f++)yield return null;yield return new WaitForEndOfFrame();var grab=ScreenCapture.CaptureScreenshotAsTexture();string id=s>=0?$"s{s:0.00}":"grouped";File.WriteAllBytes(folder+$"/view{v}_{id}.png",grab.EncodeToPNG());UnityEngine.Object.Destroy(grab);}
             }
         }
         finally

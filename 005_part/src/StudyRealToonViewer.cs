@@ -475,9 +475,9 @@ public void SelectActor(StudyCharacterSwap.Profile p)
             // Frame 30 gives a phase of pi/2, so yaw is 22 and pitch is 0. Frame 150 gives the
             // same phase and a camera yaw of 35.
             float phase=(frame%period)/120f*Mathf.PI*2;
-            head.localRotation=frame<120?restingHead*Quaternion.Euler(
+            head.localRotation=frame<period?restingHead*Quaternion.Euler(
                 5*Mathf.Sin(phase*2),22*Mathf.Sin(phase),0):restingHead;
-            angle=frame<120?0:35*Mathf.Sin(phase);
+            angle=frame<period?0:35*Mathf.Sin(phase);
             // These are called directly because Apply does not run per frame and LateUpdate skips
             // head animation during capture.
             PositionCamera(); UpdateHeadOrigin();

@@ -102,13 +102,13 @@ public sealed class StudyRoomFraming : MonoBehaviour
             // A clean isolated-room frame, hiding the training manikin temporarily.
             motion.ReviewView(0);
             Frame();
-            Renderer[] charts = motion.animator.GetComponentsInChildren<Renderer>();
+            Renderer[] parts = motion.animator.GetComponentsInChildren<Renderer>();
             // Keep each renderer's prior enabled flag so parts that were already hidden stay
             // hidden.
-            bool[] flags = System.Array.ConvertAll(charts, p => p.enabled);
+            bool[] flags = System.Array.ConvertAll(parts, p => p.enabled);
             try
             {
-                foreach (Renderer part in charts)
+                foreach (Renderer part in parts)
                     part.enabled = false;
                 for (int frame = 0; frame < 24; frame++)
                     yield return null;
@@ -117,8 +117,8 @@ public sealed class StudyRoomFraming : MonoBehaviour
             }
             finally
             {
-                for (int i = 0; i < charts.Length; i++)
-                    charts[i].enabled = flags[i];
+                for (int i = 0; i < parts.Length; i++)
+                    parts[i].enabled = flags[i];
             }
         }
         finally

@@ -132,12 +132,11 @@ public sealed class StudyRuskEyes : MonoBehaviour
             float free = 1 - blink - own;
             float rest = restState * free, lower = lowerState * free;
             float merry = smileState * free;
-            float facefree = free;
             float preScale = rest + lower + merry;
             // Rest, lower and smile shapes share only what blink and wink leave open. If they
             // exceed it, all three shrink by one factor so the eye's total stays at most 1.
             // Example: free 0.5 with 0.3 + 0.2 + 0.1 scales each by 0.5 / 0.6.
-            float scale = preScale > facefree ? facefree / Mathf.Max(preScale, .0001f) : 1f;
+            float scale = preScale > free ? free / Mathf.Max(preScale, .0001f) : 1f;
             rest *= scale; lower *= scale; merry *= scale;
             Weight(blinks[i], blink); Weight(winks[i], own);
             Weight(rests[i], rest); Weight(lowers[i], lower);

@@ -140,7 +140,7 @@ public sealed class StudySpaceMotion:MonoBehaviour{
   Posed?.Invoke(dt);
   // Shadow 0 follows the left foot and the others follow the right, 2 mm above the floor.
   for(int i=0;i<contactShadows.Length;i++){Vector3 a=animator.GetBoneTransform(i==0?HumanBodyBones.LeftFoot:HumanBodyBones.RightFoot).position;contactShadows[i].position=new Vector3(a.x-.025f,origin.y+.002f,a.z);}
-  if(face.active){if(ruskEyes&&ruskEyes.enabled)ruskEyes.Sample(total,elapsed,current,blendClock);else{face.Sample(total);if(current==2){float blink=face.Blink;face.SetPose(2,blink,Mathf.Sin(total*.6f)*3,0,.7f);}}}else face.ResetPose();
+  if(face.active){if(ruskEyes&&ruskEyes.enabled)ruskEyes.Sample(total,elapsed,current,blendClock);else{face.Sample(total);if(current==2){face.SetPose(2,face.Blink,Mathf.Sin(total*.6f)*3,0,.7f);}}}else face.ResetPose();
   blinkPeak=Mathf.Max(blinkPeak,face.Blink);maxEyeBudget=Mathf.Max(maxEyeBudget,face.EyeBudget);
   foreach(var r in actorParts){r.GetPropertyBlock(block);block.SetVector("_XYZPosition",head.position);r.SetPropertyBlock(block);}
   // Counts every bone with a non-finite position or w in every sample.

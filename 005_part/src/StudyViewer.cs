@@ -93,8 +93,7 @@ public sealed class StudyViewer : MonoBehaviour
             {
                 // The copy keeps the source name because the control materials are found by name
                 // further down.
-                Material copy = new Material(m) { name = m.name };
-                return copy;
+                return new Material(m) { name = m.name };
             });
         runtimeMaterials.AddRange(copies.Values);
         foreach (StudyRendererMaterials item in materials)
@@ -599,8 +598,7 @@ public sealed class StudyViewer : MonoBehaviour
         File.WriteAllText(Path.Combine(dir, "interface-capture.txt"),
             "The hidden window backbuffer is unavailable. UI screenshot is not claimed; "
             + "character captures use a persistent camera render texture.\n");
-        string result = Path.Combine(dir, "result.txt");
-        File.WriteAllText(result, "Runtime scene: " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().path +
+        File.WriteAllText(Path.Combine(dir, "result.txt"), "Runtime scene: " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().path +
             "\nSupported material slots: " + supported + "/" + total +
             "\nNonblank rendered frames: " + (!captureFault) + "\nErrors: " + errors.Count + "\n" +
             string.Join("\n", errors));
