@@ -81,11 +81,11 @@ namespace Game.Characters
         private void HidePreview()
         {
             if (string.IsNullOrEmpty(hidePreview)) return;
-            var fixture = GameObject.Find("Room_Greybox");
-            if (!fixture) return;
-            foreach (var t in fixture.GetComponentsInChildren<Transform>(true))
+            var greybox = GameObject.Find("Room_Greybox");
+            if (!greybox) return;
+            foreach (var t in greybox.GetComponentsInChildren<Transform>(true))
             {
-                if (t == fixture.transform) continue;
+                if (t == greybox.transform) continue;
                 // Only the first matching transform that has an Animator beneath it is
                 // deactivated; the root itself is skipped.
                 if (t.name.Contains(hidePreview) && t.GetComponentInChildren<Animator>(true))

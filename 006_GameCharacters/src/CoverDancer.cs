@@ -98,8 +98,8 @@ namespace Game.Characters
             player = GetComponent<MotionPlayer>();
             // 手上的道具先关掉，免得被一起克隆；克隆完马上恢复。
             var held = new List<GameObject>();
-            var set = GetComponent<Game.Characters.Props.PropSocket>();
-            if (set) foreach (var t in set.HeldTransforms)
+            var socket = GetComponent<Game.Characters.Props.PropSocket>();
+            if (socket) foreach (var t in socket.HeldTransforms)
                     if (t && t.gameObject.activeSelf) { t.gameObject.SetActive(false); held.Add(t.gameObject); }
             holder = new GameObject("[CoverDancer]");
             // The holder is inactive before cloning, so the clone's copied components do not wake

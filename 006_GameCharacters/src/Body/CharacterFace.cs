@@ -267,24 +267,24 @@ namespace Game.Characters.Body
             }
             if (anim.Contains("Yawn")) return "yawn";
 
-            string act = null;
+            string expressionId = null;
             string cur = life != null && life.Current != null ? life.Current.id : null;
             if (cur != null)
             {
-                foreach (var af in activityFaces) if (af.activity == cur) { act = af.expression; break; }
+                foreach (var af in activityFaces) if (af.activity == cur) { expressionId = af.expression; break; }
             }
             // A focus-kind activity without its own table row still looks focused.
-            if (life != null && life.Current != null && life.Current.kind == "focus" && act == null) act = "focused";
+            if (life != null && life.Current != null && life.Current.kind == "focus" && expressionId == null) expressionId = "focused";
 
             if (life != null)
             {
-                bool neutralish = act == null || act == "neutral" || act == "relaxed" || act == "focused";
+                bool neutralish = expressionId == null || expressionId == "neutral" || expressionId == "relaxed" || expressionId == "focused";
                 // Low energy replaces only calm faces. An activity with a distinct face (smile,
                 // happy, troubled) keeps it.
-                if (neutralish && life.Needs.Get("energy") < sleepyBelow) act = "sleepy";
+                if (neutralish && life.Needs.Get("energy") < sleepyBelow) expressionId = "sleepy";
             }
 
-            return act ?? "neutral";
+            return expressionId ?? "neutral";
         }
 
         // ---------------------------------------------------- 每帧
@@ -446,10 +446,10 @@ namespace Game.Characters.Body
         float BlinkCurve(float t)
         {
             if (t < 0f) return 0f;
-            float closeDur = blinkDur - 0.07f - holdDur;
+            float reopenDur = blinkDur - 0.07f - holdDur;
             if (t < 0.07f) return Mathf.SmoothStep(0f, 1f, t / 0.07f);
             if (t < 0.07f + holdDur) return 1f;
-            if (t < blinkDur) return 1f - Mathf.SmoothStep(0f, 1f, (t - 0.07f - holdDur) / Mathf.Max(closeDur, 0.001f));
+            if (t < blinkDur) return 1f - Mathf.SmoothStep(0f, 1f, (t - 0.07f - holdDur) / Mathf.Max(reopenDur, 0.001f));
             return 0f;
         }
 

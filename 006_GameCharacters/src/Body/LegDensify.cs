@@ -261,7 +261,7 @@ namespace Game.Characters.Body
             if (footIdx < 0 || lowerIdx < 0) return;
 
             Vector3 ankle = BonePos(footIdx);
-            Vector3 outwardDir = (BonePos(lowerIdx) - ankle).normalized;   // 脚踝 → 膝盖（沿小腿向上）
+            Vector3 upDir = (BonePos(lowerIdx) - ankle).normalized;   // 脚踝 → 膝盖（沿小腿向上）
 
             // 脚尖朝哪边：趾骨的位置；没有趾骨就用脚上各顶点的平均位置
             var footSet = new HashSet<int>();
@@ -279,13 +279,13 @@ namespace Game.Characters.Body
             }
             // Taking out the shank component leaves the direction along the sole. If the toe lies
             // on the shank axis, nothing is done.
-            toe -= outwardDir * Vector3.Dot(toe, outwardDir);   // 去掉沿小腿的分量
+            toe -= upDir * Vector3.Dot(toe, upDir);   // 去掉沿小腿的分量
             if (toe.sqrMagnitude < 1e-10f) return;
             toe.Normalize();
 
-            Vector3 sideDir = Vector3.Cross(outwardDir, toe).normalized;   // 脚的左右方向
+            Vector3 sideDir = Vector3.Cross(upDir, toe).normalized;        // 脚的左右方向
             Vector3 bod = -ankle;                                          // 脚踝到身体中线（只留左右分量）
-            bod -= outwardDir * Vector3.Dot(bod, outwardDir);
+            bod -= upDir * Vector3.Dot(bod, upDir);
             bod -= toe * Vector3.Dot(bod, toe);
             // Tells the inner side of the foot, where the arch goes, for either foot.
             float sideSign = Vector3.Dot(sideDir, bod) >= 0f ? 1f : -1f;   // +1：sideDir 指向身体中线，反之亦然
@@ -297,7 +297,7 @@ namespace Game.Characters.Body
                 if (FootW(g, i, footSet) < 0.5f) continue;
                 Vector3 q = g.p[i] - ankle;
                 minT = Mathf.Min(minT, Vector3.Dot(q, toe));          maxT = Mathf.Max(maxT, Vector3.Dot(q, toe));
-                minUp = Mathf.Min(minUp, Vector3.Dot(q, outwardDir)); maxSide = Mathf.Max(maxSide, Mathf.Abs(Vector3.Dot(q, sideDir)));
+                minUp = Mathf.Min(minUp, Vector3.Dot(q, upDir));      maxSide = Mathf.Max(maxSide, Mathf.Abs(Vector3.Dot(q, sideDir)));
             }
             float footLen = maxT - minT;             // 脚跟到脚尖
             float reach = -minUp;                    // 脚踝到脚底
@@ -320,7 +320,7 @@ namespace Game.Characters.Body
                 if (wF <= 0f) continue;
                 Vector3 q = g.p[i] - ankle;
                 float o = Vector3.Dot(q, toe);          // 脚踝 → 脚尖
-                float t = Vector3.Dot(q, outwardDir);   // 脚踝 → 膝盖
+                float t = Vector3.Dot(q, upDir);        // 脚踝 → 膝盖
                 float sd = Vector3.Dot(q, sideDir);     // 左右
                 Vector3 dv = Vector3.zero;
 
@@ -340,7 +340,7 @@ namespace Game.Characters.Body
                 // The +0.3 offset lets the middle of the sole rise a little too. The outer side
                 // fades out.
                 float sideShape = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sd * sideSign / Mathf.Max(1e-5f, 0.6f * maxSide) + 0.3f));
-                dv += outwardDir * (arch * footLen * inner * archPeak * sideShape);
+                dv += upDir * (arch * footLen * inner * archPeak * sideShape);
 
                 // Both feet add into the same array, and each is scaled by its foot weight so that
                 // vertices shared with the shank blend out.
@@ -403,12 +403,12 @@ namespace Game.Characters.Body
             if (footIdx < 0 || lowerIdx < 0 || toeIdx < 0) return;
 
             Vector3 ankle = BonePos(footIdx);
-            Vector3 outwardDir = (BonePos(lowerIdx) - ankle).normalized;
+            Vector3 upDir = (BonePos(lowerIdx) - ankle).normalized;
             Vector3 toe = BonePos(toeIdx) - ankle;
-            toe -= outwardDir * Vector3.Dot(toe, outwardDir);
+            toe -= upDir * Vector3.Dot(toe, upDir);
             if (toe.sqrMagnitude < 1e-10f) return;
             toe.Normalize();
-            Vector3 sideDir = Vector3.Cross(outwardDir, toe).normalized;
+            Vector3 sideDir = Vector3.Cross(upDir, toe).normalized;
 
             var footSet = new HashSet<int>();
             for (int i = 0; i < bones.Length; i++)
@@ -517,17 +517,17 @@ namespace Game.Characters.Body
                 Add(thighSet, bones, anim.GetBoneTransform(b));
             foreach (var b in new[] { HumanBodyBones.LeftFoot, HumanBodyBones.RightFoot })
                 Add(footSet, bones, anim.GetBoneTransform(b));
-            var toeSet2 = new HashSet<int>();
+            var toeSet = new HashSet<int>();
             foreach (var b in new[] { HumanBodyBones.LeftToes, HumanBodyBones.RightToes })
             {
                 Transform t = anim.GetBoneTransform(b);
                 if (!t) continue;
-                foreach (var x in t.GetComponentsInChildren<Transform>(true)) Add(toeSet2, bones, x);
+                foreach (var x in t.GetComponentsInChildren<Transform>(true)) Add(toeSet, bones, x);
             }
 
             // 袜口那一圈：膝盖上方 detailBandAboveKnee 处、上下各 detailBandHalfWidth，只在大腿上
-            var off0 = src.bindposes;
-            var band = new List<(int bone, Vector3 axisP, Vector3 jointP, float reach, float half)>();
+            var bindposes = src.bindposes;
+            var band = new List<(int bone, Vector3 knee, Vector3 thighDir, float aboveKnee, float half)>();
             foreach (var right in new[] { false, true })
             {
                 var up = anim.GetBoneTransform(right ? HumanBodyBones.RightUpperLeg : HumanBodyBones.LeftUpperLeg);
@@ -539,9 +539,9 @@ namespace Game.Characters.Body
                 if (ui < 0 || li < 0 || fi < 0 || detailBandLevels <= 0) continue;
                 // The inverse bindpose maps the bone origin into mesh space, which gives the
                 // bone's rest position.
-                Vector3 pU = off0[ui].inverse.MultiplyPoint3x4(Vector3.zero);
-                Vector3 pL = off0[li].inverse.MultiplyPoint3x4(Vector3.zero);
-                Vector3 pF = off0[fi].inverse.MultiplyPoint3x4(Vector3.zero);
+                Vector3 pU = bindposes[ui].inverse.MultiplyPoint3x4(Vector3.zero);
+                Vector3 pL = bindposes[li].inverse.MultiplyPoint3x4(Vector3.zero);
+                Vector3 pF = bindposes[fi].inverse.MultiplyPoint3x4(Vector3.zero);
                 float bl = (pL - pF).magnitude, wl = (lo.position - fo.position).magnitude;
                 // Converts metres to bind-pose units through the shank length. For example, a 0.4
                 // m world shank measuring 40 units in bind pose gives ll = 0.01, so 0.15 m becomes
@@ -559,7 +559,7 @@ namespace Game.Characters.Body
                 {
                     if (thighSet.Contains(bwq.boneIndex)) th += bwq.weight;
                     else if (footSet.Contains(bwq.boneIndex)) ft += bwq.weight;
-                    else if (toeSet2.Contains(bwq.boneIndex)) tt += bwq.weight;
+                    else if (toeSet.Contains(bwq.boneIndex)) tt += bwq.weight;
                 }
                 // Priority is thigh or shank, then foot, then toes. A vertex that only reaches
                 // regionWeight when the three are summed gets the smallest of the three levels.
@@ -570,10 +570,10 @@ namespace Game.Characters.Body
                         float bbw = 0f;
                         foreach (var bwq in g.w[i]) if (bwq.boneIndex == bnd.bone) bbw += bwq.weight;
                         if (bbw < 0.3f) continue;
-                        // axisP holds the knee's bind position and jointP the unit direction from
+                        // knee holds the knee's bind position and thighDir the unit direction from
                         // knee to hip. The dot product is the height above the knee along the
                         // thigh, compared against the band centre and half-width.
-                        if (Mathf.Abs(Vector3.Dot(g.p[i] - bnd.axisP, bnd.jointP) - bnd.reach) < bnd.half)
+                        if (Mathf.Abs(Vector3.Dot(g.p[i] - bnd.knee, bnd.thighDir) - bnd.aboveKnee) < bnd.half)
                         { tag[i] = legLevels + detailBandLevels; break; }
                     }
             }
@@ -696,9 +696,9 @@ namespace Game.Characters.Body
                     continue;
                 }
                 bool eab = boundary.Contains(WK(a, b)), ebc = boundary.Contains(WK(b, c)), eca = boundary.Contains(WK(c, a));
-                int bc = (eab ? 1 : 0) + (ebc ? 1 : 0) + (eca ? 1 : 0);
-                if (bc == 0) { T(a, b, c, 0); continue; }
-                if (bc == 3)
+                int splitEdges = (eab ? 1 : 0) + (ebc ? 1 : 0) + (eca ? 1 : 0);
+                if (splitEdges == 0) { T(a, b, c, 0); continue; }
+                if (splitEdges == 3)
                 {
                     // 三条边都被邻居切开：切成 4 个三角形，免得留下裂缝
                     int m0 = Mid(a, b), m1 = Mid(b, c), m2 = Mid(c, a);
@@ -707,7 +707,7 @@ namespace Game.Characters.Body
                 }
                 // One split edge: rotate until a-b is the split edge, then fan the triangle into
                 // two from the new midpoint.
-                if (bc == 1) { while (!boundary.Contains(WK(a, b))) { int r = a; a = b; b = c; c = r; } int sm = Mid(a, b); T(a, sm, c, 0); T(sm, b, c, 0); continue; }
+                if (splitEdges == 1) { while (!boundary.Contains(WK(a, b))) { int r = a; a = b; b = c; c = r; } int sm = Mid(a, b); T(a, sm, c, 0); T(sm, b, c, 0); continue; }
                 // Two split edges: rotate until c-a is the unsplit one. The loop always ends
                 // because exactly one edge is unsplit.
                 while (boundary.Contains(WK(c, a))) { int r = a; a = b; b = c; c = r; }

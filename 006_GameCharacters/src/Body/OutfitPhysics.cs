@@ -44,7 +44,7 @@ namespace Game.Characters.Body
         [Tooltip("座面碰撞（椅子自己坐标）：前后从 / 到、高度（顶面）、左右半宽")]
         public float seatXFrom = -0.40f, seatXTo = 0.05f, seatTop = 0.49f, seatHalfWidth = 0.30f, seatRadius = 0.04f;
 
-        [Header("家具表面（有边界的碰撞面，C15）")]
+        [Header("家具表面（有边界的碰撞面）")]
         [Tooltip("布料、头发、尾巴会被这些表面托住；超出边界就自然垂下去"
                + "（原来用无限大的平面，伸出桌边 / 床边还会被托在半空）")]
         public Surface[] surfaces = new Surface[]
@@ -121,8 +121,8 @@ namespace Game.Characters.Body
             // Plane() parks the plane at y = -100, so it is moved up to floor height here.
             if (floor) floor.transform.position = new Vector3(0f, floorY, 0f);
             // 椅背和座面碰撞（挂在椅子上跟着动）
-            List<ColliderComponent> backCols = ChairBack();
-            backCols.AddRange(ChairSeat());
+            List<ColliderComponent> chairCols = ChairBack();
+            chairCols.AddRange(ChairSeat());
             // 尾巴根部的胶囊（挡卫衣）
             MagicaCapsuleCollider tailA = Capsule(Find("Tail"), Find("Tail_001"), 0.022f * sc, "TailA");
             MagicaCapsuleCollider tailB = Capsule(Find("Tail_001"), Find("Tail_002"), 0.020f * sc, "TailB");
@@ -136,7 +136,7 @@ namespace Game.Characters.Body
             foreach (Surface sf in surfaces) surfCols.AddRange(SurfaceRow(sf));
             // Because the chair colliders are added to this shared list, every cloth that takes
             // surfCols also collides with the chair back and seat.
-            surfCols.AddRange(backCols);   // 椅背 / 座面也进所有布料的碰撞表
+            surfCols.AddRange(chairCols);   // 椅背 / 座面也进所有布料的碰撞表
 
             // ---- 卫衣：不动的部分（腰、袖根、领子）绑在骨头上跟着动，能动的部分（袖口、下摆）交给布料去摆 ----
             MagicaCloth2.VertexAttribute[] hoodieVA = HoodieAttributes(out SkinnedMeshRenderer hsmr);
@@ -255,17 +255,17 @@ namespace Game.Characters.Body
             // cloth's reach.
             if (deskPlane) deskPlane.position = on ? new Vector3(transform.position.x, y, transform.position.z) : Vector3.down * 100f;
             // 其它座位
-            bool son = false;
-            float sy = 0f;
+            bool seatOn = false;
+            float seatY = 0f;
             if (actor.Seated && !string.IsNullOrEmpty(actor.Place))
             {
                 InteractionPoint p = InteractionPoint.Find(actor.Place);
                 // The desk point is left out here, so sitting at the desk only moves the desk
                 // plane. A seatHeight of 0 or less means the seat has no surface.
-                if (p && p.seatHeight > 0f && actor.Place != deskPoint) { son = true; sy = p.Position.y + p.seatHeight; }
+                if (p && p.seatHeight > 0f && actor.Place != deskPoint) { seatOn = true; seatY = p.Position.y + p.seatHeight; }
             }
-            SeatOn = son;
-            if (seatPlane) seatPlane.position = son ? new Vector3(transform.position.x, sy, transform.position.z) : Vector3.down * 100f;
+            SeatOn = seatOn;
+            if (seatPlane) seatPlane.position = seatOn ? new Vector3(transform.position.x, seatY, transform.position.z) : Vector3.down * 100f;
         }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace Game.Characters.Body
             smr = null;
             // The first renderer with a matching name is used, and inactive children are searched
             // too.
-            foreach (SkinnedMeshRenderer s in base.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-                if (((Object)s).name == hoodieMesh) { smr = s; break; }
+            foreach (SkinnedMeshRenderer s in GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                if (s.name == hoodieMesh) { smr = s; break; }
             // The mesh must be readable so its vertices and bone weights can be read on the CPU.
             // Without it, no hoodie cloth is made.
             if (!smr || !smr.sharedMesh || !smr.sharedMesh.isReadable)
@@ -314,16 +314,16 @@ namespace Game.Characters.Body
             NativeArray<byte> perVert = mesh.GetBonesPerVertex();
             NativeArray<BoneWeight1> weights = mesh.GetAllBoneWeights();
             VertexAttribute[] attrs = new VertexAttribute[verts.Length];
-            int bi2 = 0, movers = 0;
+            int weightStart = 0, movers = 0;
             for (int v = 0; v < verts.Length; v++)
             {
                 float wLeft = 0f, wRight = 0f, wLeg = 0f, wHips = 0f, wStr = 0f;
                 for (int k = 0; k < perVert[v]; k++)
                 {
-                    // GetAllBoneWeights is one flat array. bi2 is the offset of this vertex's
-                    // first weight, and it must advance by perVert[v] after every vertex or all
-                    // later weights shift.
-                    BoneWeight1 w = weights[bi2 + k];
+                    // GetAllBoneWeights is one flat array. weightStart is the offset of this
+                    // vertex's first weight, and it must advance by perVert[v] after every vertex
+                    // or all later weights shift.
+                    BoneWeight1 w = weights[weightStart + k];
                     int b = w.boneIndex;
                     if (b == armL || b == handL) wLeft += w.weight;
                     else if (b == armR || b == handR) wRight += w.weight;
@@ -331,7 +331,7 @@ namespace Game.Characters.Body
                     else if (b == hips) wHips += w.weight;
                     else if (b >= 0 && b < strings.Length && strings[b]) wStr += w.weight;
                 }
-                bi2 += perVert[v];
+                weightStart += perVert[v];
                 // Vertices that fit no group stay Invalid and are not simulated.
                 VertexAttribute a = VertexAttribute.Invalid;
                 // The string test runs first, so a drawstring vertex is excluded even if it is
@@ -371,8 +371,8 @@ namespace Game.Characters.Body
 
         private Transform Find(string name)
         {
-            foreach (Transform t in base.GetComponentsInChildren<Transform>(true))
-                if (((Object)t).name == name) return t;
+            foreach (Transform t in GetComponentsInChildren<Transform>(true))
+                if (t.name == name) return t;
             return null;
         }
 
@@ -402,11 +402,11 @@ namespace Game.Characters.Body
 
         private void Run(MagicaCloth2.MagicaCloth c)
         {
-            ((Component)c).gameObject.SetActive(true);
+            c.gameObject.SetActive(true);
             // Auto build is turned off so the only build is this explicit BuildAndRun, made after
             // all settings and colliders are set.
             c.DisableAutoBuild();
-            if (!c.BuildAndRun()) Debug.LogWarning("[OutfitPhysics] Magica Cloth 构建失败：" + ((Object)c).name);
+            if (!c.BuildAndRun()) Debug.LogWarning("[OutfitPhysics] Magica Cloth 构建失败：" + c.name);
         }
 
         private static void Colliders(MagicaCloth2.ClothSerializeData sd, params ColliderComponent[] cols)
@@ -469,7 +469,7 @@ namespace Game.Characters.Body
             float sx = Mathf.Abs(sf.x.y - sf.x.x), sz = Mathf.Abs(sf.z.y - sf.z.x);
             // Each capsule runs along the longer side, and the row steps across the shorter side.
             bool along = sz >= sx;
-            float len = along ? sx : sz, third = along ? sz : sx;
+            float len = along ? sx : sz, longSide = along ? sz : sx;
             float radius = Mathf.Max(0.01f, sf.radius);
             // For the desk, x spans 0.6 and z spans 1.6, so capsules run along z. With r = 0.03:
             // (0.6 − 0.06) / 0.048 = 11.25, which rounds up to 12, plus 1 gives 13 capsules. The
@@ -490,7 +490,7 @@ namespace Game.Characters.Body
                 MagicaCloth2.MagicaCapsuleCollider c = o.AddComponent<MagicaCloth2.MagicaCapsuleCollider>();
                 c.direction = MagicaCloth2.MagicaCapsuleCollider.Direction.Y;
                 c.alignedOnCenter = true;
-                c.SetSize(radius, radius, Mathf.Max(0.01f, third - 2f * radius));   // 两端各留一个半径
+                c.SetSize(radius, radius, Mathf.Max(0.01f, longSide - 2f * radius));   // 两端各留一个半径
                 made.Add(o);
                 r.Add(c);
             }

@@ -69,7 +69,7 @@ namespace Game.Characters.Body
             // 身体上的袜尖收紧和袜口勒肉形态键跟着穿脱走，必须在下面的 return 之前设
             if (body && body.sharedMesh)
             {
-                int ti = body.sharedMesh.GetBlendShapeIndex("toes_squeeze (generated)");
+                int ti = body.sharedMesh.GetBlendShapeIndex(LegDensify.SqueezeName);
                 // 100 while worn and built, 0 otherwise.
                 if (ti >= 0) body.SetBlendShapeWeight(ti, wear && Renderer ? 100f : 0f);
                 int bi = body.sharedMesh.GetBlendShapeIndex(BandName);
@@ -250,13 +250,13 @@ namespace Game.Characters.Body
             var normals = src.normals;
 
             // 身体上的袜尖收紧形态键：先把它的最后一帧烘进顶点
-            int stretchIndex = src.GetBlendShapeIndex("toes_squeeze (generated)");
-            if (stretchIndex >= 0)
+            int squeezeIndex = src.GetBlendShapeIndex(LegDensify.SqueezeName);
+            if (squeezeIndex >= 0)
             {
                 var offsets = new Vector3[n0];
                 // Bakes the toe squeeze at full strength, so the stocking always has the squeezed
                 // toe shape.
-                src.GetBlendShapeFrameVertices(stretchIndex, src.GetBlendShapeFrameCount(stretchIndex) - 1, offsets, null, null);
+                src.GetBlendShapeFrameVertices(squeezeIndex, src.GetBlendShapeFrameCount(squeezeIndex) - 1, offsets, null, null);
                 for (int i = 0; i < n0; i++) vertices[i] += offsets[i];
             }
             var bonesPerVertex = src.GetBonesPerVertex();
@@ -321,7 +321,7 @@ namespace Game.Characters.Body
                 int i = System.Array.IndexOf(bones, bt);
                 // Bind-space bone position, read from the inverse bindpose; bones not in the array
                 // give the origin.
-                return i < 0 ? Vector3.zero : (Vector3)bindposes[i].inverse.MultiplyPoint3x4(Vector3.zero);
+                return i < 0 ? Vector3.zero : bindposes[i].inverse.MultiplyPoint3x4(Vector3.zero);
             }
 
             var frames = new List<(Vector3 hip, Vector3 knee, Vector3 ankle, Vector3 up, float band, Vector3[] path, Vector3 across, (Vector3 shin, Vector3 fwd) dir)>();
@@ -694,11 +694,11 @@ namespace Game.Characters.Body
                     if (vSide[u] == li) chain[u] = new Vector4(legs[li].right ? 1f : 0f, kneeV, ankleV, 0f);
 
                 // 脚踝上方和袜口下方的粗细（中位数）
-                var w = new List<float>(); var gLen = new List<float>(); float maxw = 0f;
+                var w = new List<float>(); var gLen = new List<float>(); float maxV = 0f;
                 for (int u = 0; u < n; u++)
                 {
                     if (vSide[u] != li) continue;
-                    maxw = Mathf.Max(maxw, uv[u].y);
+                    maxV = Mathf.Max(maxV, uv[u].y);
                     // Samples radius near 4 cm above the ankle and between 1 and 3 cm below the
                     // band top; 0.03 and 0.06 m are used when a band has no samples.
                     if (Mathf.Abs(uv[u].y - (ankleV - 0.04f)) < 0.01f) w.Add(radius[u]);
@@ -717,7 +717,7 @@ namespace Game.Characters.Body
                     if (uv[u].y > ankleV) t = 0f;
                     // spread packs relative thickness, toe weight, radius in metres and the
                     // longest v on this leg.
-                    spread[u] = new Vector4(t, oz[u], radius[u], maxw);
+                    spread[u] = new Vector4(t, oz[u], radius[u], maxV);
                 }
             }
 
@@ -842,7 +842,7 @@ namespace Game.Characters.Body
             {
                 int last = src.GetBlendShapeFrameCount(bi) - 1;
                 src.GetBlendShapeFrameVertices(bi, last, v0, null, null);
-                if (bi == stretchIndex) System.Array.Clear(v0, 0, v0.Length); // 已经烘进去了，再放就重复了
+                if (bi == squeezeIndex) System.Array.Clear(v0, 0, v0.Length); // 已经烘进去了，再放就重复了
                 for (int u = 0; u < n + extraN; u++)
                 {
                     var s = srcs[Base(u)];
@@ -909,7 +909,7 @@ namespace Game.Characters.Body
                 // Projects onto the edge clamped to its ends; a zero-length edge uses its start
                 // point.
                 float t = d.sqrMagnitude > 1e-12f ? Mathf.Clamp01(Vector2.Dot(q - a, d) / d.sqrMagnitude) : 0f;
-                var p = (Vector2)(a + d * t);
+                var p = a + d * t;
                 float dist = (p - q).sqrMagnitude;
                 if (dist < best) { best = dist; bestP = p; }
             }
@@ -929,7 +929,7 @@ namespace Game.Characters.Body
             Vector3 BonePos(Transform bt)
             {
                 int i = System.Array.IndexOf(bones, bt);
-                return i < 0 ? Vector3.zero : (Vector3)bindposes[i].inverse.MultiplyPoint3x4(Vector3.zero);
+                return i < 0 ? Vector3.zero : bindposes[i].inverse.MultiplyPoint3x4(Vector3.zero);
             }
 
             var bonesPerVertex = src.GetBonesPerVertex();
@@ -944,7 +944,7 @@ namespace Game.Characters.Body
                 float rest = (knee - ankle).magnitude;
                 float live = (l.lower.position - l.foot.position).magnitude;
                 float k = rest > 1e-6f ? live / rest : 1f;
-                var right = (hip - knee).normalized;                  // 大腿方向（往上）
+                var up = (hip - knee).normalized;                     // 大腿方向（往上）
 
                 float a = bandAboveKnee / k;                          // 袜口上沿离膝盖的高度
                 float wt = weltWidth / k;                             // 袜口加厚那一圈的宽度
@@ -970,7 +970,7 @@ namespace Game.Characters.Body
                     // moved.
                     if (w < 0.5f) continue;
 
-                    float t = Vector3.Dot(verts[v] - knee, right) - a; // 离袜口上沿的高度（往上为正）
+                    float t = Vector3.Dot(verts[v] - knee, up) - a; // 离袜口上沿的高度（往上为正）
                     // Covers from wt + 2 mm below the band top to bh above it.
                     if (t < -wt - 2 * eps || t > bh) continue;
 

@@ -301,8 +301,8 @@ namespace Game.Characters.Body
                         // Pushing into the leg never gives negative lift. For example, 0.02 m
                         // sideways with nothing along the normal lifts 0.016 m and shifts the
                         // fabric 0.006 m sideways.
-                        float first = Mathf.Max(0, along) + across.magnitude * liftFromSlide;
-                        drag        = grabNormal * first + across * slideShare;
+                        float lift  = Mathf.Max(0, along) + across.magnitude * liftFromSlide;
+                        drag        = grabNormal * lift + across * slideShare;
 
                         // ...and it saturates smoothly at MaxStretch.
                         float mag = drag.magnitude, cap = MaxStretch * s;
@@ -332,7 +332,7 @@ namespace Game.Characters.Body
                 // damping of 9 is well below it, so the fabric bobs. The sideways part is stiffer
                 // (760) and damped at about 58, just over critical for it, so it settles without
                 // swinging.
-                float snap = 2f * Mathf.Sqrt(spring);
+                float critical = 2f * Mathf.Sqrt(spring);
 
                 for (int s = 0; s < segs; s++)
                 {
@@ -340,7 +340,7 @@ namespace Game.Characters.Body
                     float h = Vector3.Dot(offset, n), p = Vector3.Dot(velocity, n);
                     Vector3 tan = offset - n * h, tv = velocity - n * p;
                     p += (-spring * h - damping * p) * hdt;
-                    tv += (-2f * spring * tan - 1.5f * snap * tv) * hdt;
+                    tv += (-2f * spring * tan - 1.5f * critical * tv) * hdt;
                     h += p * hdt; tan += tv * hdt;
 
                     // Never through the skin: the sideways part needs some lift, and a
@@ -688,7 +688,7 @@ namespace Game.Characters.Body
         /// shows surprise, shyness or a pout depending on how often it has happened;
         /// on release or slip she sulks, speaks, and looks away again shortly after.
         /// Asleep in bed she only murmurs when let go.</summary>
-        void React(Phase a)
+        void React(Phase phase)
         {
             var face = GetComponent<CharacterFace>();
             // Asleep means a sleeping face, seated, at a place whose name starts with "Bed"; a
@@ -696,12 +696,12 @@ namespace Game.Characters.Body
             bool sleeping = face && (face.Current == "asleep" || face.Current == "sleepy")
                          && actor && actor.Seated && (actor.Place ?? "").StartsWith("Bed");
             var cam = Camera.main;
-            if (sleeping) { if (a != Phase.Grab) Say("唔……", 2f); return; }
+            if (sleeping) { if (phase != Phase.Grab) Say("唔……", 2f); return; }
 
             // Escalates with repeated pulls.
             int esc = Mathf.Clamp(pulls, 0, 2);
 
-            switch (a)
+            switch (phase)
             {
                 case Phase.Grab:
                     if (actor && actor.IK && cam)

@@ -202,11 +202,9 @@ namespace Game.Characters.Motion
         {
             if (fade < 0) fade = defaultFade;
 
-            var mixer = baseMixer;
-            var list = baseTracks;
             // Each call adds a new track, even for the id already playing, so replaying a clip
             // crossfades from its own older copy.
-            var track = AddTrack(mixer, list, e, loop ?? e.loop, speed, startTime);
+            var track = AddTrack(baseMixer, baseTracks, e, loop ?? e.loop, speed, startTime);
 
             // For example, a fade of 0.35 s gives about 2.86 weight per second. A near-zero fade
             // snaps all weights in this call.
@@ -285,11 +283,9 @@ namespace Game.Characters.Motion
             var e = Find(id);
             if (e == null) return null;
             if (fade < 0) fade = defaultFade;
-            var mixer = upperMixer;
-            var list = upperTracks;
-            var track = AddTrack(mixer, list, e, loop ?? e.loop, speed, 0f);
+            var track = AddTrack(upperMixer, upperTracks, e, loop ?? e.loop, speed, 0f);
             float spd = fade <= 0.0001f ? 1e6f : 1f / fade;
-            foreach (var t in upperTracks) { var tt = t; tt.target = tt == track ? 1f : 0f; t.fadeSpeed = spd; }
+            foreach (var t in upperTracks) { t.target = t == track ? 1f : 0f; t.fadeSpeed = spd; }
             // When the upper layer is off, weights snap so the new clip shows at full as the layer
             // fades in.
             if (upperWeight <= 0.001f) foreach (var t in upperTracks) t.weight = t.target;
@@ -477,13 +473,13 @@ namespace Game.Characters.Motion
                     float scale = transform.lossyScale.y;
                     var e = pw.entry;
                     // ClipTime can pass the clip length before Hold pins it.
-                    float loopAt = Mathf.Min(pw.ClipTime, e.length);
-                    var ph = e.PathAt(loopAt);
+                    float clipTime = Mathf.Min(pw.ClipTime, e.length);
+                    var ph = e.PathAt(clipTime);
                     var pe = e.PathAt(e.length);
-                    float seg = newYaw - ph.z;
+                    float baseYaw = newYaw - ph.z;
                     // The end point is predicted from the already steered position, so the
                     // correction absorbs what steering changed.
-                    var end = newPos + Quaternion.Euler(0f, seg, 0f)
+                    var end = newPos + Quaternion.Euler(0f, baseYaw, 0f)
                                    * new Vector3(pe.x - ph.x, 0f, pe.y - ph.y) * scale;   // 段尾落点
                     float endYaw = newYaw + (pe.z - ph.z);
                     var toTarget = warp.targetPos - end;
@@ -503,16 +499,16 @@ namespace Game.Characters.Motion
                     {
                         // ① 距离校正：按本帧位移占剩余路程的比例放进来
                         //    剩余路程太短就按剩余时间摊
-                        float left = e.PathLengthFrom(loopAt) * scale;
+                        float left = e.PathLengthFrom(clipTime) * scale;
                         float done = worldDelta.magnitude;
                         // Distance share: for example, 1 m left with 0.05 m moved this frame gives
                         // 0.05/1.05 ≈ 0.048. Under 0.08 m left, the share goes by time instead.
                         float alphaPos = left > 0.08f ? Mathf.Clamp01(done / (left + done))
                                                   : Mathf.Clamp01(dt / remain);
                         // ② 转身校正：按本帧转角占剩余转角的比例，剩余转角太小就按剩余时间摊
-                        float body = Mathf.Abs(pe.z - ph.z);
-                        float alphaYaw = body > 8f ? Mathf.Clamp01(Mathf.Abs(dyaw) / (body + Mathf.Abs(dyaw)))
-                                                   : Mathf.Clamp01(dt / remain);
+                        float yawLeft = Mathf.Abs(pe.z - ph.z);
+                        float alphaYaw = yawLeft > 8f ? Mathf.Clamp01(Mathf.Abs(dyaw) / (yawLeft + Mathf.Abs(dyaw)))
+                                                      : Mathf.Clamp01(dt / remain);
                         // 残差摊薄：比例再小也得走，不然落点差那一点点。
                         alphaPos = Mathf.Max(alphaPos, 0.33f * dt / remain);
                         alphaYaw = Mathf.Max(alphaYaw, 0.33f * dt / remain);

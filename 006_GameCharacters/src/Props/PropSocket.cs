@@ -126,9 +126,9 @@ namespace Game.Characters.Props
             pos = Vector3.zero; rot = Quaternion.identity;
             if (h.both)   // 双手：位置取两个手心的中点，
             {             // 朝向由两手连线撑开。
-                if (!HandFrame(true, out Vector3 op, out Quaternion orr)
-                    || !HandFrame(false, out Vector3 od, out Quaternion dr)) return false;
-                Vector3 axis = op - od;
+                if (!HandFrame(true, out Vector3 rightPalm, out _)
+                    || !HandFrame(false, out Vector3 leftPalm, out _)) return false;
+                Vector3 axis = rightPalm - leftPalm;
                 if (h.upright) axis.y = 0f;
                 // When both palms line up vertically, or coincide, the character's right is used
                 // as the axis.
@@ -138,7 +138,7 @@ namespace Game.Characters.Props
                 Vector3 x = Vector3.Cross(axis.normalized, Vector3.up);
                 rot = Quaternion.LookRotation(x.normalized,
                     h.upright ? Vector3.up : Vector3.Cross(x, axis).normalized);
-                pos = (op + od) * 0.5f + rot * h.gripPos;
+                pos = (rightPalm + leftPalm) * 0.5f + rot * h.gripPos;
                 return true;
             }
             if (!HandFrame(h.right, out Vector3 o, out Quaternion r)) return false;

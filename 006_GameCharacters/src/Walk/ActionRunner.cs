@@ -12,7 +12,7 @@ namespace Game.Characters.Walk
     /// <summary>
     /// 播放一段动作，并在动作进行中（不是开始之前）按每帧的手位置带动家具和施加手 IK。
     /// 只有骨架能驱动家具；我们不去"读"家具的状态，也不提前知道手会走到哪——
-    /// 手在第几秒碰到家具，那时家具才动（docs/05 §10 / §12.3）。
+    /// 手在第几秒碰到家具，那时家具才动。
     /// </summary>
     [RequireComponent(typeof(MotionPlayer), typeof(BodyIK))]
     public sealed class ActionRunner : MonoBehaviour
@@ -45,7 +45,7 @@ namespace Game.Characters.Walk
             MotionPlayer.Track t = warp ? player.PlayTo(clipId, pos, yaw, fade) : player.Play(clipId, fade, false);
             if (t == null) yield break;
             Begin(t, links);
-            // 相机看不见的时候把剩下的动作加速播完：藏住的时候再动画就白算了（docs/05 §14.12.5）。
+            // 相机看不见的时候把剩下的动作加速播完：藏住的时候再动画就白算了。
             float fast = 3f;
             // Stops endEarly seconds before the clip ends, so the next motion can blend in.
             // Fixtures and hands are released at that point, not at the clip's true end.
@@ -134,7 +134,7 @@ namespace Game.Characters.Walk
                 // fixture moves by the frame-to-frame change, so it never jumps to the hand's
                 // absolute amount. Example: amount 10 then 14 with gain 2.1 adds 8.4.
                 if (!a.inside) { a.inside = true; a.prev = cur; continue; }
-                // 角度差折叠到 ±180，撞角度边界时家具不会突然转一圈（docs/05 §12.3）。
+                // 角度差折叠到 ±180，撞角度边界时家具不会突然转一圈。
                 float d = Mathf.DeltaAngle(a.prev, cur) * l.gain;
                 a.prev = cur;
                 a.fixture.Drive(a.fixture.Amount + d);

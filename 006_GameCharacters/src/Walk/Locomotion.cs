@@ -9,8 +9,8 @@ using Game.Core;
 namespace Game.Characters.Walk
 {
     /// <summary>
-    /// 让角色真的走到一个点上（docs/07 §3.3）。
-    /// 没有导航器时退回直线段（docs/07 §5.4 的基线）。
+    /// 让角色真的走到一个点上。
+    /// 没有导航器时退回直线段。
     /// </summary>
     [RequireComponent(typeof(MotionPlayer))]
     public sealed class Locomotion : MonoBehaviour, MotionPlayer.ISteer
@@ -70,7 +70,7 @@ namespace Game.Characters.Walk
         public IEnumerator WalkTo(Vector3 target, float finalYaw, bool alignFinalYaw = true)
         {
             Busy = true;
-            // 路程按角色的缩放换算到模型空间（docs/07 §16.5）。
+            // 路程按角色的缩放换算到模型空间。
             float s = transform.lossyScale.y;
             Vector3 start = transform.position; target.y = start.y;
             path.Clear();
@@ -85,7 +85,7 @@ namespace Game.Characters.Walk
             if (player.library)
                 foreach (var c in gaits) { gait = player.library.FindGait(c); if (gait != null) break; }
 
-            // 真的迈不动（目标离得太近）就不播走路动作，只在原地调整朝向（docs/07 §13.2.1）。
+            // 真的迈不动（目标离得太近）就不播走路动作，只在原地调整朝向。
             if (total < .08f || gait == null)
             {
                 Status = "原地调整";
@@ -107,12 +107,12 @@ namespace Game.Characters.Walk
                 total = cum[cum.Count - 1];
             }
 
-            // 金标把迈第一步的时刻放在 0.30s（docs/05 §6.3.2）。
+            // 金标把迈第一步的时刻放在 0.30s。
             float tau = .3f;
             float distance = total / s;            // 模型空间里要跨的米数
             int li = 0;
             MotionEntry st = null, lp = null, sp = null;
-            // 所有走法里选总代价最小的（docs/07 §13.9 / §15.3）。
+            // 所有走法里选总代价最小的。
             float best = float.MaxValue;
             foreach (var c in gaits)
             {
@@ -135,10 +135,10 @@ namespace Game.Characters.Walk
                 Busy = false;
                 yield break;
             }
-            // 步幅按路线米数和动作里走出的米数之比算（docs/07 §16.5），再做夹持。
+            // 步幅按路线米数和动作里走出的米数之比算，再做夹持。
             stride = Mathf.Clamp(total / s / Mathf.Max(.05f, distance), minStride, maxStride);
             // 短距离用小步子（缩步）：步幅小于 1 时动作片段跟着放慢——
-            // 否则同一枚动作帧里脚却被硬顶到更近的落点，看着就像平地滑步（docs/07 §16.5）。
+            // 否则同一枚动作帧里脚却被硬顶到更近的落点，看着就像平地滑步。
             float rate = stride < 1f ? Mathf.Lerp(1f, .8f, Mathf.InverseLerp(1f, minStride, stride)) : 1f;
             LastPlan = $"路线 {total:F2} m（{path.Count - 1} 段），{gait.id} 起步/循环走到 {tau:F2}s，停步第 {li} 圈，步幅 ×{stride:F2}，节奏 ×{rate:F2}，代价 {best:F2}";
             // 到达时沿路线最后一段的朝向。
@@ -154,7 +154,7 @@ namespace Game.Characters.Walk
             Status = "起步";
             MotionPlayer.Track startTrack = player.Play(st, .25f, false, rate);
             MotionPlayer.Track walkTrack = startTrack;
-            // 下一个动作从走法的"迈第一步"那一刻切进（docs/05 §6.3.2、docs/07 §13.2.1）。
+            // 下一个动作从走法的"迈第一步"那一刻切进。
             if (tau <= st.length - .15f)
             {
                 while (startTrack.playable.IsValid() && startTrack.ClipTime < tau) yield return null;
@@ -175,7 +175,7 @@ namespace Game.Characters.Walk
                 while (loopTrack.playable.IsValid() && (loopTrack.ClipTime - loopStart) < need) yield return null;
             }
 
-            // 停步从当前走法时刻对应的位置接上，再多走规划的圈数（docs/07 §13.3.2）。
+            // 停步从当前走法时刻对应的位置接上，再多走规划的圈数。
             float lt = walkTrack == startTrack ? gait.StartToLoopTime(startTrack.ClipTime)
                                                : walkTrack.ClipTime % gait.cycle;
             // The stop clip enters at the phase matching the current walk time, plus li whole
@@ -184,10 +184,10 @@ namespace Game.Characters.Walk
             float tStop = gait.LoopToStopTime(lt) + li * gait.cycle;
             tStop = Mathf.Min(tStop, sp.length - .1f);
             Status = "停步";
-            // 停步不放大步幅（docs/07 §13.9）。
+            // 停步不放大步幅。
             if (stride > 1f) stride = 1f;
             MotionPlayer.Track stopTrack = player.PlayTo(sp.id, target, stopYaw, .25f, true, rate, tStop);
-            // 停步播完为止（docs/07 §13.3.4）；离终点不远时不再沿路线转向。
+            // 停步播完为止；离终点不远时不再沿路线转向。
             while (stopTrack != null && stopTrack.playable.IsValid() && stopTrack.Remaining > .02f)
             {
                 // Heading correction stops in the last 0.4 m, so the stop clip's own yaw toward
@@ -203,7 +203,7 @@ namespace Game.Characters.Walk
         }
 
         /// <summary>
-        /// 就地转身（docs/07 §13.2.1）：按方向差选 90 或 180 度的转身动作，转到 yaw 并落到 pos。
+        /// 就地转身：按方向差选 90 或 180 度的转身动作，转到 yaw 并落到 pos。
         /// 差得很少就不转。
         /// </summary>
         public IEnumerator Turn(float yaw, Vector3 pos)
@@ -234,19 +234,19 @@ namespace Game.Characters.Walk
             float best = float.MaxValue;
             // pathLast is the whole start clip's path length. loopPer is the loop's metres per
             // second.
-            float stopEnd = st.length, pathLast = st.PathLengthFrom(0), loopPer =
+            float startLen = st.length, pathLast = st.PathLengthFrom(0), loopPer =
                 lp.PathLengthFrom(0) / Mathf.Max(.001f, g.cycle);
             // Tries every 1/60 s switch time from 0.2 s up to the start clip's length plus eight
             // loop cycles.
-            for (float t = stopEnd + 8 * g.cycle, tau = .2f; tau <= t; tau += 1f / 60f)
+            for (float t = startLen + 8 * g.cycle, tau = .2f; tau <= t; tau += 1f / 60f)
             {
                 float startDist, startSpeed, loopStart;
                 // Inside the start clip, the distance before tau is the whole path minus the path
                 // from tau on. Past its usable end, loop speed is extrapolated.
-                if (tau <= stopEnd - .15f) { startDist = pathLast - st.PathLengthFrom(tau); startSpeed = Speed(st, tau); loopStart = g.StartToLoopTime(tau); }
+                if (tau <= startLen - .15f) { startDist = pathLast - st.PathLengthFrom(tau); startSpeed = Speed(st, tau); loopStart = g.StartToLoopTime(tau); }
                 else
                 {
-                    startDist = pathLast - st.PathLengthFrom(stopEnd - .15f) + (tau - (stopEnd - .15f)) * loopPer;
+                    startDist = pathLast - st.PathLengthFrom(startLen - .15f) + (tau - (startLen - .15f)) * loopPer;
                     startSpeed = loopPer; loopStart = g.StartToLoopTime(tau);
                 }
                 // Later tau only adds distance, so the search stops once the start alone is far

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Game.Characters.Walk
 {
     /// <summary>
-    /// 一段动作带动一件家具（docs/05 §11.13、§19.4）：带动谁、用什么推、从第几秒到第几秒。
+    /// 一段动作带动一件家具：带动谁、用什么推、从第几秒到第几秒。
     /// </summary>
     [Serializable]
     public class FixtureLink
@@ -34,7 +34,7 @@ namespace Game.Characters.Walk
     }
 
     /// <summary>
-    /// 一个场景点上可以做的一件动作：一段动画，加上它带动了什么（docs/05 §14.13）。
+    /// 一个场景点上可以做的一件动作：一段动画，加上它带动了什么。
     /// </summary>
     [Serializable]
     public class PlaceAction
@@ -50,7 +50,7 @@ namespace Game.Characters.Walk
     }
 
     /// <summary>
-    /// 按"场景里的点"找骨骼片段（docs/05 §3.1.4、§19.3），
+    /// 按"场景里的点"找骨骼片段，
     /// 而不是把骨骼动画名写进导演（那些名字是这份数据自己的）。
     /// </summary>
     [CreateAssetMenu(menuName = "Game/Place Motions", fileName = "PlaceMotions")]
@@ -102,7 +102,7 @@ namespace Game.Characters.Walk
                                         : s.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             /// <summary>
-            /// 进入 / 离开动作的逐时刻带动（docs/05 §12.4.5）。
+            /// 进入 / 离开动作的逐时刻带动。
             /// </summary>
             public List<FixtureLink> enterLinks = new List<FixtureLink>();
             public List<FixtureLink> exitLinks = new List<FixtureLink>();
@@ -146,13 +146,13 @@ namespace Game.Characters.Walk
                 enter = "MC_Stand_Trans_SitChairTable_R01",
                 idle = "MC_SitChairTable_Idle_01",
                 exit = "MC_SitChairTable_Trans_Stand_R01" };
-            // 左手把椅子拉出来（docs/05 §12.4.6）。
+            // 左手把椅子拉出来。
             p.enterLinks.Add(L("Chair", FixtureLink.Source.LeftHand, 1.2f, 2.7f));
-            // 入座时身体带着椅子（docs/05 §12.4.9）。
+            // 入座时身体带着椅子。
             p.enterLinks.Add(L("Chair", FixtureLink.Source.Body, 3.3f, 6.5f));
             // Leaving drags the chair with the body from the first second until 2.4 s.
             p.exitLinks.Add(L("Chair", FixtureLink.Source.Body, 0f, 2.4f));
-            // 坐好以后椅子再往后挪 8 cm（docs/05 §14.13.2）。
+            // 坐好以后椅子再往后挪 8 cm。
             p.settleFixture = "Chair"; p.fixtureReady = .27f; p.fixtureSeatedOffset = -.08f;
             list.Add(p);
 
