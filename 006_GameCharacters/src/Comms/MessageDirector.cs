@@ -211,16 +211,16 @@ namespace Game.Characters.Comms
             s.lastReply = m.kind + ".sticker." + sticker;
             if (m.kind == "stuck" && Array.IndexOf(MessageBook.EncourageStickers, sticker) >= 0) Services.Get<ITogether>()?.Encourage();
 
-            if (MessageBook.StickerReacts.TryGetValue(sticker, out var s1))
+            if (MessageBook.StickerReacts.TryGetValue(sticker, out var reacts))
             {
-                var line = MessageBook.Pick(rng, s1);
+                var line = MessageBook.Pick(rng, reacts);
                 Later(UnityEngine.Random.Range(4f, 9f), () => Send("react", line, null, false));
                 // The sticker back is sent after 10–14 s and the text reaction after 4–9 s, so the
                 // text usually comes first.
-                if (rng.NextDouble() < 0.5 && MessageBook.StickerBack.TryGetValue(sticker, out var s2))
+                if (rng.NextDouble() < 0.5 && MessageBook.StickerBack.TryGetValue(sticker, out var backs))
                 {
-                    var st = MessageBook.Pick(rng, s2);
-                    Later(UnityEngine.Random.Range(10f, 14f), () => SendSticker(st));
+                    var back = MessageBook.Pick(rng, backs);
+                    Later(UnityEngine.Random.Range(10f, 14f), () => SendSticker(back));
                 }
             }
             Store();

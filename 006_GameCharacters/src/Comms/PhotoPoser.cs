@@ -36,7 +36,7 @@ namespace Game.Characters.Comms
             /// <summary>
             /// A bitmask of Stand, Sit and Lie; the default 7 allows all three.
             /// </summary>
-            public int post = 7;                                   // 允许的态势
+            public int post = Any;                                 // 允许的态势
             public bool flirty;                                    // 撩一点 —— 手机上不挑
             public bool swivel;                                     // 站上椅子：先把办公椅转过来
             /// <summary>
@@ -290,8 +290,8 @@ namespace Game.Characters.Comms
             if (life != null && life.Asleep) return false;
             if (!actor.Visible) return false;
             // The name is empty when nothing plays, so the substring checks pass.
-            string cur = player.Current != null && player.Current.clip ? player.Current.clip.name : "";
-            if (cur.Contains("Walk") || cur.Contains("Turn") || cur.Contains("Sleep")) return false;
+            string clipName = player.Current != null && player.Current.clip ? player.Current.clip.name : "";
+            if (clipName.Contains("Walk") || clipName.Contains("Turn") || clipName.Contains("Sleep")) return false;
             if (runner != null && runner.Busy)
             {
                 string a = runner.Current;                // 手上在做事 / 正醒着 / 正走过去 —— 等它做完
@@ -685,17 +685,17 @@ namespace Game.Characters.Comms
         {
             Transform t = anim.transform;
             Vector3 p = t.position + delta;
-            float dy = t.eulerAngles.y;
+            float yaw = t.eulerAngles.y;
             if (Mathf.Abs(dyaw) > 1e-5f)
             {
                 Quaternion relr = Quaternion.Euler(0f, dyaw, 0f);
                 Vector3 toAxis = p - axis; toAxis.y = 0f;
                 Vector3 moved = axis + relr * toAxis;
                 p = new Vector3(moved.x, p.y, moved.z);
-                dy += dyaw;
+                yaw += dyaw;
             }
             // Her height always comes from player.FloorY, not from the chair.
-            player.Teleport(new Vector3(p.x, player.FloorY, p.z), dy);           // 地面高用 player.FloorY
+            player.Teleport(new Vector3(p.x, player.FloorY, p.z), yaw);           // 地面高用 player.FloorY
         }
 
         Vector3 Clamp(Vector3 pos, Vector3 look)
@@ -772,12 +772,12 @@ namespace Game.Characters.Comms
             if (hu.sqrMagnitude < 1e-4f) hu = Vector3.up;
             hu.Normalize();
             Vector3 hr = Vector3.Cross(hu, hf);
-            Vector3 mouth = ew(mouthAt, head), chin = ew(chinAt, head);
+            Vector3 mouth = HeadPoint(mouthAt, head), chin = HeadPoint(chinAt, head);
             switch (handNow)
             {
                 case Hand.Peace:
-                    tR.position = ew(peacePos, head);
-                    tR.rotation = HandRot(ex(peaceDir), ex(peaceThumb), lFingerR, lThumbR);
+                    tR.position = HeadPoint(peacePos, head);
+                    tR.rotation = HandRot(HeadDir(peaceDir), HeadDir(peaceThumb), lFingerR, lThumbR);
                     break;
                 case Hand.Selfie:
                 {
@@ -791,40 +791,40 @@ namespace Game.Characters.Comms
                     break;
                 }
                 case Hand.FingerLips:
-                    tR.position = ew(lipsPos, mouth);
-                    tR.rotation = HandRot(ex(lipsDir), ex(lipsThumb), lFingerR, lThumbR);
+                    tR.position = HeadPoint(lipsPos, mouth);
+                    tR.rotation = HandRot(HeadDir(lipsDir), HeadDir(lipsThumb), lFingerR, lThumbR);
                     break;
                 case Hand.BlowKiss:
-                    tR.position = ew(kissPos, mouth);
-                    tR.rotation = HandRot(ex(kissDir), ex(kissThumb), lFingerR, lThumbR);
+                    tR.position = HeadPoint(kissPos, mouth);
+                    tR.rotation = HandRot(HeadDir(kissDir), HeadDir(kissThumb), lFingerR, lThumbR);
                     break;
                 case Hand.HairTuck:
-                    tR.position = ew(hairPos, head);
-                    tR.rotation = HandRot(ex(hairDir), ex(hairThumb), lFingerR, lThumbR);
+                    tR.position = HeadPoint(hairPos, head);
+                    tR.rotation = HandRot(HeadDir(hairDir), HeadDir(hairThumb), lFingerR, lThumbR);
                     break;
                 case Hand.ChinRest:
                 {
-                    tR.position = ew(chinPos, chin);
-                    tR.rotation = HandRot(ex(chinDir), ex(chinThumb), lFingerR, lThumbR);
+                    tR.position = HeadPoint(chinPos, chin);
+                    tR.rotation = HandRot(HeadDir(chinDir), HeadDir(chinThumb), lFingerR, lThumbR);
                     // The left hand mirrors the right across her face by negating x in position,
                     // finger and thumb directions.
                     Vector3 flip = new Vector3(-1f, 1f, 1f);        // 另一支手是右手的镜像
-                    tL.position = ew(Vector3.Scale(chinPos, flip), chin);
-                    tL.rotation = HandRot(ex(Vector3.Scale(chinDir, flip)), ex(Vector3.Scale(chinThumb, flip)), lFingerL, lThumbL);
+                    tL.position = HeadPoint(Vector3.Scale(chinPos, flip), chin);
+                    tL.rotation = HandRot(HeadDir(Vector3.Scale(chinDir, flip)), HeadDir(Vector3.Scale(chinThumb, flip)), lFingerL, lThumbL);
                     break;
                 }
                 case Hand.Fist:
-                    tR.position = ew(fistPos, head);
-                    tR.rotation = HandRot(ex(fistDir), ex(fistThumb), lFingerR, lThumbR);
+                    tR.position = HeadPoint(fistPos, head);
+                    tR.rotation = HandRot(HeadDir(fistDir), HeadDir(fistThumb), lFingerR, lThumbR);
                     break;
             }
 
             // 以头为原点、朝镜头的轴：x 右、y 上、z 朝镜头 —— 头一转目标跟着转
-            Vector3 ew(Vector3 o, Vector3 at) => at + (hr * o.x + hu * o.y + hf * o.z) * s;
-            // ew places a point in the camera-facing head frame, scaled by S; ex turns a direction
+            Vector3 HeadPoint(Vector3 o, Vector3 at) => at + (hr * o.x + hu * o.y + hf * o.z) * s;
+            // HeadPoint places a point in the camera-facing head frame, scaled by S; HeadDir turns a direction
             // into that frame without scaling. For example, peacePos at scale 1.25 sits 0.25 m
             // right, 1.25 cm up and 12.5 cm toward the lens from the head.
-            Vector3 ex(Vector3 v) => (hr * v.x + hu * v.y + hf * v.z).normalized;
+            Vector3 HeadDir(Vector3 v) => (hr * v.x + hu * v.y + hf * v.z).normalized;
         }
 
         // ——— 按键（开发模式 —— 在游戏里直接看每个姿势长什么样）———
@@ -859,10 +859,10 @@ namespace Game.Characters.Comms
             if (handNow != Hand.None) UpdateHandTargets();      // 头动了，手的目标点跟着动
             if (swiveled && !swivelBusy && !holding && !posing)
             {
-                Life.ActivityRunner r = runner;                 // 自拍正坐在椅子上 —— 别先拧回去
+                // 自拍正坐在椅子上 —— 别先拧回去
                 // Turns the chair back once nothing holds it: no pose running, no held shot, and
                 // no SelfieChair activity still seated on it.
-                if (r == null || !r.Busy || r.Current != "SelfieChair") StartCoroutine(Swivel(false));
+                if (runner == null || !runner.Busy || runner.Current != "SelfieChair") StartCoroutine(Swivel(false));
             }
             Schedule();
         }
@@ -986,8 +986,8 @@ namespace Game.Characters.Comms
             Vector3 curl = Vector3.Cross(inner, toIndex);
             if (curl.sqrMagnitude < 1e-6f) return;
             // Closes toward the index by at most deg, and never past the index direction.
-            float cur = Mathf.Min(deg, Vector3.Angle(inner, toIndex));
-            root.rotation = Quaternion.AngleAxis(cur * w, curl.normalized) * root.rotation;
+            float angle = Mathf.Min(deg, Vector3.Angle(inner, toIndex));
+            root.rotation = Quaternion.AngleAxis(angle * w, curl.normalized) * root.rotation;
         }
 
         // ——— 不在发消息时随手来一张 ———

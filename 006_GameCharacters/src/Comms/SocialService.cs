@@ -366,7 +366,7 @@ namespace Game.Characters.Comms
             Bump();
         }
 
-        private static Friend ToFriend(F f) => new Friend
+        private static Friend ToFriend(FriendJson f) => new Friend
         {
             id = f.id, nick = f.nick ?? "", code = f.code ?? "", avatar = f.avatar, unread = f.unread,
             last = f.last != null ? (f.last.text ?? "") : "",
@@ -640,11 +640,11 @@ namespace Game.Characters.Comms
         [System.Serializable] private class ChatResp { public string reply, emotion, error; }
         [System.Serializable] private class PollResp { public int unread, requests; public long top; public string error; }
         [System.Serializable] private class Last { public string text; public long ts; public bool mine; }
-        [System.Serializable] private class F { public string id, nick, code; public int avatar, unread; public Last last; }
-        [System.Serializable] private class FriendsResp { public F[] friends, incoming, outgoing; public string error; }
-        [System.Serializable] private class M { public long id, ts; public bool mine; public string text; }
-        [System.Serializable] private class MsgResp { public M[] messages; public string error; }
-        [System.Serializable] private class AddResp { public string state; public string error; public F friend; }
+        [System.Serializable] private class FriendJson { public string id, nick, code; public int avatar, unread; public Last last; }
+        [System.Serializable] private class FriendsResp { public FriendJson[] friends, incoming, outgoing; public string error; }
+        [System.Serializable] private class MessageJson { public long id, ts; public bool mine; public string text; }
+        [System.Serializable] private class MsgResp { public MessageJson[] messages; public string error; }
+        [System.Serializable] private class AddResp { public string state; public string error; public FriendJson friend; }
         [System.Serializable] private class SendResp { public long id, ts; public string error; }
     }
 }

@@ -30,11 +30,11 @@ namespace Game.Characters.Life
         [Tooltip("出门 / 进门经过的场所点")] public string doorPoint = "Door";
         [Tooltip("房门的可动家具 id")] public string roomDoor = "RoomDoor";
 
-        [Tooltip("C11：书桌的场所点、桌面高度（米）、桌子前沿离场所点多远（米，沿她坐下时的朝向）")]
+        [Tooltip("书桌的场所点、桌面高度（米）、桌子前沿离场所点多远（米，沿她坐下时的朝向）")]
         public string deskPoint = "Desk_Sit";
         public float deskTop = 0.76f;
         public float deskEdge = 0.15f;
-        [Tooltip("C11：手腕骨骼离桌面至少多高（米，Rusk 比例）；C12 改成 0.025（手掌平放在桌上时手腕骨骼大约这么高）")]
+        [Tooltip("手腕骨骼离桌面至少多高（米，Rusk 比例）；0.025 约是手掌平放在桌上时手腕骨骼的高度")]
         public float tableClear = 0.025f;
 
         private float scale = 1f;

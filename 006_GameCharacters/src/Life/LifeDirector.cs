@@ -11,7 +11,7 @@ namespace Game.Characters.Life {
     public sealed class LifeDirector : MonoBehaviour, ILifeStatus {
         public DayPlan plan;
         [Tooltip("关掉 = 不自己安排（动作试验台测试时关掉）")] public bool autoRun = true;
-        [Tooltip("打开游戏后这么多分钟（真实时间）里不出门：刚进来就看不到她会很怪（用户 11-05）")]
+        [Tooltip("打开游戏后这么多分钟（真实时间）里不出门：刚进来就看不到她会很怪")]
         public float stayHomeFirstMinutes = 15f;
         /// <summary>
         /// Measured in real seconds since the app started, so pausing or scaling game time does not
@@ -102,7 +102,7 @@ namespace Game.Characters.Life {
         }
 
         private void Say(Decision d) {
-            // 说话之间至少隔 45 秒，别像闹钟（用户 11-05）
+            // 说话之间至少隔 45 秒，别像闹钟
             if (Time.unscaledTime - lastSay < 45f) { return; }
             // 番茄钟的话都要说；其他事不是每次都说
             if (d.kind != "focus" && d.kind != "break" && d.kind != "sleep" && rng.NextDouble() > 0.55) { return; }
@@ -119,7 +119,7 @@ namespace Game.Characters.Life {
         private string logDay;
         private const string KeyHistory = "life.history";
 
-        /// <summary>过了一天把日志归档；只存最近 7 天（13-02 追问）。</summary>
+        /// <summary>过了一天把日志归档；只存最近 7 天。</summary>
         private void RollDay(string dk) {
             // Archives yesterday's log with the newest day first, keeping at most 7 days. An empty
             // log is not archived, but the day key still moves on.
@@ -172,13 +172,13 @@ namespace Game.Characters.Life {
             return d;
         }
 
-        /// <summary>现在几点到今晚睡前的计划（03-01）。state：0 已做完 / 1 正在做 / 2 快了 / 3 之后。</summary>
+        /// <summary>现在几点到今晚睡前的计划。state：0 已做完 / 1 正在做 / 2 快了 / 3 之后。</summary>
         public void GetSchedule(List<ScheduleItem> into) {
             into.Clear();
             var c = Clock;
             if (c == null || !plan) { return; }
 
-            // 过零点：把昨天的日志归档（13-02 追问"昨天几点做的几点睡的"）
+            // 过零点：把昨天的日志归档（好回答"昨天几点做的几点睡的"）
             if (doneLog.Count > 0 && logDay != DayKey(c)) { RollDay(DayKey(c)); }
             // 今天做完或开始过的，先排上
             if (logDay == DayKey(c)) {
@@ -221,25 +221,25 @@ namespace Game.Characters.Life {
             // Every branch that does not start an activity must yield. Otherwise this coroutine
             // spins forever inside one frame.
             while (true) {
-                // 测试任务（01-14 "做完一个自己结束"）会把 autoRun 关掉；测完再打开就继续（不 yield 会死循环卡住）
+                // 测试任务（"做完一个自己结束"）会把 autoRun 关掉；测完再打开就继续（不 yield 会死循环卡住）
                 if (!autoRun || Clock == null || !plan || !runner.book || runner.Busy) { yield return null; continue; }
 
                 var d = Decide();
                 // A null decision means nothing can start now. The half-second wait keeps Decide
                 // from running every frame.
                 if (d == null) { yield return new WaitForSeconds(0.5f); continue; }
-                // 11-07：刚进入阶段后用户把游戏退后台，<stayHome> 分钟内不出门（真实时间）
+                // 刚进入阶段后用户把游戏退后台，<stayHome> 分钟内不出门（真实时间）
                 if (StayHome && GoesOut(d.id)) { History.Add($"    ↳ 刚打开游戏，先不出门：{d.label}"); yield return null; continue; }
 
                 d.startedAt = Time.time;
                 var c = Clock;
                 d.startHour = c.Hour;
-                // 长度：施工 30~45 分钟，家务 10 分钟（用户 11-05）。点名要做的事照常给更长的时间（用户反馈：你让看书就不能赶人）
-                var endH = d.seconds > 0 ? d.seconds * RealToGame(c) / 60f : Minutes(d.id);
+                // 长度：施工 30~45 分钟，家务 10 分钟。点名要做的事照常给更长的时间（你让看书就不能赶人）
+                var lengthMinutes = d.seconds > 0 ? d.seconds * RealToGame(c) / 60f : Minutes(d.id);
                 // Length in game minutes. A real-seconds duration is scaled by the clock rate, and
                 // otherwise the activity's own minutes are used. The end hour wraps past midnight:
                 // starting at 23.5 with 60 minutes gives an end of 0.5.
-                d.endHour = Mathf.Repeat(d.startHour + endH / 60f, 24f);
+                d.endHour = Mathf.Repeat(d.startHour + lengthMinutes / 60f, 24f);
                 Current = d;
                 // Resets the once-per-activity timeout guard in Update.
                 overtime = false;
@@ -252,7 +252,7 @@ namespace Game.Characters.Life {
                 var dk = DayKey(Clock);
                 if (dk != todayKey) { todayKey = dk; doneToday.Clear(); }
                 doneToday[d.id] = doneToday.TryGetValue(d.id, out var n) ? n + 1 : 1;
-                // 做了就记一笔（13-02）：现在几点到几点
+                // 做了就记一笔：现在几点到几点
                 var c2 = Clock;
                 // Runs shorter than 2 game minutes are not logged. The log is capped at 80
                 // entries, and the oldest are dropped.
@@ -283,33 +283,33 @@ namespace Game.Characters.Life {
             // dt is game minutes elapsed this frame.
             var dt = Time.deltaTime * RealToGame(c) / 60f;
             var asleep = Lying && Current != null && Current.kind == "sleep";
-            // 11-08：按活动标的减幅归账（用户给了参考参数）；"回这段" 类活动 real 动作归零，减幅由活动 needs 行直接给
+            // 按活动标的减幅归账；"回这段" 类活动 real 动作归零，减幅由活动 needs 行直接给
             var act = Current != null && runner.book ? runner.book.Find(Current.id) : null;
             if (Current != null) { Current.gameMinutes += dt; }
-            // 11-08 用户参考参数：阶段完成后由活动继续减（睡觉保持 100%，保底 10 分钟后开始衰减）
-            var decaying = act != null && runner.Busy && !asleep
+            // 阶段完成后由活动继续减（睡觉保持 100%，保底 10 分钟后开始衰减）
+            var satisfying = act != null && runner.Busy && !asleep
                            && (Current.kind == "focus" || Current.gameMinutes <= Mathf.Max(1f, act.minutes) * 1.2f);
             // Activity need effects apply while the activity runs and the character is not asleep.
             // Focus applies them for its whole length; anything else only up to 1.2 times its
             // listed minutes (at least 1), so a 10-minute activity stops after 12 game minutes.
-            Needs.Tick(dt, asleep, decaying ? act.needs : null);
+            Needs.Tick(dt, asleep, satisfying ? act.needs : null);
 
             // Needs are saved at most once per unscaled minute.
             if (Time.unscaledTime > saveAt) { saveAt = Time.unscaledTime + 60f; Needs.Save(); }
 
-            // 番茄钟的时间不够了，停下来就睡（11-05 Issue B）
+            // 番茄钟的时间不够了，停下来就睡
             if (autoRun && Current != null && runner.Busy) {
                 // No pomodoro service counts as idle, so sleep rules still apply.
                 var pomo = Pomo;
-                var onBreak = pomo == null ? true : pomo.Phase == PomodoroPhase.Idle;
+                var pomoIdle = pomo == null ? true : pomo.Phase == PomodoroPhase.Idle;
                 var blk = plan.BlockAt(c.Hour);
                 var quiet = blk != null && blk.kind == "sleep";
                 // Sleep is stopped once the hour leaves the sleep block. Any other activity except
                 // wake is stopped after 0.5 hours into a sleep block. Repeat handles blocks that
                 // cross midnight: a block from 22 at hour 1 gives 3 hours.
-                if (Current.kind == "sleep" && !quiet && onBreak) { runner.Stop(); }
-                // 到睡眠时间了，在干的事（不是她自己的起床/收拾）也停下来（11-05 Issue B）
-                else if (onBreak && quiet && Current.kind != "sleep" && Current.kind != "wake"
+                if (Current.kind == "sleep" && !quiet && pomoIdle) { runner.Stop(); }
+                // 到睡眠时间了，在干的事（不是她自己的起床/收拾）也停下来
+                else if (pomoIdle && quiet && Current.kind != "sleep" && Current.kind != "wake"
                          && Mathf.Repeat(c.Hour - blk.from, 24f) > 0.5f) { runner.Stop(); }
             }
 
@@ -327,7 +327,7 @@ namespace Game.Characters.Life {
                 }
             }
 
-            // Issue A：半夜有灯
+            // 半夜有灯
             var lamp = Services.Get<IRoomLights>();
             // The lamp is only touched when the wanted state changes. false forces it off, and
             // null hands control back.
@@ -343,7 +343,7 @@ namespace Game.Characters.Life {
         // ------------------------------------------------------------
 
         private void OnPomodoro(PomodoroChanged e) {
-            // 专注/休息的口头禅（trigger 绑不住广播事件，直接做；口头禅表 01-12 #40）
+            // 专注/休息的口头禅（trigger 绑不住广播事件，直接做）
             if (e.phase == PomodoroPhase.Focus && e.previous == PomodoroPhase.Idle) { SayNow(LifeLines.Pick(LifeLines.FocusStart, rng)); }
             else if (e.phase == PomodoroPhase.Focus) { SayNow(LifeLines.Pick(LifeLines.BreakOver, rng)); }
             else if (e.previous == PomodoroPhase.Focus && e.phase != PomodoroPhase.Idle && e.finishedNaturally) { SayNow(LifeLines.Pick(LifeLines.RoundDone, rng)); }
@@ -385,7 +385,7 @@ namespace Game.Characters.Life {
                         // list falls back to "Study".
                         focusId = w.Count > 0 ? w[focusTurn++ % w.Count].Key : "Study";
                     }
-                    // 指了看书就翻书陪着，不叫她去装插座（用户 11-07 覆盖）
+                    // 指了看书就翻书陪着，不叫她去装插座
                     var tg = Services.Get<ITogether>();
                     // A focus activity chosen elsewhere wins only if the activity book knows it.
                     var chosen = tg != null ? tg.FocusActivity : null;
@@ -420,7 +420,7 @@ namespace Game.Characters.Life {
             if (block.kind == "sleep") { return D("Sleep", GameToReal(c, leftMinutes), "sleep", Lying ? "接着睡" : "该睡觉了"); }
             if (Lying) { return D("WakeUp", -1f, "wake", "起床"); }
 
-            // 紧急补给：需求掉下来了，先补上（用户 11-05 点名：玩椅子附近游戏到饿也不吃 / 半夜 3 点不睡觉）
+            // 紧急补给：需求掉下来了，先补上（比如玩椅子附近游戏到饿也不吃 / 半夜 3 点不睡觉）
             if (Urgent(c, leftMinutes) is { } urgent) { return urgent; }
 
             var segKey = DayKey(c) + "/" + block.label;
@@ -442,7 +442,7 @@ namespace Game.Characters.Life {
             }
             if (carryKey != segKey) { carryKey = null; }
 
-            // 上一段没做完就先接着做（不会跳过中间那段）；一段只排一轮（用户 11-07 篮子用完就结束，禁止所有段都重排的死循环）
+            // 上一段没做完就先接着做（不会跳过中间那段）；一段只排一轮（篮子用完就结束，禁止所有段都重排的死循环）
             if (unfinished != null) {
                 // Each segment's queue is built once per day and consumed, so a segment runs one
                 // pass and is never rebuilt.
@@ -458,7 +458,7 @@ namespace Game.Characters.Life {
             }
 
             if (block.kind == "routine") {
-                // 固定流程（早上 / 晚睡前）：按挂着的次序做一轮；都做完了就结束（03-01）
+                // 固定流程（早上 / 晚睡前）：按挂着的次序做一轮；都做完了就结束
                 if (!routines.TryGetValue(segKey, out var q)) { routines[segKey] = q = BuildRoutine(block, segKey); }
                 while (q.Count > 0) {
                     var id = q.Dequeue();
@@ -470,12 +470,12 @@ namespace Game.Characters.Life {
                 }
             }
 
-            var pickDay = Choose(DayPlan.Weighted(block.choices), out var why);
-            if (pickDay == null) { return null; }
+            var freeId = Choose(DayPlan.Weighted(block.choices), out var why);
+            if (freeId == null) { return null; }
             // A free activity runs 0.8 to 1.2 times its minutes, capped at the minutes left in the
             // block but at least 3. With 20 minutes and 10 left, it runs 10.
-            var secs = Mathf.Min(Minutes(pickDay) * (0.8f + 0.4f * (float)rng.NextDouble()), Mathf.Max(3f, leftMinutes));
-            return D(pickDay, GameToReal(c, secs), "free", block.label + "：" + why);
+            var minutes = Mathf.Min(Minutes(freeId) * (0.8f + 0.4f * (float)rng.NextDouble()), Mathf.Max(3f, leftMinutes));
+            return D(freeId, GameToReal(c, minutes), "free", block.label + "：" + why);
         }
 
         /// <summary>上一段留了没做完的日程（比如 22:00 后 20 分钟，再长就顶掉睡眠了就先睡）。</summary>
@@ -483,7 +483,7 @@ namespace Game.Characters.Life {
             // Picks the routine block that ended most recently, within plan.carryHours. Blocks
             // crossing midnight and blocks not yet ended are skipped.
             DayPlan.Block best = null;
-            // plan.carryHours：隔几小时还能顾得上（用户 11-07）
+            // plan.carryHours：隔几小时还能顾得上
             var bestAgo = float.MaxValue;
             foreach (var b in plan.blocks) {
                 if (b == null || b == current || b.kind != "routine" || b.from > b.to || b.to > hour) { continue; }
@@ -495,7 +495,7 @@ namespace Game.Characters.Life {
 
         // ------------------------------------------------------------
 
-        /// <summary>bonus 行："ActivityId: need+12, need2+4"（问 ChatGPT #31）。</summary>
+        /// <summary>bonus 行："ActivityId: need+12, need2+4"。</summary>
         private void ApplyBonus(string id) {
             // Only the lines whose id before ':' matches get a bonus. Entries are split on commas
             // and spaces, so "need + 12" will not parse. Values use the invariant culture.
@@ -513,7 +513,7 @@ namespace Game.Characters.Life {
             }
         }
 
-        /// <summary>需求快掉底了就先补（11-05 Issue C：吃饭"几乎不能自己进入"）。</summary>
+        /// <summary>需求快掉底了就先补（不然吃饭"几乎不能自己进入"）。</summary>
         private Decision Urgent(IDayClock clock, float leftMinutes) {
             // Lines have the form "need<threshold: id,id|id". The queue is refilled only once it
             // is empty, and only from the first line whose need is below its threshold.
@@ -551,7 +551,7 @@ namespace Game.Characters.Life {
         // ------------------------------------------------------------
 
         private Queue<string> BuildRoutine(DayPlan.Block block, string key) {
-            // "ActivityId?0.7" 有 70% 的可能挂这条目（用户 11-07：睡前 Skincare? Lotion?: 不天天邦）
+            // "ActivityId?0.7" 有 70% 的可能挂这条目（比如睡前 Skincare? Lotion?: 不天天邦）
             var q = new Queue<string>();
             // Seeded from the key, so rebuilding the same segment key in one run gives the same
             // optional picks. "Id?0.7" is kept 70% of the time.
@@ -577,7 +577,7 @@ namespace Game.Characters.Life {
             foreach (var o in options) {
                 var act = runner.book.Find(o.Key);
                 if (act == null || !runner.CanStart(o.Key, out _)) { continue; }
-                // 在家有人时不跑出去（用户 11-07 书包/超市回家阶段也会被选到）
+                // 在家有人时不跑出去（书包/超市回家阶段也会被选到）
                 if (StayHome && GoesOut(o.Key)) { continue; }
                 float pressure = 0f;
                 string lowest = null;
@@ -595,7 +595,7 @@ namespace Game.Characters.Life {
                 var score = 0.4f * o.Value + pressure + (float)rng.NextDouble() * 0.7f - (recent.Contains(o.Key) ? (recent[0] == o.Key ? 3f : 1.5f) : 0f) - 0.35f * doneN;
                 if (score > bestScore) {
                     bestScore = score; best = o.Key;
-                    // 解释用的需求名：plan.needs 没有的名字（无实体活动用临时名 "mood"）会崩溃（排查记录 #2）
+                    // 解释用的需求名：plan.needs 没有的名字（无实体活动用临时名 "mood"）会崩溃
                     var nd = lowest != null ? plan.FindNeed(lowest) : null;
                     var lbl = nd != null ? nd.label : null;
                     // The reason names the lowest need only if the plan defines it and it is under
@@ -616,7 +616,7 @@ namespace Game.Characters.Life {
 
         // ------------------------------------------------------------
 
-        /// <summary>这个活动会让她出门（工具栏备料/拿书包——在家有人时禁止，11-07 书包锁定）</summary>
+        /// <summary>这个活动会让她出门（工具栏备料/拿书包——在家有人时禁止）</summary>
         private bool GoesOut(string id) {
             if (string.IsNullOrEmpty(id) || runner.book == null) { return false; }
             if (goesOut.TryGetValue(id, out var known)) { return known; }
@@ -688,7 +688,7 @@ namespace Game.Characters.Life {
             public float seconds;
             public float startedAt;
             public float gameMinutes;
-            /// <summary>这件事的游戏时间段（03-01 时间管理界面）</summary>
+            /// <summary>这件事的游戏时间段（时间管理界面用）</summary>
             public float startHour = float.NaN;
             public float endHour = float.NaN;
         }

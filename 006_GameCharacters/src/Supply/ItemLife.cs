@@ -33,7 +33,7 @@ namespace Game.Characters.Supply
         public Vector3 plushBedPosition = new Vector3(-0.34f, 0.48f, 1.8f);
         [Tooltip("小猴在床上朝哪（度）")]
         public float plushBedYaw = 120f;
-        private bool plushInBed;
+        private bool plushAway;
         private Transform speaker;
         private readonly List<Transform> notes = new List<Transform>();
         private float noteClock;
@@ -83,7 +83,7 @@ namespace Game.Characters.Supply
                 runner.Ended -= OnEnded;
             }
             // 小猴还在腿上／床上：放回原处
-            if (plush && plushInBed) plush.SetPositionAndRotation(plushHome, plushHomeRot);
+            if (plush && plushAway) plush.SetPositionAndRotation(plushHome, plushHomeRot);
             // 提灯／音符／照片是后加上去的，跟着没了
             if (lanternLight) Destroy(lanternLight.gameObject);
             // The notes and the photo quad are created without a parent, so they must be destroyed
@@ -327,9 +327,9 @@ namespace Game.Characters.Supply
         private void PlushToLap()
         {
             plush = Item("plush");
-            // plushInBed is set for the lap too, so a plush already held or in bed is not moved
+            // plushAway is set for the lap too, so a plush already held or in bed is not moved
             // again, and PlushHome restores it from either place.
-            if (plush == null || plushInBed) return;
+            if (plush == null || plushAway) return;
             var anim = GetComponentInChildren<Animator>();
             if (anim == null) anim = GetComponentInParent<Animator>();
             var hips = anim ? anim.GetBoneTransform(HumanBodyBones.Hips) : null;
@@ -345,7 +345,7 @@ namespace Game.Characters.Supply
             // Matches the bottom centre of the plush's bounds to the target, whatever the model's
             // pivot.
             plush.position += target - new Vector3(b.center.x, b.min.y, b.center.z); // 底面落在腿上
-            plushInBed = true;
+            plushAway = true;
             Once("hug", "（抱着小猴）……嘿嘿，软软的。");
         }
 
@@ -353,21 +353,21 @@ namespace Game.Characters.Supply
         private void PlushToBed()
         {
             plush = Item("plush");
-            if (plush == null || plushInBed) return;
+            if (plush == null || plushAway) return;
             plushHome = plush.position;
             plushHomeRot = plush.rotation;
             plush.rotation = Quaternion.Euler(0f, plushBedYaw, 0f);
             var b = Bounds(plush);
             plush.position += plushBedPosition - new Vector3(b.center.x, b.min.y, b.center.z);
-            plushInBed = true;
+            plushAway = true;
             Once("plush", "小猴，今天也一起睡吧。");
         }
 
         private void PlushHome()
         {
-            if (plush == null || !plushInBed) return;
+            if (plush == null || !plushAway) return;
             plush.SetPositionAndRotation(plushHome, plushHomeRot);
-            plushInBed = false;
+            plushAway = false;
         }
 
         // ---- 相框：最近拍的那张照片，每天换 ----

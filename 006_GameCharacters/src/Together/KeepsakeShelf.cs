@@ -79,14 +79,14 @@ public sealed class KeepsakeShelf : MonoBehaviour {
         Part(root.transform, PrimitiveType.Cube, new Vector3(0, 0.050f, 0.012f), new Vector3(0.012f, 0.075f, 0.006f), Quaternion.Euler(-12, 0, 0), wood); // 后梁
         Part(root.transform, PrimitiveType.Cube, new Vector3(-0.012f, 0.100f, 0.004f), new Vector3(0.018f, 0.060f, 0.002f), Quaternion.Euler(0, 0, -16), ribbon); // 彩带左
         Part(root.transform, PrimitiveType.Cube, new Vector3(0.012f, 0.100f, 0.004f), new Vector3(0.018f, 0.060f, 0.002f), Quaternion.Euler(0, 0, 16), ribbon); // 彩带右
-        Material face = pass ? gold : silver;
-        Part(root.transform, PrimitiveType.Cylinder, new Vector3(0, 0.062f, -0.002f), new Vector3(0.056f, 0.0025f, 0.056f), Quaternion.Euler(90, 0, 0), face); // 金银圆面
-        // The local face (gold or silver) hides the field here. this.face is the cream inner disc.
-        Part(root.transform, PrimitiveType.Cylinder, new Vector3(0, 0.062f, -0.0048f), new Vector3(0.036f, 0.0008f, 0.036f), Quaternion.Euler(90, 0, 0), this.face); // 刻面
+        Material metal = pass ? gold : silver;
+        Part(root.transform, PrimitiveType.Cylinder, new Vector3(0, 0.062f, -0.002f), new Vector3(0.056f, 0.0025f, 0.056f), Quaternion.Euler(90, 0, 0), metal); // 金银圆面
+        // face is the cream inner disc; metal is gold or silver.
+        Part(root.transform, PrimitiveType.Cylinder, new Vector3(0, 0.062f, -0.0048f), new Vector3(0.036f, 0.0008f, 0.036f), Quaternion.Euler(90, 0, 0), face); // 刻面
         // The three lines sit at 90°, 150° and 210°, 60° apart, and use the gold or silver
         // material.
         for (int i = 0; i < 3; i++) // 三道高光刻线
-            Part(root.transform, PrimitiveType.Cube, new Vector3(0, 0.062f, -0.0056f), new Vector3(0.022f, 0.005f, 0.001f), Quaternion.Euler(0, 0, i * 60 + 90), face);
+            Part(root.transform, PrimitiveType.Cube, new Vector3(0, 0.062f, -0.0056f), new Vector3(0.022f, 0.005f, 0.001f), Quaternion.Euler(0, 0, i * 60 + 90), metal);
         return root;
     }
 

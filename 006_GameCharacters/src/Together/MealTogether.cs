@@ -246,10 +246,10 @@ namespace Game.Characters.Together
 
             // On the first pass where messages exist, any "ask.meal" asks still open are closed,
             // unless this component already opened its own.
-            if (!staleClosed && Services.Get<IMessages>() is { } msgs0)
+            if (!staleClosed && Services.Get<IMessages>() is { } msgs)
             {
                 staleClosed = true;
-                if (askId == null) msgs0.CloseAsks("ask.meal");
+                if (askId == null) msgs.CloseAsks("ask.meal");
             }
             if (Time.realtimeSinceStartup < warmup) return;
 
@@ -327,9 +327,8 @@ namespace Game.Characters.Together
             switch (kind)
             {
                 case Q.Ask:
-                    string meal = s == 0 ? "早上好，你吃早饭了吗？"
+                    title = s == 0 ? "早上好，你吃早饭了吗？"
                         : s == 1 ? "到午饭时间啦，你吃饭了吗？" : "该吃晚饭了，你吃了吗？";
-                    title = meal;
                     sub = EatingNow ? "我正吃着呢，也想问问你。"
                         : hunger < 60f ? "我也有点饿了。" : "我刚吃过一点，不过还是想问问你。";
                     options = new[] { "我也去吃", "还没空", "吃过了" };
@@ -368,9 +367,9 @@ namespace Game.Characters.Together
             Cheer(4f);
             if (was == Q.Ask || was == Q.Remind)
             {
-                bool ate = was == Q.Ask ? i == 0 : i == 0;      // ask:0 now, remind:0 now
-                bool back = was == Q.Ask ? i == 2 : i == 1;     // ask:2 done, remind:1 done
-                if (ate)
+                bool eatNow = was == Q.Ask ? i == 0 : i == 0;     // ask:0 now, remind:0 now
+                bool alreadyAte = was == Q.Ask ? i == 2 : i == 1; // ask:2 done, remind:1 done
+                if (eatNow)
                 {
                     SaveGame.SetString("meal.back", Stamp(System.DateTime.Now, s));
                     if (EatingNow) Tell("好～我正吃着呢，我们一起吃！");
@@ -385,7 +384,7 @@ namespace Game.Characters.Together
                         Request("Cook,Eat");
                     }
                 }
-                else if (back)
+                else if (alreadyAte)
                 {
                     if (EatingNow) Tell("那就好～我也正吃着呢。");
                     else if (HerHungerHigh()) Tell("那就好～我也刚吃过，我们都饱饱的。");

@@ -460,9 +460,9 @@ namespace Game.Characters.Together
         {
             // Mood maps to 0.6–1.2. Energy under 25 multiplies by 0.7, so the lowest value is
             // 0.42.
-            var mood = Mathf.Lerp(0.6f, 1.2f, s.mood / 100f);
-            if (life != null && life.Needs.Get("energy") < 25f) mood *= 0.7f;
-            return mood;
+            var efficiency = Mathf.Lerp(0.6f, 1.2f, s.mood / 100f);
+            if (life != null && life.Needs.Get("energy") < 25f) efficiency *= 0.7f;
+            return efficiency;
         }
 
         void Advance(float days)
