@@ -1,4 +1,4 @@
-// Stand-in for the payment-provider billing service (not its code): the eight paths the 007
+// Stand-in for the payment-provider billing service (not its code): the eight paths the PaymentProvider
 // client calls, answered on 127.0.0.1 from each request and the orders stored here.
 using System;
 using System.Collections.Generic;

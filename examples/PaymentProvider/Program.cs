@@ -1,4 +1,4 @@
-// Example for the payment-provider library (007), run against the billing stand-in (BillingStandIn.cs,
+// Example for the payment-provider library (PaymentProvider), run against the billing stand-in (BillingStandIn.cs,
 // not the service's code) on 127.0.0.1.
 using System;
 using System.Collections.Generic;

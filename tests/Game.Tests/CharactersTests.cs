@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>The characters part (006): her body, motion, walk, props and wardrobe, booted the way the
+    /// <summary>The characters part (Game.Characters): her body, motion, walk, props and wardrobe, booted the way the
     /// Player boots, then the rules those jobs rest on.</summary>
     public sealed class CharactersTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Her life (006): the day plan, messages and diary, selfies, supply and credits, together,
+    /// <summary>Her life (Game.Characters): the day plan, messages and diary, selfies, supply and credits, together,
     /// booted the way the Player boots, then the rules those jobs rest on.</summary>
     public sealed class LifeTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>The phone's apps (004): each job through the booted HUD, then the rules they rest on.</summary>
+    /// <summary>The phone's apps (Game.Presentation): each job through the booted HUD, then the rules they rest on.</summary>
     public sealed class PhoneAppsTests : IDisposable
     {
         static T Get<T>() where T : class => Services.Get<T>();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>The presentation part (004): the jobs through the installed HUD, then the rules they rest on.</summary>
+    /// <summary>The presentation part (Game.Presentation): the jobs through the installed HUD, then the rules they rest on.</summary>
     public sealed class PresentationTests : IDisposable
     {
         static T Get<T>() where T : class => Services.Get<T>();

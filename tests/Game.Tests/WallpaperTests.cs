@@ -39,8 +39,8 @@ namespace Game.Tests
         public void Dispose() { try { xvfb.Kill(); xvfb.WaitForExit(2000); } catch { } }
     }
 
-    /// <summary>The live wallpaper: the desktop helper (002, run under Mono as the game runs it) and the
-    /// phone app 动态壁纸 (004). Each test has its own HOME (Mono's registry, the browser profile).</summary>
+    /// <summary>The live wallpaper: the desktop helper (ElviZa, run under Mono as the game runs it) and the
+    /// phone app 动态壁纸 (Game.Presentation). Each test has its own HOME (Mono's registry, the browser profile).</summary>
     public sealed class WallpaperTests : IClassFixture<WallpaperScreen>, IDisposable
     {
         static readonly string Pc = Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "Wallpapers", "pc");

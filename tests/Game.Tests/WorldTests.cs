@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>The world part (003): the jobs through the installed world, then the rules they rest on.</summary>
+    /// <summary>The world part (Game.World): the jobs through the installed world, then the rules they rest on.</summary>
     public sealed class WorldTests
     {
         static T Get<T>() where T : class => Services.Get<T>();
