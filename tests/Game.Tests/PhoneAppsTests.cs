@@ -214,21 +214,20 @@ namespace Game.Tests
         [Fact]
         public void DailyBriefSendsTheMorningAndEveningMessagesThroughIMessages()
         {
-            var data = GameRun.NewFolder();
-            using (new LocalHour(10))
-            using (var run = Boot(data))
+            // Each run puts the notes on its own local today and tomorrow: 10:00 and 21:00 may fall on different days.
+            string[] Briefs(int hour)
             {
-                Notes.Add("交作业", DateTime.Today, false, false);
-                Notes.Add("还书", DateTime.Today.AddDays(1), false, false);
-                run.Wait(16f);                                // checks every 5 s, from 12 s after start
-                Assert.Equal(new[] { "早安～今天要做的：交作业。" }, Said("brief"));
+                using (new LocalHour(hour))
+                using (var run = Boot())
+                {
+                    Notes.Add("交作业", DateTime.Today, false, false);
+                    Notes.Add("还书", DateTime.Today.AddDays(1), false, false);
+                    run.Wait(16f);                            // checks every 5 s, from 12 s after start
+                    return Said("brief");
+                }
             }
-            using (new LocalHour(21))
-            using (var run = Boot(data))
-            {
-                run.Wait(16f);
-                Assert.Equal("先帮你看了一下明天：明天要做的：还书。早点休息哦。", Said("brief").Last());
-            }
+            Assert.Equal(new[] { "早安～今天要做的：交作业。" }, Briefs(10));
+            Assert.Equal(new[] { "先帮你看了一下明天：明天要做的：还书。早点休息哦。" }, Briefs(21));
         }
 
         [Fact]
